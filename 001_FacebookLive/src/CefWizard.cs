@@ -1,4 +1,4 @@
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 using System.Windows.Forms;
 
 namespace FacebookLive {

@@ -4,7 +4,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Net;
 
-using XSplit.ControlLibrary.Classes;
+using QuameLix.ControlLibrary.Classes;
 
 using BriviRa.Quamelix.AddinFramework;
 
@@ -75,10 +75,10 @@ namespace FacebookLive
                 // The window handle is passed to the host script calls as an invariant-culture
                 // decimal string, for example a handle of 0x1A2B becomes "6699".
                 var strHandleToInt32 = this.mainHandle.ToInt64().ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
-                XSplit.ControlLibrary.Classes.ScriptPluginDllHelper.Instance.CallXjsDllMethod(
+                QuameLix.ControlLibrary.Classes.ScriptPluginDllHelper.Instance.CallXjsDllMethod(
                       "XSplit.Window.SetState",
                       new List<string> { strHandleToInt32 });
-                XSplit.ControlLibrary.Classes.ScriptPluginDllHelper.Instance.CallXjsDllMethod(
+                QuameLix.ControlLibrary.Classes.ScriptPluginDllHelper.Instance.CallXjsDllMethod(
                      "XSplit.Window.SetForegroundWindow",
                      new List<string> { strHandleToInt32 });
             }
@@ -127,14 +127,14 @@ namespace FacebookLive
             // opening a browser.
             string port;
             //Listen for the page dookmark load event
-            if (!String.IsNullOrEmpty(port = ExternalAuthHandler.StartPortListener("facebook", null, XSplit.ControlLibrary.Classes.StaticClass.UseExternalBrowserForAuth2)))
+            if (!String.IsNullOrEmpty(port = ExternalAuthHandler.StartPortListener("facebook", null, QuameLix.ControlLibrary.Classes.StaticClass.UseExternalBrowserForAuth2)))
             {
                 // Pass the port to the auth url 
-                authUrl = XSplit.CommonUtils.Utils.AddQueryStrings(authUrl, true, true, new string[] { string.Format("state={0}", Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{{\"cbport\":{0}}}", port)))) });
+                authUrl = QuameLix.CommonUtils.Utils.AddQueryStrings(authUrl, true, true, new string[] { string.Format("state={0}", Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{{\"cbport\":{0}}}", port)))) });
 
                 // Open the page dookmark on an external browser                    
                 Utils.OpenLinkInBrowser(authUrl);
-                this.cefExternalAuth = new XSplit.ControlLibrary.CefForm();
+                this.cefExternalAuth = new QuameLix.ControlLibrary.CefForm();
                 cefExternalAuth.FormBorderStyle = FormBorderStyle.FixedDialog;
                 cefExternalAuth.Text = authWindowForm.Text;
                 cefExternalAuth.SetInitSize(null, null, 694, 464, null, null);

@@ -6,9 +6,9 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
-using XSplit.CommonUtils;
-using XSplit.ControlLibrary;
-using XSplit.Localization;
+using QuameLix.CommonUtils;
+using QuameLix.ControlLibrary;
+using QuameLix.Localization;
 using BriviRa.Quamelix.AddinFramework;
 using BriviRa.Quamelix.AddinFramework.Classes;
 using BriviRa.StreamingSdk;
@@ -277,7 +277,7 @@ namespace FacebookLive
                         // changes.
                         while (popup.firstLoadEnd)
                         {
-                            if (!invokeRequired && XSplit.ControlLibrary.Utils.DoEvents())
+                            if (!invokeRequired && QuameLix.ControlLibrary.Utils.DoEvents())
                             {
                                 break;
                             }
@@ -294,7 +294,7 @@ namespace FacebookLive
                             {
                                 // WM_ACTIVATE with wParam MakeDWord(1, 0) (WA_ACTIVE) reactivates
                                 // the main window after the dialog closes, so focus returns to it.
-                                WinApi.SendMessage(iw.Handle, WM_ACTIVATE, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), iw.Handle);
+                                WinApi.SendMessage(iw.Handle, WM_ACTIVATE, (IntPtr)QuameLix.ControlLibrary.Utils.MakeDWord(1, 0), iw.Handle);
                             }
                         });
 
@@ -1306,7 +1306,7 @@ namespace FacebookLive
                     // UI thread.
                     Utility.BeginInvokeIfRequired(this.Parent, () =>
                     {
-                         XSplit.ControlLibrary.frmMessageBox.Show(mainWindow, this.Parent.GetLocalizedText("msgScheduledLiveUpdated"), titleText, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                         QuameLix.ControlLibrary.frmMessageBox.Show(mainWindow, this.Parent.GetLocalizedText("msgScheduledLiveUpdated"), titleText, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     });
                 }
             }
@@ -1357,7 +1357,7 @@ namespace FacebookLive
 
                     Utility.BeginInvokeIfRequired(this.Parent, () =>
                     {
-                        XSplit.ControlLibrary.frmMessageBox.Show(mainWindow, this.Parent.GetLocalizedText("msgScheduledLiveCreated"), titleText, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        QuameLix.ControlLibrary.frmMessageBox.Show(mainWindow, this.Parent.GetLocalizedText("msgScheduledLiveCreated"), titleText, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     });
                 }
             }

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 using FacebookLive.ApiBase;
 using BriviRa.Quamelix.AddinFramework;
 
@@ -64,7 +64,7 @@ namespace FacebookLive
             this.cboLiveVideoPostOn = new System.Windows.Forms.ComboBox();
             this.pbExtra = new System.Windows.Forms.PictureBox();
             this.btnManageScheduledLiveVideos = new System.Windows.Forms.Button();
-            this.lnkUsername = new XSplit.ControlLibrary.LinkLabelEx();
+            this.lnkUsername = new QuameLix.ControlLibrary.LinkLabelEx();
             this.btnEasySetup = new System.Windows.Forms.Button();
             this.cefWizard = new CefWizard();
             this.rbAuthStreamKey = new System.Windows.Forms.RadioButton();
@@ -73,7 +73,7 @@ namespace FacebookLive
             this.cboServer = new System.Windows.Forms.ComboBox();
             this.lblServer = new System.Windows.Forms.Label();
             this.btnBwTest = new System.Windows.Forms.Button();
-            this.lnkGetStreamKey = new XSplit.ControlLibrary.LinkLabelEx();
+            this.lnkGetStreamKey = new QuameLix.ControlLibrary.LinkLabelEx();
             this.pbAuthHelp = new System.Windows.Forms.PictureBox();
             this.flpCredentialTypes = new System.Windows.Forms.FlowLayoutPanel();
             this.lblPersistentStreamKeyInfo = new System.Windows.Forms.Label();

@@ -10,9 +10,9 @@ using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using XSplit.ControlLibrary;
-using XSplit.Localization;
-using Utils = XSplit.ControlLibrary.Utils;
+using QuameLix.ControlLibrary;
+using QuameLix.Localization;
+using Utils = QuameLix.ControlLibrary.Utils;
 
 namespace FacebookLive
 {
@@ -66,7 +66,7 @@ namespace FacebookLive
         const Char maskChar = '*';
         const Char unmaskChar = (Char)0;
 
-        XSplit.ControlLibrary.VideoEncodingConfig custVec;
+        QuameLix.ControlLibrary.VideoEncodingConfig custVec;
         internal FacebookLiveStreamMonitor monitor;
         private fBalloontip balloonTip;
         private int mixerWidth;
@@ -1142,7 +1142,7 @@ namespace FacebookLive
             return CheckPort443(showPromptIfClosed);
         }
 
-        protected override void OnVideoEncodingConfigBeforeShowDialog(XSplit.ControlLibrary.VideoEncodingConfig vec)
+        protected override void OnVideoEncodingConfigBeforeShowDialog(QuameLix.ControlLibrary.VideoEncodingConfig vec)
         {
             base.OnVideoEncodingConfigBeforeShowDialog(vec);
             vec.AfterInitFields = OnAfterInitFields;
@@ -2292,7 +2292,7 @@ namespace FacebookLive
             }, null);
         }
 
-        protected override void OnVideoEncodingConfigAfterShowDialog(XSplit.ControlLibrary.VideoEncodingConfig vec)
+        protected override void OnVideoEncodingConfigAfterShowDialog(QuameLix.ControlLibrary.VideoEncodingConfig vec)
         {
             base.OnVideoEncodingConfigAfterShowDialog(vec);
 
@@ -2436,7 +2436,7 @@ namespace FacebookLive
                         }
                         catch (Exception ex)
                         {
-                            XSplit.ControlLibrary.Utils.LogException(ex, "Bandwidth test failed on " + Channel.Name, "", "");
+                            QuameLix.ControlLibrary.Utils.LogException(ex, "Bandwidth test failed on " + Channel.Name, "", "");
                         }
                         waitHandle.Set();
 
@@ -2455,7 +2455,7 @@ namespace FacebookLive
                         }
                         catch (Exception ex)
                         {
-                            XSplit.ControlLibrary.Utils.ShowException(ex, "CPU test failed on " + Channel.Name, "", "", true);
+                            QuameLix.ControlLibrary.Utils.ShowException(ex, "CPU test failed on " + Channel.Name, "", "", true);
                         }
                         waitHandle2.Set();
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using XSplit.ControlLibrary;
-using XSplit.ControlLibrary.Classes;
+using QuameLix.ControlLibrary;
+using QuameLix.ControlLibrary.Classes;
 
 namespace FacebookLive
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using XSplit.ControlLibrary.Classes;
+using QuameLix.ControlLibrary.Classes;
 namespace FacebookLive
 {
     /// <summary>

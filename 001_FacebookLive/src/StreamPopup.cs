@@ -7,17 +7,17 @@ using System.Drawing;
 using System.Text;
 using System.Web;
 using System.Web.Script.Serialization;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 using System.Threading;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.ControlLibrary.Extensions;
 using System.Linq;
 using CefCOMLib;
 using BriviRa.Quamelix.AddinFramework;
 using FacebookLive.ApiBase;
-using XSplit.CommonUtils;
-using XSplit.Localization;
-using XSplit.Localization.Extensions;
-using XSplit.Localization.Localize;
+using QuameLix.CommonUtils;
+using QuameLix.Localization;
+using QuameLix.Localization.Extensions;
+using QuameLix.Localization.Localize;
 
 namespace FacebookLive
 {

@@ -1,5 +1,5 @@
 using BriviRa.Quamelix.AddinFramework;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 using System.Collections.Generic;
 using System;
 using System.Text;
@@ -8,7 +8,7 @@ using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Globalization;
-using XSplit.Localization.Localize;
+using QuameLix.Localization.Localize;
 
 namespace FacebookLive {
     public partial class cBalloonTip : CefControl {

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 
 namespace FacebookLive {
     /// <summary>
@@ -97,7 +97,7 @@ namespace FacebookLive {
         /// the contents of this method with the code editor.
         /// </summary>
         private void InitializeComponent() {
-            this.cBalloonTip = new XSplit.ControlLibrary.cBalloonTip();
+            this.cBalloonTip = new QuameLix.ControlLibrary.cBalloonTip();
             this.SuspendLayout();
             // 
             // cBalloonTip

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.ControlLibrary.Extensions;
 
 namespace DailyMotion
 {

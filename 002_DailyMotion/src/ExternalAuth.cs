@@ -3,9 +3,9 @@ using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
 using BriviRa.Quamelix.AddinFramework;
-using XSplit.CommonUtils;
-using XSplit.ControlLibrary;
-using XSplit.ControlLibrary.Classes;
+using QuameLix.CommonUtils;
+using QuameLix.ControlLibrary;
+using QuameLix.ControlLibrary.Classes;
 
 namespace DailyMotion
 {
@@ -88,7 +88,7 @@ namespace DailyMotion
             {
                 // The callback port travels in the state parameter as Base64 of a small JSON
                 // object, e.g. port 5000 gives {"cbport":5000}.
-                authUrl = XSplit.CommonUtils.Utils.AddQueryStrings(authUrl, true, true, String.Format("state={0}", Convert.ToBase64String(Encoding.UTF8.GetBytes(String.Format("{{\"cbport\":{0}}}", portStr)))));
+                authUrl = QuameLix.CommonUtils.Utils.AddQueryStrings(authUrl, true, true, String.Format("state={0}", Convert.ToBase64String(Encoding.UTF8.GetBytes(String.Format("{{\"cbport\":{0}}}", portStr)))));
 
                 BriviRa.Quamelix.AddinFramework.Utils.OpenLinkInBrowser(authUrl);
 

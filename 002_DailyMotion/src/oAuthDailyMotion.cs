@@ -6,7 +6,7 @@ using System.Linq;
 using BriviRa.StreamingSdk;
 using System.Windows.Forms;
 using BriviRa.Quamelix.AddinFramework;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 using System.Threading;
 using BriviRa.Quamelix.AddinFramework.Classes;
 using System.Net;

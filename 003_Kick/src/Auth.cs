@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 
 using BriviRa.Quamelix.AddinFramework;
 using BriviRa.StreamingSdk;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.ControlLibrary.Extensions;
 using Api = Kick.ApiBase.Kick;
 
 namespace Kick
@@ -394,7 +394,7 @@ namespace Kick
                         popup.Mode = mode;
                         popup.AlwaysUseThisStreamInfo = alwaysUseThisInfo;
                         popup.Tags = customTags;
-                        if (XSplit.ControlLibrary.Win32.IsWindowTopMost(iw.Handle))
+                        if (QuameLix.ControlLibrary.Win32.IsWindowTopMost(iw.Handle))
                         {
                             popup.TopMost = true;
                         }
@@ -405,7 +405,7 @@ namespace Kick
                     // true or the plug-in window is visible.
                     while (popup.firstLoadEnd)
                     {
-                        if (!XSplit.ControlLibrary.Utils.DoEvents() && !((Control)_parent).Visible)
+                        if (!QuameLix.ControlLibrary.Utils.DoEvents() && !((Control)_parent).Visible)
                             continue;
                         break;
                     }
@@ -428,7 +428,7 @@ namespace Kick
                             if (!(iw != null)) return;
                             // Message 6 is WM_ACTIVATE with the active state in the low word, sent
                             // so the main form takes focus back after the dialog closes.
-                            WinApi.SendMessage(iw.Handle, 6U, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), iw.Handle);
+                            WinApi.SendMessage(iw.Handle, 6U, (IntPtr)QuameLix.ControlLibrary.Utils.MakeDWord(1, 0), iw.Handle);
                         }));
                     }
 

@@ -14,8 +14,8 @@ namespace Kick
 	using BriviRa.Quamelix.AddinFramework;
 	using BriviRa.Quamelix.AddinFramework.Classes;
 	using Channel = BriviRa.Quamelix.AddinFramework.Channel;
-	using XSplit.ControlLibrary;
-	using XSplit.ControlLibrary.Extensions;
+	using QuameLix.ControlLibrary;
+	using QuameLix.ControlLibrary.Extensions;
 
 	/// <summary>
 	/// Class that shows up when add a new Kick channel or edit an existing Kick channel.

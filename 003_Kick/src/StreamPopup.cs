@@ -8,8 +8,8 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using CefCOMLib;
-using XSplit.ControlLibrary;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.ControlLibrary;
+using QuameLix.ControlLibrary.Extensions;
 using ChannelProps = BriviRa.Quamelix.AddinFramework.ChannelProps;
 
 namespace Kick
@@ -156,7 +156,7 @@ namespace Kick
             }
 
             var localeName = "prestream_dialog_kick_chrome";
-            var localeCode = global::XSplit.Localization.Localize.Localizer.CultureJS;
+            var localeCode = global::QuameLix.Localization.Localize.Localizer.CultureJS;
             var languageData = (string) _parent.Host.CallFunction2("getlanguage", new object[] { localeName, localeCode});
 
             // Sent before show-prestream-dialog so the page has its localized text when it

@@ -12,12 +12,12 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
-using XSplit.CommonUtils;
-using XSplit.CommonUtils.GPU;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.CommonUtils;
+using QuameLix.CommonUtils.GPU;
+using QuameLix.ControlLibrary.Extensions;
 using System.Text;
 using System.Globalization;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 using System.Runtime.InteropServices;
 
 namespace JalroFen

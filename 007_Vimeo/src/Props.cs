@@ -12,7 +12,7 @@ using VimeoDotNet.Models;
 using ComboBox = System.Windows.Forms.ComboBox;
 using Vimeo.ApiBase;
 using Utility = BriviRa.Quamelix.AddinFramework.Utility;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 
 namespace Vimeo
 {
@@ -72,7 +72,7 @@ namespace Vimeo
 			// worker.
 			Utility.InvokeIfRequired(this, () =>
 			{
-				dr = XSplit.ControlLibrary.frmMessageBox.Show(
+				dr = QuameLix.ControlLibrary.frmMessageBox.Show(
 					1,
 					owner,
 					message,
@@ -329,7 +329,7 @@ namespace Vimeo
 		/// </summary>
 		private void InitializeComponent()
 		{
-			this.lnkUsername = new XSplit.ControlLibrary.LinkLabelEx();
+			this.lnkUsername = new QuameLix.ControlLibrary.LinkLabelEx();
 			this.btnSetStreamInfo = new System.Windows.Forms.Button();
 			this.grpChannelCustom.SuspendLayout();
 			this.grpChannel.SuspendLayout();

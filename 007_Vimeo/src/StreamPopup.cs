@@ -8,9 +8,9 @@ using System.Threading;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using XSplit.CommonUtils;
-using XSplit.ControlLibrary;
-using XSplit.Localization;
+using QuameLix.CommonUtils;
+using QuameLix.ControlLibrary;
+using QuameLix.Localization;
 using BriviRa.Quamelix.AddinFramework;
 
 namespace Vimeo

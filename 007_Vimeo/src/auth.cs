@@ -6,8 +6,8 @@ using BriviRa.Quamelix.AddinFramework;
 using BriviRa.Quamelix.AddinFramework.Classes;
 using System.Windows.Forms;
 using System.Globalization;
-using XSplit.ControlLibrary;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.ControlLibrary;
+using QuameLix.ControlLibrary.Extensions;
 using Vimeo.ApiBase;
 using BriviRa.StreamingSdk;
 using Utils = BriviRa.Quamelix.AddinFramework.Utils;
@@ -469,7 +469,7 @@ namespace Vimeo
                         // Wait until first load is complete when dialog is hidden and after the Stream button is clicked that will initiate the Stream dialog to show
                         while (popup.firstLoadEnd)
                         {
-                            if (XSplit.ControlLibrary.Utils.DoEvents())
+                            if (QuameLix.ControlLibrary.Utils.DoEvents())
                             {
                                 break;
                             }
@@ -495,7 +495,7 @@ namespace Vimeo
                                 {
                                     // The main window is sent WM_ACTIVATE after the modal closes
                                     // to reactivate it.
-                                    WinApi.SendMessage(iw.Handle, (uint)Win32.Message.WM_ACTIVATE, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), iw.Handle);
+                                    WinApi.SendMessage(iw.Handle, (uint)Win32.Message.WM_ACTIVATE, (IntPtr)QuameLix.ControlLibrary.Utils.MakeDWord(1, 0), iw.Handle);
                                 }
                             });
                         }

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.ControlLibrary.Extensions;
 
 namespace YouTubeLive
 {
@@ -12,7 +12,7 @@ namespace YouTubeLive
 	/// Web-based pop-up that lists recommended resolutions and bitrates and passes the current
 	/// encoder settings to its page.
 	/// </summary>
-	public class cBalloonTip : XSplit.ControlLibrary.CefControl
+	public class cBalloonTip : QuameLix.ControlLibrary.CefControl
 	{
 		#region Fields
 
@@ -38,7 +38,7 @@ namespace YouTubeLive
 
 		#region Protected Method
 
-		protected override void OnLoadEnd(XSplit.ControlLibrary.Overlay o, string url)
+		protected override void OnLoadEnd(QuameLix.ControlLibrary.Overlay o, string url)
 		{
 			base.OnLoadEnd(o, url);
 
@@ -47,11 +47,11 @@ namespace YouTubeLive
 			// Loads the language file before any data is sent, so the page can show the later
 			// values in the user's language.
 			string langName = "encoding_settings_baloon_chrome";
-			string cultCD = XSplit.Localization.Localize.Localizer.CultureJS;
+			string cultCD = QuameLix.Localization.Localize.Localizer.CultureJS;
 			string LangFile =
 					((BriviRa.Quamelix.AddinFramework.ChannelProps)((YouTubeLive.fBalloontip)Parent).ParentProps).Host.CallFunction2("getlanguage", langName, cultCD).ToString();
 			ProcessJSCallback("set-language-file",
-				$"value={XSplit.ControlLibrary.Utils.SafeEscapeDataString(LangFile)}&name={XSplit.ControlLibrary.Utils.SafeEscapeDataString(langName)}&code={XSplit.ControlLibrary.Utils.SafeEscapeDataString(cultCD)}",
+				$"value={QuameLix.ControlLibrary.Utils.SafeEscapeDataString(LangFile)}&name={QuameLix.ControlLibrary.Utils.SafeEscapeDataString(langName)}&code={QuameLix.ControlLibrary.Utils.SafeEscapeDataString(cultCD)}",
 				DevDebug);
 
 			#endregion
@@ -94,27 +94,27 @@ namespace YouTubeLive
 			sbItems.Append('}');
 			string reslist = sbItems.ToString() + @"";
 			ProcessJSCallback("set-resolutions", $@"resolutions=" +
-				XSplit.ControlLibrary.Utils.SafeEscapeDataString(reslist));
+				QuameLix.ControlLibrary.Utils.SafeEscapeDataString(reslist));
 
 			///js set-resolution <resolution-json>
 			ProcessJSCallback("set-resolution",
-				$"resolution={XSplit.ControlLibrary.Utils.SafeEscapeDataString(_curResJson)}" +
+				$"resolution={QuameLix.ControlLibrary.Utils.SafeEscapeDataString(_curResJson)}" +
 				$"&is720pluscapable={(_is720plusCapable ? "true" : "false")}");
 
 			///js set-framerate <framerate>
 			ProcessJSCallback("set-framerate",
-				$"framerate={XSplit.ControlLibrary.Utils.SafeEscapeDataString(_mixerFps.ToString(System.Globalization.NumberFormatInfo.InvariantInfo))}");
+				$"framerate={QuameLix.ControlLibrary.Utils.SafeEscapeDataString(_mixerFps.ToString(System.Globalization.NumberFormatInfo.InvariantInfo))}");
 
 			///js set-service <service-name>
 			ProcessJSCallback("set-service",
-				$"service={XSplit.ControlLibrary.Utils.SafeEscapeDataString(_serviceDesc)}");
+				$"service={QuameLix.ControlLibrary.Utils.SafeEscapeDataString(_serviceDesc)}");
 		}
 
 		protected internal void SetSelectedResolution(string curResJson)
 		{
 			_curResJson = curResJson;
 			ProcessJSCallback("set-resolution",
-				$"resolution={XSplit.ControlLibrary.Utils.SafeEscapeDataString(_curResJson)}" +
+				$"resolution={QuameLix.ControlLibrary.Utils.SafeEscapeDataString(_curResJson)}" +
 				$"&is720pluscapable={(_is720plusCapable ? "true" : "false")}");
 		}
 
@@ -202,7 +202,7 @@ namespace YouTubeLive
 			base.ProcessJSCall(methodName, callback, param);
 			if (System.Text.RegularExpressions.Regex.IsMatch(methodName, @"^dialog\-resized$"))
 			{
-				var dict = XSplit.ControlLibrary.Utils.SplitQueryString(param, true);
+				var dict = QuameLix.ControlLibrary.Utils.SplitQueryString(param, true);
 				if (dict.ContainsKey("height") || dict.ContainsKey("width"))
 				{
 					int setHeight;
@@ -224,8 +224,8 @@ namespace YouTubeLive
 					// The page reports its size in unscaled pixels, so the size is scaled by DPI
 					// before it is compared with ClientSize.
 					Size newSz = new Size(
-						(int)Math.Round((double)setWidth * XSplit.ControlLibrary.Utils.DpiScaleX, 0),
-						(int)Math.Round((double)setHeight * XSplit.ControlLibrary.Utils.DpiScaleY, 0)
+						(int)Math.Round((double)setWidth * QuameLix.ControlLibrary.Utils.DpiScaleX, 0),
+						(int)Math.Round((double)setHeight * QuameLix.ControlLibrary.Utils.DpiScaleY, 0)
 					);
 
 					if (this.ClientSize != newSz)

@@ -20,7 +20,7 @@ namespace YouTubeLive
             var assemblyLastWrite = System.IO.File.GetLastWriteTimeUtc(assembly.Location);
             // The pop-up's page comes from an embedded resource file and is assigned to Url as
             // content.
-            var content = XSplit.ControlLibrary.CefControl.GetResourceFileContent(assembly, "encoding_settings_balloon.html", true);
+            var content = QuameLix.ControlLibrary.CefControl.GetResourceFileContent(assembly, "encoding_settings_balloon.html", true);
             this.cBalloonTip.Url = content;
             this.cBalloonTip.Show();
         }

@@ -12,10 +12,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Windows.Forms;
-using XSplit.ControlLibrary;
-using XSplit.ControlLibrary.Classes;
-using XSplit.ControlLibrary.Extensions;
-using XSplit.CommonUtils;
+using QuameLix.ControlLibrary;
+using QuameLix.ControlLibrary.Classes;
+using QuameLix.ControlLibrary.Extensions;
+using QuameLix.CommonUtils;
 using YouTubeLive.ApiBase;
 using BriviRa.StreamingSdk;
 
@@ -246,7 +246,7 @@ namespace YouTubeLive
         {
             base.OnShown(e);
 
-            if (XSplit.ControlLibrary.Win32.IsWindowTopMost(this.Handle))
+            if (QuameLix.ControlLibrary.Win32.IsWindowTopMost(this.Handle))
                 balloonTip.TopMost = true;
         }
 
@@ -396,15 +396,15 @@ namespace YouTubeLive
             return true;
         }
 
-        private XSplit.ControlLibrary.Classes.ExternalAuthHandler externalAuthHandler;
-        private XSplit.ControlLibrary.Classes.ExternalAuthHandler ExternalAuthHandler
+        private QuameLix.ControlLibrary.Classes.ExternalAuthHandler externalAuthHandler;
+        private QuameLix.ControlLibrary.Classes.ExternalAuthHandler ExternalAuthHandler
         {
             get
             {
                 if (externalAuthHandler == null)
                 {
-                    externalAuthHandler = new XSplit.ControlLibrary.Classes.ExternalAuthHandler();
-                    externalAuthHandler.OnAuthPostHandler = new XSplit.ControlLibrary.Classes.ExternalAuthHandler.OnAuthPost(preExternalAuthHandler);
+                    externalAuthHandler = new QuameLix.ControlLibrary.Classes.ExternalAuthHandler();
+                    externalAuthHandler.OnAuthPostHandler = new QuameLix.ControlLibrary.Classes.ExternalAuthHandler.OnAuthPost(preExternalAuthHandler);
                 }
 
                 return externalAuthHandler;
@@ -473,9 +473,9 @@ namespace YouTubeLive
                 string callbackPort = ExternalAuthHandler.StartPortListener("youtube", null, StaticClass.UseExternalBrowserForAuth2);
                 if (!string.IsNullOrEmpty(callbackPort))
                 {
-                    url = XSplit.CommonUtils.Utils.AddQueryStrings(url, true, true, string.Format("state={0}", Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format(@"{{""cbport"":{0}}}", callbackPort)))), "prompt=consent");
-                    XSplit.ControlLibrary.Utils.OpenLinkInBrowser(url);
-                    cefExternalAuth = new XSplit.ControlLibrary.CefForm();
+                    url = QuameLix.CommonUtils.Utils.AddQueryStrings(url, true, true, string.Format("state={0}", Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format(@"{{""cbport"":{0}}}", callbackPort)))), "prompt=consent");
+                    QuameLix.ControlLibrary.Utils.OpenLinkInBrowser(url);
+                    cefExternalAuth = new QuameLix.ControlLibrary.CefForm();
                     this.cefExternalAuth.FormBorderStyle = FormBorderStyle.FixedDialog;
                     this.cefExternalAuth.Text = this.Text;
                     this.cefExternalAuth.SetInitSize(null, null, 694, 464, null, null);
@@ -535,7 +535,7 @@ namespace YouTubeLive
                         }
                         catch (Exception ex)
                         {
-                            XSplit.ControlLibrary.Utils.WriteToDebugView(string.Format("GetDefaultLiveBroadcast exception: {0}", ex.ToString()));
+                            QuameLix.ControlLibrary.Utils.WriteToDebugView(string.Format("GetDefaultLiveBroadcast exception: {0}", ex.ToString()));
                         }
                     }
                     else
@@ -573,7 +573,7 @@ namespace YouTubeLive
                         MessageBoxButtons.OKCancel,
                         MessageBoxIcon.Question) == DialogResult.OK)
                     {
-                        XSplit.ControlLibrary.Utils.OpenLinkInBrowser("https://help.example/create-channel");
+                        QuameLix.ControlLibrary.Utils.OpenLinkInBrowser("https://help.example/create-channel");
                     }
 
                     oauth.RevokeToken();
@@ -733,7 +733,7 @@ namespace YouTubeLive
             }
             catch (Exception ex)
             {
-                XSplit.ControlLibrary.Utils.LogException(ex);
+                QuameLix.ControlLibrary.Utils.LogException(ex);
             }
         }
 
@@ -910,11 +910,11 @@ namespace YouTubeLive
             DialogResult result = DialogResult.None;
             if (ytException != null)
             {
-                XSplit.ControlLibrary.Utils.WriteToDebugView(string.Format("YouTube Live last exception: {0}", ytException), "devdebug");
+                QuameLix.ControlLibrary.Utils.WriteToDebugView(string.Format("YouTube Live last exception: {0}", ytException), "devdebug");
 
                 if (devDebug)
                 {
-                    XSplit.ControlLibrary.Utils.LogException(ytException);
+                    QuameLix.ControlLibrary.Utils.LogException(ytException);
                 }
 
                 var googleApiException = ytException as Google.GoogleApiException;
@@ -1101,7 +1101,7 @@ namespace YouTubeLive
         private void pbExtra_MouseEnter(object sender, EventArgs e)
         {
             Point p = Cursor.Position;
-            p.Offset((int)(-5f * XSplit.ControlLibrary.Utils.DpiScaleX), -balloonTip.Height - (int)(XSplit.ControlLibrary.Utils.DpiScaleY * 5f));
+            p.Offset((int)(-5f * QuameLix.ControlLibrary.Utils.DpiScaleX), -balloonTip.Height - (int)(QuameLix.ControlLibrary.Utils.DpiScaleY * 5f));
 
             if (balloonTip != null && !balloonTip.IsDisposed)
             {
@@ -1575,27 +1575,27 @@ namespace YouTubeLive
 
         private void txtStreamName_Enter(object sender, EventArgs e)
         {
-            (sender as XSplit.ControlLibrary.BorderlessTextField).PasswordChar = unmaskChar;
+            (sender as QuameLix.ControlLibrary.BorderlessTextField).PasswordChar = unmaskChar;
         }
 
         private void txtStreamName_Leave(object sender, EventArgs e)
         {
-            (sender as XSplit.ControlLibrary.BorderlessTextField).PasswordChar = maskChar;
+            (sender as QuameLix.ControlLibrary.BorderlessTextField).PasswordChar = maskChar;
         }
 
         private void pbAuthHelp_Click(object sender, EventArgs e)
         {
-            XSplit.ControlLibrary.Utils.OpenLinkInBrowser(authHelpUrl);
+            QuameLix.ControlLibrary.Utils.OpenLinkInBrowser(authHelpUrl);
         }
 
         private void pbVerticalStreamKeyHelp_Click(object sender, EventArgs e)
         {
-            XSplit.ControlLibrary.Utils.OpenLinkInBrowser("https://help.example/stream-auth#3-getting-your-stream-credentials-stream-url-and-stream-name");
+            QuameLix.ControlLibrary.Utils.OpenLinkInBrowser("https://help.example/stream-auth#3-getting-your-stream-credentials-stream-url-and-stream-name");
         }
 
         private void btnSetStreamInfo_SizeChanged(object sender, EventArgs e)
         {
-            pnlBwTest.Left = btnSetStreamInfo.Right + (int)(4 * XSplit.ControlLibrary.Overlay.ScaleX);            
+            pnlBwTest.Left = btnSetStreamInfo.Right + (int)(4 * QuameLix.ControlLibrary.Overlay.ScaleX);            
         }
 
         private void btnSetStreamInfo_Click(object sender, EventArgs e)
@@ -1723,30 +1723,30 @@ namespace YouTubeLive
             }
             base.Dispose(disposing);
         }
-        private XSplit.ControlLibrary.NumericUpDownEx2 numMaxBitrate3;
+        private QuameLix.ControlLibrary.NumericUpDownEx2 numMaxBitrate3;
         private System.Windows.Forms.ComboBox cboCategory;
         private System.Windows.Forms.ComboBox cboPrivacy;
         private System.Windows.Forms.Label lblNote;
         public System.Windows.Forms.PictureBox pbExtra;
         private System.Windows.Forms.FlowLayoutPanel flowLayoutPanel1;
         private System.Windows.Forms.Panel pnlStreamKeyAuth;
-        private XSplit.ControlLibrary.BorderlessTextField txtStreamKey1;
+        private QuameLix.ControlLibrary.BorderlessTextField txtStreamKey1;
         private System.Windows.Forms.Label lblStreamKey1;
-        private XSplit.ControlLibrary.BorderlessTextField txtRtmpUrl1;
+        private QuameLix.ControlLibrary.BorderlessTextField txtRtmpUrl1;
         private System.Windows.Forms.Label lblRtmpUrl1;
-        private XSplit.ControlLibrary.BorderlessTextField txtName1;
+        private QuameLix.ControlLibrary.BorderlessTextField txtName1;
         private System.Windows.Forms.Label lblName1;
-        private XSplit.ControlLibrary.BorderlessTextField txtStreamKey2;
+        private QuameLix.ControlLibrary.BorderlessTextField txtStreamKey2;
         private System.Windows.Forms.Label lblStreamKey2;
         private System.Windows.Forms.Button btnBwTest;
-        private XSplit.ControlLibrary.LinkLabelEx lnkUsername;
+        private QuameLix.ControlLibrary.LinkLabelEx lnkUsername;
         private System.Windows.Forms.FlowLayoutPanel flpCredentialTypes;
         private System.Windows.Forms.RadioButton rbAuthToken;
         private System.Windows.Forms.RadioButton rbAuthStreamKey;
         public System.Windows.Forms.PictureBox pbAuthHelp;
         private System.Windows.Forms.Label lblCredentialType;
         public System.Windows.Forms.PictureBox pbVerticalStreamKeyHelp;
-        private XSplit.ControlLibrary.BorderlessTextField txtLink1;
+        private QuameLix.ControlLibrary.BorderlessTextField txtLink1;
         private System.Windows.Forms.Label lblLink1;
         private System.Windows.Forms.Button btnSetStreamInfo;
 
@@ -1758,25 +1758,25 @@ namespace YouTubeLive
             this.cboPrivacy = new System.Windows.Forms.ComboBox();
             this.lblNote = new System.Windows.Forms.Label();
             this.pbExtra = new System.Windows.Forms.PictureBox();
-            this.numMaxBitrate3 = new XSplit.ControlLibrary.NumericUpDownEx2();
+            this.numMaxBitrate3 = new QuameLix.ControlLibrary.NumericUpDownEx2();
             this.flowLayoutPanel1 = new System.Windows.Forms.FlowLayoutPanel();
-            this.lnkUsername = new XSplit.ControlLibrary.LinkLabelEx();
+            this.lnkUsername = new QuameLix.ControlLibrary.LinkLabelEx();
             this.flpCredentialTypes = new System.Windows.Forms.FlowLayoutPanel();
             this.rbAuthToken = new System.Windows.Forms.RadioButton();
             this.rbAuthStreamKey = new System.Windows.Forms.RadioButton();
             this.pbAuthHelp = new System.Windows.Forms.PictureBox();
             this.lblCredentialType = new System.Windows.Forms.Label();
             this.pnlStreamKeyAuth = new System.Windows.Forms.Panel();
-            this.txtLink1 = new XSplit.ControlLibrary.BorderlessTextField();
+            this.txtLink1 = new QuameLix.ControlLibrary.BorderlessTextField();
             this.lblLink1 = new System.Windows.Forms.Label();
             this.pbVerticalStreamKeyHelp = new System.Windows.Forms.PictureBox();
-            this.txtStreamKey1 = new XSplit.ControlLibrary.BorderlessTextField();
+            this.txtStreamKey1 = new QuameLix.ControlLibrary.BorderlessTextField();
             this.lblStreamKey1 = new System.Windows.Forms.Label();
-            this.txtRtmpUrl1 = new XSplit.ControlLibrary.BorderlessTextField();
+            this.txtRtmpUrl1 = new QuameLix.ControlLibrary.BorderlessTextField();
             this.lblRtmpUrl1 = new System.Windows.Forms.Label();
-            this.txtName1 = new XSplit.ControlLibrary.BorderlessTextField();
+            this.txtName1 = new QuameLix.ControlLibrary.BorderlessTextField();
             this.lblName1 = new System.Windows.Forms.Label();
-            this.txtStreamKey2 = new XSplit.ControlLibrary.BorderlessTextField();
+            this.txtStreamKey2 = new QuameLix.ControlLibrary.BorderlessTextField();
             this.lblStreamKey2 = new System.Windows.Forms.Label();
             this.btnBwTest = new System.Windows.Forms.Button();
             this.btnSetStreamInfo = new System.Windows.Forms.Button();

@@ -142,7 +142,7 @@ namespace YouTubeLive
                 // Loaded from the embedded resource the first time it is used, then cached.
                 if (String.IsNullOrEmpty(popupUrl))
                 {
-                    popupUrl = XSplit.ControlLibrary.CefControl.GetResourceFileContent(Assembly.GetAssembly(GetType()), "prestream_dialog_outputs.html", true);
+                    popupUrl = QuameLix.ControlLibrary.CefControl.GetResourceFileContent(Assembly.GetAssembly(GetType()), "prestream_dialog_outputs.html", true);
                 }
                 return popupUrl;
             }
@@ -1370,7 +1370,7 @@ namespace YouTubeLive
                     var ch = streamArgs.Channel;
                     popup.HasDelay = ch.Delay != 0 && int.TryParse(ch.GetRtmpConfig("rtmp_delay"), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out rtmpDelay) && rtmpDelay > 0;
 
-                    if (XSplit.ControlLibrary.Win32.IsWindowTopMost(topmostForm.Handle))
+                    if (QuameLix.ControlLibrary.Win32.IsWindowTopMost(topmostForm.Handle))
                     {
                         // XBC5044: need to force the pop-up window to be top-most; otherwise
                         // it'll open behind the XSplit main window and the modal dialog
@@ -1384,7 +1384,7 @@ namespace YouTubeLive
                     // empty page.
                     while (popup.firstLoadEnd)
                     {
-                        if (XSplit.ControlLibrary.Utils.DoEvents())
+                        if (QuameLix.ControlLibrary.Utils.DoEvents())
                             break;
                         if (mParent.Visible) break;
                     }
@@ -1407,7 +1407,7 @@ namespace YouTubeLive
                     {
                         // Message 6 is WM_ACTIVATE with WA_ACTIVE, which brings the main form back
                         // to the front after the modal closes.
-                        WinApi.SendMessage(topmostForm.Handle, 6u, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), topmostForm.Handle); //activate main form
+                        WinApi.SendMessage(topmostForm.Handle, 6u, (IntPtr)QuameLix.ControlLibrary.Utils.MakeDWord(1, 0), topmostForm.Handle); //activate main form
                     }
                 }
 
@@ -1959,7 +1959,7 @@ namespace YouTubeLive
                 {
 	                endPromptTriggered = true;
 	                var form = (Form)mParent.Host.CallFunction2("getmainform");
-	                transitionBroadcast = (DialogResult.Yes == XSplit.ControlLibrary.frmMessageBox.Show(form, mParent.GetLocalizedText("msgEndContinuousLiveVideo"), streamArgs.Channel.DisplayName, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2));
+	                transitionBroadcast = (DialogResult.Yes == QuameLix.ControlLibrary.frmMessageBox.Show(form, mParent.GetLocalizedText("msgEndContinuousLiveVideo"), streamArgs.Channel.DisplayName, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2));
 	                endPromptTriggered = false;
                 }
             }

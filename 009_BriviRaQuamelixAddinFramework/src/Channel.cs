@@ -14,9 +14,9 @@ using System.Runtime.InteropServices;
 
 using Newtonsoft.Json;
 
-using XSplit.ControlLibrary.Extensions;
-using XSplit.CommonUtils;
-using XSplit.Localization.Localize;
+using QuameLix.ControlLibrary.Extensions;
+using QuameLix.CommonUtils;
+using QuameLix.Localization.Localize;
 
 using BriviRa.Quamelix.AddinFramework.Classes;
 
@@ -220,7 +220,7 @@ namespace BriviRa.Quamelix.AddinFramework
 		public string BandwidthTestLogfile {
 			get {
 				var dir = System.IO.Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData), "XSplit\\" + StaticClass.ProductNameShort, ChannelList.UserMail);
-				var name = $"bwtestlogs [{(global::XSplit.CommonUtils.Utils.ReplaceInvalidPathFileCharacters (Name, "_"))}].txt";
+				var name = $"bwtestlogs [{(global::QuameLix.CommonUtils.Utils.ReplaceInvalidPathFileCharacters (Name, "_"))}].txt";
 				string pathF = System.IO.Path.Combine (dir, name);
 				if (pathF.Length > MAX_PATH) {
 					pathF = pathF.Substring (0, MAX_PATH - 6) + ".txt";
@@ -397,7 +397,7 @@ namespace BriviRa.Quamelix.AddinFramework
 			var xd = new XmlDocument ();
 			xd.LoadXml ("<HotKey/>");
 			Xml.SetAttribute (xd, xd.FirstChild, "name", Xml.XmlEscape ("Broadcaster_ToggleBroadcast_" + name));
-			Xml.SetAttribute (xd, xd.FirstChild, "desc", Xml.XmlEscape (string.Format (global::XSplit.Localization.Localize.Localizer.GetLocalizedText ("BroadcasterToggleBroadcast", "Start/stop {0} broadcast"), dispName)));
+			Xml.SetAttribute (xd, xd.FirstChild, "desc", Xml.XmlEscape (string.Format (global::QuameLix.Localization.Localize.Localizer.GetLocalizedText ("BroadcasterToggleBroadcast", "Start/stop {0} broadcast"), dispName)));
 			return xd.OuterXml;
 		}
 
@@ -555,7 +555,7 @@ namespace BriviRa.Quamelix.AddinFramework
 			StringBuilder sbCodec = new StringBuilder ();
 
 			float vFramerate;
-			float.TryParse (Framerate, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out vFramerate);
+			float.TryParse (Frametime, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out vFramerate);
 
 			float vKeyint;
 
@@ -576,8 +576,8 @@ namespace BriviRa.Quamelix.AddinFramework
 					if (!string.IsNullOrEmpty (v))
 						sbCodec.Append (v);
 
-					if (!string.IsNullOrEmpty (Framerate))
-						sbCodec.Append ("&ex:fps:10000000/" + Framerate);
+					if (!string.IsNullOrEmpty (Frametime))
+						sbCodec.Append ("&ex:fps:10000000/" + Frametime);
 
 					if (Utils.IsGopSupported) {
 						float vGopsec;
@@ -608,8 +608,8 @@ namespace BriviRa.Quamelix.AddinFramework
 								sbCodec.AppendFormat ("&ex:GopPicSize:{0}", Math.Round (defVala * vKeyint));
 						}
 					}
-					if (!string.IsNullOrEmpty (Framerate))
-						sbCodec.Append ("&ex:fps:10000000/" + Framerate);
+					if (!string.IsNullOrEmpty (Frametime))
+						sbCodec.Append ("&ex:fps:10000000/" + Frametime);
 
                     sbCodec.Append("&ex:inmemory:1");
 

@@ -9,14 +9,14 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 using System.Linq;
 using Newtonsoft.Json;
-using XSplit.Localization;
+using QuameLix.Localization;
 using BriviRa.Quamelix.AddinFramework.Classes;
 using System.Web;
 using System.Diagnostics;
-using XSplit.CommonUtils;
+using QuameLix.CommonUtils;
 
 namespace BriviRa.Quamelix.AddinFramework {
 	public class OAuth : OAuthBase, IAuth {
@@ -353,7 +353,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 		// streamName = stream key
 		public virtual bool GetRtmp( StartStreamArgs streamArgs ) {
 			// we need to get the user's language setting in case he appends extra parameters to his stream key
-			Localize.SetCurrentThreadCulture( null );
+			QuameLix.Localization.Localize.Localizer.SetCurrentThreadCulture( null );
 
 			string rtmpUrl, streamName;
 			rtmpUrl = streamName = null;
@@ -898,7 +898,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 
 		public virtual string GetTokenDetails2() {
 			SocialInfo info = GetTokenDetails();
-			if (info != null) return XSplit.CommonUtils.Utils.ToJson( info );
+			if (info != null) return QuameLix.CommonUtils.Utils.ToJson( info );
 			return null;
 		}
 		public virtual string GetTokenDetails3( string id ) {

@@ -8,7 +8,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.ComponentModel;
-using XSplit.ControlLibrary;
+using QuameLix.ControlLibrary;
 
 namespace BriviRa.Quamelix.AddinFramework {
     /// <summary>
@@ -34,6 +34,14 @@ namespace BriviRa.Quamelix.AddinFramework {
         static string _bestLocationName;
         static string _bestLocationUrl;
         int rowToDisplay = -1;
+
+        /// <summary>
+        /// Defaults of a location search: how long it pings (ms), the timeout of one ping (ms) and the pause
+        /// between two pings of a row (ms).
+        /// </summary>
+        public const int AutoIngestWaitTime = 5000;
+        public const ushort PingTimeoutDef = 1000;
+        public const ushort PingIntervalDef = 250;
 
         public PingThread() { }
 
@@ -269,8 +277,8 @@ namespace BriviRa.Quamelix.AddinFramework {
                     if(_pvDebug) Utils.WriteToDebugView(string.Format("{3}: ping {0} - {2} : {1}", host, port, ipAddress, mdr[0]), "pvdebug");
 
                     watch.Reset();
-                    var result = connect.BeginConnect(ipAddress, (int)port, new AsyncCallback(XSplit.ControlLibrary.PingThread.ConnectCallback),
-                                    new XSplit.ControlLibrary.PingThread.ConnectionCallbackInfo {
+                    var result = connect.BeginConnect(ipAddress, (int)port, new AsyncCallback(QuameLix.ControlLibrary.PingThread.ConnectCallback),
+                                    new QuameLix.ControlLibrary.PingThread.ConnectionCallbackInfo {
                                         addr = host,
                                         host = mdr[0],
                                         ip = ipAddress,

@@ -1,6 +1,6 @@
 using System;
-using XSplit.CommonUtils;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.CommonUtils;
+using QuameLix.ControlLibrary.Extensions;
 
 namespace BriviRa.Quamelix.AddinFramework {
     public class Resolution : ICloneable {

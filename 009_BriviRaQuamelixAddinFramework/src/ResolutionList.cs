@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Text;
-using XSplit.CommonUtils;
-using XSplit.ControlLibrary.Extensions;
+using QuameLix.CommonUtils;
+using QuameLix.ControlLibrary.Extensions;
 
 namespace BriviRa.Quamelix.AddinFramework {
     public class ResolutionList : List<Resolution>, ICloneable {
@@ -13,8 +13,7 @@ namespace BriviRa.Quamelix.AddinFramework {
         /// <summary>
         /// Expects a Resolutions root with resolution children. Missing values default to "0" or
         /// "". Any parse failure ends the load silently and keeps the entries added so far.
-        /// Selected and Available are true only for "1". MaxFPS is parsed as int, so a fractional
-        /// value fails.
+        /// Selected and Available are true only for "1". MaxFPS may be fractional ("29.97").
         /// </summary>
         public void FromXml(string xml) {
             var doc = new XmlDocument();
@@ -32,7 +31,7 @@ namespace BriviRa.Quamelix.AddinFramework {
                         Available = int.Parse(node.GetXmlValueDef("available", "0")) == 1,
                         Desc = node.GetXmlValueDef("desc", ""),
                         AspectRatio = node.GetXmlValueDef("aspectRatio", ""),
-                        MaxFPS =int.Parse(node.GetXmlValueDef("maxFPS", "0")),
+                        MaxFPS =decimal.Parse(node.GetXmlValueDef("maxFPS", "0"), System.Globalization.CultureInfo.InvariantCulture),
                         MinDataRate = int.Parse(node.GetXmlValueDef("minDataRate", "0")),
                         SuggestedDataRate = int.Parse(node.GetXmlValueDef("suggestedDataRate", "0")),
                         MaxDataRate = int.Parse(node.GetXmlValueDef("maxDataRate", "0")),
@@ -107,11 +106,10 @@ namespace BriviRa.Quamelix.AddinFramework {
         }
 
         /// <summary>
-        /// Compares only up to the shorter list's length. A list therefore equals any list that
-        /// begins with it, and an empty list equals every list.
+        /// Lists of the same length with equal entries in the same order are equal.
         /// </summary>
         public bool Equals(ResolutionList other) {
-            var R = true;
+            var R = Count == other.Count;
             var left = this.Count > other.Count ? other : this;
             var right = this.Count > other.Count ? this : other;
 

@@ -36,7 +36,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static string GetInfo(string wmiKey, string prefix, string scope)
         {
-            return XSplit.CommonUtils.WMI.GetInfo(wmiKey, prefix, scope, "*", false);
+            return QuameLix.CommonUtils.WMI.GetInfo(wmiKey, prefix, scope, "*", false);
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static string GetInfoJson(string wmiKey, string prefix, string scope, List<string> excludeProps, List<string> includeProps, string condition, bool addHeader, bool formatAsJsonArray, bool valueOnly, out bool hasException)
         {
-            return XSplit.CommonUtils.WMI.GetWmiInfoJson(wmiKey, prefix, scope, excludeProps, includeProps, condition, addHeader, formatAsJsonArray, valueOnly, out hasException);
+            return QuameLix.CommonUtils.WMI.GetWmiInfoJson(wmiKey, prefix, scope, excludeProps, includeProps, condition, addHeader, formatAsJsonArray, valueOnly, out hasException);
         }
 
         /// <summary>
@@ -452,7 +452,7 @@ namespace BriviRa.Quamelix.AddinFramework
                 // again.
                 if (string.IsNullOrEmpty(_hardDiskSerialNumber))
                 {
-                    _hardDiskSerialNumber = XSplit.CommonUtils.WMI.GetInfo("Win32_DiskDrive", null, null, "SerialNumber", false);
+                    _hardDiskSerialNumber = QuameLix.CommonUtils.WMI.GetInfo("Win32_DiskDrive", null, null, "SerialNumber", false);
                 }
                 return _hardDiskSerialNumber;
             }
@@ -467,7 +467,7 @@ namespace BriviRa.Quamelix.AddinFramework
             {
                 if (string.IsNullOrEmpty(_processorId))
                 {
-                    _processorId = XSplit.CommonUtils.WMI.GetInfo("Win32_Processor", null, null, "ProcessorId", false);
+                    _processorId = QuameLix.CommonUtils.WMI.GetInfo("Win32_Processor", null, null, "ProcessorId", false);
                 }
                 return _processorId;
             }
@@ -484,7 +484,7 @@ namespace BriviRa.Quamelix.AddinFramework
             {
                 // writeEx and throwEx are not passed on; with throwEx false, errors from the call
                 // are swallowed.
-                XSplit.CommonUtils.WMI.InitWmiForMethod(query, true, scope, method);
+                QuameLix.CommonUtils.WMI.InitWmiForMethod(query, true, scope, method);
                 return;
             }
             catch (Exception ex)

@@ -16,7 +16,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static string XmlEscape(string unescaped)
         {
-            return XSplit.ControlLibrary.Utils.XmlEscape(unescaped);
+            return QuameLix.ControlLibrary.Utils.XmlEscape(unescaped);
         }
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static string XmlUnescape(string escaped)
         {
-            return XSplit.ControlLibrary.Utils.XmlUnescape(escaped);
+            return QuameLix.ControlLibrary.Utils.XmlUnescape(escaped);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static string GetXmlValueDef(XmlNode node, string attr, string def)
         {
-            return XSplit.CommonUtils.Xml.GetXmlValueDef(node, attr, def);
+            return QuameLix.CommonUtils.Xml.GetXmlValueDef(node, attr, def);
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         internal static string GetXmlValueDef(XElement el, string attr, string def)
         {
-            return XSplit.CommonUtils.Xml.GetXmlValueDef(el, attr, def);
+            return QuameLix.CommonUtils.Xml.GetXmlValueDef(el, attr, def);
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static void SetAttribute(XmlDocument doc, XmlNode node, string attr, string val)
         {
-            XSplit.CommonUtils.Xml.SetAttribute(doc, node, attr, val);
+            QuameLix.CommonUtils.Xml.SetAttribute(doc, node, attr, val);
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static System.Xml.XmlNode SetAttribute(XmlDocument doc, string nodePath, string attr, string val)
         {
-            return XSplit.CommonUtils.Xml.SetAttribute(doc, nodePath, attr, val);
+            return QuameLix.CommonUtils.Xml.SetAttribute(doc, nodePath, attr, val);
         }
 
         /// <summary>

@@ -13,9 +13,9 @@ using System.Reflection;
 using System.Threading;
 using System.Web;
 using System.Windows.Forms;
-using XSplit.ControlLibrary;
-using XSplit.ControlLibrary.Extensions;
-using XSplit.Localization.Localize;
+using QuameLix.ControlLibrary;
+using QuameLix.ControlLibrary.Extensions;
+using QuameLix.Localization.Localize;
 
 namespace Twitch
 {
@@ -97,7 +97,7 @@ namespace Twitch
 			this.CenterToArea(this._mainFormRect);
 		}
 
-		protected override void OnLoadEnd(XSplit.ControlLibrary.Overlay o, string url)
+		protected override void OnLoadEnd(QuameLix.ControlLibrary.Overlay o, string url)
 		{
 			base.OnLoadEnd(o, url);
 			if (this.firstLoadEnd)
@@ -180,8 +180,8 @@ namespace Twitch
 				// scale and rounded. For example, 605 x 461 at a scale of 1.5 becomes 908 x 692
 				// (907.5 rounds to even, 908). A missing or non-numeric width or height makes
 				// int.Parse throw.
-				int num = (int)Math.Round((double)(int.Parse(s2) * XSplit.ControlLibrary.Overlay.ScaleX), 0);
-				int num2 = (int)Math.Round((double)(int.Parse(s) * XSplit.ControlLibrary.Overlay.ScaleY), 0);
+				int num = (int)Math.Round((double)(int.Parse(s2) * QuameLix.ControlLibrary.Overlay.ScaleX), 0);
+				int num2 = (int)Math.Round((double)(int.Parse(s) * QuameLix.ControlLibrary.Overlay.ScaleY), 0);
 				// A resize only happens when the size changes, so a repeated report causes no
 				// extra CefResize or re-centring.
 				bool flag = num == base.Width && num2 == base.Height;
@@ -344,7 +344,7 @@ namespace Twitch
 
 		private void doLookupCallback(string methodName, IDictionary<string, string> d)
 		{
-			string result = XSplit.CommonUtils.Utils.ToJson2<StreamPopup.LookupValue>(new StreamPopup.LookupValue
+			string result = QuameLix.CommonUtils.Utils.ToJson2<StreamPopup.LookupValue>(new StreamPopup.LookupValue
 			{
 				value = d
 			});

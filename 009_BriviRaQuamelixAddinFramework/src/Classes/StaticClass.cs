@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Reflection;
+using System.Xml;
+
+namespace BriviRa.Quamelix.AddinFramework.Classes
+{
+	/// <summary>
+	/// The host's settings as the framework and the add-ins read them: each from an environment variable, else
+	/// from the host program's config file, else a default.
+	/// </summary>
+	public static class StaticClass
+	{
+		/// <summary>Setting values that mean "on".</summary>
+		public static readonly List<string> PositiveValues = new List<string> { "1", "true", "True", "TRUE", "yes", "Yes", "on" };
+
+		public static string ProductNameShort { get; set; } = "Broadcaster";
+
+		// Encoder capabilities of the host's media engine.
+		public static bool VceHmqBoostEnable { get; set; }
+		public static bool IsNVENCSDK12PresetAvail { get; set; }
+		public static bool UseBMSDKEnumForPlayout { get; set; }
+		public static string NvencParamLookaheadDepth { get; set; } = "16";
+
+		// Audio track settings of the host's mixer: AudioMode 1 adds the mixed track first.
+		public static bool MultitrackCopy { get; set; }
+		public static int AudioMode { get; set; }
+
+		/// <summary>
+		/// A setting: the environment variable <paramref name="envName"/> when set, else the attribute
+		/// <paramref name="configName"/> of the host's config file (&lt;host&gt;.config.xml, root "config"), else
+		/// <paramref name="defaultValue"/>. A value that does not convert to <typeparamref name="T"/> gives the default.
+		/// </summary>
+		public static T CheckConfig<T>(string envName, string configName, T defaultValue)
+		{
+			var value = string.IsNullOrEmpty(envName) ? null : Environment.GetEnvironmentVariable(envName);
+			if (string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(configName))
+				value = HostConfig?.DocumentElement?.Attributes[configName]?.Value;
+			if (string.IsNullOrEmpty(value))
+				return defaultValue;
+			try
+			{
+				if (typeof(T) == typeof(bool))
+					return (T)(object)PositiveValues.Contains(value);
+				return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(value);
+			}
+			catch (Exception)
+			{
+				return defaultValue;
+			}
+		}
+
+		static XmlDocument hostConfig;
+
+		static XmlDocument HostConfig
+		{
+			get
+			{
+				if (hostConfig != null) return hostConfig;
+				var location = Assembly.GetEntryAssembly()?.Location;
+				var file = string.IsNullOrEmpty(location) ? null : Path.ChangeExtension(location, ".config.xml");
+				var doc = new XmlDocument { XmlResolver = null };
+				try
+				{
+					if (file != null && File.Exists(file)) doc.Load(file);
+				}
+				catch (XmlException ex)
+				{
+					Utils.LogException(ex, "Failed reading " + file);
+				}
+				return hostConfig = doc;
+			}
+		}
+	}
+}

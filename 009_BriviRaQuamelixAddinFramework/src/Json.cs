@@ -1,0 +1,10 @@
+using System.Web;
+
+namespace BriviRa.Quamelix.AddinFramework
+{
+	public static class Json
+	{
+		/// <summary>The text as a quoted JavaScript/JSON string literal.</summary>
+		public static string EncodeJsString(string s) => HttpUtility.JavaScriptStringEncode(s ?? "", true);
+	}
+}

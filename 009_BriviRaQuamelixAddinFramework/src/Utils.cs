@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Xml;
+using Newtonsoft.Json;
+
+namespace BriviRa.Quamelix.AddinFramework
+{
+	/// <summary>
+	/// Helpers shared by the framework and the add-ins: JSON, debug output, XML attributes, encoder
+	/// parameter strings and plain HTTP requests.
+	/// </summary>
+	public static class Utils
+	{
+		public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default(T) : JsonConvert.DeserializeObject<T>(json);
+
+		public static string ToJson(object obj) => JsonConvert.SerializeObject(obj);
+
+		/// <summary>Writes a line to the debugger output (and standard error), tagged with its category.</summary>
+		public static void WriteToDebugView(string message, string category = null)
+		{
+			var line = string.IsNullOrEmpty(category) ? message : $"[{category}] {message}";
+			Debug.WriteLine(line);
+			Console.Error.WriteLine(line);
+		}
+
+		public static void LogException(Exception ex, string message = null, string category = null, string extra = null)
+		{
+			WriteToDebugView($"{message}{(string.IsNullOrEmpty(message) ? "" : ": ")}{ex}{(string.IsNullOrEmpty(extra) ? "" : " " + extra)}", category ?? "exception");
+		}
+
+		public static string GetXmlValueDef(XmlNode node, string attr, string def) => Xml.GetXmlValueDef(node, attr, def);
+
+		public static void SetAttribute(XmlDocument doc, XmlNode node, string attr, string val) => Xml.SetAttribute(doc, node, attr, val);
+
+		/// <summary>Whether the host's encoder takes a GOP size ("g") parameter.</summary>
+		public static bool IsGopSupported => true;
+
+		/// <summary>
+		/// Splits an encoder string "codec&amp;key:value&amp;key:value" into the codec name and its parameters; a key
+		/// may itself hold colons ("ex:preset:HQ" is key "ex:preset", value "HQ").
+		/// </summary>
+		public static Dictionary<string, string> ParseEncoderParams(string encoder, out string codec)
+		{
+			var result = new Dictionary<string, string>();
+			foreach (var kv in ParseEncoderParams(encoder, out codec, null))
+				result[kv.Key] = kv.Value;
+			return result;
+		}
+
+		/// <summary>As above, keeping only the parameters the filter (codec, key) accepts, in their order.</summary>
+		public static IEnumerable<KeyValuePair<string, string>> ParseEncoderParams(string encoder, out string codec, Func<string, string, bool> filter)
+		{
+			codec = null;
+			var result = new List<KeyValuePair<string, string>>();
+			if (string.IsNullOrEmpty(encoder))
+				return result;
+			var parts = encoder.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
+			foreach (var part in parts)
+			{
+				var colon = part.LastIndexOf(':');
+				if (colon < 0)
+				{
+					if (codec == null) codec = part;
+					continue;
+				}
+				var key = part.Substring(0, colon);
+				if (filter == null || filter(codec, key))
+					result.Add(new KeyValuePair<string, string>(key, part.Substring(colon + 1)));
+			}
+			return result;
+		}
+
+		public static string SafeEscapeDataString(string s) => string.IsNullOrEmpty(s) ? s : Uri.EscapeDataString(s);
+
+		public static string SafeUnescapeDataString(string s)
+		{
+			try { return string.IsNullOrEmpty(s) ? s : Uri.UnescapeDataString(s); }
+			catch (UriFormatException) { return s; }
+		}
+
+		/// <summary>File version of the host program (the entry assembly), e.g. "4.5.2.0".</summary>
+		public static string CoreAssemblyFileVersion
+		{
+			get
+			{
+				var location = Assembly.GetEntryAssembly()?.Location;
+				var version = string.IsNullOrEmpty(location) ? null : FileVersionInfo.GetVersionInfo(location).FileVersion;
+				return string.IsNullOrEmpty(version) || !version.Contains(".") ? "1.0.0.0" : version;
+			}
+		}
+
+		/// <summary>
+		/// Sends an HTTP request and returns the response body; a failed request returns the error response's body,
+		/// or null when there is none.
+		/// </summary>
+		public static string GenerateHttpWebRequestResponse(string url, string data, string method, string userAgent, string accept, Dictionary<string, string> headers)
+		{
+			try
+			{
+				var request = (HttpWebRequest)WebRequest.Create(url);
+				request.Method = method;
+				if (!string.IsNullOrEmpty(userAgent)) request.UserAgent = userAgent;
+				if (!string.IsNullOrEmpty(accept)) request.Accept = accept;
+				if (headers != null)
+					foreach (var h in headers) request.Headers[h.Key] = h.Value;
+				if (!string.IsNullOrEmpty(data))
+				{
+					var bytes = Encoding.UTF8.GetBytes(data);
+					if (string.IsNullOrEmpty(request.ContentType)) request.ContentType = data.TrimStart().StartsWith("{") ? "application/json" : "application/x-www-form-urlencoded";
+					using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+				}
+				using (var response = request.GetResponse())
+				using (var reader = new StreamReader(response.GetResponseStream()))
+					return reader.ReadToEnd();
+			}
+			catch (WebException ex) when (ex.Response != null)
+			{
+				using (var reader = new StreamReader(ex.Response.GetResponseStream()))
+					return reader.ReadToEnd();
+			}
+			catch (Exception ex)
+			{
+				LogException(ex, "Request to " + url + " failed");
+				return null;
+			}
+		}
+	}
+}

@@ -1,0 +1,24 @@
+// Stand-in for the host application's localization library (QuameLix.Localization), which is not
+// here: the culture the add-ins' pages are told and the localized text lookup, answering the
+// default text it is given.
+using System.Globalization;
+using System.Threading;
+
+namespace QuameLix.Localization.Localize
+{
+	public static class Localizer
+	{
+		/// <summary>The host's language code as the pages take it, e.g. "en-US".</summary>
+		public static string CultureJS => Thread.CurrentThread.CurrentUICulture.Name.Length > 0 ? Thread.CurrentThread.CurrentUICulture.Name : "en-US";
+
+		public static string GetLocalizedText(string key, string def) => def ?? key;
+
+		/// <summary>Sets the calling thread's culture to the given one, or to the host's language when null.</summary>
+		public static void SetCurrentThreadCulture(CultureInfo culture)
+		{
+			culture = culture ?? CultureInfo.InstalledUICulture;
+			Thread.CurrentThread.CurrentCulture = culture;
+			Thread.CurrentThread.CurrentUICulture = culture;
+		}
+	}
+}
