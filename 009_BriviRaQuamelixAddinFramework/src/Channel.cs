@@ -726,7 +726,7 @@ namespace BriviRa.Quamelix.AddinFramework
 
 					if (CBR.Equals ("0")) {
 						if (!string.IsNullOrEmpty (maxBitrateK))
-							sbCodec.AppendFormat ("&ex:{0}:{1}", isAV1 || isVCE2 || isVCEHevc ? $"{profilePrefix}PeakBitrate" : "encRateControlPeakBitRate", maxBitrateK);
+							sbCodec.AppendFormat ("&ex:{0}:{1}", isAV1 || isVCE2 || isVCEHevc ? $"{profilePrefix}PeakBitrate" : "encRateControlPeakBitRate", maxBitrateK + "000");
 						if (!string.IsNullOrEmpty (Quality))
 							sbCodec.AppendFormat ("&ex:{0}:{1}", isAV1 || isVCE2 || isVCEHevc ? $"{profilePrefix}TargetBitrate" : "encRateControlTargetBitRate", Quality + "000");
 					} else {
@@ -815,7 +815,7 @@ namespace BriviRa.Quamelix.AddinFramework
 
 					if (CBR.Equals ("0")) {
 						if (!string.IsNullOrEmpty (maxBitrateK))
-							dictParams ["ex:maxBitRate"] = maxBitrateK;
+							dictParams ["ex:maxBitRate"] = maxBitrateK + "000";
 
 						if (!isLocalRecording) {
 							dictParams [exRateControlMode] = TwoPass ? "32" : "1";
