@@ -486,8 +486,8 @@ namespace BriviRa.Quamelix.AddinFramework {
 			string result = null;
 			foreach( var pair in pairs ) {
 				// A pair with no colon has length 1 and yields the default. Only the first colon
-				// splits; for "a:b:c" the value is "b".
-				var kv = pair.Split( new[] { ':' } );
+				// splits; for "a:b:c" the value is "b:c".
+				var kv = pair.Split( new[] { ':' }, 2 );
 				if( !kv[0].Equals( key, StringComparison.OrdinalIgnoreCase ) ) {
 					continue;
 				}
@@ -587,9 +587,9 @@ namespace BriviRa.Quamelix.AddinFramework {
 				if( xml != null ) {
 					XmlNodeList nodes = xml.SelectNodes( "videoCodecs/videoCodec" );
 					foreach( XmlNode node in nodes ) {
-						// Either the name or the key attribute may match the codec. A codec node
-						// without both attributes throws a NullReferenceException here.
-						if( node.Attributes[ "name" ].Value.Equals( codec ) || node.Attributes[ "key" ].Value.Equals( codec ) ) {
+						// Either the name or the key attribute may match the codec; either may be
+						// missing.
+						if( Xml.GetXmlValueDef( node, "name", "" ).Equals( codec ) || Xml.GetXmlValueDef( node, "key", "" ).Equals( codec ) ) {
 							XmlNode cons = node.SelectSingleNode( "resolutions" );
 							if( cons != null && !string.IsNullOrEmpty( cons.InnerXml ) ) {
 								list = new ResolutionList();
@@ -651,7 +651,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 				if( xml != null ) {
 					XmlNodeList nodes = xml.SelectNodes( "videoCodecs/videoCodec" );
 					foreach( XmlNode node in nodes ) {
-						if( node.Attributes[ "name" ].Value.Equals( codecKey ) || node.Attributes[ "key" ].Value.Equals( codecKey ) ) {
+						if( Xml.GetXmlValueDef( node, "name", "" ).Equals( codecKey ) || Xml.GetXmlValueDef( node, "key", "" ).Equals( codecKey ) ) {
 							var fps = Xml.GetXmlValueDef( node, "framerates", "" );
 							warnOnly = StaticClass.PositiveValues.Contains( Xml.GetXmlValueDef( node, "fpsWarnOnly", "" ) );
 							if( !string.IsNullOrEmpty( fps ) ) {
@@ -701,7 +701,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 				if( xml != null ) {
 					XmlNodeList nodes = xml.SelectNodes( "videoCodecs/videoCodec" );
 					foreach( XmlNode node in nodes ) {
-						if( node.Attributes[ "name" ].Value.Equals( codecKey ) || node.Attributes[ "key" ].Value.Equals( codecKey ) ) {
+						if( Xml.GetXmlValueDef( node, "name", "" ).Equals( codecKey ) || Xml.GetXmlValueDef( node, "key", "" ).Equals( codecKey ) ) {
 							var maxEncode0 = Xml.GetXmlValueDef( node, "maxEncode", "" );
 							if( !string.IsNullOrEmpty( maxEncode0 ) ) {
 								int i;
