@@ -185,8 +185,8 @@ namespace BriviRa.Quamelix.AddinFramework {
                 }
             }
 
-            // Fallback pass, taken only when no row was under 200 ms. Any reading below the start
-            // value qualifies.
+            // Fallback pass, taken only when no row was under 200 ms. Any readable value below the
+            // start value qualifies.
             if (!bestLocFound) {
                 foreach (var row in rows) {
                     var currVal = 0D;
@@ -203,7 +203,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 
                     var parts = pingTime.Split('$');
                     var result = double.TryParse(parts[0].Replace("ms", ""), out currVal);
-                    if (bestLocVal > currVal) {
+                    if (result && bestLocVal > currVal) {
                         bestLocVal = currVal;
                         bestLocFound = true;
                         try {
@@ -349,6 +349,8 @@ namespace BriviRa.Quamelix.AddinFramework {
                 // gbla.DataTable and args.PingTable are the same array.
                 gbla.DataTable = args.PingTable = PingTable.ToArray();
                 gbla.PingThreadList = PingThreadList;
+                // A best location left from an earlier search must not be taken for this one.
+                FindBestLocation(gbla.DataTable);
 
                 var watch = new Stopwatch();
                 watch.Start();
