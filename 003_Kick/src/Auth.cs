@@ -138,9 +138,9 @@ namespace Kick
                         ex.LogException("Error in patching channel.");
                     }
 
-                    // A successful patch here sets Cancel and returns false; only a failed or
-                    // thrown patch continues to the RTMP setup below.
-                    if (patched)
+                    // A failed or thrown patch sets Cancel and returns false; a successful one
+                    // continues to the RTMP setup below.
+                    if (!patched)
                     {
                         streamArgs.Cancel = true;
                         return false;
@@ -666,7 +666,7 @@ namespace Kick
             // was fetched.
             if (User != null && !string.IsNullOrEmpty(User.name) && User.user_id != 0)
             {
-                return (new Classes.XbcConfigTokenObject() { token = Api.AccessTokenInstance.access_token, username = Username, storageId = (new StorageIdObj() { userId = User.user_id.ToString(), username = Username }).ToJson() }).ToJson();
+                return (new BriviRa.Quamelix.AddinFramework.Classes.XbcConfigTokenObject() { token = Api.AccessTokenInstance.access_token, username = Username, storageId = (new StorageIdObj() { userId = User.user_id.ToString(), username = Username }).ToJson() }).ToJson();
             }
             else
             {

@@ -16,6 +16,7 @@ namespace Kick
 	using Channel = BriviRa.Quamelix.AddinFramework.Channel;
 	using QuameLix.ControlLibrary;
 	using QuameLix.ControlLibrary.Extensions;
+	using Api = ApiBase.Kick;
 
 	/// <summary>
 	/// Class that shows up when add a new Kick channel or edit an existing Kick channel.

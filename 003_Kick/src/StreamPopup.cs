@@ -11,6 +11,7 @@ using CefCOMLib;
 using QuameLix.ControlLibrary;
 using QuameLix.ControlLibrary.Extensions;
 using ChannelProps = BriviRa.Quamelix.AddinFramework.ChannelProps;
+using Api = Kick.ApiBase.Kick;
 
 namespace Kick
 {

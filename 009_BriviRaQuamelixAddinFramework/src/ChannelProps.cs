@@ -1,4 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Resources;
 using System.Windows.Forms;
+using BriviRa.Quamelix.AddinFramework.Classes;
 
 namespace BriviRa.Quamelix.AddinFramework
 {
@@ -8,12 +14,78 @@ namespace BriviRa.Quamelix.AddinFramework
 	/// </summary>
 	public class ChannelProps : Form
 	{
+		/// <summary>The add-in's auth object.</summary>
+		protected OAuth _oAuth;
+
+		public IAddinHost Host { get; set; }
+
+		public Channel Channel { get; set; }
+
+		public bool devDebug;
+
+		/// <summary>The add-in's resource managers, searched in order for localized text.</summary>
+		protected List<ResourceManager> ResMgrs = new List<ResourceManager>();
+
+		/// <summary>The service's fixed identity.</summary>
+		public virtual Guid _serviceId => Guid.Empty;
+
+		public Guid ServiceId => _serviceId;
+
+		public OAuth OAuth => _oAuth;
+
+		/// <summary>The host profile's key for this service's data.</summary>
+		public virtual string ProfileId => ServiceId.ToString();
+
+		/// <summary>The host profile's key for this service's per-account data.</summary>
+		public virtual string ProfileId2 => ProfileId;
+
 		/// <summary>The broadcast status line the host shows while a stream starts, by its localization code.</summary>
 		public string BroadcastStatusCode { get; private set; }
 
 		public virtual void SetBroadcastStatusCode(string code)
 		{
 			BroadcastStatusCode = code;
+		}
+
+		/// <summary>The add-in's monitor of a live stream on this channel; none by default.</summary>
+		public virtual IStreamStat CreateStreamMonitor(string channelName) => null;
+
+		/// <summary>The add-in's localized text for the key, else the host's, else the key itself.</summary>
+		public string GetLocalizedText(string key)
+		{
+			return GetLocalizedText(key, key);
+		}
+
+		public string GetLocalizedText(string key, string defaultText)
+		{
+			foreach (var rm in ResMgrs)
+			{
+				var text = rm.GetString(key, CultureInfo.CurrentUICulture);
+				if (text != null)
+					return text;
+			}
+			return QuameLix.Localization.Localize.Localizer.GetLocalizedText(key, defaultText);
+		}
+
+		/// <summary>A value the host keeps for the profile (in its share-service data), or the type's default.</summary>
+		public T GetProfileData<T>(string profileId, string name)
+		{
+			var data = LoadProfileData(profileId);
+			return data.TryGetValue(name, out var value) && value != null ? value.ToObject<T>() : default(T);
+		}
+
+		public void SetProfileData(string profileId, string name, object value)
+		{
+			var data = LoadProfileData(profileId);
+			data[name] = value == null ? null : Newtonsoft.Json.Linq.JToken.FromObject(value);
+			Host.StoreShareServiceData(profileId, Utils.ToJson(data));
+		}
+
+		Dictionary<string, Newtonsoft.Json.Linq.JToken> LoadProfileData(string profileId)
+		{
+			var json = Host?.LoadShareServiceData(profileId);
+			return (string.IsNullOrEmpty(json) ? null : Utils.FromJson<Dictionary<string, Newtonsoft.Json.Linq.JToken>>(json))
+				?? new Dictionary<string, Newtonsoft.Json.Linq.JToken>();
 		}
 	}
 }

@@ -3,11 +3,30 @@ namespace BriviRa.Quamelix.AddinFramework
 	/// <summary>The host program that loads the add-ins.</summary>
 	public interface IAddinHost
 	{
+		/// <summary>Calls one of the host's functions by name (e.g. "getmainform", "showgrowlnotice").</summary>
+		object CallFunction2(string name, params object[] args);
+
+		/// <summary>One of the host's properties as text, e.g. "resolution" ("1920,1080") or "isstreaming".</summary>
+		string GetProperty(string name);
+
+		/// <summary>The data the host keeps for a profile key.</summary>
+		string LoadShareServiceData(string key);
+
+		void StoreShareServiceData(string key, string data);
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>
 	public interface IStreamStat
 	{
+		int Viewers { get; }
+
+		int MaxViewers { get; }
+
+		int TotalViewers { get; }
+
+		void Start();
+
+		void Stop();
 	}
 
 	/// <summary>A service's auth object.</summary>

@@ -15,6 +15,9 @@ namespace BriviRa.Quamelix.AddinFramework
 		/// <summary>Address of the host's web service, ending with "/" (setting XSBASEWEBURL).</summary>
 		public string XSBaseWebURL => BaseWebUrl;
 
+		/// <summary>Timeout of the service's web requests, in milliseconds.</summary>
+		public int RequestTimeout { get; set; } = 20000;
+
 		static string BaseWebUrl => StaticClass.CheckConfig("XSBASEWEBURL", "xsbaseweburl", "");
 
 		/// <summary>

@@ -24,6 +24,10 @@ namespace BriviRa.Quamelix.AddinFramework
 		public bool devDebug { get; set; }
 		public bool pvDebug { get; set; }
 		public int MaxRtmpResponseTime { get; set; }
+		/// <summary>Start without the pre-stream page, with the saved stream info.</summary>
+		public bool SuppressPrestreamDialog { get; set; }
+		/// <summary>Set by the add-in when the channel changed and the host should save it.</summary>
+		public bool SaveChannelChanges { get; set; }
 		public Dictionary<string, string> ExtraMeta { get; } = new Dictionary<string, string>();
 
 		// ingest choice

@@ -95,6 +95,12 @@ namespace BriviRa.Quamelix.AddinFramework
 			}
 		}
 
+		/// <summary>Opens the address in the user's web browser (the host library does it).</summary>
+		public static void OpenLinkInBrowser(string url)
+		{
+			QuameLix.ControlLibrary.Utils.OpenLinkInBrowser(url);
+		}
+
 		/// <summary>
 		/// Sends an HTTP request and returns the response body; a failed request returns the error response's body,
 		/// or null when there is none.

@@ -7,7 +7,9 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Web;
+using System.Windows.Forms;
 using System.Xml;
+using Newtonsoft.Json;
 
 namespace QuameLix.ControlLibrary.Extensions
 {
@@ -70,6 +72,25 @@ namespace QuameLix.ControlLibrary.Extensions
 
 		/// <summary>The text as a quoted JavaScript string literal.</summary>
 		public static string EncodeJsString(this string s) => HttpUtility.JavaScriptStringEncode(s ?? "", true);
+	}
+
+	public static class ControlExtensions
+	{
+		/// <summary>Runs the action on the control's thread, waiting for it.</summary>
+		public static void InvokeIfRequired(this Control control, Action action)
+		{
+			if (control.InvokeRequired) control.Invoke(action); else action();
+		}
+
+		/// <summary>Runs the action on the control's thread later (at once when its window is not made yet).</summary>
+		public static void BeginInvokeIfRequired(this Control control, Action action) => frmEx.BeginInvokeIfRequired(control, action);
+	}
+
+	public static class JsonExtensions
+	{
+		public static T FromJson<T>(this string json) => JsonConvert.DeserializeObject<T>(json);
+
+		public static string ToJson(this object obj) => JsonConvert.SerializeObject(obj);
 	}
 
 	public static class XmlExtensions

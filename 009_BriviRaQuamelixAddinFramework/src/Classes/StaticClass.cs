@@ -28,6 +28,15 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 		public static bool MultitrackCopy { get; set; }
 		public static int AudioMode { get; set; }
 
+		/// <summary>Debug output of the add-ins' web calls (setting DEVDEBUG).</summary>
+		public static bool DevDebug => CheckConfig("DEVDEBUG", "devdebug", false);
+
+		/// <summary>
+		/// The page the services' sign-in sends the browser back to; it hands the result to the add-in's local
+		/// listener (setting PLUGINAUTHCALLBACKURL).
+		/// </summary>
+		public static string PluginAuthCallbackUrl => CheckConfig("PLUGINAUTHCALLBACKURL", "pluginauthcallbackurl", "");
+
 		/// <summary>
 		/// A setting: the environment variable <paramref name="envName"/> when set, else the attribute
 		/// <paramref name="configName"/> of the host's config file (&lt;host&gt;.config.xml, root "config"), else
@@ -50,6 +59,13 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 			{
 				return defaultValue;
 			}
+		}
+
+		/// <summary>An integer setting, as CheckConfig; a value below <paramref name="minValue"/> gives the default.</summary>
+		public static int CheckConfig(string envName, string configName, int defaultValue, int minValue)
+		{
+			var value = CheckConfig(envName, configName, defaultValue);
+			return value < minValue ? defaultValue : value;
 		}
 
 		static XmlDocument hostConfig;

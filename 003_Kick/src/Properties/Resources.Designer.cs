@@ -1,0 +1,31 @@
+namespace Kick.Properties {
+    /// <summary>
+    ///   A strongly-typed resource class, for looking up localized strings, etc.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources {
+        private static global::System.Resources.ResourceManager resourceMan;
+
+        internal Resources() {
+        }
+
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    resourceMan = new global::System.Resources.ResourceManager("Kick.Properties.Resources", typeof(Resources).Assembly);
+                }
+                return resourceMan;
+            }
+        }
+
+        internal static System.Drawing.Bitmap icon_16x16 {
+            get { return ((System.Drawing.Bitmap)(ResourceManager.GetObject("icon_16x16"))); }
+        }
+
+        internal static System.Drawing.Bitmap properties_icon {
+            get { return ((System.Drawing.Bitmap)(ResourceManager.GetObject("properties_icon"))); }
+        }
+    }
+}

@@ -1,0 +1,170 @@
+// Stand-in for the host's embedded browser (CefForm, CefControl, CefCOMLib), a renderer that is not
+// here: pages are not rendered. A form keeps the page it was given, lists what the add-in sends to
+// the page, and delivers page calls ("method?query") into the add-in, from its Send box or from
+// SendPageCall, as the page would.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using QuameLix.ControlLibrary.Extensions;
+
+namespace CefCOMLib
+{
+	/// <summary>The browser instance of a page (not rendered here).</summary>
+	public interface ICefBrowser
+	{
+	}
+}
+
+namespace QuameLix.ControlLibrary
+{
+	public class CefForm : Form
+	{
+		/// <summary>The page to show: its HTML, or the name of a page resource.</summary>
+		protected string _url;
+
+		/// <summary>Set until the page's first load has ended.</summary>
+		public bool firstLoadEnd;
+
+		/// <summary>Whether sizes and zoom follow the display scale.</summary>
+		protected bool doScaling;
+
+		public static bool DevDebug { get; set; }
+
+		/// <summary>Raised once a form is shown and its page has loaded (after the add-in's OnLoadEnd).</summary>
+		public static event Action<CefForm> PageLoaded;
+
+		/// <summary>What the add-in sent to its page: (name, payload).</summary>
+		public readonly List<KeyValuePair<string, string>> Callbacks = new List<KeyValuePair<string, string>>();
+
+		/// <summary>The page shown, or the page resource's name.</summary>
+		public string Page { get; private set; }
+
+		readonly ListBox sent = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, Name = "lstCallbacks" };
+		readonly TextBox call = new TextBox { Dock = DockStyle.Fill, Name = "txtPageCall" };
+		readonly Button send = new Button { Text = "Send", Dock = DockStyle.Right, Width = 60, Name = "btnSendPageCall" };
+
+		public CefForm()
+		{
+			var bar = new Panel { Dock = DockStyle.Bottom, Height = 24 };
+			bar.Controls.Add(call);
+			bar.Controls.Add(send);
+			Controls.Add(sent);
+			Controls.Add(bar);
+			send.Click += (s, e) =>
+			{
+				var text = call.Text.Trim();
+				var q = text.IndexOf('?');
+				SendPageCall(q < 0 ? text : text.Substring(0, q), q < 0 ? "" : text.Substring(q + 1));
+			};
+		}
+
+		public virtual void SetInitSize(int clientWidth, int clientHeight)
+		{
+			ClientSize = new Size((int)(clientWidth * Overlay.ScaleX), (int)(clientHeight * Overlay.ScaleY));
+		}
+
+		public void SetInitSize(int? left, int? top, int width, int height, int? minWidth, int? minHeight)
+		{
+			SetInitSize(width, height);
+			if (left.HasValue && top.HasValue) Location = new Point(left.Value, top.Value);
+			if (minWidth.HasValue && minHeight.HasValue) MinimumSize = new Size(minWidth.Value, minHeight.Value);
+		}
+
+		/// <summary>A page with a simple resource of the host (e.g. a waiting page) for the service.</summary>
+		public void MakeSimpleInstance(string htmlResourceName, string serviceName)
+		{
+			_url = htmlResourceName;
+			Text = string.IsNullOrEmpty(Text) ? serviceName : Text;
+			Navigate();
+		}
+
+		/// <summary>Loads the page: the load ends on the form's thread, and OnLoadEnd runs.</summary>
+		public void Navigate()
+		{
+			Page = _url;
+			var context = SynchronizationContext.Current;
+			if (context != null) context.Post(_ => LoadEnd(), null); else LoadEnd();
+		}
+
+		bool loaded;
+
+		void LoadEnd()
+		{
+			SetZoomLevel(null);
+			OnLoadEnd(new Overlay(), _url);
+			loaded = true;
+			if (Visible) PageLoaded?.Invoke(this);
+		}
+
+		protected override void OnShown(EventArgs e)
+		{
+			base.OnShown(e);
+			if (loaded) PageLoaded?.Invoke(this);
+		}
+
+		protected virtual void SetZoomLevel(CefCOMLib.ICefBrowser cef)
+		{
+		}
+
+		protected virtual void OnLoadEnd(Overlay o, string url)
+		{
+		}
+
+		/// <summary>A call from the page: method and its query-string parameters.</summary>
+		public void SendPageCall(string methodName, string param)
+		{
+			this.InvokeIfRequired(() => ProcessJSCall(methodName, "", param ?? ""));
+		}
+
+		protected virtual void ProcessJSCall(string methodName, string callback, string param)
+		{
+			if (DevDebug) Console.Error.WriteLine($"page call: {methodName} {param}");
+		}
+
+		protected void ProcessJSCallback(string name, string payload)
+		{
+			ProcessJSCallback(name, payload, false);
+		}
+
+		/// <summary>Sends a callback to the page; here it is listed.</summary>
+		protected virtual void ProcessJSCallback(string name, string payload, bool writeToDebug)
+		{
+			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>(name, payload));
+			if (writeToDebug || DevDebug) Console.Error.WriteLine($"page callback: {name} {payload}");
+			this.InvokeIfRequired(() => sent.Items.Add(name + ": " + payload));
+		}
+
+		protected void CefResize(int width, int height, bool left, bool top)
+		{
+			ClientSize = new Size(width, height);
+		}
+	}
+
+	public class CefControl : UserControl
+	{
+		/// <summary>The text of a page resource embedded in the assembly (its manifest name ends with the file name), or null.</summary>
+		public static string GetResourceFileContent(Assembly assembly, string fileName, bool cache)
+		{
+			var key = assembly.FullName + "/" + fileName;
+			lock (Contents)
+				if (cache && Contents.TryGetValue(key, out var cached))
+					return cached;
+			var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n == fileName || n.EndsWith("." + fileName));
+			if (name == null)
+				return null;
+			string content;
+			using (var reader = new StreamReader(assembly.GetManifestResourceStream(name)))
+				content = reader.ReadToEnd();
+			if (cache)
+				lock (Contents) Contents[key] = content;
+			return content;
+		}
+
+		static readonly Dictionary<string, string> Contents = new Dictionary<string, string>();
+	}
+}
