@@ -102,7 +102,7 @@ namespace Host
 		Dictionary<string, string> LoadProfile()
 		{
 			lock (this)
-				return File.Exists(profileFile) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(profileFile)) : new Dictionary<string, string>();
+				return (File.Exists(profileFile) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(profileFile)) : null) ?? new Dictionary<string, string>();
 		}
 	}
 }

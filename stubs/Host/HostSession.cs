@@ -76,7 +76,7 @@ namespace Host
 		{
 			using (var form = CreateForm(formType, channel, adding))
 			{
-				form.Shown += (s, e) => PropsShown?.Invoke(form);
+				form.Shown += (s, e) => form.BeginInvoke((Action)(() => PropsShown?.Invoke(form)));
 				return form.ShowDialog(Host.MainForm) == DialogResult.OK ? form.Channel : null;
 			}
 		}

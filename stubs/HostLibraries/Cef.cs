@@ -8,7 +8,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using QuameLix.ControlLibrary.Extensions;
 
@@ -83,12 +82,13 @@ namespace QuameLix.ControlLibrary
 			Navigate();
 		}
 
-		/// <summary>Loads the page: the load ends on the form's thread, and OnLoadEnd runs.</summary>
+		/// <summary>Loads the page: the load ends later on the form's thread, and OnLoadEnd runs.</summary>
 		public void Navigate()
 		{
 			Page = _url;
-			var context = SynchronizationContext.Current;
-			if (context != null) context.Post(_ => LoadEnd(), null); else LoadEnd();
+			if (!IsHandleCreated)
+				CreateHandle();
+			BeginInvoke((Action)LoadEnd);
 		}
 
 		bool loaded;

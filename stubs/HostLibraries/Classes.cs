@@ -28,13 +28,19 @@ namespace QuameLix.ControlLibrary.Classes
 		public OnAuthPost OnAuthPostHandler;
 
 		HttpListener listener;
-		SynchronizationContext context;
+		/// <summary>Hands the result to the thread that started listening (the UI thread).</summary>
+		Control marshal;
 
 		/// <summary>Starts listening on a free local port and returns it; null when none could be opened.</summary>
 		public string StartPortListener(string service, object options, bool useExternalBrowser)
 		{
 			StopPortListener(false);
-			context = SynchronizationContext.Current;
+			if (marshal == null)
+			{
+				marshal = new Control();
+				marshal.CreateControl();
+				var handle = marshal.Handle;
+			}
 			for (var attempt = 0; attempt < 5; attempt++)
 			{
 				var port = FreePort();
@@ -78,7 +84,7 @@ namespace QuameLix.ControlLibrary.Classes
 				var param = ctx.Request.Url.PathAndQuery;
 				var handler = OnAuthPostHandler;
 				if (handler == null) continue;
-				if (context != null) context.Post(_ => handler(param, content), null); else handler(param, content);
+				marshal.BeginInvoke((Action)(() => handler(param, content)));
 			}
 		}
 
@@ -91,7 +97,12 @@ namespace QuameLix.ControlLibrary.Classes
 			if (l != null && l.IsListening) l.Close();
 		}
 
-		public void Close() => StopPortListener(false);
+		public void Close()
+		{
+			StopPortListener(false);
+			marshal?.Dispose();
+			marshal = null;
+		}
 	}
 
 	/// <summary>The host's script-plugin functions; here the window ones, on this program's forms.</summary>

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Windows.Forms;
+using BriviRa.Quamelix.AddinFramework;
+using Host;
+using QuameLix.ControlLibrary;
+using Services;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The services stand-in, started once in-process on a free loopback port with the add-ins' settings pointed at
+	/// it, and a host stand-in session per test, with a hidden main window and its own profile file.
+	/// </summary>
+	public class HostFixture : IDisposable
+	{
+		public static readonly ServiceHost Services = StartServices();
+
+		static ServiceHost StartServices()
+		{
+			var services = ServiceHost.Start();
+			foreach (var setting in services.Settings)
+				Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+			return services;
+		}
+
+		public readonly AddinHost Host;
+		public readonly HostSession Session;
+		readonly string profile = Path.GetTempFileName();
+
+		public HostFixture()
+		{
+			Host = new AddinHost(profile) { MainForm = new Form { Text = "Host" } };
+			Session = new HostSession(Host);
+			frmMessageBox.AutoAnswer = (text, buttons) => DialogResult.OK;
+			lock (frmMessageBox.Shown) frmMessageBox.Shown.Clear();
+		}
+
+		/// <summary>The add-in's form type as the host stand-in loads it from its folder.</summary>
+		public static Type FormType(string menuName)
+		{
+			var lib = global::Host.Program.LoadAddins(Path.GetDirectoryName(typeof(HostFixture).Assembly.Location)).First(l => l.DescriptiveName == menuName);
+			return global::Host.Program.FormTypeOf(lib);
+		}
+
+		/// <summary>Clicks a button of a form by its name.</summary>
+		public static void Click(Form form, string button) => ((Button)form.Controls.Find(button, true).Single()).PerformClick();
+
+		public static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+		/// <summary>Answers the next page that loads with the call, as the page would send it.</summary>
+		public static void AnswerNextPage(string method, string query)
+		{
+			Action<CefForm> handler = null;
+			handler = page =>
+			{
+				if (page.Page == "externalBrowserLoginLoader.html") return;
+				CefForm.PageLoaded -= handler;
+				page.BeginInvoke((Action)(() => page.SendPageCall(method, query)));
+			};
+			CefForm.PageLoaded += handler;
+		}
+
+		/// <summary>GETs an address of the services stand-in.</summary>
+		public static string Get(string path)
+		{
+			using (var web = new WebClient()) return web.DownloadString(Services.BaseUrl + path);
+		}
+
+		public static string[] Messages() { lock (frmMessageBox.Shown) return frmMessageBox.Shown.ToArray(); }
+
+		public void Dispose()
+		{
+			Host.MainForm.Dispose();
+			File.Delete(profile);
+		}
+	}
+}
