@@ -90,6 +90,9 @@ namespace Kick.ApiBase
 
         private static string codeVerifier;
 
+        /// <summary>The token dropped last, which RemoveAccessToken still revokes.</summary>
+        private static AccessToken clearedToken;
+
         /// <summary>Address of the public API (setting KICKAPIURL).</summary>
         private static string ApiUrl { get { return StaticClass.CheckConfig("KICKAPIURL", "kickapiurl", "https://api.kick.com/public/v1"); } }
 
@@ -110,6 +113,7 @@ namespace Kick.ApiBase
 
         public static void ClearAccessToken()
         {
+            clearedToken = AccessTokenInstance ?? clearedToken;
             AccessTokenInstance = null;
         }
 
@@ -148,10 +152,11 @@ namespace Kick.ApiBase
             return saveTokenInfo;
         }
 
-        /// <summary>Revokes the token on the service.</summary>
+        /// <summary>Revokes the token on the service: the one held, or else the one dropped last.</summary>
         public static void RemoveAccessToken()
         {
-            var token = AccessTokenInstance;
+            var token = AccessTokenInstance ?? clearedToken;
+            clearedToken = null;
             if (token == null)
                 return;
             try
