@@ -19,17 +19,26 @@ namespace Host
 		readonly HostSession session;
 		LiveStream live;
 
+		/// <summary>The stream started from this window, if any.</summary>
+		public LiveStream Live => live;
+
 		public HostForm(AddinLibraryList addins, HostSession session)
 		{
 			this.session = session;
 			Text = "Host";
 			Width = 760;
 			Height = 560;
+			addinList.SmallImageList = new ImageList();
 			addinList.Columns.Add("Menu name", 200);
 			addinList.Columns.Add("File", 260);
 			addinList.Columns.Add("Version", 120);
 			foreach (var lib in addins)
-				addinList.Items.Add(new ListViewItem(new[] { lib.DescriptiveName, lib.Name, lib.Version }) { Tag = lib });
+			{
+				// The add-in's menu icon is the static ServiceIcon of its properties form.
+				if (Program.FormTypeOf(lib)?.GetField("ServiceIcon")?.GetValue(null) is Image icon)
+					addinList.SmallImageList.Images.Add(lib.Name, icon);
+				addinList.Items.Add(new ListViewItem(new[] { lib.DescriptiveName, lib.Name, lib.Version }, lib.Name) { Tag = lib });
+			}
 			var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34 };
 			buttons.Controls.Add(Button("btnAdd", "Add channel", (s, e) => AddChannel()));
 			buttons.Controls.Add(Button("btnEdit", "Edit", (s, e) => Selected(c => session.EditChannel(c))));
@@ -69,14 +78,14 @@ namespace Host
 			channelList.Refresh();
 		}
 
-		void GoLive(HostChannel entry)
+		public void GoLive(HostChannel entry, bool suppressPrestreamDialog = false)
 		{
 			if (live == null)
-				live = session.GoLive(entry);
+				live = session.GoLive(entry, suppressPrestreamDialog);
 			ShowLive();
 		}
 
-		void Stop()
+		public void Stop()
 		{
 			if (live != null)
 				session.Stop(live);
