@@ -16,7 +16,7 @@ namespace DailyMotion
 {
     internal class Api
     {
-        internal const string BaseAddress = "https://api.dailymotion.com";
+        internal static readonly string BaseAddress = StaticClass.CheckConfig("DMAPIURL", "dmapiurl", "https://api.dailymotion.com");
 
         private static string clientId;
         private static string clientSecret;
@@ -62,7 +62,7 @@ namespace DailyMotion
         internal static string WebServerAuthUrl =
             string.Concat
                 (
-                    "https://api.dailymotion.com/oauth/authorize?scope=manage_videos userinfo&response_type=code&client_id=",
+                    BaseAddress + "/oauth/authorize?scope=manage_videos userinfo&response_type=code&client_id=",
                     ClientId,
                     "&redirect_uri=",
                     redirectUrl,

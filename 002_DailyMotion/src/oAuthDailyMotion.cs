@@ -11,6 +11,7 @@ using System.Threading;
 using BriviRa.Quamelix.AddinFramework.Classes;
 using System.Net;
 using System.Globalization;
+using Utils = BriviRa.Quamelix.AddinFramework.Utils;
 
 namespace DailyMotion
 {
@@ -23,7 +24,7 @@ namespace DailyMotion
             {
                 if (string.IsNullOrEmpty(_apiDomain))
                 {
-                    var uri = new Uri("https://api.dailymotion.com");
+                    var uri = new Uri(Api.BaseAddress);
                     _apiDomain = uri.Host;
                 }
                 return _apiDomain;

@@ -30,4 +30,10 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		public ShowMessageException(string message, Exception innerException) : base(message, innerException) { }
 	}
+
+	/// <summary>A start failure that was already handled (shown or logged); the host shows nothing more.</summary>
+	public class HandledException : Exception
+	{
+		public HandledException(string message) : base(message) { }
+	}
 }

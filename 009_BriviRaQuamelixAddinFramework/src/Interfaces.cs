@@ -13,6 +13,12 @@ namespace BriviRa.Quamelix.AddinFramework
 		string LoadShareServiceData(string key);
 
 		void StoreShareServiceData(string key, string data);
+
+		/// <summary>Whether the user holds a licence of the host (paid features check it).</summary>
+		bool HasLicense();
+
+		/// <summary>Whether the host runs its bandwidth test on its own test server, not on the service's.</summary>
+		bool UseNewBWTest();
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web;
 using BriviRa.Quamelix.AddinFramework.Classes;
 
@@ -19,6 +22,31 @@ namespace BriviRa.Quamelix.AddinFramework
 		public int RequestTimeout { get; set; } = 20000;
 
 		static string BaseWebUrl => StaticClass.CheckConfig("XSBASEWEBURL", "xsbaseweburl", "");
+
+		/// <summary>Decides whether a request whose server certificate failed validation may go on.</summary>
+		public delegate bool VerifyCertErrorDelegate(string url, HttpWebRequest request, out bool usesFailoverAuth);
+
+		/// <summary>Asked when a server certificate fails validation.</summary>
+		public static event VerifyCertErrorDelegate VerifyCertErrorHandler2;
+
+		/// <summary>Shows a certificate failure to the user: message, title, icon.</summary>
+		public static event Action<string, string, string> ShowCertErrorHandler2;
+
+		/// <summary>The host web service's proxy for a service's sign-in requests (a request packed by CreateJSONServiceAPIProxyParams).</summary>
+		public static string GetServiceAPIAuthUri() => BaseWebUrl + "api/auth/proxy";
+
+		/// <summary>A request for the sign-in proxy, packed as JSON: its address, method, headers and form arguments.</summary>
+		public static string CreateJSONServiceAPIProxyParams(string url, Dictionary<string, string> headers, string method, Dictionary<string, string> args)
+		{
+			return Utils.ToJson(new { url, method, headers, args });
+		}
+
+		/// <summary>The signature of a proxy request: the SHA-256 of the service name and the packed request, in hex.</summary>
+		public static string GenerateServiceAPIHash(string service, string data)
+		{
+			using (var sha = SHA256.Create())
+				return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(service + (data ?? ""))).Select(b => b.ToString("x2")));
+		}
 
 		/// <summary>
 		/// The linked social account of the given type (and account type and id, where given) with its token;

@@ -45,5 +45,11 @@ namespace BriviRa.Quamelix.AddinFramework
 		public Action<StartStreamArgs> AutoIngestElapsedCallback { get; set; }
 
 		public ChannelProps GetParentProps() => ParentProps;
+
+		/// <summary>Takes an ingest out of the choice by ping.</summary>
+		public void IngestsRemove(string name)
+		{
+			if (Ingests != null && name != null) Ingests.Remove(name);
+		}
 	}
 }

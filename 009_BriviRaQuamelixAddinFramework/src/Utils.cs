@@ -95,6 +95,18 @@ namespace BriviRa.Quamelix.AddinFramework
 			}
 		}
 
+		/// <summary>Whether the text is an absolute RTMP address (rtmp, rtmps, rtmpe, rtmpt...) with a host.</summary>
+		public static bool IsValidRtmpUrl(string url)
+		{
+			return Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme.StartsWith("rtmp") && !string.IsNullOrEmpty(uri.Host);
+		}
+
+		/// <summary>The host's help page for a failure of this kind (under its web address, setting XSBASEWEBURL).</summary>
+		public static string GetBlogUrlForException(Exception ex)
+		{
+			return new OAuthBase().XSBaseWebURL + "help/" + (ex is WebException web ? "network-" + web.Status : "errors");
+		}
+
 		/// <summary>Opens the address in the user's web browser (the host library does it).</summary>
 		public static void OpenLinkInBrowser(string url)
 		{

@@ -439,6 +439,31 @@ namespace BriviRa.StreamingSdk
 		/// <summary>Whether port 443 (the secure ingest and sign-in port) is reachable; the host has no firewall check here.</summary>
 		protected bool CheckPort443(bool showPromptIfClosed) => true;
 
+		/// <summary>A line of the host's ingest and bandwidth test log (null: an empty line).</summary>
+		public void WriteLogLine(string line) => Host?.CallFunction2("log2", "ingest test", line ?? "");
+
+		/// <summary>
+		/// The bandwidth test button: the form is validated and saved for the test, the add-in prepares it, the host
+		/// streams to the channel for a moment ("testbandwidth"), and the add-in cleans up.
+		/// </summary>
+		protected void _btnTestBwClickHandler(object sender, EventArgs e)
+		{
+			if (!ValidateAndSave(true) || !OnBeforeTestBandwidth2())
+				return;
+			try
+			{
+				Host.CallFunction2("testbandwidth", this);
+			}
+			finally
+			{
+				OnAfterTestBandwidth2();
+			}
+		}
+
+		protected virtual bool OnBeforeTestBandwidth2() => true;
+
+		protected virtual bool OnAfterTestBandwidth2() => true;
+
 		#endregion
 
 		static int ModeIndex(string cbr) => cbr == "0" ? 1 : cbr == "2" ? 2 : 0;

@@ -24,6 +24,9 @@ namespace BriviRa.StreamingSdk
 		public int MaxViewers => _maxViewers;
 		public int TotalViewers => _totalViewers;
 
+		/// <summary>Set while an ad break runs.</summary>
+		public bool IsAdsRunning { get; set; }
+
 		/// <summary>Set once the monitor asked the host to stop the stream.</summary>
 		public bool StopRequested { get; private set; }
 
