@@ -68,11 +68,22 @@ namespace Host
 				case "log2":
 					WriteLog("log: " + string.Join(" ", args));
 					return null;
+				case "testbandwidth":
+					return BandwidthTest?.Invoke((ChannelProps)args[0]);
 				default:
 					WriteLog("host function not available: " + name);
 					return null;
 			}
 		}
+
+		/// <summary>The host's bandwidth test of a properties form's channel (the session runs it): kbit/s, or null when it failed.</summary>
+		public Func<ChannelProps, object> BandwidthTest;
+
+		/// <summary>The host stand-in holds no licence.</summary>
+		public bool HasLicense() => false;
+
+		/// <summary>The bandwidth test runs on the service's ingest (the add-in's own test path).</summary>
+		public bool UseNewBWTest() => false;
 
 		public string GetProperty(string name)
 		{

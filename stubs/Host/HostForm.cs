@@ -43,6 +43,7 @@ namespace Host
 			buttons.Controls.Add(Button("btnAdd", "Add channel", (s, e) => AddChannel()));
 			buttons.Controls.Add(Button("btnEdit", "Edit", (s, e) => Selected(c => session.EditChannel(c))));
 			buttons.Controls.Add(Button("btnGoLive", "Go live", (s, e) => Selected(c => GoLive(c))));
+			buttons.Controls.Add(Button("btnAds", "Ads", (s, e) => { if (live != null) session.ShowAds(live); }));
 			buttons.Controls.Add(Button("btnStop", "Stop", (s, e) => Stop()));
 			Controls.Add(log);
 			Controls.Add(liveInfo);

@@ -41,6 +41,7 @@ namespace Host
 		public HostSession(AddinHost host)
 		{
 			Host = host;
+			host.BandwidthTest = TestBandwidth;
 		}
 
 		/// <summary>The add-in's properties form, as the host creates it.</summary>
@@ -82,33 +83,25 @@ namespace Host
 		}
 
 		/// <summary>
-		/// Goes live: CheckRtmp, the ingest choice by ping when the add-in asks for it, GetRtmp; then connects to the
-		/// ingest and sends the stream key, and starts the add-in's monitor. Null when the start failed (the reason is
-		/// logged and shown).
+		/// Goes live: the start sequence (see Start); then connects to the ingest and sends the stream key, and starts
+		/// the add-in's monitor. Null when the start failed (the reason is logged and shown).
 		/// </summary>
 		public LiveStream GoLive(HostChannel entry, bool suppressPrestreamDialog = false)
 		{
 			var props = CreateForm(entry.FormType, entry.Channel, false);
 			var args = new StartStreamArgs { Channel = entry.Channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
 			var auth = props.OAuth;
-			string failure = null;
-			if (!auth.CheckRtmp(args))
-				failure = "The channel has no stream address yet; edit it first.";
-			else
-			{
-				if (auth.IsAutoSelectLocation(args))
-					ChooseIngest(auth, args);
-				if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
-					failure = args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
-			}
+			var failure = Start(auth, args);
 			if (failure != null)
 			{
 				Host.WriteLog("go live failed: " + failure);
-				if (args.Exception != null)
+				if (args.Exception != null && !(args.Exception is HandledException))
 					QuameLix.ControlLibrary.frmMessageBox.Show(Host.MainForm, failure, entry.Channel.DisplayName ?? entry.Channel.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				props.Dispose();
 				return null;
 			}
+			if (string.IsNullOrEmpty(args.ShareLink))
+				args.ShareLink = entry.Channel.Link;
 			var live = new LiveStream { Channel = entry, Args = args, Props = props };
 			live.Ingest = ConnectIngest(args.RtmpUrl, args.StreamName);
 			Host.IsStreaming = true;
@@ -116,6 +109,60 @@ namespace Host
 			live.Monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name);
 			live.Monitor?.Start();
 			return live;
+		}
+
+		/// <summary>
+		/// The start sequence: CheckRtmp, GetRtmp, then the ingest choice by ping when the add-in asks for it, whose
+		/// result replaces the RTMP URL. The reason when it failed, else null.
+		/// </summary>
+		string Start(OAuth auth, StartStreamArgs args)
+		{
+			if (!auth.CheckRtmp(args))
+				return "The channel has no stream address yet; edit it first.";
+			if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
+				return args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
+			if (auth.IsAutoSelectLocation(args))
+			{
+				ChooseIngest(auth, args);
+				if (args.Cancel || string.IsNullOrEmpty(args.AutoIngestUrl))
+					return "No ingest server was chosen.";
+				args.RtmpUrl = args.AutoIngestUrl;
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// The bandwidth test of a properties form's channel: the start sequence as a test, then a moment of data sent
+		/// to the ingest after the stream key. The rate in kbit/s, or null when the start failed.
+		/// </summary>
+		object TestBandwidth(ChannelProps props)
+		{
+			var args = new StartStreamArgs { Channel = props.Channel, ParentProps = props, xsplitbwtest = true };
+			var failure = Start(props.OAuth, args);
+			if (failure != null)
+			{
+				Host.WriteLog("bandwidth test failed: " + failure);
+				return null;
+			}
+			var data = new byte[256 * 1024];
+			var watch = Stopwatch.StartNew();
+			using (var ingest = ConnectIngest(args.RtmpUrl, args.StreamName))
+				ingest.GetStream().Write(data, 0, data.Length);
+			var kbps = (int)(data.Length * 8 / Math.Max(1, watch.Elapsed.TotalMilliseconds));
+			Host.WriteLog($"bandwidth test: url={args.RtmpUrl} key={args.StreamName} {kbps} kbit/s");
+			return kbps;
+		}
+
+		/// <summary>Starts an ad break on the live stream through the add-in; false when refused (the monitor's ad status tells why).</summary>
+		public bool ShowAds(LiveStream live)
+		{
+			ushort length = 30;
+			var started = live.Props.OAuth.ShowAds(live.Channel.Channel, ref length, live.Monitor);
+			object status = null;
+			if (live.Monitor is BriviRa.StreamingSdk.StreamMonitor monitor)
+				lock (monitor.Properties) monitor.Properties.TryGetValue("PropAdsStatus", out status);
+			Host.WriteLog(started ? $"ads: {length} s" : "ads refused: " + status);
+			return started;
 		}
 
 		/// <summary>Runs the add-in's ingest choice by ping and waits for its callback.</summary>
