@@ -64,6 +64,20 @@ namespace Tests
 			CefForm.PageLoaded += handler;
 		}
 
+		/// <summary>Runs the action once on the first dialog of this type name that the add-in shows (on the UI thread).</summary>
+		public static void WhenShown(string formType, Action<Form> action)
+		{
+			var timer = new Timer { Interval = 50 };
+			timer.Tick += (s, e) =>
+			{
+				var form = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == formType && x.Visible);
+				if (form == null) return;
+				timer.Dispose();
+				action(form);
+			};
+			timer.Start();
+		}
+
 		/// <summary>GETs an address of the services stand-in.</summary>
 		public static string Get(string path)
 		{
