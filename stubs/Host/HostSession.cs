@@ -1,6 +1,7 @@
 // Stand-in for the host application's channel handling: add and edit a channel through the
 // add-in's properties form, go live on it (the start sequence, then an ingest connection that
-// carries the stream key), watch its monitor and stop.
+// carries the stream key), watch its monitor, start an ad break and stop; and the bandwidth test a
+// properties form asks for.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
