@@ -1,5 +1,5 @@
 // Stand-in for the host application's main window: the loaded add-ins, the channels, and the
-// actions on them (add, edit, go live, stop), with the live stream's address, key, share link and
+// actions on them (add, edit, go live, ads, stop), with the live stream's address, key, share link and
 // monitor figures, and the host's log.
 using System;
 using System.Drawing;
@@ -43,6 +43,7 @@ namespace Host
 			buttons.Controls.Add(Button("btnAdd", "Add channel", (s, e) => AddChannel()));
 			buttons.Controls.Add(Button("btnEdit", "Edit", (s, e) => Selected(c => session.EditChannel(c))));
 			buttons.Controls.Add(Button("btnGoLive", "Go live", (s, e) => Selected(c => GoLive(c))));
+			buttons.Controls.Add(Button("btnAds", "Ads", (s, e) => { if (live != null) session.ShowAds(live); }));
 			buttons.Controls.Add(Button("btnStop", "Stop", (s, e) => Stop()));
 			Controls.Add(log);
 			Controls.Add(liveInfo);
