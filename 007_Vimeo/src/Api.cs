@@ -134,7 +134,7 @@ namespace Vimeo
         }
         private class ApiImpl : ApiBase.IApi
         {
-            private const string apiBaseUrl = @"https://api.vimeo.com";
+            private static readonly string apiBaseUrl = StaticClass.CheckConfig("VIMEOAPIURL", "vimeoapiurl", @"https://api.vimeo.com");
             /// <summary>
             /// Read once when the type is first used, so a later change to the callback URL is not
             /// seen here.

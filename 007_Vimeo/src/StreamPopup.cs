@@ -12,6 +12,7 @@ using QuameLix.CommonUtils;
 using QuameLix.ControlLibrary;
 using QuameLix.Localization;
 using BriviRa.Quamelix.AddinFramework;
+using Utils = QuameLix.ControlLibrary.Utils;
 
 namespace Vimeo
 {
@@ -71,7 +72,7 @@ namespace Vimeo
 
             string localizerFilename = @"prestream_dialog_vimeo_chrome";
             //local filename, not file uri
-            string localizeCode = Localize.Localizer.CultureJS;
+            string localizeCode = QuameLix.Localization.Localize.Localizer.CultureJS;
             string localizeFileUri = (string) parent.Host.CallFunction2("getlanguage", localizerFilename, localizeCode);
             ProcessJSCallback("set-language-file", string.Format("value={0}&name={1}&code={2}",
                 safeEscapeDataString(localizeFileUri), safeEscapeDataString(localizerFilename), safeEscapeDataString(localizeCode)), DevDebug);
@@ -289,6 +290,7 @@ namespace Vimeo
         internal class LookupValue
         {
             public LookupValue() {}
+            public IDictionary<string, string> value;
         }
         
         internal partial class EventParam

@@ -11,6 +11,7 @@ using QuameLix.ControlLibrary.Extensions;
 using Vimeo.ApiBase;
 using BriviRa.StreamingSdk;
 using Utils = BriviRa.Quamelix.AddinFramework.Utils;
+using Utility = BriviRa.Quamelix.AddinFramework.Utility;
 
 namespace Vimeo
 {
@@ -216,7 +217,7 @@ namespace Vimeo
             {
                 liveEventId = evt.Id;
 
-                streamArgs.ShareLink = Channel.Link = evt.streamable_clip.link;
+                streamArgs.ShareLink = Channel.Link = ShareLink = evt.streamable_clip.link;
             }
 
             // The base call runs only after the channel's URL and stream name have been filled in.
@@ -580,7 +581,7 @@ namespace Vimeo
                 return false;
             }
 
-            bool res = await Api.VerifyAccessTokenAsync();
+            bool res = await Api.VerifyAccessTokenAsync().ConfigureAwait(false);
 
             if (res)
             {

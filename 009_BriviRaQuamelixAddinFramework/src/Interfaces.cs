@@ -13,6 +13,9 @@ namespace BriviRa.Quamelix.AddinFramework
 		string LoadShareServiceData(string key);
 
 		void StoreShareServiceData(string key, string data);
+
+		/// <summary>The folder of the host's localization resources (the add-ins' *.resources files).</summary>
+		string LocalizationPath { get; }
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

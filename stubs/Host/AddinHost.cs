@@ -74,6 +74,9 @@ namespace Host
 			}
 		}
 
+		/// <summary>The host's localization folder: "Localization" beside the host.</summary>
+		public string LocalizationPath => Path.Combine(Path.GetDirectoryName(typeof(AddinHost).Assembly.Location), "Localization");
+
 		public string GetProperty(string name)
 		{
 			switch (name)

@@ -47,7 +47,15 @@ namespace Host
 		public ChannelProps CreateForm(Type formType, Channel channel, bool adding)
 		{
 			var args = new ChannelPropsArgs { AddinHost = Host, Channel = channel, ShowWizardOnLoad = adding };
-			return (ChannelProps)Activator.CreateInstance(formType, args);
+			if (formType.GetConstructor(new[] { typeof(ChannelPropsArgs) }) != null)
+				return (ChannelProps)Activator.CreateInstance(formType, args);
+			// A form made without arguments is handed the host and the channel afterwards, and so is its auth.
+			var form = (ChannelProps)Activator.CreateInstance(formType);
+			form.Host = Host;
+			form.Channel = channel;
+			if (form.OAuth is BriviRa.StreamingSdk.StreamAuth auth && auth.Channel == null)
+				auth.Channel = channel;
+			return form;
 		}
 
 		/// <summary>Opens the add-in's form for a new channel; the channel is kept when the form closes with OK.</summary>
@@ -129,10 +137,15 @@ namespace Host
 			Host.WriteLog($"ingest chosen: {args.AutoIngestName} {args.AutoIngestUrl}");
 		}
 
-		/// <summary>The media engine's part: a TCP connection to the ingest's host and port that carries the stream key.</summary>
+		/// <summary>
+		/// The media engine's part: a TCP connection to the ingest's host and port that carries the stream key (for an
+		/// SRT address without one, its streamid).
+		/// </summary>
 		static TcpClient ConnectIngest(string rtmpUrl, string streamKey)
 		{
 			var uri = new Uri(rtmpUrl);
+			if (string.IsNullOrEmpty(streamKey))
+				streamKey = System.Web.HttpUtility.ParseQueryString(uri.Query)["streamid"];
 			var client = new TcpClient(uri.Host, uri.Port > 0 ? uri.Port : 1935);
 			var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
 			writer.WriteLine(streamKey);

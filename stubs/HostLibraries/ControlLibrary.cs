@@ -78,6 +78,11 @@ namespace QuameLix.ControlLibrary
 	public static class Win32
 	{
 		public static bool IsWindowTopMost(IntPtr handle) => Control.FromHandle(handle) is Form form && form.TopMost;
+
+		public enum Message : uint
+		{
+			WM_ACTIVATE = 6,
+		}
 	}
 
 	public static class frmEx
@@ -134,6 +139,13 @@ namespace QuameLix.ControlLibrary
 			var answer = Show(owner, message, title, buttons ?? MessageBoxButtons.OK, icon ?? MessageBoxIcon.None, defaultButton ?? MessageBoxDefaultButton.Button1);
 			result = answer.ToString();
 			return answer;
+		}
+
+		/// <summary>The same full form, handing the answer out.</summary>
+		public static DialogResult Show(int kind, IWin32Window owner, string message, string title, string otherParams, MessageBoxButtons? buttons, string otherButtons, MessageBoxIcon? icon, MessageBoxDefaultButton? defaultButton, bool html, string p11, string p12, out string result, DialogResult? closeButtonResult)
+		{
+			result = null;
+			return Show((short)kind, owner, message, title, otherParams, buttons, otherButtons, icon, defaultButton, html, p11, p12, ref result, closeButtonResult);
 		}
 	}
 

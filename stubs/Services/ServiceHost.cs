@@ -74,6 +74,7 @@ namespace Services
 
 		/// <summary>The services, each with its seed account.</summary>
 		public KickService Kick { get; private set; }
+		public VimeoService Vimeo { get; private set; }
 
 		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
 		public Dictionary<string, string> Settings => new Dictionary<string, string>
@@ -81,6 +82,7 @@ namespace Services
 			{ "PLUGINAUTHCALLBACKURL", BaseUrl + "/auth/callback" },
 			{ "KICKAPIURL", BaseUrl + "/kick/api/public/v1" },
 			{ "KICKIDURL", BaseUrl + "/kick/id" },
+			{ "VIMEOAPIURL", BaseUrl + "/vimeo" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
@@ -90,6 +92,7 @@ namespace Services
 			host.Ingest = new IngestServer(ingestPort);
 			host.MapSignInPages();
 			host.Kick = new KickService(host);
+			host.Vimeo = new VimeoService(host);
 			host.listener.Prefixes.Add(host.BaseUrl + "/");
 			host.listener.Start();
 			new Thread(host.Serve) { IsBackground = true, Name = "services" }.Start();

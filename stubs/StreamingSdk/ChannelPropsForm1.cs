@@ -23,6 +23,13 @@ namespace BriviRa.StreamingSdk
 		public Color VisitedLinkColor { get; set; }
 	}
 
+	/// <summary>Options of the bandwidth test that the add-in may set before it runs.</summary>
+	public class TestBandwidthDialogOptions
+	{
+		/// <summary>Test with the form's channel as it is edited (else with a copy of it).</summary>
+		public bool UseChannelPropsFromParentForm { get; set; }
+	}
+
 	public class ChannelPropsForm1 : ChannelProps
 	{
 		#region Controls
@@ -90,6 +97,8 @@ namespace BriviRa.StreamingSdk
 
 		/// <summary>The channel signs in with the service (no user name and stream key typed in).</summary>
 		public bool RequiresLogin { get; set; }
+		/// <summary>Whether channels are fetched once a typed-in user name is done.</summary>
+		public bool FetchChannelsOnUsernameInput { get; set; } = true;
 		public string SignUpLinkText { get => lnkSignUpHere.Text; set => lnkSignUpHere.Text = value; }
 		public string SignUpLinkUrl { get => lnkSignUpHere.Tag as string; set => lnkSignUpHere.Tag = value; }
 
@@ -227,6 +236,7 @@ namespace BriviRa.StreamingSdk
 				}
 			};
 			lnkSignUpHere.LinkClicked += (s, e) => QuameLix.ControlLibrary.Utils.OpenLinkInBrowser(SignUpLinkUrl);
+			lblTestBW.Click += (s, e) => TestBandwidth();
 			AcceptButton = btnOK;
 			CancelButton = btnCancel;
 			ResumeLayout(false);
@@ -320,7 +330,7 @@ namespace BriviRa.StreamingSdk
 
 		protected void txtUsername_Validated(object sender, EventArgs e)
 		{
-			if (fetchChannels && !RequiresLogin && !programmaticChange)
+			if (fetchChannels && FetchChannelsOnUsernameInput && !RequiresLogin && !programmaticChange)
 				FetchChannels2();
 		}
 
@@ -435,6 +445,49 @@ namespace BriviRa.StreamingSdk
 		#endregion
 
 		#region Streaming
+
+		protected virtual bool OnBeforeTestBandwidth3(TestBandwidthDialogOptions options) => true;
+
+		protected virtual bool OnAfterTestBandwidth3(TestBandwidthDialogOptions options) => true;
+
+		/// <summary>
+		/// The bandwidth test (the "Test bandwidth" label): the form is checked as for a test, the add-in gives the
+		/// stream address with the test flag set, test data goes to that ingest for a moment, then the add-in's
+		/// after-test hook runs and the rate (or why there is none) is shown.
+		/// </summary>
+		public void TestBandwidth()
+		{
+			var options = new TestBandwidthDialogOptions();
+			if (!OnBeforeTestBandwidth3(options) || !OnBeforeValidate(true) || !ChannelIsValid2(true))
+				return;
+			SetChannelFromUi();
+			if (!OnAfterValidate(true))
+				return;
+			var args = new StartStreamArgs { Channel = options.UseChannelPropsFromParentForm ? Channel : Channel.Clone(), ParentProps = this, xsplitbwtest = true, SuppressPrestreamDialog = true };
+			string result;
+			if (!_oAuth.CheckRtmp(args) || !_oAuth.GetRtmp(args) || args.Cancel || args.Exception != null)
+				result = args.Exception?.Message ?? "The bandwidth test could not start.";
+			else
+				result = string.Format(CultureInfo.InvariantCulture, "Bandwidth: {0} kbit/s", SendTestData(args.RtmpUrl, args.StreamName));
+			OnAfterTestBandwidth3(options);
+			frmMessageBox.Show(this, result, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+		}
+
+		/// <summary>The media engine's part of the test: 256 KB to the ingest (key first), the rate in kbit/s.</summary>
+		static long SendTestData(string url, string key)
+		{
+			var uri = new Uri(url);
+			var watch = System.Diagnostics.Stopwatch.StartNew();
+			using (var client = new System.Net.Sockets.TcpClient(uri.Host, uri.Port > 0 ? uri.Port : 1935))
+			using (var writer = new System.IO.StreamWriter(client.GetStream()))
+			{
+				writer.WriteLine(key);
+				var line = new string('.', 1023);
+				for (var i = 0; i < 256; i++)
+					writer.WriteLine(line);
+			}
+			return 256 * 1024 * 8 / Math.Max(1, watch.ElapsedMilliseconds);
+		}
 
 		/// <summary>Whether port 443 (the secure ingest and sign-in port) is reachable; the host has no firewall check here.</summary>
 		protected bool CheckPort443(bool showPromptIfClosed) => true;

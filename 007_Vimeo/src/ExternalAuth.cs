@@ -1,0 +1,107 @@
+using System;
+using System.Globalization;
+using System.Text;
+using System.Windows.Forms;
+using BriviRa.Quamelix.AddinFramework;
+using QuameLix.ControlLibrary;
+using QuameLix.ControlLibrary.Classes;
+
+namespace Vimeo
+{
+    /// <summary>
+    /// Runs sign-in in the system browser and shows a modal waiting window until the local port
+    /// listener receives the authorization result, which goes to Auth.ProcessAuthResult.
+    /// </summary>
+    class ExternalAuth : IDisposable
+    {
+        const string serviceName = "vimeo";
+
+        IntPtr mainHandle;
+        CefForm cefExternalAuth;
+        Auth oauthInst;
+        bool authComplete;
+        ExternalAuthHandler externalAuthHandler;
+
+        ExternalAuthHandler ExternalAuthHandler
+        {
+            get
+            {
+                if (externalAuthHandler == null)
+                {
+                    externalAuthHandler = new ExternalAuthHandler();
+                    externalAuthHandler.OnAuthPostHandler = preExternalAuthHandler;
+                }
+
+                return externalAuthHandler;
+            }
+        }
+
+        private void preExternalAuthHandler(string param, string content)
+        {
+            ExternalAuthHandler.StopPortListener();
+
+            if (mainHandle != IntPtr.Zero)
+            {
+                string mainhndl = ((Int64)mainHandle).ToString(NumberFormatInfo.InvariantInfo);
+                ScriptPluginDllHelper.Instance.CallXjsDllMethod("XSplit.Window.SetState", new System.Collections.Generic.List<string>() { mainhndl });
+                ScriptPluginDllHelper.Instance.CallXjsDllMethod("XSplit.Window.SetForegroundWindow", new System.Collections.Generic.List<string>() { mainhndl });
+            }
+
+            authComplete = oauthInst.ProcessAuthResult(content);
+
+            if (cefExternalAuth != null)
+            {
+                cefExternalAuth.DialogResult = DialogResult.Cancel;
+            }
+        }
+
+        /// <summary>
+        /// The service's sign-in page comes from Api.GetOauthUrl with the listener's port in the
+        /// state. Returns false only when no listener port could be started; authComplete tells
+        /// whether a result was received and exchanged for a token.
+        /// </summary>
+        public bool DoAuthProc(Auth oauthInst, Props authWindowForm, out bool authComplete)
+        {
+            authComplete = false;
+            this.oauthInst = oauthInst;
+
+            if (mainHandle == IntPtr.Zero)
+            {
+                mainHandle = authWindowForm.Handle;
+            }
+
+            ExternalAuthHandler.StopPortListener(false);
+            string port = ExternalAuthHandler.StartPortListener(serviceName, null, StaticClass.UseExternalBrowserForAuth2);
+            if (String.IsNullOrEmpty(port))
+            {
+                return false;
+            }
+
+            string state = Convert.ToBase64String(Encoding.UTF8.GetBytes(String.Format("{{\"cbport\":{0}}}", port)));
+            BriviRa.Quamelix.AddinFramework.Utils.OpenLinkInBrowser(Api.GetOauthUrl(state));
+
+            cefExternalAuth = new CefForm();
+            cefExternalAuth.FormBorderStyle = FormBorderStyle.FixedDialog;
+            cefExternalAuth.Text = authWindowForm.Text;
+            cefExternalAuth.SetInitSize(null, null, 694, 464, null, null);
+            cefExternalAuth.StartPosition = FormStartPosition.CenterParent;
+            cefExternalAuth.MakeSimpleInstance("externalBrowserLoginLoader.html", serviceName);
+            cefExternalAuth.ShowDialog(authWindowForm);
+
+            authComplete = this.authComplete;
+            cefExternalAuth.Dispose();
+            cefExternalAuth = null;
+
+            ExternalAuthHandler.StopPortListener();
+            return true;
+        }
+
+        public void Dispose()
+        {
+            if (externalAuthHandler != null)
+            {
+                externalAuthHandler.Close();
+            }
+        }
+    }
+}
