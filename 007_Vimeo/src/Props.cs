@@ -246,13 +246,13 @@ namespace Vimeo
 				if (isBwTesting)
 				{
 					// Checks run from the broadest failure to the narrowest so the message names
-					// every missing capability: both missing, then either, then role alone.
+					// every missing capability: both missing, then the subscription, then the role alone.
 					if (!_hasLiveSubscription && !_roleCanCreateLive)
 					{
 						ShowError(GetLocalizedText("UserHasNoLiveSubscriptionAndRoleCantCreateLive"));
 						return false;
 					}
-					isValid = (_hasLiveSubscription || _roleCanCreateLive);
+					isValid = _hasLiveSubscription;
 					if (!isValid)
 					{
 						ShowError(GetLocalizedText("UserHasNoLiveSubscription"));
@@ -274,7 +274,7 @@ namespace Vimeo
 						return ShowError(this, GetLocalizedText("UserHasNoLiveSubscriptionAndRoleCantCreateLive1"), this.Text,
 									MessageBoxButtons.YesNo, null, MessageBoxIcon.Exclamation) == DialogResult.Yes;// validation aborted by user
 					}
-					isValid = (_hasLiveSubscription || _roleCanCreateLive);
+					isValid = _hasLiveSubscription;
 					if (!isValid)
 					{
 						return ShowError(this, GetLocalizedText("UserHasNoLiveSubscription1"), this.Text,

@@ -149,8 +149,8 @@ namespace Vimeo
                     // created differently from real ones.
                     evt = Api.CreateEvent(ownerId, streamTitle, eventTitle, autoStopLiveEvent, !streamArgs.xsplitbwtest, ingestionType, srtEncrypted);
 
-                    // save the event id
-                    setProfileData(PROFILE_DATA_EVENT_ID, evt.Id);
+                    // save the event id (not a bandwidth test's: that event is deleted after the test)
+                    if (!streamArgs.xsplitbwtest) setProfileData(PROFILE_DATA_EVENT_ID, evt.Id);
                 }
                 else
                 {
@@ -271,10 +271,9 @@ namespace Vimeo
                 return false;
             }
 
-            if ((res = _hasLiveSubscription || _canCreateLive) == false)
+            if ((res = _hasLiveSubscription) == false)
             {
-                // case 1: if user has no live subscription and / or
-                // there's no instance team team that allows live events for the user
+                // case 1: if user has no live subscription
                 smex = new ShowMessageException(parent.GetLocalizedText("UserHasNoLiveSubscription"));
                 return false;
             }

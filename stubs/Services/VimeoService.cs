@@ -95,8 +95,8 @@ namespace Services
 				Id = nextEventId++, Owner = UserId, Key = "vimeo_" + Guid.NewGuid().ToString("N").Substring(0, 16),
 				Public = (string)body["stream_privacy"]?["view"] == "anybody", AutoStop = (bool?)body["streaming_auto_stop"] ?? true,
 			};
-			if (string.IsNullOrEmpty((string)body["title"])) return Reply.Json(new { error = "The title is missing.", error_code = 2204, invalid_parameters = new[] { new { field = "title" } } }, 400);
 			Events.Add(Edit(e, body));
+			e.Title = e.Title ?? $"Live event {e.Id}";
 			return Reply.Json(Json(call, e), 201);
 		}
 
