@@ -105,10 +105,10 @@ namespace DailyMotion
                     break;
             }
 
-            // Rebinding with a new BindingSource makes the list reflect the entries removed from
-            // videoList.
-            SetData(videoList);
+            // Rebinding with a new BindingSource (on the form's thread) makes the list reflect the
+            // entries removed from videoList.
             this.InvokeIfRequired(new Action(() => { 
+                SetData(videoList);
                 btnDeleteSelected.Show();
                 btnStopDeleting.Hide();
                 lblProgress.Text = "";

@@ -11,6 +11,7 @@ using QuameLix.ControlLibrary.Extensions;
 using Vimeo.ApiBase;
 using BriviRa.StreamingSdk;
 using Utils = BriviRa.Quamelix.AddinFramework.Utils;
+using Utility = BriviRa.Quamelix.AddinFramework.Utility;
 
 namespace Vimeo
 {
@@ -148,8 +149,8 @@ namespace Vimeo
                     // created differently from real ones.
                     evt = Api.CreateEvent(ownerId, streamTitle, eventTitle, autoStopLiveEvent, !streamArgs.xsplitbwtest, ingestionType, srtEncrypted);
 
-                    // save the event id
-                    setProfileData(PROFILE_DATA_EVENT_ID, evt.Id);
+                    // save the event id (not a bandwidth test's: that event is deleted after the test)
+                    if (!streamArgs.xsplitbwtest) setProfileData(PROFILE_DATA_EVENT_ID, evt.Id);
                 }
                 else
                 {
@@ -216,7 +217,7 @@ namespace Vimeo
             {
                 liveEventId = evt.Id;
 
-                streamArgs.ShareLink = Channel.Link = evt.streamable_clip.link;
+                streamArgs.ShareLink = Channel.Link = ShareLink = evt.streamable_clip.link;
             }
 
             // The base call runs only after the channel's URL and stream name have been filled in.
@@ -270,10 +271,9 @@ namespace Vimeo
                 return false;
             }
 
-            if ((res = _hasLiveSubscription || _canCreateLive) == false)
+            if ((res = _hasLiveSubscription) == false)
             {
-                // case 1: if user has no live subscription and / or
-                // there's no instance team team that allows live events for the user
+                // case 1: if user has no live subscription
                 smex = new ShowMessageException(parent.GetLocalizedText("UserHasNoLiveSubscription"));
                 return false;
             }
@@ -580,7 +580,7 @@ namespace Vimeo
                 return false;
             }
 
-            bool res = await Api.VerifyAccessTokenAsync();
+            bool res = await Api.VerifyAccessTokenAsync().ConfigureAwait(false);
 
             if (res)
             {

@@ -19,6 +19,8 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		/// <summary>Whether the host runs its bandwidth test on its own test server, not on the service's.</summary>
 		bool UseNewBWTest();
+		/// <summary>The folder of the host's localization resources (the add-ins' *.resources files).</summary>
+		string LocalizationPath { get; }
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

@@ -84,6 +84,8 @@ namespace Host
 
 		/// <summary>The bandwidth test runs on the service's ingest (the add-in's own test path).</summary>
 		public bool UseNewBWTest() => false;
+		/// <summary>The host's localization folder: "Localization" beside the host.</summary>
+		public string LocalizationPath => Path.Combine(Path.GetDirectoryName(typeof(AddinHost).Assembly.Location), "Localization");
 
 		public string GetProperty(string name)
 		{

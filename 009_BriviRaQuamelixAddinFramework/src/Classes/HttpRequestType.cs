@@ -9,15 +9,21 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 		/// <summary>A POST of form fields.</summary>
 		public static readonly HttpRequestType POST = new HttpRequestType("POST");
 
-		/// <summary>A POST whose body is given as text.</summary>
+		/// <summary>A POST whose body is given as text (JSON) rather than form fields.</summary>
 		public static readonly HttpRequestType POST_STRING = new HttpRequestType("POST");
 
-		/// <summary>The HTTP method.</summary>
-		public string Value { get; }
+		public static readonly HttpRequestType PATCH = new HttpRequestType("PATCH");
+
+		public static readonly HttpRequestType DELETE = new HttpRequestType("DELETE");
 
 		HttpRequestType(string value)
 		{
 			Value = value;
 		}
+
+		/// <summary>The HTTP method.</summary>
+		public string Value { get; }
+
+		public override string ToString() => Value;
 	}
 }
