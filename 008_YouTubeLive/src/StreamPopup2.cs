@@ -17,7 +17,8 @@ using BriviRa.Quamelix.AddinFramework.Classes;
 using QuameLix.ControlLibrary;
 using QuameLix.ControlLibrary.Extensions;
 using QuameLix.Localization.Localize;
-using YouTubeLive.Api;
+using Utils = QuameLix.ControlLibrary.Utils;
+using static YouTubeLive.Api;
 using Google.Apis.YouTube.v3.Data;
 using Google.Apis.YouTube.v3;
 

@@ -73,6 +73,7 @@ namespace YouTubeLive
         private DialogResult _popupResult;
         private string popupUrl;
         private StartStreamArgs _streamArgs;
+        private StreamPopup2 popup;
         private const string GrowlSeparator = "\r\n";
         private bool useBackupServer;
 
@@ -185,7 +186,7 @@ namespace YouTubeLive
         {
             // Only the token endpoint is reported as using the failover path, and its certificate
             // errors are not accepted.
-            bool is_backup_url = url.Equals("https://accounts.google.com/o/oauth2/token");
+            bool is_backup_url = url.Equals(StaticClass.CheckConfig("GOOGLETOKENURL", "googletokenurl", "https://accounts.google.com/o/oauth2/token"));
             usesFailoverAuth = is_backup_url;
             return !is_backup_url;
         }
@@ -2110,9 +2111,9 @@ namespace YouTubeLive
                 return null;
             }
             string reason = null;
-            if (gx.RequestError != null)
+            if (gx.Error != null)
             {
-                var errList = gx.RequestError.Errors;
+                var errList = gx.Error.Errors;
                 if (errList != null && errList.Count > 0)
                 {
                     var error = errList[0];

@@ -47,6 +47,15 @@ namespace BriviRa.Quamelix.AddinFramework
 			BroadcastStatusCode = code;
 		}
 
+		/// <summary>The broadcast status line's text as the add-in words it, by its localization code.</summary>
+		public string BroadcastStatusText { get; private set; }
+
+		public void SetBroadcastStatusText(string code, string text)
+		{
+			SetBroadcastStatusCode(code);
+			BroadcastStatusText = text;
+		}
+
 		/// <summary>The add-in's monitor of a live stream on this channel; none by default.</summary>
 		public virtual IStreamStat CreateStreamMonitor(string channelName) => null;
 

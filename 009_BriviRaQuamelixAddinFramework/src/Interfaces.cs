@@ -13,6 +13,22 @@ namespace BriviRa.Quamelix.AddinFramework
 		string LoadShareServiceData(string key);
 
 		void StoreShareServiceData(string key, string data);
+
+		/// <summary>The machine's performance rating (what frame rates it can encode).</summary>
+		WinSPR GetWeiScore();
+
+		/// <summary>The output resolutions the user chose in the host's settings.</summary>
+		ResolutionList SelectedResolutions { get; }
+	}
+
+	/// <summary>The machine's performance rating as the host measured it.</summary>
+	public class WinSPR
+	{
+		/// <summary>Pixels per second the machine encodes at ease (width x height x fps); 0 when not measured.</summary>
+		public long PixelRate { get; set; }
+
+		/// <summary>Whether the machine can encode the size at the frame rate (unmeasured: yes).</summary>
+		public bool IsFpsCapable(decimal fps, int width, int height) => PixelRate <= 0 || fps * width * height <= PixelRate;
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

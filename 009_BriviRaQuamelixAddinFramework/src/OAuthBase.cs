@@ -20,6 +20,28 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		static string BaseWebUrl => StaticClass.CheckConfig("XSBASEWEBURL", "xsbaseweburl", "");
 
+		/// <summary>Asks whether a web request's certificate error may be passed over, and whether the request goes the failover (host relay) way.</summary>
+		public delegate bool VerifyCertErrorDelegate(string url, System.Net.HttpWebRequest request, out bool usesFailoverAuth);
+
+		/// <summary>Raised for a certificate error of an add-in's web request (the host's web requests raise it; add-ins that know their own addresses answer).</summary>
+		public static event VerifyCertErrorDelegate VerifyCertErrorHandler2;
+
+		/// <summary>Raised to show a certificate error to the user: message, title, icon.</summary>
+		public static event Action<string, string, string> ShowCertErrorHandler2;
+
+		/// <summary>The check value a service-API call through the host's web service carries: SHA-256 (hex) of "service:data".</summary>
+		public static string GenerateServiceAPIHash(string service, string data)
+		{
+			using (var sha = System.Security.Cryptography.SHA256.Create())
+				return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(service + ":" + data)).Select(b => b.ToString("x2")));
+		}
+
+		/// <summary>
+		/// The host web service's sign-in relay of a service ("&lt;XSBASEWEBURL&gt;api/auth/&lt;service&gt;"); an absolute address, on
+		/// http://localhost/ while XSBASEWEBURL is not set.
+		/// </summary>
+		public static string GetServiceAPIAuthUri2(string service) => new Uri(new Uri(new Uri("http://localhost/"), BaseWebUrl), "api/auth/" + service).ToString();
+
 		/// <summary>
 		/// The linked social account of the given type (and account type and id, where given) with its token;
 		/// with scopeValidation, null unless the account granted every scope in the comma-separated list.

@@ -28,6 +28,8 @@ namespace BriviRa.Quamelix.AddinFramework
 		public bool SuppressPrestreamDialog { get; set; }
 		/// <summary>Set by the add-in when the channel changed and the host should save it.</summary>
 		public bool SaveChannelChanges { get; set; }
+		/// <summary>The start only copies the stream's address and key (nothing is streamed).</summary>
+		public bool CopyToClipboard { get; set; }
 		public Dictionary<string, string> ExtraMeta { get; } = new Dictionary<string, string>();
 
 		// ingest choice
@@ -45,5 +47,13 @@ namespace BriviRa.Quamelix.AddinFramework
 		public Action<StartStreamArgs> AutoIngestElapsedCallback { get; set; }
 
 		public ChannelProps GetParentProps() => ParentProps;
+
+		public void IngestsClear() => (Ingests ?? (Ingests = new Dictionary<string, string>())).Clear();
+
+		/// <summary>Adds (or replaces) an ingest by name.</summary>
+		public void IngestsAdd(string name, string url) => (Ingests ?? (Ingests = new Dictionary<string, string>()))[name] = url;
+
+		/// <summary>A copy of the arguments (the collections are shared).</summary>
+		public StartStreamArgs Clone() => (StartStreamArgs)MemberwiseClone();
 	}
 }

@@ -76,6 +76,39 @@ namespace BriviRa.Quamelix.AddinFramework
 			return result;
 		}
 
+		/// <summary>As LogException; <paramref name="report"/> false marks a failure worth only a log line (retry later).</summary>
+		public static void LogException(Exception ex, string message, string category, string extra, bool report)
+		{
+			LogException(ex, message, category, report ? extra : (extra + " (retry later)").Trim());
+		}
+
+		/// <summary>The characters a channel name may not hold (those of a Windows file name), escaped for use inside a regular expression's [...].</summary>
+		public static string InvalidPathChars => System.Text.RegularExpressions.Regex.Escape("<>:\"/\\|?*");
+
+		/// <summary>An rtmp:// (or, when <paramref name="allowSecure"/>, rtmps://) address with a host.</summary>
+		public static bool IsValidRtmpUrl(string url, bool allowSecure = true)
+		{
+			return Uri.TryCreate(url, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty(uri.Host) && (uri.Scheme == "rtmp" || (allowSecure && uri.Scheme == "rtmps"));
+		}
+
+		/// <summary>An http:// (or, when <paramref name="allowSecure"/>, https://) address with a host.</summary>
+		public static bool IsValidHttpUrl(string url, bool allowSecure)
+		{
+			return Uri.TryCreate(url, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty(uri.Host) && (uri.Scheme == Uri.UriSchemeHttp || (allowSecure && uri.Scheme == Uri.UriSchemeHttps));
+		}
+
+		/// <summary>The user's web browser program; none is known here (the host library opens links itself).</summary>
+		public static string GetDefaultBrowserPath() => null;
+
+		/// <summary>Opens the address with the given browser program, or as OpenLinkInBrowser(url) when none is given.</summary>
+		public static void OpenLinkInBrowser(string browserPath, string url)
+		{
+			if (string.IsNullOrEmpty(browserPath))
+				OpenLinkInBrowser(url);
+			else
+				Process.Start(browserPath, "\"" + url + "\"");
+		}
+
 		public static string SafeEscapeDataString(string s) => string.IsNullOrEmpty(s) ? s : Uri.EscapeDataString(s);
 
 		public static string SafeUnescapeDataString(string s)

@@ -27,6 +27,17 @@ namespace Host
 
 		public bool IsStreaming { get; set; }
 
+		/// <summary>Stage frame rate.</summary>
+		public decimal Framerate { get; set; } = 30;
+
+		/// <summary>The file the next file dialog picks (a scripted run or a test); unset: the dialog is shown.</summary>
+		public string FileToPick { get; set; }
+
+		public WinSPR GetWeiScore() => new WinSPR();
+
+		/// <summary>The output resolutions the user chose in the host's settings.</summary>
+		public ResolutionList SelectedResolutions { get; } = new ResolutionList { new Resolution { Width = 1280, Height = 720 }, new Resolution { Width = 1920, Height = 1080 } };
+
 		public bool MainMenuEnabled { get; private set; } = true;
 
 		/// <summary>What the host showed or was told: notices, log lines, function calls it does not know.</summary>
@@ -58,6 +69,20 @@ namespace Host
 					StageResolution = Convert.ToString(args[0]);
 					WriteLog("stage resolution: " + StageResolution);
 					return null;
+				case "setframerate":
+					Framerate = Convert.ToDecimal(args[0]);
+					WriteLog("stage frame rate: " + Framerate);
+					return null;
+				case "getfile":
+					if (FileToPick != null)
+						return FileToPick;
+					using (var dialog = new OpenFileDialog { Filter = Convert.ToString(args[0]), InitialDirectory = Convert.ToString(args[1]), Title = Convert.ToString(args[2]), Multiselect = Convert.ToBoolean(args[3]) })
+						return dialog.ShowDialog(args[4] as IWin32Window) == DialogResult.OK ? dialog.FileName : null;
+				case "bandwidthtest":
+					return TestBandwidth((Channel)args[0]);
+				case "showwarningifcaptionmanagerisinactive":
+					WriteLog("notice: captions are on; start the caption manager");
+					return null;
 				case "enable-mainmenu":
 				case "disable-mainmenu":
 					MainMenuEnabled = name == "enable-mainmenu";
@@ -80,7 +105,42 @@ namespace Host
 			{
 				case "resolution": return StageResolution;
 				case "isstreaming": return IsStreaming.ToString();
+				case "framerate": return Framerate.ToString(System.Globalization.CultureInfo.InvariantCulture);
 				default: return null;
+			}
+		}
+
+		/// <summary>
+		/// The bandwidth test: for a second (64 MB at most), data is sent to the channel's ingest (host and port of its RTMP URL, the stream key as
+		/// the first line, as the media engine's connection does); answers the rate in kbit/s, or null when the ingest cannot be reached.
+		/// </summary>
+		double? TestBandwidth(Channel channel)
+		{
+			try
+			{
+				var uri = new Uri(channel.RtmpUrl);
+				using (var client = new System.Net.Sockets.TcpClient(uri.Host, uri.Port > 0 ? uri.Port : 1935))
+				using (var stream = client.GetStream())
+				{
+					var key = System.Text.Encoding.UTF8.GetBytes(channel.StreamName + "\n");
+					stream.Write(key, 0, key.Length);
+					var block = System.Text.Encoding.ASCII.GetBytes(new string('x', 64 * 1024 - 1) + "\n");
+					long sent = 0;
+					var watch = System.Diagnostics.Stopwatch.StartNew();
+					while (watch.ElapsedMilliseconds < 1000 && sent < 64 << 20)
+					{
+						stream.Write(block, 0, block.Length);
+						sent += block.Length;
+					}
+					var kbps = sent * 8 / 1000.0 / watch.Elapsed.TotalSeconds;
+					WriteLog($"bandwidth test: {kbps:0} kbit/s to {channel.RtmpUrl}");
+					return kbps;
+				}
+			}
+			catch (Exception ex) when (ex is System.Net.Sockets.SocketException || ex is UriFormatException || ex is IOException || ex is ArgumentNullException)
+			{
+				WriteLog("bandwidth test failed: " + ex.Message);
+				return null;
 			}
 		}
 

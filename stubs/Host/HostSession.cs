@@ -82,23 +82,27 @@ namespace Host
 		}
 
 		/// <summary>
-		/// Goes live: CheckRtmp, the ingest choice by ping when the add-in asks for it, GetRtmp; then connects to the
-		/// ingest and sends the stream key, and starts the add-in's monitor. Null when the start failed (the reason is
-		/// logged and shown).
+		/// Goes live: CheckRtmp, GetRtmp, the add-in's monitor made, then the ingest choice when the add-in asks for it (its
+		/// answer replaces the start's arguments); then connects to the ingest and sends the stream key, and starts the monitor.
+		/// Null when the start failed (the reason is logged and shown).
 		/// </summary>
 		public LiveStream GoLive(HostChannel entry, bool suppressPrestreamDialog = false)
 		{
 			var props = CreateForm(entry.FormType, entry.Channel, false);
 			var args = new StartStreamArgs { Channel = entry.Channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
 			var auth = props.OAuth;
+			IStreamStat monitor = null;
 			string failure = null;
 			if (!auth.CheckRtmp(args))
 				failure = "The channel has no stream address yet; edit it first.";
+			else if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
+				failure = args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
 			else
 			{
+				monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name);
 				if (auth.IsAutoSelectLocation(args))
-					ChooseIngest(auth, args);
-				if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
+					args = ChooseIngest(auth, args) ?? new StartStreamArgs { Cancel = true };
+				if (args.Cancel || args.Exception != null || string.IsNullOrEmpty(args.RtmpUrl))
 					failure = args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
 			}
 			if (failure != null)
@@ -113,20 +117,22 @@ namespace Host
 			live.Ingest = ConnectIngest(args.RtmpUrl, args.StreamName);
 			Host.IsStreaming = true;
 			Host.WriteLog($"live: url={args.RtmpUrl} key={args.StreamName} link={args.ShareLink}");
-			live.Monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name);
+			live.Monitor = monitor;
 			live.Monitor?.Start();
 			return live;
 		}
 
-		/// <summary>Runs the add-in's ingest choice by ping and waits for its callback.</summary>
-		void ChooseIngest(OAuth auth, StartStreamArgs args)
+		/// <summary>Runs the add-in's ingest choice and waits for its callback; the arguments it answers with (null: cancelled).</summary>
+		StartStreamArgs ChooseIngest(OAuth auth, StartStreamArgs args)
 		{
 			var done = false;
-			auth.GetBestLocationAsync(a => done = true, args);
+			StartStreamArgs chosen = null;
+			auth.GetBestLocationAsync(a => { chosen = a; done = true; }, args);
 			var watch = Stopwatch.StartNew();
 			while (!done && watch.ElapsedMilliseconds < 60000)
 				Application.DoEvents();
-			Host.WriteLog($"ingest chosen: {args.AutoIngestName} {args.AutoIngestUrl}");
+			Host.WriteLog($"ingest chosen: {chosen?.AutoIngestName} {chosen?.AutoIngestUrl}");
+			return chosen;
 		}
 
 		/// <summary>The media engine's part: a TCP connection to the ingest's host and port that carries the stream key.</summary>

@@ -147,6 +147,86 @@ namespace QuameLix.ControlLibrary
 
 	public class CefControl : UserControl
 	{
+		public static bool DevDebug { get; set; }
+
+		/// <summary>The page is drawn over a transparent background.</summary>
+		public bool Transparent { get; set; }
+
+		/// <summary>The name of the page's one function into the add-in ("js_to_c"), or null when each call is its own function.</summary>
+		public string ExternalFunctions { get; set; }
+
+		public string ResourceName { get; set; }
+
+		/// <summary>The page to show (its HTML); setting it loads it once the control has a window, then OnLoadEnd runs.</summary>
+		public string Url
+		{
+			get => url;
+			set
+			{
+				url = value;
+				Loaded = false;
+				if (value != null && IsHandleCreated)
+					BeginInvoke((Action)LoadEnd);
+			}
+		}
+		string url;
+
+		public bool Loaded { get; private set; }
+
+		/// <summary>Set when the page closes its window.</summary>
+		public bool IsClosingFromJs { get; set; }
+
+		/// <summary>While closing, page calls are not answered.</summary>
+		public bool IsClosingAndSkipCefCallsOnClosing => IsClosingFromJs || IsDisposed || Disposing;
+
+		/// <summary>Told of each page call after the control handled it: method, callback, parameters.</summary>
+		public Action<string, string, string> OnProcessJSCall;
+
+		/// <summary>What the add-in sent to its page: (name, payload).</summary>
+		public readonly List<KeyValuePair<string, string>> Callbacks = new List<KeyValuePair<string, string>>();
+
+		protected override void OnHandleCreated(EventArgs e)
+		{
+			base.OnHandleCreated(e);
+			if (url != null && !Loaded)
+				BeginInvoke((Action)LoadEnd);
+		}
+
+		void LoadEnd()
+		{
+			if (Loaded || IsDisposed) return;
+			Loaded = true;
+			OnLoadEnd(new Overlay(), url);
+		}
+
+		protected virtual void OnLoadEnd(Overlay o, string url)
+		{
+		}
+
+		/// <summary>A call from the page (method and its query-string parameters), through its external function.</summary>
+		public void SendPageCall(string methodName, string param)
+		{
+			this.InvokeIfRequired(() => OnExecuteExternal2(ExternalFunctions ?? methodName, ExternalFunctions == null ? new object[] { param } : new object[] { methodName, "", param }));
+		}
+
+		protected virtual object OnExecuteExternal2(string func, object[] args) => null;
+
+		protected virtual void ProcessJSCall(string methodName, string callback, string param)
+		{
+		}
+
+		/// <summary>Sends a callback to the page; here it is listed.</summary>
+		protected void ProcessJSCallback(string name, string payload, bool writeToDebug = false)
+		{
+			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>(name, payload));
+			if (writeToDebug || DevDebug) Console.Error.WriteLine($"page callback: {name} {payload}");
+		}
+
+		/// <summary>Fits the page to the control's new size (nothing is drawn here).</summary>
+		protected void CefResize(int width, int height)
+		{
+		}
+
 		/// <summary>The text of a page resource embedded in the assembly (its manifest name ends with the file name), or null.</summary>
 		public static string GetResourceFileContent(Assembly assembly, string fileName, bool cache)
 		{

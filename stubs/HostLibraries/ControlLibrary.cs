@@ -128,6 +128,12 @@ namespace QuameLix.ControlLibrary
 			return owner == null ? MessageBox.Show(text, caption, buttons, icon, defaultButton) : MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);
 		}
 
+		public static DialogResult Show(IWin32Window owner, string text, string caption) => Show(owner, text, caption, MessageBoxButtons.OK, MessageBoxIcon.None);
+
+		/// <summary>Unset buttons are OK alone; an unset icon is none.</summary>
+		public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons? buttons, MessageBoxIcon? icon)
+			=> Show(owner, text, caption, buttons ?? MessageBoxButtons.OK, icon ?? MessageBoxIcon.None);
+
 		/// <summary>The host's full form: otherParams and otherButtons are options of its own page, unused here.</summary>
 		public static DialogResult Show(short kind, IWin32Window owner, string message, string title, string otherParams, MessageBoxButtons? buttons, string otherButtons, MessageBoxIcon? icon, MessageBoxDefaultButton? defaultButton, bool html, string p11, string p12, ref string result, DialogResult? closeButtonResult)
 		{

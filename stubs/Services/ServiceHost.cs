@@ -74,6 +74,7 @@ namespace Services
 
 		/// <summary>The services, each with its seed account.</summary>
 		public KickService Kick { get; private set; }
+		public YouTubeService YouTube { get; private set; }
 
 		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
 		public Dictionary<string, string> Settings => new Dictionary<string, string>
@@ -81,6 +82,12 @@ namespace Services
 			{ "PLUGINAUTHCALLBACKURL", BaseUrl + "/auth/callback" },
 			{ "KICKAPIURL", BaseUrl + "/kick/api/public/v1" },
 			{ "KICKIDURL", BaseUrl + "/kick/id" },
+			{ "GOOGLEAUTHURL", BaseUrl + "/google/o/oauth2/auth" },
+			{ "GOOGLETOKENURL", BaseUrl + "/google/o/oauth2/token" },
+			{ "GOOGLEREVOKEURL", BaseUrl + "/google/o/oauth2/revoke" },
+			{ "GOOGLEUSERINFOURL", BaseUrl + "/google/oauth2/v2/userinfo" },
+			{ "YOUTUBEAPIURL", BaseUrl + "/youtube/v3/" },
+			{ "YOUTUBEUPLOADURL", BaseUrl + "/youtube/upload/v3/" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
@@ -90,6 +97,7 @@ namespace Services
 			host.Ingest = new IngestServer(ingestPort);
 			host.MapSignInPages();
 			host.Kick = new KickService(host);
+			host.YouTube = new YouTubeService(host);
 			host.listener.Prefixes.Add(host.BaseUrl + "/");
 			host.listener.Start();
 			new Thread(host.Serve) { IsBackground = true, Name = "services" }.Start();

@@ -111,7 +111,7 @@ namespace BriviRa.StreamingSdk
 		{
 			get => (channelDefaults ?? (channelDefaults = new Channel
 			{
-				ServiceName = _serviceName, Name = _serviceName, VCodec = Channel.X264EncoderKey, Preset = "veryfast", CBR = "1",
+				ServiceName = _serviceName, Name = _serviceName, VCodec = Channel.X264EncoderKey, Preset = "veryfast", CodecCommands = "", CBR = "1",
 				MaxBitrate = DefaultMaxBitrate + "k", BufferSize = DefaultMaxBitrate + "k", KeyInt = "2", ACodec = "aac",
 				AudioFormat = "48000/2", ABitRate = UseKbitAudioRate ? "160" : "160000",
 			})).Clone();

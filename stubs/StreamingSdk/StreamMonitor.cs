@@ -24,6 +24,9 @@ namespace BriviRa.StreamingSdk
 		public int MaxViewers => _maxViewers;
 		public int TotalViewers => _totalViewers;
 
+		/// <summary>Whether the viewer count is kept from the host (the user chose not to show it).</summary>
+		public bool HideViewerCount { get; set; }
+
 		/// <summary>Set once the monitor asked the host to stop the stream.</summary>
 		public bool StopRequested { get; private set; }
 

@@ -37,6 +37,21 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 		/// </summary>
 		public static string PluginAuthCallbackUrl => CheckConfig("PLUGINAUTHCALLBACKURL", "pluginauthcallbackurl", "");
 
+		// The YouTube add-in's application identity at Google (placeholders the services stand-in accepts).
+		public static string YouTubeAppName => ProductNameShort;
+		public static string YouTubeDevKey => CheckConfig("YOUTUBEDEVKEY", "youtubedevkey", Properties.Resources.YouTubeDevKey);
+		public static string YouTubeClientId => CheckConfig("YOUTUBECLIENTID", "youtubeclientid", Properties.Resources.YouTubeClientId_New);
+		public static string YouTubeClientSecret => CheckConfig("YOUTUBECLIENTSECRET", "youtubeclientsecret", Properties.Resources.YouTubeclientSecret_New);
+		public static string YouTubeApiKey => CheckConfig("YOUTUBEAPIKEY", "youtubeapikey", Properties.Resources.YouTubeApiKey);
+
+		/// <summary>The access the YouTube add-in asks for, comma-separated.</summary>
+		public static string YouTubeOutputScope => "https://www.googleapis.com/auth/youtube,https://www.googleapis.com/auth/userinfo.profile,https://www.googleapis.com/auth/userinfo.email";
+
+		public static string[] YouTubeOutputScopeList => YouTubeOutputScope.Split(',');
+
+		/// <summary>The host's main menu has the layout of version 5.0.03 (its stream settings live under "Outputs").</summary>
+		public static bool RestructureMainMenuForXbc5003 => CheckConfig("RESTRUCTUREMAINMENUFORXBC5003", "restructuremainmenuforxbc5003", false);
+
 		/// <summary>
 		/// A setting: the environment variable <paramref name="envName"/> when set, else the attribute
 		/// <paramref name="configName"/> of the host's config file (&lt;host&gt;.config.xml, root "config"), else
