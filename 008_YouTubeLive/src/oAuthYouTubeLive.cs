@@ -1260,7 +1260,7 @@ namespace YouTubeLive
                     Channel.SetRtmpConfig("videoId", VideoId = liveBroadcast.Id);
 
                     // Maintain a record of the liveStream used, and if it differed from the bound one, delete it on Stream Stop
-                    mStreamId = liveStream.Id;
+                    mStreamId = createNewBroadcastAndLiveStream ? liveStream.Id : "";
 
                     var ingest = liveStream.Cdn.IngestionInfo;
                     if (cdnIngestionType == SrtIngestionType)

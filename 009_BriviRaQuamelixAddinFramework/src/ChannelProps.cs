@@ -93,7 +93,8 @@ namespace BriviRa.Quamelix.AddinFramework
 		Dictionary<string, Newtonsoft.Json.Linq.JToken> LoadProfileData(string profileId)
 		{
 			var json = Host?.LoadShareServiceData(profileId);
-			return (string.IsNullOrEmpty(json) ? null : Utils.FromJson<Dictionary<string, Newtonsoft.Json.Linq.JToken>>(json))
+			// Data the host keeps under the key that is not an object (e.g. an add-in's account list) holds no profile values.
+			return (string.IsNullOrEmpty(json) || !json.TrimStart().StartsWith("{") ? null : Utils.FromJson<Dictionary<string, Newtonsoft.Json.Linq.JToken>>(json))
 				?? new Dictionary<string, Newtonsoft.Json.Linq.JToken>();
 		}
 	}

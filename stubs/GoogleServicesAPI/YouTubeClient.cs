@@ -398,13 +398,14 @@ namespace GoogleServicesAPI.YouTube
 		void Throw(Action call) => Throw(() => { call(); return 0; });
 
 		/// <summary>
-		/// One API call with the account's token: the path is taken relative to the API's address (or is a full address);
+		/// One API call with the account's token (without one it fails as Google's library does when it has no token it can
+		/// use, with an InvalidOperationException of its wording): the path is taken relative to the API's address (or is a full address);
 		/// an error answer is thrown as Google's GoogleApiException with the API's error (its reasons).
 		/// </summary>
 		JToken Call(HttpMethod method, string path, string query, JObject body = null, HttpContent content = null)
 		{
 			if (http == null)
-				throw new InvalidOperationException("The account is not signed in.");
+				throw new InvalidOperationException("The access token has expired but we can't refresh it");
 			var url = (Uri.IsWellFormedUriString(path, UriKind.Absolute) ? path : ApiUrl + path) + "?" + query + (string.IsNullOrEmpty(apiKey) ? "" : "&key=" + Uri.EscapeDataString(apiKey));
 			using (var request = new HttpRequestMessage(method, url.Replace("?&", "?")))
 			{

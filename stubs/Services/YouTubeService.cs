@@ -21,6 +21,8 @@ namespace Services
 			public DateTime? ScheduledEnd;
 			public bool EnableDvr = true, MonitorStream = true, IsDefault;
 			public List<string> Tags = new List<string>();
+			/// <summary>The states the broadcast was moved to, in order.</summary>
+			public List<string> Transitions = new List<string>();
 			/// <summary>Viewers of the live broadcast: each watch request adds one.</summary>
 			public int Viewers;
 		}
@@ -218,6 +220,7 @@ namespace Services
 			if (!allowed) return Error(403, "invalidTransition", $"A broadcast cannot go from {from} to {to}");
 			if (to != "complete" && !IsActive(StreamOf(b))) return Error(403, "errorStreamInactive", "The stream is not active");
 			b.LifeCycle = to;
+			b.Transitions.Add(to);
 			return Reply.Json(ToJson(b, call));
 		}
 

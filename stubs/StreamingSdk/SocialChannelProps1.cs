@@ -76,7 +76,10 @@ namespace BriviRa.StreamingSdk
 		ResolutionList offeredResolutions = new ResolutionList();
 
 		/// <summary>The sizes the encoders support.</summary>
-		static readonly int[][] EncoderResolutions = { new[] { 640, 360 }, new[] { 854, 480 }, new[] { 1280, 720 }, new[] { 1920, 1080 }, new[] { 2560, 1440 }, new[] { 3840, 2160 } };
+		static readonly int[][] EncoderResolutions =
+		{
+			new[] { 640, 360 }, new[] { 854, 480 }, new[] { 960, 540 }, new[] { 1280, 720 }, new[] { 1600, 900 }, new[] { 1920, 1080 }, new[] { 2560, 1440 }, new[] { 3840, 2160 },
+		};
 
 		public SocialChannelProps1()
 		{
@@ -87,6 +90,7 @@ namespace BriviRa.StreamingSdk
 			lblAudioEncoding = Add(grpAudioEncoding, new Label { Name = "lblAudioEncoding", Visible = false });
 			btnConfigure = Add(grpVideoEncoding, new Button { Name = "btnConfigure", Text = "Configure...", Location = new Point(380, 15), AutoSize = true });
 			btnConfigure.Click += (s, e) => ShowVideoEncodingConfig();
+			lblTestBW.Click += _btnTestBwClickHandler;
 			cboAudioFormat.SelectedIndexChanged += (s, e) => OnAudioFormatChanged(s, new CancelEventArgs());
 			cboAudioBitrate.SelectedIndexChanged += (s, e) => OnAudioBitrateChanged(s, new CancelEventArgs());
 		}
@@ -163,7 +167,7 @@ namespace BriviRa.StreamingSdk
 		protected void ShowVideoEncodingConfig()
 		{
 			var supported = new ResolutionList { new Resolution { Width = 0, Height = 0 } };
-			foreach (var size in EncoderResolutions.Where(r => !isHw || r[1] <= 2160))
+			foreach (var size in EncoderResolutions)
 				supported.Add(new Resolution { Width = size[0], Height = size[1] });
 			offeredResolutions = MergeSupportedResolutions(supported);
 			using (var vec = new VideoEncodingConfig())
