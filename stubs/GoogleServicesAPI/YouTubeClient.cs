@@ -4,7 +4,8 @@
 // GOOGLETOKENURL, GOOGLEREVOKEURL (not called), GOOGLEUSERINFOURL, YOUTUBEAPIURL and YOUTUBEUPLOADURL give. Google's own library
 // (Google.Apis.Auth) does the sign-in: the authorization address, the code exchange and the token
 // refresh, and its HTTP client sends each call with the account's token. Calls that return
-// something answer null (or false) on failure and keep the error in LastException; the others throw.
+// something answer null (or false) on failure and keep the error in LastException; the others (and
+// Categories) throw, keeping it there too.
 using System;
 using System.Collections.Generic;
 using System.IO;
