@@ -20,6 +20,7 @@ using Google.Apis.YouTube.v3.Data;
 using GoogleServicesAPI.YouTube;
 using Google.Apis.YouTube.v3;
 using BriviRa.Quamelix.AddinFramework.Classes;
+using Utility = YouTubeLive.ApiBase.Utility;
 
 namespace YouTubeLive
 {
@@ -73,6 +74,7 @@ namespace YouTubeLive
         private DialogResult _popupResult;
         private string popupUrl;
         private StartStreamArgs _streamArgs;
+        private StreamPopup2 popup;
         private const string GrowlSeparator = "\r\n";
         private bool useBackupServer;
 
@@ -185,7 +187,7 @@ namespace YouTubeLive
         {
             // Only the token endpoint is reported as using the failover path, and its certificate
             // errors are not accepted.
-            bool is_backup_url = url.Equals("https://accounts.google.com/o/oauth2/token");
+            bool is_backup_url = url.Equals(StaticClass.CheckConfig("GOOGLETOKENURL", "googletokenurl", "https://accounts.google.com/o/oauth2/token"));
             usesFailoverAuth = is_backup_url;
             return !is_backup_url;
         }
@@ -1259,7 +1261,7 @@ namespace YouTubeLive
                     Channel.SetRtmpConfig("videoId", VideoId = liveBroadcast.Id);
 
                     // Maintain a record of the liveStream used, and if it differed from the bound one, delete it on Stream Stop
-                    mStreamId = liveStream.Id;
+                    mStreamId = createNewBroadcastAndLiveStream ? liveStream.Id : "";
 
                     var ingest = liveStream.Cdn.IngestionInfo;
                     if (cdnIngestionType == SrtIngestionType)
@@ -2110,9 +2112,9 @@ namespace YouTubeLive
                 return null;
             }
             string reason = null;
-            if (gx.RequestError != null)
+            if (gx.Error != null)
             {
-                var errList = gx.RequestError.Errors;
+                var errList = gx.Error.Errors;
                 if (errList != null && errList.Count > 0)
                 {
                     var error = errList[0];

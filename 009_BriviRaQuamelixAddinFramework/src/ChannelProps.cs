@@ -47,6 +47,15 @@ namespace BriviRa.Quamelix.AddinFramework
 			BroadcastStatusCode = code;
 		}
 
+		/// <summary>The broadcast status line's text as the add-in words it, by its localization code.</summary>
+		public string BroadcastStatusText { get; private set; }
+
+		public void SetBroadcastStatusText(string code, string text)
+		{
+			SetBroadcastStatusCode(code);
+			BroadcastStatusText = text;
+		}
+
 		/// <summary>The add-in's monitor of a live stream on this channel; none by default.</summary>
 		public virtual IStreamStat CreateStreamMonitor(string channelName) => null;
 
@@ -84,7 +93,8 @@ namespace BriviRa.Quamelix.AddinFramework
 		Dictionary<string, Newtonsoft.Json.Linq.JToken> LoadProfileData(string profileId)
 		{
 			var json = Host?.LoadShareServiceData(profileId);
-			return (string.IsNullOrEmpty(json) ? null : Utils.FromJson<Dictionary<string, Newtonsoft.Json.Linq.JToken>>(json))
+			// Data the host keeps under the key that is not an object (e.g. an add-in's account list) holds no profile values.
+			return (string.IsNullOrEmpty(json) || !json.TrimStart().StartsWith("{") ? null : Utils.FromJson<Dictionary<string, Newtonsoft.Json.Linq.JToken>>(json))
 				?? new Dictionary<string, Newtonsoft.Json.Linq.JToken>();
 		}
 	}

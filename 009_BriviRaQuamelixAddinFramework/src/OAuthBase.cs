@@ -49,6 +49,12 @@ namespace BriviRa.Quamelix.AddinFramework
 		}
 
 		/// <summary>
+		/// The host web service's sign-in relay of a service ("&lt;XSBASEWEBURL&gt;api/auth/&lt;service&gt;"); an absolute address, on
+		/// http://localhost/ while XSBASEWEBURL is not set.
+		/// </summary>
+		public static string GetServiceAPIAuthUri2(string service) => new Uri(new Uri(new Uri("http://localhost/"), BaseWebUrl), "api/auth/" + service).ToString();
+
+		/// <summary>
 		/// The linked social account of the given type (and account type and id, where given) with its token;
 		/// with scopeValidation, null unless the account granted every scope in the comma-separated list.
 		/// </summary>

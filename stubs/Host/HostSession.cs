@@ -106,7 +106,8 @@ namespace Host
 			var props = CreateForm(entry.FormType, entry.Channel, false);
 			var args = new StartStreamArgs { Channel = entry.Channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
 			var auth = props.OAuth;
-			var failure = Start(auth, args);
+			IStreamStat monitor = null;
+			var failure = Start(auth, ref args, () => monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name));
 			if (failure != null)
 			{
 				Host.WriteLog("go live failed: " + failure);
@@ -121,51 +122,46 @@ namespace Host
 			live.Ingest = ConnectIngest(args.RtmpUrl, args.StreamName);
 			Host.IsStreaming = true;
 			Host.WriteLog($"live: url={args.RtmpUrl} key={args.StreamName} link={args.ShareLink}");
-			live.Monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name);
+			live.Monitor = monitor;
 			live.Monitor?.Start();
 			return live;
 		}
 
 		/// <summary>
-		/// The start sequence: CheckRtmp, GetRtmp, then the ingest choice by ping when the add-in asks for it, whose
-		/// result replaces the RTMP URL. The reason when it failed, else null.
+		/// The start sequence: CheckRtmp, GetRtmp, then (after <paramref name="beforeIngestChoice"/>, which makes the
+		/// add-in's monitor) the ingest choice when the add-in asks for it: the arguments the choice answers with replace
+		/// the start's, and the ingest chosen by ping is the address streamed to. The reason when it failed, else null.
 		/// </summary>
-		string Start(OAuth auth, StartStreamArgs args)
+		string Start(OAuth auth, ref StartStreamArgs args, Action beforeIngestChoice = null)
 		{
 			if (!auth.CheckRtmp(args))
 				return "The channel has no stream address yet; edit it first.";
 			if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
 				return args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
+			beforeIngestChoice?.Invoke();
 			if (auth.IsAutoSelectLocation(args))
 			{
-				ChooseIngest(auth, args);
-				if (args.Cancel || string.IsNullOrEmpty(args.AutoIngestUrl))
-					return "No ingest server was chosen.";
-				args.RtmpUrl = args.AutoIngestUrl;
+				args = ChooseIngest(auth, args) ?? new StartStreamArgs { Cancel = true };
+				if (args.Cancel || args.Exception != null)
+					return args.Exception?.Message ?? "No ingest server was chosen.";
+				if (!string.IsNullOrEmpty(args.AutoIngestUrl))
+					args.RtmpUrl = args.AutoIngestUrl;
 			}
-			return null;
+			return string.IsNullOrEmpty(args.RtmpUrl) ? "The add-in gave no stream address." : null;
 		}
 
 		/// <summary>
-		/// The bandwidth test of a properties form's channel: the start sequence as a test, then a moment of data sent
-		/// to the ingest after the stream key. The rate in kbit/s, or null when the start failed.
+		/// The bandwidth test of a properties form's channel (or of the given copy): the start sequence as a test, then
+		/// the host's measuring on the address it gives. The rate in kbit/s, or null when the start failed.
 		/// </summary>
-		object TestBandwidth(ChannelProps props)
+		double? TestBandwidth(ChannelProps props, Channel channel)
 		{
-			var args = new StartStreamArgs { Channel = props.Channel, ParentProps = props, xsplitbwtest = true };
-			var failure = Start(props.OAuth, args);
-			if (failure != null)
-			{
-				Host.WriteLog("bandwidth test failed: " + failure);
-				return null;
-			}
-			var data = new byte[256 * 1024];
-			var watch = Stopwatch.StartNew();
-			using (var ingest = ConnectIngest(args.RtmpUrl, args.StreamName))
-				ingest.GetStream().Write(data, 0, data.Length);
-			var kbps = (int)(data.Length * 8 / Math.Max(1, watch.Elapsed.TotalMilliseconds));
-			Host.WriteLog($"bandwidth test: url={args.RtmpUrl} key={args.StreamName} {kbps} kbit/s");
-			return kbps;
+			var args = new StartStreamArgs { Channel = channel ?? props.Channel, ParentProps = props, xsplitbwtest = true, SuppressPrestreamDialog = true };
+			var failure = Start(props.OAuth, ref args);
+			if (failure == null)
+				return Host.TestBandwidth(args.RtmpUrl, args.StreamName);
+			Host.WriteLog("bandwidth test failed: " + failure);
+			return null;
 		}
 
 		/// <summary>Starts an ad break on the live stream through the add-in; false when refused (the monitor's ad status tells why).</summary>
@@ -180,15 +176,17 @@ namespace Host
 			return started;
 		}
 
-		/// <summary>Runs the add-in's ingest choice by ping and waits for its callback.</summary>
-		void ChooseIngest(OAuth auth, StartStreamArgs args)
+		/// <summary>Runs the add-in's ingest choice and waits for its callback; the arguments it answers with (null: cancelled).</summary>
+		StartStreamArgs ChooseIngest(OAuth auth, StartStreamArgs args)
 		{
 			var done = false;
-			auth.GetBestLocationAsync(a => done = true, args);
+			StartStreamArgs chosen = null;
+			auth.GetBestLocationAsync(a => { chosen = a; done = true; }, args);
 			var watch = Stopwatch.StartNew();
 			while (!done && watch.ElapsedMilliseconds < 60000)
 				Application.DoEvents();
-			Host.WriteLog($"ingest chosen: {args.AutoIngestName} {args.AutoIngestUrl}");
+			Host.WriteLog($"ingest chosen: {chosen?.AutoIngestName} {chosen?.AutoIngestUrl}");
+			return chosen;
 		}
 
 		/// <summary>

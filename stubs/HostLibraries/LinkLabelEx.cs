@@ -9,7 +9,7 @@ namespace QuameLix.ControlLibrary
 {
 	public class LinkLabelEx : LinkLabel
 	{
-		static readonly Regex Anchor = new Regex("<a name='(?<name>[^']*)'>(?<text>.*?)</a>");
+		static readonly Regex Anchor = new Regex("<a\\s+name=['\"](?<name>[^'\"]*)['\"]\\s*>(?<text>.*?)</a>");
 		string rawText;
 
 		/// <summary>The text with its anchors; the label shows it without them, each anchor's text a link named as the anchor.</summary>

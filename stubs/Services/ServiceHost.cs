@@ -76,6 +76,7 @@ namespace Services
 		public KickService Kick { get; private set; }
 		public DailymotionService Dailymotion { get; private set; }
 		public VimeoService Vimeo { get; private set; }
+		public YouTubeService YouTube { get; private set; }
 
 		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
 		public Dictionary<string, string> Settings => new Dictionary<string, string>
@@ -85,6 +86,12 @@ namespace Services
 			{ "KICKIDURL", BaseUrl + "/kick/id" },
 			{ "DMAPIURL", BaseUrl + "/dailymotion" },
 			{ "VIMEOAPIURL", BaseUrl + "/vimeo" },
+			{ "GOOGLEAUTHURL", BaseUrl + "/google/o/oauth2/auth" },
+			{ "GOOGLETOKENURL", BaseUrl + "/google/o/oauth2/token" },
+			{ "GOOGLEREVOKEURL", BaseUrl + "/google/o/oauth2/revoke" },
+			{ "GOOGLEUSERINFOURL", BaseUrl + "/google/oauth2/v2/userinfo" },
+			{ "YOUTUBEAPIURL", BaseUrl + "/youtube/v3/" },
+			{ "YOUTUBEUPLOADURL", BaseUrl + "/youtube/upload/v3/" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
@@ -96,6 +103,7 @@ namespace Services
 			host.Kick = new KickService(host);
 			host.Dailymotion = new DailymotionService(host);
 			host.Vimeo = new VimeoService(host);
+			host.YouTube = new YouTubeService(host);
 			host.listener.Prefixes.Add(host.BaseUrl + "/");
 			host.listener.Start();
 			new Thread(host.Serve) { IsBackground = true, Name = "services" }.Start();

@@ -120,7 +120,7 @@ namespace BriviRa.StreamingSdk
 		{
 			get => (channelDefaults ?? (channelDefaults = new Channel
 			{
-				ServiceName = _serviceName, Name = _serviceName, VCodec = Channel.X264EncoderKey, Preset = "veryfast", CBR = "1",
+				ServiceName = _serviceName, Name = _serviceName, VCodec = Channel.X264EncoderKey, Preset = "veryfast", CodecCommands = "", CBR = "1",
 				MaxBitrate = DefaultMaxBitrate + "k", BufferSize = DefaultMaxBitrate + "k", KeyInt = "2", ACodec = "aac",
 				AudioFormat = "48000/2", ABitRate = UseKbitAudioRate ? "160" : "160000",
 			})).Clone();
@@ -236,7 +236,7 @@ namespace BriviRa.StreamingSdk
 				}
 			};
 			lnkSignUpHere.LinkClicked += (s, e) => QuameLix.ControlLibrary.Utils.OpenLinkInBrowser(SignUpLinkUrl);
-			lblTestBW.Click += (s, e) => TestBandwidth();
+			lblTestBW.Click += _btnTestBwClickHandler;
 			AcceptButton = btnOK;
 			CancelButton = btnCancel;
 			ResumeLayout(false);
@@ -451,71 +451,41 @@ namespace BriviRa.StreamingSdk
 		protected virtual bool OnAfterTestBandwidth3(TestBandwidthDialogOptions options) => true;
 
 		/// <summary>
-		/// The bandwidth test (the "Test bandwidth" label): the form is checked as for a test, the add-in gives the
-		/// stream address with the test flag set, test data goes to that ingest for a moment, then the add-in's
-		/// after-test hook runs and the rate (or why there is none) is shown.
+		/// The bandwidth test (the "Test bandwidth" label or the add-in's button): the add-in's before-test hooks and the
+		/// form's checks as for a test, then the host tests the channel (through the add-in's start with the test flag
+		/// set, then a moment of data to that ingest), the after-test hooks run and the rate (or that there is none) is
+		/// shown.
 		/// </summary>
-		public void TestBandwidth()
+		public virtual void TestBandwidth()
 		{
 			var options = new TestBandwidthDialogOptions();
-			if (!OnBeforeTestBandwidth3(options) || !OnBeforeValidate(true) || !ChannelIsValid2(true))
+			if (!OnBeforeTestBandwidth3(options) || !ValidateAndSave(true) || !OnBeforeTestBandwidth2())
 				return;
-			SetChannelFromUi();
-			if (!OnAfterValidate(true))
-				return;
-			var args = new StartStreamArgs { Channel = options.UseChannelPropsFromParentForm ? Channel : Channel.Clone(), ParentProps = this, xsplitbwtest = true, SuppressPrestreamDialog = true };
-			string result;
-			if (!_oAuth.CheckRtmp(args) || !_oAuth.GetRtmp(args) || args.Cancel || args.Exception != null)
-				result = args.Exception?.Message ?? "The bandwidth test could not start.";
-			else
-				result = string.Format(CultureInfo.InvariantCulture, "Bandwidth: {0} kbit/s", SendTestData(args.RtmpUrl, args.StreamName));
-			OnAfterTestBandwidth3(options);
+			double? kbps;
+			try
+			{
+				kbps = Host.CallFunction2("testbandwidth", this, options.UseChannelPropsFromParentForm ? Channel : Channel.Clone()) as double?;
+			}
+			finally
+			{
+				OnAfterTestBandwidth2();
+				OnAfterTestBandwidth3(options);
+			}
+			var result = kbps.HasValue ? string.Format(CultureInfo.InvariantCulture, "Bandwidth: {0:0} kbit/s", kbps.Value) : "The bandwidth test could not start.";
 			frmMessageBox.Show(this, result, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
 		}
 
-		/// <summary>The media engine's part of the test: 256 KB to the ingest (key first), the rate in kbit/s.</summary>
-		static long SendTestData(string url, string key)
-		{
-			var uri = new Uri(url);
-			var watch = System.Diagnostics.Stopwatch.StartNew();
-			using (var client = new System.Net.Sockets.TcpClient(uri.Host, uri.Port > 0 ? uri.Port : 1935))
-			using (var writer = new System.IO.StreamWriter(client.GetStream()))
-			{
-				writer.WriteLine(key);
-				var line = new string('.', 1023);
-				for (var i = 0; i < 256; i++)
-					writer.WriteLine(line);
-			}
-			return 256 * 1024 * 8 / Math.Max(1, watch.ElapsedMilliseconds);
-		}
+		protected void _btnTestBwClickHandler(object sender, EventArgs e) => TestBandwidth();
+
+		protected virtual bool OnBeforeTestBandwidth2() => true;
+
+		protected virtual bool OnAfterTestBandwidth2() => true;
 
 		/// <summary>Whether port 443 (the secure ingest and sign-in port) is reachable; the host has no firewall check here.</summary>
 		protected bool CheckPort443(bool showPromptIfClosed) => true;
 
 		/// <summary>A line of the host's ingest and bandwidth test log (null: an empty line).</summary>
 		public void WriteLogLine(string line) => Host?.CallFunction2("log2", "ingest test", line ?? "");
-
-		/// <summary>
-		/// The bandwidth test button: the form is validated and saved for the test, the add-in prepares it, the host
-		/// streams to the channel for a moment ("testbandwidth"), and the add-in cleans up.
-		/// </summary>
-		protected void _btnTestBwClickHandler(object sender, EventArgs e)
-		{
-			if (!ValidateAndSave(true) || !OnBeforeTestBandwidth2())
-				return;
-			try
-			{
-				Host.CallFunction2("testbandwidth", this);
-			}
-			finally
-			{
-				OnAfterTestBandwidth2();
-			}
-		}
-
-		protected virtual bool OnBeforeTestBandwidth2() => true;
-
-		protected virtual bool OnAfterTestBandwidth2() => true;
 
 		#endregion
 

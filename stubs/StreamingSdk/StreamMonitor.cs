@@ -26,6 +26,8 @@ namespace BriviRa.StreamingSdk
 
 		/// <summary>Set while an ad break runs.</summary>
 		public bool IsAdsRunning { get; set; }
+		/// <summary>Whether the viewer count is kept from the host (the user chose not to show it).</summary>
+		public bool HideViewerCount { get; set; }
 
 		/// <summary>Set once the monitor asked the host to stop the stream.</summary>
 		public bool StopRequested { get; private set; }
