@@ -36,7 +36,7 @@ namespace FacebookLive
             {
                 if (String.IsNullOrEmpty(_apiDomain))
                 {
-                    Uri uri = new Uri("https://graph.facebook.com");
+                    Uri uri = new Uri(StaticClass.CheckConfig("FACEBOOKGRAPHURL", "facebookgraphurl", "https://graph.facebook.com"));
                     _apiDomain = uri.Host;
                 }
 
@@ -62,6 +62,7 @@ namespace FacebookLive
         #endregion
 
         protected internal FacebookLiveProps Parent;
+        internal GraphApi Api = FacebookLive.Api.Graph;
         public FacebookLiveAuth(FacebookLiveProps parent)
         {
             this.Parent = parent;
@@ -2310,7 +2311,7 @@ namespace FacebookLive
 
                                         if (this.prepTimer != null)
                                         {
-                                            this.prepTimer.Change(0, Timeout.Infinite);
+                                            this.prepTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                             this.prepTimer.Dispose();
                                         }
 
@@ -2440,7 +2441,7 @@ namespace FacebookLive
 
                                         if (this.waitTimer != null)
                                         {
-                                            this.waitTimer.Change(0, Timeout.Infinite);
+                                            this.waitTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                             this.waitTimer.Dispose();
                                         }
 

@@ -3369,7 +3369,7 @@ namespace FacebookLive
         private void cefWizard_LoadEnd(Overlay o, String url)
         {
             var mixer_lang_file = @"facebook_live_properties_chrome";
-            var culture = Localize.Localizer.CultureJS;
+            var culture = QuameLix.Localization.Localize.Localizer.CultureJS;
             var data = (string)Host.CallFunction2("getlanguage", mixer_lang_file, culture);
             cefWizard.ProcessJSCallback("set-language-file", String.Format("value={0}&name={1}&code={2}", Utils.SafeEscapeDataString(data), Utils.SafeEscapeDataString(mixer_lang_file), Utils.SafeEscapeDataString(culture)),
                 devDebug);

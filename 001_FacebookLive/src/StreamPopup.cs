@@ -18,6 +18,7 @@ using QuameLix.CommonUtils;
 using QuameLix.Localization;
 using QuameLix.Localization.Extensions;
 using QuameLix.Localization.Localize;
+using Utils = QuameLix.ControlLibrary.Utils;
 
 namespace FacebookLive
 {
@@ -305,7 +306,7 @@ namespace FacebookLive
                                 else if (isLive && !selectedLive.is_manual_mode && !selectedLive.IsLiveButWaiting)
                                 {
                                     message = String.Format(_parent.GetLocalizedText("msgStartScheduledLiveAnyway"),
-                                        delta.ToLocalizedString(Localizer, false));
+                                        delta.ToLocalizedString(Localizer.GetLocalizedText, false));
                                 }
                                 else
                                 {

@@ -9,6 +9,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Globalization;
 using QuameLix.Localization.Localize;
+using Utils = QuameLix.ControlLibrary.Utils;
 
 namespace FacebookLive {
     public partial class cBalloonTip : CefControl {

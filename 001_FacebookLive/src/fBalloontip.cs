@@ -97,7 +97,7 @@ namespace FacebookLive {
         /// the contents of this method with the code editor.
         /// </summary>
         private void InitializeComponent() {
-            this.cBalloonTip = new QuameLix.ControlLibrary.cBalloonTip();
+            this.cBalloonTip = new cBalloonTip();
             this.SuspendLayout();
             // 
             // cBalloonTip

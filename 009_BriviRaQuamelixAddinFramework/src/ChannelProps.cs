@@ -19,7 +19,7 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		public IAddinHost Host { get; set; }
 
-		public Channel Channel { get; set; }
+		public virtual Channel Channel { get; set; }
 
 		public bool devDebug;
 
@@ -46,6 +46,9 @@ namespace BriviRa.Quamelix.AddinFramework
 		{
 			BroadcastStatusCode = code;
 		}
+
+		/// <summary>Whether the channel offers ad breaks while live (the host runs them through the auth object's ShowAds).</summary>
+		public virtual bool SupportsAds => false;
 
 		/// <summary>The add-in's monitor of a live stream on this channel; none by default.</summary>
 		public virtual IStreamStat CreateStreamMonitor(string channelName) => null;

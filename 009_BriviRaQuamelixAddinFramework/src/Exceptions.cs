@@ -30,4 +30,10 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		public ShowMessageException(string message, Exception innerException) : base(message, innerException) { }
 	}
+
+	/// <summary>A start failure the add-in has already reported to the user; the host shows nothing more.</summary>
+	public class HandledException : Exception
+	{
+		public HandledException(string message) : base(message) { }
+	}
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace BriviRa.Quamelix.AddinFramework
 {
 	/// <summary>The host program that loads the add-ins.</summary>
@@ -13,6 +15,18 @@ namespace BriviRa.Quamelix.AddinFramework
 		string LoadShareServiceData(string key);
 
 		void StoreShareServiceData(string key, string data);
+
+		/// <summary>The machine's performance assessment (which output formats it can encode).</summary>
+		WinSPR GetWeiScore();
+
+		/// <summary>
+		/// Streams test data to the channel's ingest: connects (polling every connPollMs, up to connTimeoutMs), then
+		/// sends for durationMs, reporting every pollMs; the result is the average upload rate.
+		/// </summary>
+		BWTestResult StartBWTest(Channel channel, int connPollMs, int connTimeoutMs, int pollMs, int durationMs, Action<BWTestConnectionEventArgs> onConnection, Action<BWTestPollEventArgs> onPoll);
+
+		/// <summary>Samples the machine's CPU load and the cost of encoding, the given number of times.</summary>
+		CpuTestResult DoCpuTest(int samples, Action<CpuTestSampleEventArgs> onSample);
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

@@ -45,5 +45,11 @@ namespace BriviRa.Quamelix.AddinFramework
 		public Action<StartStreamArgs> AutoIngestElapsedCallback { get; set; }
 
 		public ChannelProps GetParentProps() => ParentProps;
+
+		/// <summary>Takes an ingest out of the list offered for the ingest choice.</summary>
+		public void IngestsRemove(string name) => Ingests?.Remove(name);
+
+		/// <summary>A copy of these arguments (the collections are shared).</summary>
+		public StartStreamArgs Clone() => (StartStreamArgs)MemberwiseClone();
 	}
 }

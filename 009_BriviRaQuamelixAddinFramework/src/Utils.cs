@@ -21,6 +21,11 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		public static string ToJson(object obj) => JsonConvert.SerializeObject(obj);
 
+		public static string ToJson<T>(T obj) => JsonConvert.SerializeObject(obj);
+
+		/// <summary>The help page for an error, by the exception's type.</summary>
+		public static string GetBlogUrlForException(Exception ex) => "https://links.example/help?error=" + Uri.EscapeDataString(ex?.GetType().Name ?? "");
+
 		/// <summary>Writes a line to the debugger output (and standard error), tagged with its category.</summary>
 		public static void WriteToDebugView(string message, string category = null)
 		{

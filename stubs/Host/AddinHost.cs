@@ -25,7 +25,19 @@ namespace Host
 		/// <summary>Stage (mixer) resolution, "width,height".</summary>
 		public string StageResolution { get; set; } = "1920,1080";
 
-		public bool IsStreaming { get; set; }
+		/// <summary>Stage frame rate.</summary>
+		public string FrameRate { get; set; } = "30";
+
+		DateTime? streamStart;
+
+		public bool IsStreaming
+		{
+			get => streamStart.HasValue;
+			set => streamStart = value ? DateTime.UtcNow : (DateTime?)null;
+		}
+
+		/// <summary>Whether the stream is paused (an ad break pauses it).</summary>
+		public bool StreamPaused { get; private set; }
 
 		public bool MainMenuEnabled { get; private set; } = true;
 
@@ -65,6 +77,14 @@ namespace Host
 				case "showgrowlnotice":
 					WriteLog("notice: " + string.Join(" | ", args));
 					return null;
+				case "togglepausestream":
+					StreamPaused = !StreamPaused;
+					WriteLog((StreamPaused ? "stream paused: " : "stream resumed: ") + args[0]);
+					return StreamPaused;
+				case "getgamexml":
+				case "getchannelhotkey":
+					// no game detected, no hotkey assigned
+					return null;
 				case "log2":
 					WriteLog("log: " + string.Join(" ", args));
 					return null;
@@ -80,8 +100,28 @@ namespace Host
 			{
 				case "resolution": return StageResolution;
 				case "isstreaming": return IsStreaming.ToString();
-				default: return null;
+				case "framerate": return FrameRate;
+				default:
+					// the stream's time so far, in 100 ns units
+					return name.StartsWith("broadcaster:streamtime:") && streamStart.HasValue ? (DateTime.UtcNow - streamStart.Value).Ticks.ToString() : null;
 			}
+		}
+
+		/// <summary>No performance assessment here: every output format counts as capable.</summary>
+		public WinSPR GetWeiScore() => new WinSPR();
+
+		public BWTestResult StartBWTest(Channel channel, int connPollMs, int connTimeoutMs, int pollMs, int durationMs, Action<BWTestConnectionEventArgs> onConnection, Action<BWTestPollEventArgs> onPoll)
+		{
+			var result = PerformanceTests.Bandwidth(channel, connPollMs, connTimeoutMs, pollMs, durationMs, onConnection, onPoll);
+			WriteLog($"bandwidth test: {result.AvgSendKilobitsPerSecond:0} kbit/s");
+			return result;
+		}
+
+		public CpuTestResult DoCpuTest(int samples, Action<CpuTestSampleEventArgs> onSample)
+		{
+			var result = PerformanceTests.Cpu(samples, onSample);
+			WriteLog($"cpu test: load {result.total:0.#}%, encoding {result.encoding:0.#}%");
+			return result;
 		}
 
 		public string LoadShareServiceData(string key)

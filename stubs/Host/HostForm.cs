@@ -34,6 +34,7 @@ namespace Host
 			buttons.Controls.Add(Button("btnAdd", "Add channel", (s, e) => AddChannel()));
 			buttons.Controls.Add(Button("btnEdit", "Edit", (s, e) => Selected(c => session.EditChannel(c))));
 			buttons.Controls.Add(Button("btnGoLive", "Go live", (s, e) => Selected(c => GoLive(c))));
+			buttons.Controls.Add(Button("btnAds", "Ad break", (s, e) => { if (live != null) session.RunAds(live); }));
 			buttons.Controls.Add(Button("btnStop", "Stop", (s, e) => Stop()));
 			Controls.Add(log);
 			Controls.Add(liveInfo);

@@ -92,6 +92,9 @@ namespace Host
 			var args = new StartStreamArgs { Channel = entry.Channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
 			var auth = props.OAuth;
 			string failure = null;
+			// the host's token report: the account the channel streams as (this also loads the add-in's saved sign-in)
+			if (auth.GetTokenDetails() is BriviRa.Quamelix.AddinFramework.Classes.SocialInfo account)
+				Host.WriteLog("account: " + account.id);
 			if (!auth.CheckRtmp(args))
 				failure = "The channel has no stream address yet; edit it first.";
 			else
@@ -104,7 +107,7 @@ namespace Host
 			if (failure != null)
 			{
 				Host.WriteLog("go live failed: " + failure);
-				if (args.Exception != null)
+				if (args.Exception != null && !(args.Exception is HandledException))
 					QuameLix.ControlLibrary.frmMessageBox.Show(Host.MainForm, failure, entry.Channel.DisplayName ?? entry.Channel.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				props.Dispose();
 				return null;
@@ -137,6 +140,17 @@ namespace Host
 			var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
 			writer.WriteLine(streamKey);
 			return client;
+		}
+
+		/// <summary>Runs the channel's ad break step (as its hotkey would), where the channel offers ads; false when it does not.</summary>
+		public bool RunAds(LiveStream live)
+		{
+			if (!live.Props.SupportsAds)
+				return false;
+			ushort length = 0;
+			live.Props.OAuth.ShowAds(live.Channel.Channel, ref length, live.Monitor);
+			Host.WriteLog($"ads: {length} s");
+			return true;
 		}
 
 		public void Stop(LiveStream live)

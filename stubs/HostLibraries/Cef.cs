@@ -26,8 +26,8 @@ namespace QuameLix.ControlLibrary
 		/// <summary>The page to show: its HTML, or the name of a page resource.</summary>
 		protected string _url;
 
-		/// <summary>Set until the page's first load has ended.</summary>
-		public bool firstLoadEnd;
+		/// <summary>Set until the page's first load has ended (the add-in clears it in OnLoadEnd).</summary>
+		public bool firstLoadEnd = true;
 
 		/// <summary>Whether sizes and zoom follow the display scale.</summary>
 		protected bool doScaling;
@@ -118,7 +118,15 @@ namespace QuameLix.ControlLibrary
 		/// <summary>A call from the page: method and its query-string parameters.</summary>
 		public void SendPageCall(string methodName, string param)
 		{
-			this.InvokeIfRequired(() => ProcessJSCall(methodName, "", param ?? ""));
+			this.InvokeIfRequired(() => OnExecuteExternal2("js_to_c", new object[] { methodName, "", param ?? "" }));
+		}
+
+		/// <summary>A call of one of the page's external functions; "js_to_c" (method, callback, parameters) goes to ProcessJSCall.</summary>
+		protected virtual object OnExecuteExternal2(string Func, object[] args)
+		{
+			if (Func == "js_to_c" && args != null && args.Length > 0)
+				ProcessJSCall(Convert.ToString(args[0]), args.Length > 1 ? Convert.ToString(args[1]) : "", args.Length > 2 ? Convert.ToString(args[2]) : "");
+			return null;
 		}
 
 		protected virtual void ProcessJSCall(string methodName, string callback, string param)
@@ -145,8 +153,157 @@ namespace QuameLix.ControlLibrary
 		}
 	}
 
+	/// <summary>The size a page asks its dialog to take.</summary>
+	public class DialogResizeEventArgs : EventArgs
+	{
+		public DialogResizeEventArgs(int width, int height)
+		{
+			Width = width;
+			Height = height;
+		}
+
+		public int Width { get; }
+		public int Height { get; }
+	}
+
+	/// <summary>
+	/// A page inside a form. Setting Url loads it (the load ends later on the control's thread: OnLoadEnd, then LoadEnd);
+	/// like CefForm it lists what the add-in sends to the page and delivers page calls from its Send box or SendPageCall.
+	/// </summary>
 	public class CefControl : UserControl
 	{
+		public static bool DevDebug { get; set; }
+
+		/// <summary>Raised once a visible control's page has loaded (after the add-in's handlers).</summary>
+		public static event Action<CefControl> PageLoaded;
+
+		/// <summary>What the add-in sent to its page: (name, payload).</summary>
+		public readonly List<KeyValuePair<string, string>> Callbacks = new List<KeyValuePair<string, string>>();
+
+		string url;
+
+		/// <summary>The page: its HTML. Setting it loads the page.</summary>
+		public string Url
+		{
+			get => url;
+			set
+			{
+				url = value;
+				if (value == null) return;
+				if (!IsHandleCreated) CreateHandle();
+				BeginInvoke((Action)PageLoad);
+			}
+		}
+
+		public string ResourceName { get; set; }
+		/// <summary>The name of the function the page calls the add-in through ("js_to_c").</summary>
+		public string ExternalFunctions { get; set; }
+		public bool Transparent { get; set; }
+		/// <summary>Set when the page's dialog closes; page calls are then dropped.</summary>
+		public bool IsClosingFromJs { get; set; }
+		public bool IsClosingAndSkipCefCallsOnClosing => IsClosingFromJs || IsDisposed;
+
+		/// <summary>Runs after OnLoadEnd when the page has loaded.</summary>
+		public Action<Overlay, string> LoadEnd { get; set; }
+		/// <summary>Receives the page's calls (method, callback, parameters) after ProcessJSCall.</summary>
+		public Action<string, string, string> OnProcessJSCall;
+		/// <summary>Asked before the page loads; false stops the load.</summary>
+		public Func<string, bool> BeforeNavigation;
+
+		readonly ListBox sent = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, Name = "lstCallbacks" };
+		readonly TextBox call = new TextBox { Dock = DockStyle.Fill, Name = "txtPageCall" };
+
+		public CefControl()
+		{
+			var send = new Button { Text = "Send", Dock = DockStyle.Right, Width = 60, Name = "btnSendPageCall" };
+			var bar = new Panel { Dock = DockStyle.Bottom, Height = 24 };
+			bar.Controls.Add(call);
+			bar.Controls.Add(send);
+			Controls.Add(sent);
+			Controls.Add(bar);
+			send.Click += (s, e) =>
+			{
+				var text = call.Text.Trim();
+				var q = text.IndexOf('?');
+				SendPageCall(q < 0 ? text : text.Substring(0, q), q < 0 ? "" : text.Substring(q + 1));
+			};
+		}
+
+		void PageLoad()
+		{
+			if (IsDisposed || (BeforeNavigation != null && !BeforeNavigation(url)))
+				return;
+			SetZoomLevel(null);
+			var o = new Overlay();
+			OnLoadEnd(o, url);
+			LoadEnd?.Invoke(o, url);
+			if (Visible) PageLoaded?.Invoke(this);
+		}
+
+		public virtual void SetZoomLevel(CefCOMLib.ICefBrowser cef)
+		{
+		}
+
+		protected virtual void OnLoadEnd(Overlay o, string url)
+		{
+		}
+
+		/// <summary>A call from the page: method and its query-string parameters.</summary>
+		public void SendPageCall(string methodName, string param)
+		{
+			this.InvokeIfRequired(() => OnExecuteExternal2("js_to_c", new object[] { methodName, "", param ?? "" }));
+		}
+
+		/// <summary>A call of one of the page's external functions; "js_to_c" goes to ProcessJSCall, then to OnProcessJSCall.</summary>
+		protected virtual object OnExecuteExternal2(string Func, object[] args)
+		{
+			if (Func != "js_to_c" || args == null || args.Length == 0)
+				return null;
+			string method = Convert.ToString(args[0]), callback = args.Length > 1 ? Convert.ToString(args[1]) : "", param = args.Length > 2 ? Convert.ToString(args[2]) : "";
+			ProcessJSCall(method, callback, param);
+			OnProcessJSCall?.Invoke(method, callback, param);
+			return null;
+		}
+
+		protected virtual void ProcessJSCall(string methodName, string callback, string param)
+		{
+			if (DevDebug) Console.Error.WriteLine($"page call: {methodName} {param}");
+		}
+
+		/// <summary>Sends a callback to the page; here it is listed.</summary>
+		protected void ProcessJSCallback(string name, string payload, bool writeToDebug = false)
+		{
+			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>(name, payload));
+			if (writeToDebug || DevDebug) Console.Error.WriteLine($"page callback: {name} {payload}");
+			this.BeginInvokeIfRequired(() => sent.Items.Add(name + ": " + payload));
+		}
+
+		/// <summary>Raises a page event with a JSON payload; here it is listed like a callback.</summary>
+		public void cTrigger(string name, string json, bool devDebug) => ProcessJSCallback(name, json, devDebug);
+
+		/// <summary>The page calls every page may make: "dialog-resized" (width, height) and "link-clicked" (url).</summary>
+		public void HandleCommonJsMethods(string methodName, string param)
+		{
+			var query = System.Web.HttpUtility.ParseQueryString(param ?? "");
+			if (methodName == "dialog-resized" && int.TryParse(query["width"], out var width) && int.TryParse(query["height"], out var height))
+				OnDialogResize(new DialogResizeEventArgs(width, height));
+			else if (methodName == "link-clicked")
+				Utils.OpenLinkInBrowser(query["url"]);
+		}
+
+		protected virtual void OnDialogResize(DialogResizeEventArgs e)
+		{
+		}
+
+		/// <summary>Fits the browser to the control: nothing renders here, so there is nothing to fit.</summary>
+		protected void CefResize()
+		{
+		}
+
+		protected void CefResize(int width, int height)
+		{
+		}
+
 		/// <summary>The text of a page resource embedded in the assembly (its manifest name ends with the file name), or null.</summary>
 		public static string GetResourceFileContent(Assembly assembly, string fileName, bool cache)
 		{

@@ -78,6 +78,9 @@ namespace QuameLix.ControlLibrary
 	public static class Win32
 	{
 		public static bool IsWindowTopMost(IntPtr handle) => Control.FromHandle(handle) is Form form && form.TopMost;
+
+		/// <summary>The title of one of this program's windows; empty for others.</summary>
+		public static string GetWindowText(IntPtr handle) => Control.FromHandle(handle)?.Text ?? "";
 	}
 
 	public static class frmEx
@@ -93,6 +96,11 @@ namespace QuameLix.ControlLibrary
 	{
 		public static float ScaleX => 1f;
 		public static float ScaleY => 1f;
+
+		static SynchronizationContext context;
+
+		/// <summary>The UI thread's context (taken on first use, which is on the UI thread).</summary>
+		public static SynchronizationContext Context => context ?? (context = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
 	}
 
 	/// <summary>A number box that can also take values under its Minimum when set in code.</summary>
@@ -127,6 +135,11 @@ namespace QuameLix.ControlLibrary
 				return AutoAnswer(text, buttons);
 			return owner == null ? MessageBox.Show(text, caption, buttons, icon, defaultButton) : MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);
 		}
+
+		public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => Show(null, text, caption, buttons, icon);
+
+		public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons? buttons, MessageBoxIcon? icon)
+			=> Show(owner, text, caption, buttons ?? MessageBoxButtons.OK, icon ?? MessageBoxIcon.None);
 
 		/// <summary>The host's full form: otherParams and otherButtons are options of its own page, unused here.</summary>
 		public static DialogResult Show(short kind, IWin32Window owner, string message, string title, string otherParams, MessageBoxButtons? buttons, string otherButtons, MessageBoxIcon? icon, MessageBoxDefaultButton? defaultButton, bool html, string p11, string p12, ref string result, DialogResult? closeButtonResult)

@@ -82,6 +82,9 @@ namespace QuameLix.ControlLibrary.Extensions
 			if (control.InvokeRequired) control.Invoke(action); else action();
 		}
 
+		/// <summary>Runs the action on the control's thread, waiting for it (as InvokeIfRequired).</summary>
+		public static void InvokeIfRequired2(this Control control, Action action) => control.InvokeIfRequired(action);
+
 		/// <summary>Runs the action on the control's thread later (at once when its window is not made yet).</summary>
 		public static void BeginInvokeIfRequired(this Control control, Action action) => frmEx.BeginInvokeIfRequired(control, action);
 	}

@@ -22,3 +22,21 @@ namespace QuameLix.Localization.Localize
 		}
 	}
 }
+
+namespace QuameLix.Localization.Extensions
+{
+	public static class TimeSpanExtensions
+	{
+		/// <summary>"2 days 3 hours 5 minutes" (with seconds when asked), the unit names from the localizer's lookup (key, default).</summary>
+		public static string ToLocalizedString(this System.TimeSpan span, System.Func<string, string, string> getText, bool withSeconds)
+		{
+			span = span.Duration();
+			var parts = new System.Collections.Generic.List<string>();
+			if (span.Days > 0) parts.Add(span.Days + " " + getText("days", "days"));
+			if (span.Hours > 0) parts.Add(span.Hours + " " + getText("hours", "hours"));
+			if (span.Minutes > 0 || (!withSeconds && parts.Count == 0)) parts.Add(span.Minutes + " " + getText("minutes", "minutes"));
+			if (withSeconds) parts.Add(span.Seconds + " " + getText("seconds", "seconds"));
+			return string.Join(" ", parts);
+		}
+	}
+}

@@ -74,6 +74,7 @@ namespace Services
 
 		/// <summary>The services, each with its seed account.</summary>
 		public KickService Kick { get; private set; }
+		public FacebookService Facebook { get; private set; }
 
 		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
 		public Dictionary<string, string> Settings => new Dictionary<string, string>
@@ -81,6 +82,9 @@ namespace Services
 			{ "PLUGINAUTHCALLBACKURL", BaseUrl + "/auth/callback" },
 			{ "KICKAPIURL", BaseUrl + "/kick/api/public/v1" },
 			{ "KICKIDURL", BaseUrl + "/kick/id" },
+			{ "FACEBOOKGRAPHURL", BaseUrl + "/facebook/graph" },
+			{ "FACEBOOKWWWURL", BaseUrl + "/facebook/www" },
+			{ "FACEBOOKRTMPSERVERURLDEFAULT", $"rtmps://127.0.0.1:{Ingest.Port}/rtmp/" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
@@ -90,6 +94,7 @@ namespace Services
 			host.Ingest = new IngestServer(ingestPort);
 			host.MapSignInPages();
 			host.Kick = new KickService(host);
+			host.Facebook = new FacebookService(host);
 			host.listener.Prefixes.Add(host.BaseUrl + "/");
 			host.listener.Start();
 			new Thread(host.Serve) { IsBackground = true, Name = "services" }.Start();
@@ -188,6 +193,7 @@ namespace Services
 	{
 		readonly TcpListener listener;
 		readonly Dictionary<string, int> live = new Dictionary<string, int>();
+		readonly Dictionary<string, DateTime> firstLive = new Dictionary<string, DateTime>();
 
 		public int Port { get; }
 
@@ -202,6 +208,12 @@ namespace Services
 		public bool IsLive(string key)
 		{
 			lock (live) return key != null && live.ContainsKey(key);
+		}
+
+		/// <summary>When a stream with the key first connected; null when none has.</summary>
+		public DateTime? LiveSince(string key)
+		{
+			lock (live) return key != null && firstLive.TryGetValue(key, out var since) ? since : (DateTime?)null;
 		}
 
 		void Accept()
@@ -225,7 +237,11 @@ namespace Services
 				{
 					key = reader.ReadLine();
 					if (string.IsNullOrEmpty(key)) return;
-					lock (live) live[key] = live.TryGetValue(key, out var n) ? n + 1 : 1;
+					lock (live)
+					{
+						live[key] = live.TryGetValue(key, out var n) ? n + 1 : 1;
+						if (!firstLive.ContainsKey(key)) firstLive[key] = DateTime.UtcNow;
+					}
 					while (reader.ReadLine() != null) { }
 				}
 			}

@@ -8,6 +8,8 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
+using System.Resources;
 using System.Windows.Forms;
 using BriviRa.Quamelix.AddinFramework;
 using QuameLix.ControlLibrary;
@@ -93,8 +95,52 @@ namespace BriviRa.StreamingSdk
 		public string SignUpLinkText { get => lnkSignUpHere.Text; set => lnkSignUpHere.Text = value; }
 		public string SignUpLinkUrl { get => lnkSignUpHere.Tag as string; set => lnkSignUpHere.Tag = value; }
 
-		/// <summary>The add-in's auth object (the same one as _oAuth).</summary>
-		protected StreamAuth StreamAuth { get => _oAuth as StreamAuth; set => _oAuth = value; }
+		/// <summary>The add-in's auth object (the same one as _oAuth); it works on the form's channel.</summary>
+		protected StreamAuth StreamAuth
+		{
+			get => _oAuth as StreamAuth;
+			set
+			{
+				_oAuth = value;
+				if (value != null && Channel != null) value.Channel = Channel;
+			}
+		}
+
+		/// <summary>The channel the form edits, which is also the auth object's.</summary>
+		public override Channel Channel
+		{
+			get => base.Channel;
+			set
+			{
+				base.Channel = value;
+				if (StreamAuth != null) StreamAuth.Channel = value;
+			}
+		}
+
+		protected bool isEditing => !isAdding;
+		/// <summary>Output frame rate; null follows the stage.</summary>
+		protected string _framerate;
+		/// <summary>Whether the machine's AMD, NVIDIA and Intel hardware encoders may be used (none here).</summary>
+		protected bool _vceAllowed, _nvAllowed, _qsAllowed;
+		/// <summary>The encoder buffer as a multiple of the maximum bitrate.</summary>
+		protected decimal MaxBitrateToBufferSizeMultiplier => 1m;
+		/// <summary>Set when the host is to start streaming on the channel once the form closes with OK.</summary>
+		public bool StartStreamOnSave { get; set; }
+		public bool SelectFlashUserAgent { get; set; }
+
+		/// <summary>The selected encoder's key; setting it selects that encoder when offered.</summary>
+		protected string cboCodecValue
+		{
+			get => SelectedCodecKey;
+			set
+			{
+				var index = cboCodec.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key == value);
+				if (index >= 0) cboCodec.SelectedIndex = index;
+			}
+		}
+
+		/// <summary>Whether the selected encoder is a hardware one.</summary>
+		protected bool isHw => SelectedCodecKey != null && SelectedCodecKey != Channel.X264EncoderKey;
 
 		protected string SelectedCodecKey => cboCodec.SelectedItem is KeyValuePair<string, string> kv ? kv.Key : null;
 		protected bool isNV => SelectedCodecKey == Channel.NVENCExtEncoderKey;
@@ -214,10 +260,16 @@ namespace BriviRa.StreamingSdk
 
 			cboMode.Items.AddRange(new object[] { "CBR", "VBR", "Strict CBR" });
 			cboAudioCodec.Items.Add("aac");
+			cboAudioCodec.DrawMode = DrawMode.OwnerDrawFixed;
+			cboAudioCodec.DrawItem += PresetComboBox_DrawItem;
+			cboAudioCodec.DropDownClosed += PresetComboBox_DropDownClosed;
+			cboAudioBitrate.Validating += (s, e) => OnAudioBitrateChanged(s, e);
+			numMaxBitrate2.ValueChanged += (s, e) => numMaxBitrate.Value = Math.Max(numMaxBitrate.Minimum, Math.Min(numMaxBitrate.Maximum, numMaxBitrate2.Value));
 			cboCodec.DisplayMember = "Value";
 			cboCodec.SelectedIndexChanged += cboCodec_SelectedIndexChanged;
 			cboAudioFormat.SelectedIndexChanged += (s, e) => FillAudioBitrates();
 			txtUsername.Validated += txtUsername_Validated;
+			txtUsername.TextChanged += txtUsername_TextChanged;
 			btnOK.Click += (s, e) =>
 			{
 				if (ValidateAndSave(false, true))
@@ -259,9 +311,13 @@ namespace BriviRa.StreamingSdk
 			SetChannelToUi();
 		}
 
-		/// <summary>Adds the add-in's resource managers (none here).</summary>
+		/// <summary>Adds the add-in's own resources (its Properties.Resources) for localized text.</summary>
 		protected virtual void LoadResourceManagers()
 		{
+			var assembly = GetType().Assembly;
+			var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".Properties.Resources.resources"));
+			if (name != null)
+				ResMgrs.Add(new ResourceManager(name.Substring(0, name.Length - ".resources".Length), assembly));
 		}
 
 		protected virtual void OnBeforeFixChannelSettings(bool isEditing)
@@ -317,6 +373,95 @@ namespace BriviRa.StreamingSdk
 			var selected = channels.Keys.ToList().IndexOf(Channel?.StreamChannel ?? "");
 			cboStreamChannel.SelectedIndex = Math.Max(0, selected);
 		}
+
+		/// <summary>The typed user name is taken once it is validated; nothing happens while typing.</summary>
+		protected void txtUsername_TextChanged(object sender, EventArgs e)
+		{
+		}
+
+		/// <summary>Draws an item of the audio codec list.</summary>
+		protected void PresetComboBox_DrawItem(object sender, DrawItemEventArgs e)
+		{
+			e.DrawBackground();
+			if (e.Index >= 0)
+				TextRenderer.DrawText(e.Graphics, ((ComboBox)sender).Items[e.Index].ToString(), e.Font, e.Bounds, e.ForeColor, TextFormatFlags.Left);
+			e.DrawFocusRectangle();
+		}
+
+		protected void PresetComboBox_DropDownClosed(object sender, EventArgs e)
+		{
+			((ComboBox)sender).Invalidate();
+		}
+
+		/// <summary>Called when the user changed the audio bitrate.</summary>
+		protected virtual void OnAudioBitrateChanged(object sender, CancelEventArgs e)
+		{
+		}
+
+		/// <summary>Called before the host's video encoding dialog is shown, and after it was closed.</summary>
+		protected virtual void OnVideoEncodingConfigBeforeShowDialog(VideoEncodingConfig vec)
+		{
+		}
+
+		protected virtual void OnVideoEncodingConfigAfterShowDialog(VideoEncodingConfig vec)
+		{
+		}
+
+		/// <summary>The output sizes offered by the video encoding dialog, by index; 0 x 0 follows the stage.</summary>
+		static readonly Size[] Resolutions = { Size.Empty, new Size(426, 240), new Size(640, 360), new Size(854, 480), new Size(1280, 720), new Size(1920, 1080) };
+
+		protected void GetResolutionValues(int index, ref int width, ref int height)
+		{
+			if (index < 0 || index >= Resolutions.Length) return;
+			width = Resolutions[index].Width;
+			height = Resolutions[index].Height;
+		}
+
+		protected string GetResolutionsText(int width, int height) => width == 0 && height == 0 ? "Current" : $"{width} x {height}";
+
+		/// <summary>Whether NVENC is recommended over x264 here: only where NVIDIA encoders may be used.</summary>
+		protected bool IsNvencCodecRecommended(string key, string value) => _nvAllowed && key.StartsWith("libh264nvext");
+
+		/// <summary>The add-in's menu name (its form's static MenuName).</summary>
+		public string GetMenuName() => GetType().GetField("MenuName", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as string ?? Text;
+
+		/// <summary>Writes a line (null: an empty one) to the host's log.</summary>
+		public void WriteLogLine(string line) => Host?.CallFunction2("log2", GetMenuName(), line ?? "");
+
+		/// <summary>Names the channel in the host's menus: its display name, else the menu name; escapeAmpersand doubles '&amp;' so it shows.</summary>
+		protected void SetChannelDisplayName(string menuName, Channel channel, bool escapeAmpersand)
+		{
+			var name = string.IsNullOrEmpty(channel.DisplayName) ? menuName : channel.DisplayName;
+			channel.DisplayName = escapeAmpersand ? name.Replace("&", "&&") : name;
+		}
+
+		#endregion
+
+		#region Bandwidth test
+
+		/// <summary>Runs the host's bandwidth test on the channel as validated for testing, and shows the upload rate.</summary>
+		protected void _btnTestBwClickHandler(object sender, EventArgs e)
+		{
+			if (!ValidateAndSave(true) || !OnBeforeTestBandwidth2())
+				return;
+			try
+			{
+				var result = Host.StartBWTest(Channel, 1000, 5000, 1000, 5000, null, null);
+				frmMessageBox.Show(this, string.Format(CultureInfo.InvariantCulture, "{0:0} kbit/s", result.AvgSendKilobitsPerSecond), GetLocalizedText("lblTestBW"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+			}
+			finally
+			{
+				OnAfterTestBandwidth2();
+			}
+		}
+
+		protected virtual bool OnBeforeTestBandwidth2() => true;
+
+		protected virtual bool OnAfterTestBandwidth2() => true;
+
+		#endregion
+
+		#region Loading
 
 		protected void txtUsername_Validated(object sender, EventArgs e)
 		{
@@ -418,9 +563,11 @@ namespace BriviRa.StreamingSdk
 		{
 		}
 
+		/// <summary>Saves the channel; a channel validated for a bandwidth test is not saved.</summary>
 		protected virtual void Save(bool isBwTesting)
 		{
-			Save();
+			if (!isBwTesting)
+				Save();
 		}
 
 		/// <summary>The channel is kept by the host once the form closes with OK.</summary>

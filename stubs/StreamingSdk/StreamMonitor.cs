@@ -28,7 +28,13 @@ namespace BriviRa.StreamingSdk
 		public bool StopRequested { get; private set; }
 
 		/// <summary>Properties the add-in sets for the host (ads state and the like).</summary>
-		public readonly Dictionary<string, object> Properties = new Dictionary<string, object>();
+		public readonly MonitorProperties Properties = new MonitorProperties();
+
+		/// <summary>Whether the host hides the viewer count (then no figures are fetched).</summary>
+		public bool HideViewerCount { get; set; }
+
+		/// <summary>Set while an ad break plays.</summary>
+		public bool IsAdsRunning { get; set; }
 
 		public void SetFetchChannelMetricsHandler(FetchChannelMetricsDelegate handler)
 		{
@@ -77,5 +83,20 @@ namespace BriviRa.StreamingSdk
 		}
 
 		public void Dispose() => Stop();
+	}
+
+	/// <summary>The monitor's properties by name, with typed setters.</summary>
+	public class MonitorProperties : Dictionary<string, object>
+	{
+		public void SetDataProperty(string name, byte[] value) => Set(name, value);
+
+		public void SetIntegerProperty(string name, int value) => Set(name, value);
+
+		public void SetDateTimeProperty(string name, DateTime value) => Set(name, value);
+
+		void Set(string name, object value)
+		{
+			lock (this) this[name] = value;
+		}
 	}
 }

@@ -37,6 +37,12 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 		/// </summary>
 		public static string PluginAuthCallbackUrl => CheckConfig("PLUGINAUTHCALLBACKURL", "pluginauthcallbackurl", "");
 
+		/// <summary>The friends an account needs to stream on Facebook; 0 for no minimum (setting FACEBOOKMINFRIENDSCOUNTFORSTREAM).</summary>
+		public static int FacebookMinFriendsCountForStream => CheckConfig("FACEBOOKMINFRIENDSCOUNTFORSTREAM", "facebookminfriendscountforstream", 0);
+
+		/// <summary>Whether Facebook channels offer ad breaks (setting FACEBOOKSUPPORTADS).</summary>
+		public static bool FacebookSupportAds => CheckConfig("FACEBOOKSUPPORTADS", "facebooksupportads", false);
+
 		/// <summary>
 		/// A setting: the environment variable <paramref name="envName"/> when set, else the attribute
 		/// <paramref name="configName"/> of the host's config file (&lt;host&gt;.config.xml, root "config"), else

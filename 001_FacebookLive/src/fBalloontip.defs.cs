@@ -1,0 +1,7 @@
+namespace FacebookLive
+{
+    public partial class fBalloontip
+    {
+        protected internal cBalloonTip cBalloonTip;
+    }
+}
