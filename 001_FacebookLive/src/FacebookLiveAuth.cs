@@ -962,6 +962,9 @@ namespace FacebookLive
             }
 
             streamArgs.ShareLink = FbStreamDetails.ShareLink;
+            // The base call saved the live video's key as the channel's stream key, which would make the channel
+            // read as a stream-key channel from then on; the channel's own stream key is kept.
+            if (streamArgs.Channel.StreamName == FbStreamDetails.StreamName) streamArgs.Channel.StreamName = String.Empty;
 
             // The authorization is checked again after posting, because the API calls may have
             // cleared it.

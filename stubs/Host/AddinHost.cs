@@ -1,5 +1,6 @@
 // Stand-in for the host application's side of the add-in interface (IAddinHost): the functions the
-// add-ins call by name, answered plainly, its properties, and profile data kept in a file.
+// add-ins call by name, answered plainly, its properties, profile data kept in a file, and its
+// bandwidth and CPU tests.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,5 +1,5 @@
 // Stand-in for the host application's main window: the loaded add-ins, the channels, and the
-// actions on them (add, edit, go live, stop), with the live stream's address, key, share link and
+// actions on them (add, edit, go live, ad break, stop), with the live stream's address, key, share link and
 // monitor figures, and the host's log.
 using System;
 using System.Drawing;

@@ -1,6 +1,7 @@
 // Stand-in for the host application's channel handling: add and edit a channel through the
 // add-in's properties form, go live on it (the start sequence, then an ingest connection that
-// carries the stream key), watch its monitor and stop.
+// carries the stream key), watch its monitor, run ads and stop; the token report and stream-info
+// exchange with the add-in.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -140,6 +141,28 @@ namespace Host
 			var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
 			writer.WriteLine(streamKey);
 			return client;
+		}
+
+		/// <summary>The host's token report of a channel (its account's token) and the stream info the add-in reports for it.</summary>
+		public void ReportToken(HostChannel entry)
+		{
+			using (var props = CreateForm(entry.FormType, entry.Channel, false))
+			{
+				var account = props.OAuth.GetTokenDetails();
+				Host.WriteLog($"token: id={account?.id} token={account?.token}");
+				Host.WriteLog("stream info: " + props.OAuth.GetPrestreamParams());
+			}
+		}
+
+		/// <summary>Hands the channel's add-in stream info (JSON) as the host sets it.</summary>
+		public bool SetStreamInfo(HostChannel entry, string json)
+		{
+			using (var props = CreateForm(entry.FormType, entry.Channel, false))
+			{
+				var saved = props.OAuth.SetPrestreamParams(json);
+				Host.WriteLog($"stream info set: {saved} {entry.Channel.StreamInfo}");
+				return saved;
+			}
 		}
 
 		/// <summary>Runs the channel's ad break step (as its hotkey would), where the channel offers ads; false when it does not.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the host's embedded browser (CefForm, CefControl, CefCOMLib), a renderer that is not
-// here: pages are not rendered. A form keeps the page it was given, lists what the add-in sends to
-// the page, and delivers page calls ("method?query") into the add-in, from its Send box or from
-// SendPageCall, as the page would.
+// here: pages are not rendered. A form (or a control inside a form) keeps the page it was given,
+// lists what the add-in sends to the page, and delivers page calls ("method?query") into the
+// add-in, from its Send box or from SendPageCall, as the page would.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,6 +1,6 @@
 // Stand-in for the host application's localization library (QuameLix.Localization), which is not
 // here: the culture the add-ins' pages are told and the localized text lookup, answering the
-// default text it is given.
+// default text it is given, and time spans as text.
 using System.Globalization;
 using System.Threading;
 
