@@ -190,7 +190,7 @@ namespace Tests
 			var live = f.Session.GoLive(AddChannel());
 			try
 			{
-				Assert.False(f.Session.ShowAds(live));
+				Assert.True(f.Session.ShowAds(live));
 				Assert.Equal("Ad failed: No XSplit license", ((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Properties["PropAdsStatus"]);
 				Assert.Null(Video("x1news").live_ad_break_end_time);
 			}

@@ -36,7 +36,7 @@ namespace FacebookLive
             {
                 if (String.IsNullOrEmpty(_apiDomain))
                 {
-                    Uri uri = new Uri("https://graph.facebook.com");
+                    Uri uri = new Uri(StaticClass.CheckConfig("FACEBOOKGRAPHURL", "facebookgraphurl", "https://graph.facebook.com"));
                     _apiDomain = uri.Host;
                 }
 
@@ -62,6 +62,7 @@ namespace FacebookLive
         #endregion
 
         protected internal FacebookLiveProps Parent;
+        internal GraphApi Api = FacebookLive.Api.Graph;
         public FacebookLiveAuth(FacebookLiveProps parent)
         {
             this.Parent = parent;
@@ -961,6 +962,9 @@ namespace FacebookLive
             }
 
             streamArgs.ShareLink = FbStreamDetails.ShareLink;
+            // The base call saved the live video's key as the channel's stream key, which would make the channel
+            // read as a stream-key channel from then on; the channel's own stream key is kept.
+            if (streamArgs.Channel.StreamName == FbStreamDetails.StreamName) streamArgs.Channel.StreamName = String.Empty;
 
             // The authorization is checked again after posting, because the API calls may have
             // cleared it.
@@ -2310,7 +2314,7 @@ namespace FacebookLive
 
                                         if (this.prepTimer != null)
                                         {
-                                            this.prepTimer.Change(0, Timeout.Infinite);
+                                            this.prepTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                             this.prepTimer.Dispose();
                                         }
 
@@ -2440,7 +2444,7 @@ namespace FacebookLive
 
                                         if (this.waitTimer != null)
                                         {
-                                            this.waitTimer.Change(0, Timeout.Infinite);
+                                            this.waitTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                             this.waitTimer.Dispose();
                                         }
 

@@ -34,6 +34,9 @@ namespace DailyMotion
             get { return new Guid("5D0C4E57-8A1B-4C36-9E2F-7B3A61D0C842"); }
         }
 
+        /// <summary>Live ad breaks (oAuthDailyMotion.ShowAds).</summary>
+        public override bool SupportsAds => true;
+
         public frmDailyMotion(ChannelPropsArgs args)
         {
             _serviceName = ServiceName;

@@ -1,3 +1,5 @@
+using System;
+
 namespace BriviRa.Quamelix.AddinFramework
 {
 	/// <summary>The host program that loads the add-ins.</summary>
@@ -26,16 +28,15 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		/// <summary>The output resolutions the user chose in the host's settings.</summary>
 		ResolutionList SelectedResolutions { get; }
-	}
 
-	/// <summary>The machine's performance rating as the host measured it.</summary>
-	public class WinSPR
-	{
-		/// <summary>Pixels per second the machine encodes at ease (width x height x fps); 0 when not measured.</summary>
-		public long PixelRate { get; set; }
+		/// <summary>
+		/// Streams test data to the channel's ingest: connects (polling every connPollMs, up to connTimeoutMs), then
+		/// sends for durationMs, reporting every pollMs; the result is the average upload rate.
+		/// </summary>
+		BWTestResult StartBWTest(Channel channel, int connPollMs, int connTimeoutMs, int pollMs, int durationMs, Action<BWTestConnectionEventArgs> onConnection, Action<BWTestPollEventArgs> onPoll);
 
-		/// <summary>Whether the machine can encode the size at the frame rate (unmeasured: yes).</summary>
-		public bool IsFpsCapable(decimal fps, int width, int height) => PixelRate <= 0 || fps * width * height <= PixelRate;
+		/// <summary>Samples the machine's CPU load and the cost of encoding, the given number of times.</summary>
+		CpuTestResult DoCpuTest(int samples, Action<CpuTestSampleEventArgs> onSample);
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

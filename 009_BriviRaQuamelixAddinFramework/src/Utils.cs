@@ -21,6 +21,8 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		public static string ToJson(object obj) => JsonConvert.SerializeObject(obj);
 
+		public static string ToJson<T>(T obj) => JsonConvert.SerializeObject(obj);
+
 		/// <summary>Writes a line to the debugger output (and standard error), tagged with its category.</summary>
 		public static void WriteToDebugView(string message, string category = null)
 		{

@@ -1,5 +1,6 @@
 // Stand-in for the host application's side of the add-in interface (IAddinHost): the functions the
-// add-ins call by name, answered plainly, its properties, and profile data kept in a file.
+// add-ins call by name, answered plainly, its properties, profile data kept in a file, and its
+// bandwidth and CPU tests.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -25,7 +26,16 @@ namespace Host
 		/// <summary>Stage (mixer) resolution, "width,height".</summary>
 		public string StageResolution { get; set; } = "1920,1080";
 
-		public bool IsStreaming { get; set; }
+		DateTime? streamStart;
+
+		public bool IsStreaming
+		{
+			get => streamStart.HasValue;
+			set => streamStart = value ? DateTime.UtcNow : (DateTime?)null;
+		}
+
+		/// <summary>Whether the stream is paused (an ad break pauses it).</summary>
+		public bool StreamPaused { get; private set; }
 
 		/// <summary>Stage frame rate.</summary>
 		public decimal Framerate { get; set; } = 30;
@@ -33,6 +43,7 @@ namespace Host
 		/// <summary>The file the next file dialog picks (a scripted run or a test); unset: the dialog is shown.</summary>
 		public string FileToPick { get; set; }
 
+		/// <summary>No performance assessment here: every output format counts as capable.</summary>
 		public WinSPR GetWeiScore() => new WinSPR();
 
 		/// <summary>The output resolutions the user chose in the host's settings.</summary>
@@ -78,9 +89,6 @@ namespace Host
 						return FileToPick;
 					using (var dialog = new OpenFileDialog { Filter = Convert.ToString(args[0]), InitialDirectory = Convert.ToString(args[1]), Title = Convert.ToString(args[2]), Multiselect = Convert.ToBoolean(args[3]) })
 						return dialog.ShowDialog(args[4] as IWin32Window) == DialogResult.OK ? dialog.FileName : null;
-				case "bandwidthtest":
-					var channel = (Channel)args[0];
-					return TestBandwidth(channel.RtmpUrl, channel.StreamName);
 				case "showwarningifcaptionmanagerisinactive":
 					WriteLog("notice: captions are on; start the caption manager");
 					return null;
@@ -90,6 +98,14 @@ namespace Host
 					return null;
 				case "showgrowlnotice":
 					WriteLog("notice: " + string.Join(" | ", args));
+					return null;
+				case "togglepausestream":
+					StreamPaused = !StreamPaused;
+					WriteLog((StreamPaused ? "stream paused: " : "stream resumed: ") + args[0]);
+					return StreamPaused;
+				case "getgamexml":
+				case "getchannelhotkey":
+					// no game detected, no hotkey assigned
 					return null;
 				case "log2":
 					WriteLog("log: " + string.Join(" ", args));
@@ -123,43 +139,28 @@ namespace Host
 				case "resolution": return StageResolution;
 				case "isstreaming": return IsStreaming.ToString();
 				case "framerate": return Framerate.ToString(System.Globalization.CultureInfo.InvariantCulture);
-				default: return null;
+				default:
+					// the stream's time so far, in 100 ns units
+					return name.StartsWith("broadcaster:streamtime:") && streamStart.HasValue ? (DateTime.UtcNow - streamStart.Value).Ticks.ToString() : null;
 			}
 		}
 
 		/// <summary>
-		/// The bandwidth test's measuring: for a second (64 MB at most), data is sent to the ingest (host and port of the
-		/// RTMP URL, the stream key as the first line, as the media engine's connection does); the rate in kbit/s, or
-		/// null when the ingest cannot be reached.
+		/// The host's bandwidth test: streams test data to the channel's ingest (host and port of its RTMP URL, the stream
+		/// key first, as the media engine's connection does) and measures the upload rate.
 		/// </summary>
-		public double? TestBandwidth(string rtmpUrl, string streamKey)
+		public BWTestResult StartBWTest(Channel channel, int connPollMs, int connTimeoutMs, int pollMs, int durationMs, Action<BWTestConnectionEventArgs> onConnection, Action<BWTestPollEventArgs> onPoll)
 		{
-			try
-			{
-				var uri = new Uri(rtmpUrl);
-				using (var client = new System.Net.Sockets.TcpClient(uri.Host, uri.Port > 0 ? uri.Port : 1935))
-				using (var stream = client.GetStream())
-				{
-					var key = System.Text.Encoding.UTF8.GetBytes(streamKey + "\n");
-					stream.Write(key, 0, key.Length);
-					var block = System.Text.Encoding.ASCII.GetBytes(new string('x', 64 * 1024 - 1) + "\n");
-					long sent = 0;
-					var watch = System.Diagnostics.Stopwatch.StartNew();
-					while (watch.ElapsedMilliseconds < 1000 && sent < 64 << 20)
-					{
-						stream.Write(block, 0, block.Length);
-						sent += block.Length;
-					}
-					var kbps = sent * 8 / 1000.0 / watch.Elapsed.TotalSeconds;
-					WriteLog($"bandwidth test: key={streamKey} {kbps:0} kbit/s to {rtmpUrl}");
-					return kbps;
-				}
-			}
-			catch (Exception ex) when (ex is System.Net.Sockets.SocketException || ex is UriFormatException || ex is IOException || ex is ArgumentNullException)
-			{
-				WriteLog("bandwidth test failed: " + ex.Message);
-				return null;
-			}
+			var result = PerformanceTests.Bandwidth(channel, connPollMs, connTimeoutMs, pollMs, durationMs, onConnection, onPoll);
+			WriteLog($"bandwidth test: key={channel.StreamName} {result.AvgSendKilobitsPerSecond:0} kbit/s to {channel.RtmpUrl}");
+			return result;
+		}
+
+		public CpuTestResult DoCpuTest(int samples, Action<CpuTestSampleEventArgs> onSample)
+		{
+			var result = PerformanceTests.Cpu(samples, onSample);
+			WriteLog($"cpu test: load {result.total:0.#}%, encoding {result.encoding:0.#}%");
+			return result;
 		}
 
 		public string LoadShareServiceData(string key)

@@ -1,7 +1,7 @@
 // Stand-in for the host application's channel handling: add and edit a channel through the
 // add-in's properties form, go live on it (the start sequence, then an ingest connection that
-// carries the stream key), watch its monitor, start an ad break and stop; and the bandwidth test a
-// properties form asks for.
+// carries the stream key), watch its monitor, run an ad break and stop; the bandwidth test a
+// properties form asks for; the token report and stream-info exchange with the add-in.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -106,6 +106,9 @@ namespace Host
 			var props = CreateForm(entry.FormType, entry.Channel, false);
 			var args = new StartStreamArgs { Channel = entry.Channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
 			var auth = props.OAuth;
+			// the host's token report: the account the channel streams as (this also loads the add-in's saved sign-in)
+			if (auth.GetTokenDetails() is BriviRa.Quamelix.AddinFramework.Classes.SocialInfo account)
+				Host.WriteLog("account: " + account.id);
 			IStreamStat monitor = null;
 			var failure = Start(auth, ref args, () => monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name));
 			if (failure != null)
@@ -159,21 +162,31 @@ namespace Host
 			var args = new StartStreamArgs { Channel = channel ?? props.Channel, ParentProps = props, xsplitbwtest = true, SuppressPrestreamDialog = true };
 			var failure = Start(props.OAuth, ref args);
 			if (failure == null)
-				return Host.TestBandwidth(args.RtmpUrl, args.StreamName);
+			{
+				var tested = args.Channel.Clone();
+				tested.RtmpUrl = args.RtmpUrl;
+				tested.StreamName = args.StreamName;
+				return Host.StartBWTest(tested, 200, 5000, 250, 1000, null, null).AvgSendKilobitsPerSecond;
+			}
 			Host.WriteLog("bandwidth test failed: " + failure);
 			return null;
 		}
 
-		/// <summary>Starts an ad break on the live stream through the add-in; false when refused (the monitor's ad status tells why).</summary>
+		/// <summary>
+		/// Runs the channel's ad break step through the add-in (as its hotkey would), where the channel offers ads; false
+		/// when it does not. The monitor's ad status tells how the step went.
+		/// </summary>
 		public bool ShowAds(LiveStream live)
 		{
+			if (!live.Props.SupportsAds)
+				return false;
 			ushort length = 30;
 			var started = live.Props.OAuth.ShowAds(live.Channel.Channel, ref length, live.Monitor);
 			object status = null;
 			if (live.Monitor is BriviRa.StreamingSdk.StreamMonitor monitor)
 				lock (monitor.Properties) monitor.Properties.TryGetValue("PropAdsStatus", out status);
-			Host.WriteLog(started ? $"ads: {length} s" : "ads refused: " + status);
-			return started;
+			Host.WriteLog($"ads: {(started ? length + " s" : "not started")} {status}");
+			return true;
 		}
 
 		/// <summary>Runs the add-in's ingest choice and waits for its callback; the arguments it answers with (null: cancelled).</summary>
@@ -202,6 +215,17 @@ namespace Host
 			var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
 			writer.WriteLine(streamKey);
 			return client;
+		}
+
+		/// <summary>The host's token report of a channel (its account's token) and the stream info the add-in reports for it.</summary>
+		public void ReportToken(HostChannel entry)
+		{
+			using (var props = CreateForm(entry.FormType, entry.Channel, false))
+			{
+				var account = props.OAuth.GetTokenDetails();
+				Host.WriteLog($"token: id={account?.id} token={account?.token}");
+				Host.WriteLog("stream info: " + props.OAuth.GetPrestreamParams());
+			}
 		}
 
 		public void Stop(LiveStream live)

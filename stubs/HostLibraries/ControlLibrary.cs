@@ -83,6 +83,8 @@ namespace QuameLix.ControlLibrary
 		{
 			WM_ACTIVATE = 6,
 		}
+		/// <summary>The title of one of this program's windows; empty for others.</summary>
+		public static string GetWindowText(IntPtr handle) => Control.FromHandle(handle)?.Text ?? "";
 	}
 
 	public static class frmEx
@@ -98,6 +100,11 @@ namespace QuameLix.ControlLibrary
 	{
 		public static float ScaleX => 1f;
 		public static float ScaleY => 1f;
+
+		static SynchronizationContext context;
+
+		/// <summary>The UI thread's context (taken on first use, which is on the UI thread).</summary>
+		public static SynchronizationContext Context => context ?? (context = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
 	}
 
 	/// <summary>A number box that can also take values under its Minimum when set in code.</summary>
@@ -136,6 +143,8 @@ namespace QuameLix.ControlLibrary
 		public static DialogResult Show(IWin32Window owner, string text, string caption) => Show(owner, text, caption, MessageBoxButtons.OK, MessageBoxIcon.None);
 
 		/// <summary>Unset buttons are OK alone; an unset icon is none.</summary>
+		public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => Show(null, text, caption, buttons, icon);
+
 		public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons? buttons, MessageBoxIcon? icon)
 			=> Show(owner, text, caption, buttons ?? MessageBoxButtons.OK, icon ?? MessageBoxIcon.None);
 

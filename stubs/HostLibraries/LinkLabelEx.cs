@@ -1,5 +1,6 @@
 // Stand-in for the host control library's link label (QuameLix.ControlLibrary.LinkLabelEx): its text is
-// given with <a name='...'>...</a> anchors, each of which becomes a link of that name.
+// given with <a name='...' href='...'>...</a> anchors, each of which becomes a link of that name (its
+// LinkData the href).
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -9,7 +10,7 @@ namespace QuameLix.ControlLibrary
 {
 	public class LinkLabelEx : LinkLabel
 	{
-		static readonly Regex Anchor = new Regex("<a\\s+name=['\"](?<name>[^'\"]*)['\"]\\s*>(?<text>.*?)</a>");
+		static readonly Regex Anchor = new Regex("<a\\s*(?:name=['\"](?<name>[^'\"]*)['\"])?\\s*(?:href=['\"](?<href>[^'\"]*)['\"])?\\s*>(?<text>.*?)</a>", RegexOptions.IgnoreCase);
 		string rawText;
 
 		/// <summary>The text with its anchors; the label shows it without them, each anchor's text a link named as the anchor.</summary>
@@ -25,7 +26,7 @@ namespace QuameLix.ControlLibrary
 				foreach (Match m in Anchor.Matches(rawText))
 				{
 					text.Append(rawText, pos, m.Index - pos);
-					links.Add(new Link(text.Length, m.Groups["text"].Length) { Name = m.Groups["name"].Value });
+					links.Add(new Link(text.Length, m.Groups["text"].Length, m.Groups["href"].Value) { Name = m.Groups["name"].Value });
 					text.Append(m.Groups["text"].Value);
 					pos = m.Index + m.Length;
 				}

@@ -77,6 +77,7 @@ namespace Services
 		public DailymotionService Dailymotion { get; private set; }
 		public VimeoService Vimeo { get; private set; }
 		public YouTubeService YouTube { get; private set; }
+		public FacebookService Facebook { get; private set; }
 
 		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
 		public Dictionary<string, string> Settings => new Dictionary<string, string>
@@ -92,6 +93,9 @@ namespace Services
 			{ "GOOGLEUSERINFOURL", BaseUrl + "/google/oauth2/v2/userinfo" },
 			{ "YOUTUBEAPIURL", BaseUrl + "/youtube/v3/" },
 			{ "YOUTUBEUPLOADURL", BaseUrl + "/youtube/upload/v3/" },
+			{ "FACEBOOKGRAPHURL", BaseUrl + "/facebook/graph" },
+			{ "FACEBOOKWWWURL", BaseUrl + "/facebook/www" },
+			{ "FACEBOOKRTMPSERVERURLDEFAULT", $"rtmps://127.0.0.1:{Ingest.Port}/rtmp/" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
@@ -104,6 +108,7 @@ namespace Services
 			host.Dailymotion = new DailymotionService(host);
 			host.Vimeo = new VimeoService(host);
 			host.YouTube = new YouTubeService(host);
+			host.Facebook = new FacebookService(host);
 			host.listener.Prefixes.Add(host.BaseUrl + "/");
 			host.listener.Start();
 			new Thread(host.Serve) { IsBackground = true, Name = "services" }.Start();
@@ -202,6 +207,7 @@ namespace Services
 	{
 		readonly TcpListener listener;
 		readonly Dictionary<string, int> live = new Dictionary<string, int>();
+		readonly Dictionary<string, DateTime> firstLive = new Dictionary<string, DateTime>();
 
 		public int Port { get; }
 
@@ -216,6 +222,12 @@ namespace Services
 		public bool IsLive(string key)
 		{
 			lock (live) return key != null && live.ContainsKey(key);
+		}
+
+		/// <summary>When a stream with the key first connected; null when none has.</summary>
+		public DateTime? LiveSince(string key)
+		{
+			lock (live) return key != null && firstLive.TryGetValue(key, out var since) ? since : (DateTime?)null;
 		}
 
 		void Accept()
@@ -239,7 +251,11 @@ namespace Services
 				{
 					key = reader.ReadLine();
 					if (string.IsNullOrEmpty(key)) return;
-					lock (live) live[key] = live.TryGetValue(key, out var n) ? n + 1 : 1;
+					lock (live)
+					{
+						live[key] = live.TryGetValue(key, out var n) ? n + 1 : 1;
+						if (!firstLive.ContainsKey(key)) firstLive[key] = DateTime.UtcNow;
+					}
 					while (reader.ReadLine() != null) { }
 				}
 			}

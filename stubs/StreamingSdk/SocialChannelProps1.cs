@@ -203,7 +203,7 @@ namespace BriviRa.StreamingSdk
 
 		/// <summary>
 		/// The bandwidth test of this form: the form is validated for it, the add-in sets up the stream (the channel's
-		/// address is the test's), the host measures it, the add-in cleans up.
+		/// address is the test's), the host's bandwidth test measures it, the add-in cleans up.
 		/// </summary>
 		public override void TestBandwidth()
 		{
@@ -213,13 +213,13 @@ namespace BriviRa.StreamingSdk
 			try
 			{
 				if (OnBeforeTestBandwidth2())
-					BandwidthKbps = Host.CallFunction2("bandwidthtest", Channel) as double?;
+					BandwidthKbps = Host.StartBWTest(Channel, 200, 5000, 250, 1000, null, null).AvgSendKilobitsPerSecond;
 			}
 			finally
 			{
 				OnAfterTestBandwidth2();
 			}
-			lblTestBW.Text = BandwidthKbps.HasValue ? BandwidthKbps.Value.ToString("0", CultureInfo.InvariantCulture) + " kbps" : "Test failed";
+			lblTestBW.Text = BandwidthKbps > 0 ? BandwidthKbps.Value.ToString("0", CultureInfo.InvariantCulture) + " kbps" : "Test failed";
 		}
 	}
 }

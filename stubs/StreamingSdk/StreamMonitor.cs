@@ -24,16 +24,18 @@ namespace BriviRa.StreamingSdk
 		public int MaxViewers => _maxViewers;
 		public int TotalViewers => _totalViewers;
 
-		/// <summary>Set while an ad break runs.</summary>
-		public bool IsAdsRunning { get; set; }
-		/// <summary>Whether the viewer count is kept from the host (the user chose not to show it).</summary>
-		public bool HideViewerCount { get; set; }
 
 		/// <summary>Set once the monitor asked the host to stop the stream.</summary>
 		public bool StopRequested { get; private set; }
 
 		/// <summary>Properties the add-in sets for the host (ads state and the like).</summary>
-		public readonly Dictionary<string, object> Properties = new Dictionary<string, object>();
+		public readonly MonitorProperties Properties = new MonitorProperties();
+
+		/// <summary>Whether the host hides the viewer count (then no figures are fetched).</summary>
+		public bool HideViewerCount { get; set; }
+
+		/// <summary>Set while an ad break plays.</summary>
+		public bool IsAdsRunning { get; set; }
 
 		public void SetFetchChannelMetricsHandler(FetchChannelMetricsDelegate handler)
 		{
@@ -82,5 +84,20 @@ namespace BriviRa.StreamingSdk
 		}
 
 		public void Dispose() => Stop();
+	}
+
+	/// <summary>The monitor's properties by name, with typed setters.</summary>
+	public class MonitorProperties : Dictionary<string, object>
+	{
+		public void SetDataProperty(string name, byte[] value) => Set(name, value);
+
+		public void SetIntegerProperty(string name, int value) => Set(name, value);
+
+		public void SetDateTimeProperty(string name, DateTime value) => Set(name, value);
+
+		void Set(string name, object value)
+		{
+			lock (this) this[name] = value;
+		}
 	}
 }

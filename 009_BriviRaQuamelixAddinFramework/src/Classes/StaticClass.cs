@@ -51,6 +51,11 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 
 		/// <summary>The host's main menu has the layout of version 5.0.03 (its stream settings live under "Outputs").</summary>
 		public static bool RestructureMainMenuForXbc5003 => CheckConfig("RESTRUCTUREMAINMENUFORXBC5003", "restructuremainmenuforxbc5003", false);
+		/// <summary>The friends an account needs to stream on Facebook; 0 for no minimum (setting FACEBOOKMINFRIENDSCOUNTFORSTREAM).</summary>
+		public static int FacebookMinFriendsCountForStream => CheckConfig("FACEBOOKMINFRIENDSCOUNTFORSTREAM", "facebookminfriendscountforstream", 0);
+
+		/// <summary>Whether Facebook channels offer ad breaks (setting FACEBOOKSUPPORTADS).</summary>
+		public static bool FacebookSupportAds => CheckConfig("FACEBOOKSUPPORTADS", "facebooksupportads", false);
 
 		/// <summary>
 		/// A setting: the environment variable <paramref name="envName"/> when set, else the attribute

@@ -1,6 +1,6 @@
 // Stand-in for more of the host's control library (QuameLix.ControlLibrary): the video encoding
-// settings dialog, the borderless text box, the link label that takes HTML-like links, the wait
-// cursor, and helpers (display scale, query strings, logging), done plainly and for real.
+// settings dialog, the borderless text box, the wait cursor, the active window, and helpers (display
+// scale, query strings, logging, error display), done plainly and for real.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -46,6 +46,33 @@ namespace QuameLix.ControlLibrary
 		{
 			WriteToDebugView($"{message}{(string.IsNullOrEmpty(message) ? "" : ": ")}{ex}{(string.IsNullOrEmpty(extra) ? "" : " " + extra)}", category ?? "exception");
 		}
+
+		/// <summary>The "k=v&amp;k2=v2" parameters of a query string, as they are.</summary>
+		public static IDictionary<string, string> SplitQueryString(string query) => SplitQueryString(query, false);
+
+		/// <summary>Gives a flat-styled button the host's look: a flat, borderless button.</summary>
+		public static void PatchButton(Button button)
+		{
+			button.FlatStyle = FlatStyle.Flat;
+			button.FlatAppearance.BorderSize = 0;
+		}
+
+		/// <summary>Logs the error and shows it to the user, with the help text when given.</summary>
+		public static void ShowException(Exception ex, string text, string title, string help, bool log)
+		{
+			if (log) LogException(ex, text, null, null);
+			var message = string.Join(Environment.NewLine, new[] { text, ex?.Message, help });
+			frmMessageBox.Show(null, message.Trim(), string.IsNullOrEmpty(title) ? Application.ProductName : title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+		}
+
+		/// <summary>A page prepared for remote debugging when that is on; there is no remote debugging here, so the page as it is.</summary>
+		public static string HandleRemoteDebugXSplit(string html) => html;
+	}
+
+	public static class WindowWrapper
+	{
+		/// <summary>The active window of this program.</summary>
+		public static IntPtr GetActiveWindow() => Form.ActiveForm?.Handle ?? IntPtr.Zero;
 	}
 
 	/// <summary>A text box drawn without a border.</summary>
