@@ -47,6 +47,17 @@ namespace BriviRa.Quamelix.AddinFramework
 			BroadcastStatusCode = code;
 		}
 
+		/// <summary>The add-in's service name (the form's static ServiceName).</summary>
+		public string GetServiceName() => GetType().GetField("ServiceName", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null) as string;
+
+		/// <summary>
+		/// Takes up the profile's data after the add-in changed it; the data is read from the host at each use, so
+		/// nothing is held here that would need reloading.
+		/// </summary>
+		public virtual void ReloadProperties(string profileId)
+		{
+		}
+
 		/// <summary>The add-in's monitor of a live stream on this channel; none by default.</summary>
 		public virtual IStreamStat CreateStreamMonitor(string channelName) => null;
 

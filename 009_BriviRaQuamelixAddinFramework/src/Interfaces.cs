@@ -13,6 +13,12 @@ namespace BriviRa.Quamelix.AddinFramework
 		string LoadShareServiceData(string key);
 
 		void StoreShareServiceData(string key, string data);
+
+		/// <summary>Whether the user holds a licence of the host program.</summary>
+		bool HasLicense();
+
+		/// <summary>Shows a passing notice; kind is e.g. "warning".</summary>
+		void ShowGrowlNotification(string text, string title, string kind);
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

@@ -20,6 +20,29 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		static string BaseWebUrl => StaticClass.CheckConfig("XSBASEWEBURL", "xsbaseweburl", "");
 
+		/// <summary>Asked when a service's certificate fails validation: whether to go on, and whether the failover sign-in is used.</summary>
+		public delegate bool VerifyCertErrorDelegate(string url, System.Net.HttpWebRequest request, out bool usesFailoverAuth);
+
+		public static event VerifyCertErrorDelegate VerifyCertErrorHandler2;
+
+		/// <summary>Shows a certificate error (message, title, icon).</summary>
+		public static event Action<string, string, string> ShowCertErrorHandler2;
+
+		/// <summary>
+		/// The request the host's web service forwards to a service (its proxy for calls that need the host's own
+		/// credentials): address, headers, method and form parameters, as JSON.
+		/// </summary>
+		public static string CreateJSONServiceAPIProxyParams(string url, Dictionary<string, string> headers, string method, Dictionary<string, string> args)
+		{
+			return Utils.ToJson(new { url, headers, method, @params = args });
+		}
+
+		/// <summary>The address of the host's web service proxy for the service.</summary>
+		public static string GenerateServiceAPIUri(string service, string jsonData)
+		{
+			return BaseWebUrl + "api/serviceapi/" + HttpUtility.UrlEncode(service);
+		}
+
 		/// <summary>
 		/// The linked social account of the given type (and account type and id, where given) with its token;
 		/// with scopeValidation, null unless the account granted every scope in the comma-separated list.

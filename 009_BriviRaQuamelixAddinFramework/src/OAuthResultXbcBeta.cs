@@ -7,3 +7,12 @@ namespace BriviRa.Quamelix.AddinFramework
 		public string error;
 	}
 }
+
+namespace BriviRa.Quamelix.AddinFramework
+{
+	/// <summary>A token the host's own sign-in window got for the service.</summary>
+	public class OAuthSocialWindowUserObj
+	{
+		public string access_token;
+	}
+}

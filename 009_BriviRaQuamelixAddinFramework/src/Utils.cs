@@ -21,6 +21,49 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		public static string ToJson(object obj) => JsonConvert.SerializeObject(obj);
 
+		public static string ToJson<T>(T obj) => JsonConvert.SerializeObject(obj);
+
+		/// <summary>"a=1&amp;b=2" split into its pairs: a to 1, b to 2 (a later key wins).</summary>
+		public static Dictionary<string, string> ToDictionary(string s, char pairSeparator, char keyValueSeparator)
+		{
+			var result = new Dictionary<string, string>();
+			foreach (var pair in (s ?? "").Split(new[] { pairSeparator }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				var kv = pair.Split(new[] { keyValueSeparator }, 2);
+				result[kv[0]] = kv.Length > 1 ? kv[1] : "";
+			}
+			return result;
+		}
+
+		/// <summary>Logs the error and shows it to the user in the host's message box; with showHelp the help text is added.</summary>
+		public static void ShowException(Exception ex, string text, string title = null, string help = null, bool showHelp = false)
+		{
+			if (ex != null)
+				LogException(ex, text);
+			var message = showHelp && !string.IsNullOrEmpty(help) ? text + Environment.NewLine + Environment.NewLine + help : text;
+			QuameLix.ControlLibrary.frmMessageBox.Show(null, message, title ?? "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+		}
+
+		/// <summary>The help page the error points to (its HelpLink), or empty.</summary>
+		public static string GetBlogUrlForException(Exception ex) => ex?.HelpLink ?? "";
+
+		/// <summary>A value of the registry (root\subKey, valueName) converted to T, or def when missing or not convertible.</summary>
+		public static T ReadRegistry<T>(Microsoft.Win32.RegistryKey root, string subKey, string valueName, T def)
+		{
+			try
+			{
+				using (var key = root.OpenSubKey(subKey))
+				{
+					var value = key?.GetValue(valueName);
+					return value == null ? def : (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+				}
+			}
+			catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is System.Security.SecurityException || ex is UnauthorizedAccessException || ex is IOException)
+			{
+				return def;
+			}
+		}
+
 		/// <summary>Writes a line to the debugger output (and standard error), tagged with its category.</summary>
 		public static void WriteToDebugView(string message, string category = null)
 		{
@@ -95,10 +138,41 @@ namespace BriviRa.Quamelix.AddinFramework
 			}
 		}
 
+		/// <summary>Title of the host program (the entry assembly).</summary>
+		public static string CoreAssemblyTitle
+		{
+			get
+			{
+				var assembly = Assembly.GetEntryAssembly();
+				return assembly?.GetCustomAttribute<AssemblyTitleAttribute>()?.Title ?? assembly?.GetName().Name ?? "Host";
+			}
+		}
+
 		/// <summary>Opens the address in the user's web browser (the host library does it).</summary>
 		public static void OpenLinkInBrowser(string url)
 		{
 			QuameLix.ControlLibrary.Utils.OpenLinkInBrowser(url);
+		}
+
+		/// <summary>As below; the failure (a WebException also for an error status) is handed back in ex.</summary>
+		public static string GenerateHttpWebRequestResponse(string url, string data, string method, string userAgent, string accept, Dictionary<string, string> headers, out Exception ex, bool ipv4Only)
+		{
+			ex = null;
+			WebHeaderCollection responseHeaders = null;
+			WebResponse response = null;
+			return WebRequestUtils.GenerateHttpWebRequestResponse(url, data, method, userAgent, accept, null, headers, true, ipv4Only, ref responseHeaders, ref response, ref ex);
+		}
+
+		public static string GenerateHttpWebRequestResponse(string url, string data, string method, string userAgent, string accept, string contentType, Dictionary<string, string> headers, ref Exception ex)
+		{
+			WebHeaderCollection responseHeaders = null;
+			WebResponse response = null;
+			return WebRequestUtils.GenerateHttpWebRequestResponse(url, data, method, userAgent, accept, contentType, headers, true, false, ref responseHeaders, ref response, ref ex);
+		}
+
+		public static string GenerateHttpWebRequestResponse(string url, string data, string method, string userAgent, string accept, string contentType, Dictionary<string, string> headers, ref WebHeaderCollection responseHeaders, ref WebResponse response, ref Exception ex, bool ipv4Only)
+		{
+			return WebRequestUtils.GenerateHttpWebRequestResponse(url, data, method, userAgent, accept, contentType, headers, true, ipv4Only, ref responseHeaders, ref response, ref ex);
 		}
 
 		/// <summary>

@@ -25,6 +25,22 @@ namespace Host
 		/// <summary>Stage (mixer) resolution, "width,height".</summary>
 		public string StageResolution { get; set; } = "1920,1080";
 
+		/// <summary>Stage (mixer) frame rate.</summary>
+		public string StageFramerate { get; set; } = "30";
+
+		/// <summary>Free and total memory in bytes, "free,total".</summary>
+		public string MemoryStats { get; set; } = "8589934592,17179869184";
+
+		/// <summary>The graphics adapters of this machine; the first one composes the stage.</summary>
+		public List<QuameLix.CommonUtils.GPU.GraphicsAdapterEnumItem> Gpus { get; set; } = new List<QuameLix.CommonUtils.GPU.GraphicsAdapterEnumItem>
+		{
+			new QuameLix.CommonUtils.GPU.GraphicsAdapterEnumItem
+			{
+				Description = "Display adapter", DriverVersion = "1.0", DevicePath = @"\\?\PCI#VEN_10DE&DEV_2484", AdapterLuid = 0x12345,
+				VendorId = 0x10DE, DeviceId = 0x2484, DedicatedVideoMemory = 8589934592, SharedSystemMemory = 8589934592,
+			},
+		};
+
 		public bool IsStreaming { get; set; }
 
 		public bool MainMenuEnabled { get; private set; } = true;
@@ -68,6 +84,16 @@ namespace Host
 				case "log2":
 					WriteLog("log: " + string.Join(" ", args));
 					return null;
+				case "getframerate":
+					return StageFramerate;
+				case "getmemstats":
+					return MemoryStats;
+				case "getcpuinfo":
+					return Tuple.Create("Processor", Environment.ProcessorCount, Environment.ProcessorCount, 0m);
+				case "getgpulist":
+					return Gpus;
+				case "getproperty":
+					return GetProperty(Convert.ToString(args[0]));
 				default:
 					WriteLog("host function not available: " + name);
 					return null;
@@ -80,8 +106,22 @@ namespace Host
 			{
 				case "resolution": return StageResolution;
 				case "isstreaming": return IsStreaming.ToString();
+				case "broadcaster:mixeradapter": return Gpus.Count > 0 ? Gpus[0].AdapterLuid.ToString() : null;
+				case "broadcaster:viewoutputscount": return "1";
 				default: return null;
 			}
+		}
+
+		/// <summary>No licence is held here: a licence check stays in force.</summary>
+		public bool HasLicense()
+		{
+			WriteLog("licence asked: none held");
+			return false;
+		}
+
+		public void ShowGrowlNotification(string text, string title, string kind)
+		{
+			WriteLog($"notice: {kind}: {title}: {text}");
 		}
 
 		public string LoadShareServiceData(string key)

@@ -34,6 +34,7 @@ namespace Host
 			buttons.Controls.Add(Button("btnAdd", "Add channel", (s, e) => AddChannel()));
 			buttons.Controls.Add(Button("btnEdit", "Edit", (s, e) => Selected(c => session.EditChannel(c))));
 			buttons.Controls.Add(Button("btnGoLive", "Go live", (s, e) => Selected(c => GoLive(c))));
+			buttons.Controls.Add(Button("btnAds", "Run ad (30 s)", (s, e) => { if (live != null) session.RunAds(live, 30); }));
 			buttons.Controls.Add(Button("btnStop", "Stop", (s, e) => Stop()));
 			Controls.Add(log);
 			Controls.Add(liveInfo);
@@ -87,7 +88,7 @@ namespace Host
 		void ShowLive()
 		{
 			liveInfo.Text = live == null ? "Not live." :
-				$"Live: {live.Channel}\nURL: {live.Args.RtmpUrl}   Key: {live.Args.StreamName}\nShare link: {live.Args.ShareLink}\n" +
+				$"Live: {live.Channel}\nURL: {live.Url}   Key: {live.Args.StreamName}\nShare link: {live.Args.ShareLink}\n" +
 				(live.Monitor == null ? "" : $"Viewers: {live.Monitor.Viewers} (max {live.Monitor.MaxViewers}, total {live.Monitor.TotalViewers})");
 		}
 

@@ -1,6 +1,6 @@
 // Stand-in for the host application's channel handling: add and edit a channel through the
 // add-in's properties form, go live on it (the start sequence, then an ingest connection that
-// carries the stream key), watch its monitor and stop.
+// carries the stream key), watch its monitor, run ad breaks and stop.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -27,6 +27,8 @@ namespace Host
 		public StartStreamArgs Args;
 		public ChannelProps Props;
 		public IStreamStat Monitor;
+		/// <summary>The ingest address the stream went to.</summary>
+		public string Url;
 		internal TcpClient Ingest;
 	}
 
@@ -96,7 +98,7 @@ namespace Host
 				failure = "The channel has no stream address yet; edit it first.";
 			else
 			{
-				if (auth.IsAutoSelectLocation(args))
+				if (auth.IsAutoSelectLocation(args) || IsOnAutoServer(auth, entry.Channel))
 					ChooseIngest(auth, args);
 				if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
 					failure = args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
@@ -110,12 +112,38 @@ namespace Host
 				return null;
 			}
 			var live = new LiveStream { Channel = entry, Args = args, Props = props };
-			live.Ingest = ConnectIngest(args.RtmpUrl, args.StreamName);
+			live.Url = !string.IsNullOrEmpty(entry.Channel.PreferredRtmpUrl) ? entry.Channel.PreferredRtmpUrl : !string.IsNullOrEmpty(args.AutoIngestUrl) ? args.AutoIngestUrl : args.RtmpUrl;
+			live.Ingest = ConnectIngest(live.Url, args.StreamName);
 			Host.IsStreaming = true;
-			Host.WriteLog($"live: url={args.RtmpUrl} key={args.StreamName} link={args.ShareLink}");
+			Host.WriteLog($"live: url={live.Url} key={args.StreamName} link={args.ShareLink}");
 			live.Monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name);
 			live.Monitor?.Start();
 			return live;
+		}
+
+		/// <summary>
+		/// Whether the channel is on the automatic server choice: its preferred address is the value of one of the
+		/// add-in's listed servers that is no address (an "Auto" entry), and some listed server is an address.
+		/// </summary>
+		static bool IsOnAutoServer(OAuth auth, Channel channel)
+		{
+			var targets = auth.GetRtmpTargets();
+			bool IsAddress(string url) => Uri.TryCreate(url, UriKind.Absolute, out _);
+			return targets.Values.Any(IsAddress) && targets.Values.Any(v => !IsAddress(v) && (v ?? "") == (channel.PreferredRtmpUrl ?? ""));
+		}
+
+		/// <summary>
+		/// Runs an ad break on the live stream, as the host's ad button does; the add-in answers whether it started and
+		/// tells the monitor the ad's status.
+		/// </summary>
+		public bool RunAds(LiveStream live, ushort length)
+		{
+			var started = live.Props.OAuth.ShowAds(live.Channel.Channel, length, live.Monitor);
+			object status = null;
+			if (live.Monitor is BriviRa.StreamingSdk.StreamMonitor monitor)
+				lock (monitor.Properties) monitor.Properties.TryGetValue("PropAdsStatus", out status);
+			Host.WriteLog($"ad break of {length} s: {(started ? "started" : "not started")} {status}");
+			return started;
 		}
 
 		/// <summary>Runs the add-in's ingest choice by ping and waits for its callback.</summary>

@@ -139,6 +139,15 @@ namespace QuameLix.ControlLibrary
 			this.InvokeIfRequired(() => sent.Items.Add(name + ": " + payload));
 		}
 
+		/// <summary>The page's class name, for debug output.</summary>
+		public string ClassName => GetType().Name;
+
+		/// <summary>Runs a script in the page; here it is listed.</summary>
+		protected void ExecuteJs(string script)
+		{
+			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>("script", script));
+		}
+
 		protected void CefResize(int width, int height, bool left, bool top)
 		{
 			ClientSize = new Size(width, height);

@@ -1,6 +1,7 @@
 // Stand-in for the host application's common utility library (QuameLix.CommonUtils), which is not
-// here: JSON, XML attribute helpers, query strings and file names done for real; the operating
-// system's management service (WMI) answers that it has no information.
+// here: JSON, XML attribute helpers, query strings, file names, the system version and registry
+// reads done for real; the operating system's management service (WMI) answers that it has no
+// information. The graphics adapters are the host's list (GraphicsAdapterEnumItem).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,6 +9,7 @@ using System.Linq;
 using System.Management;
 using System.Xml;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 
 namespace QuameLix.CommonUtils
@@ -15,6 +17,8 @@ namespace QuameLix.CommonUtils
 	public static class Utils
 	{
 		public static string ToJson(object obj) => JsonConvert.SerializeObject(obj);
+
+		public static string ToJson2<T>(T obj) => JsonConvert.SerializeObject(obj);
 
 		public static string ReplaceInvalidPathFileCharacters(string name, string replacement)
 		{
@@ -84,5 +88,41 @@ namespace QuameLix.CommonUtils
 		public static void InitWmiForMethod(string query, bool writeEx, string scope, Action<ManagementObjectCollection> method)
 		{
 		}
+	}
+}
+
+namespace QuameLix.CommonUtils
+{
+	public static class VersionUtil
+	{
+		/// <summary>The operating system's version.</summary>
+		public static Version OSVersion2 => Environment.OSVersion.Version;
+	}
+
+	public static class RegistryUtil2
+	{
+		/// <summary>Opens the sub key for reading and hands it to the reader; false when the key is missing.</summary>
+		public static bool ReadRegistry(RegistryKey root, string subKey, Func<RegistryKey, bool> reader)
+		{
+			using (var key = root.OpenSubKey(subKey))
+				return key != null && reader(key);
+		}
+	}
+}
+
+namespace QuameLix.CommonUtils.GPU
+{
+	/// <summary>One graphics adapter as the host lists them.</summary>
+	public class GraphicsAdapterEnumItem
+	{
+		public string Description;
+		public string DriverVersion;
+		public string DevicePath;
+		public ulong AdapterLuid;
+		public ushort VendorId;
+		public uint DeviceId;
+		public ulong DedicatedVideoMemory;
+		public ulong SharedSystemMemory;
+		public int HwSchEnabled;
 	}
 }

@@ -74,6 +74,7 @@ namespace Services
 
 		/// <summary>The services, each with its seed account.</summary>
 		public KickService Kick { get; private set; }
+		public TwitchService Twitch { get; private set; }
 
 		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
 		public Dictionary<string, string> Settings => new Dictionary<string, string>
@@ -81,6 +82,11 @@ namespace Services
 			{ "PLUGINAUTHCALLBACKURL", BaseUrl + "/auth/callback" },
 			{ "KICKAPIURL", BaseUrl + "/kick/api/public/v1" },
 			{ "KICKIDURL", BaseUrl + "/kick/id" },
+			{ "TWITCHAPIURL", BaseUrl + "/twitch/api/helix/" },
+			{ "TWITCHIDURL", BaseUrl + "/twitch/id/" },
+			{ "TWITCHINGESTURL", BaseUrl + "/twitch/ingest/" },
+			{ "TWITCHINGESTURL2", BaseUrl + "/twitch/ingest/" },
+			{ "TWITCHRTMPURL", $"rtmp://127.0.0.1:{Ingest.Port}/app" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
@@ -90,6 +96,7 @@ namespace Services
 			host.Ingest = new IngestServer(ingestPort);
 			host.MapSignInPages();
 			host.Kick = new KickService(host);
+			host.Twitch = new TwitchService(host);
 			host.listener.Prefixes.Add(host.BaseUrl + "/");
 			host.listener.Start();
 			new Thread(host.Serve) { IsBackground = true, Name = "services" }.Start();
@@ -202,6 +209,12 @@ namespace Services
 		public bool IsLive(string key)
 		{
 			lock (live) return key != null && live.ContainsKey(key);
+		}
+
+		/// <summary>The keys of the streams on the ingest now.</summary>
+		public string[] LiveKeys()
+		{
+			lock (live) return live.Keys.ToArray();
 		}
 
 		void Accept()

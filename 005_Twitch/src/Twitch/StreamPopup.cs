@@ -16,6 +16,7 @@ using System.Windows.Forms;
 using QuameLix.ControlLibrary;
 using QuameLix.ControlLibrary.Extensions;
 using QuameLix.Localization.Localize;
+using Utils = BriviRa.Quamelix.AddinFramework.Utils;
 
 namespace Twitch
 {

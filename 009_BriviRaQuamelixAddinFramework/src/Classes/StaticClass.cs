@@ -37,6 +37,16 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 		/// </summary>
 		public static string PluginAuthCallbackUrl => CheckConfig("PLUGINAUTHCALLBACKURL", "pluginauthcallbackurl", "");
 
+		/// <summary>The Twitch application's client id and secret (settings TWITCHCLIENTID, TWITCHCLIENTSECRET).</summary>
+		public static string TwitchClientId => CheckConfig("TWITCHCLIENTID", "twitchclientid", Properties.Resources.TwitchClientId_XSplitApplications);
+		public static string TwitchClientSecret => CheckConfig("TWITCHCLIENTSECRET", "twitchclientsecret", Properties.Resources.TwitchClientSecret_XSplitApplications);
+
+		/// <summary>The Twitch scopes the output asks for, comma-separated.</summary>
+		public static string TwitchOutputScope => "user:read:email,channel:read:stream_key,channel:manage:broadcast,channel:edit:commercial";
+
+		/// <summary>Web requests go over IPv4 only (setting USEIPV4ONLY).</summary>
+		public static bool UseIpV4Only => CheckConfig("USEIPV4ONLY", "useipv4only", false);
+
 		/// <summary>
 		/// A setting: the environment variable <paramref name="envName"/> when set, else the attribute
 		/// <paramref name="configName"/> of the host's config file (&lt;host&gt;.config.xml, root "config"), else

@@ -29,6 +29,7 @@ namespace BriviRa.Quamelix.AddIn
   using QuameLix.CommonUtils;
   using System.Runtime;
   using Utils = BriviRa.Quamelix.AddinFramework.Utils;
+  using StreamMonitor = BriviRa.StreamingSdk.StreamMonitor;
 
   public class OAuthTwitch : OAuth, IDisposable
   {
@@ -55,7 +56,7 @@ namespace BriviRa.Quamelix.AddIn
     Dictionary<String, String> customHeader = new Dictionary<String, String>() { { Header_Client_ID, client_id } };
 
     bool _isBwTestingFlagForRtmpTargets = false;
-    public const string DefaultRtmpUrl = "rtmp://live.twitch.tv/app";
+    public static string DefaultRtmpUrl => StaticClass.CheckConfig("TWITCHRTMPURL", "twitchrtmpurl", "rtmp://live.twitch.tv/app");
     internal const string INGEST_PROTOCOL_RTMP = "RTMP";
     internal const string INGEST_PROTOCOL_RTMPS = "RTMPS";
 
@@ -1490,10 +1491,10 @@ namespace BriviRa.Quamelix.AddIn
 
     #region API methods
 
-    const string url_ingest_base = "https://ingest.twitch.tv/";
-    const string url_ingest_base2 = "https://ingest.contribute.live-video.net/";
-    internal const string url_ingest = url_ingest_base2 + "api/v2/ingests";
-    internal const string url_ingest_apiv3_get_client_config = url_ingest_base + "api/v3/GetClientConfiguration";
+    static string url_ingest_base => StaticClass.CheckConfig("TWITCHINGESTURL", "twitchingesturl", "https://ingest.twitch.tv/");
+    static string url_ingest_base2 => StaticClass.CheckConfig("TWITCHINGESTURL2", "twitchingesturl2", "https://ingest.contribute.live-video.net/");
+    internal static string url_ingest => url_ingest_base2 + "api/v2/ingests";
+    internal static string url_ingest_apiv3_get_client_config => url_ingest_base + "api/v3/GetClientConfiguration";
     internal const string url_content_classification_labels = "content_classification_labels";
 
     internal OAuthTwitchChannel GetChannel(string username, bool showApiErrorDialog = true, bool throwApiException = false)
@@ -1790,15 +1791,15 @@ namespace BriviRa.Quamelix.AddIn
         {
           if (ensureSave && username == null)
             username = authedUsername;
-          SaveToken();
-          // SaveToken runs first. The Username setter then clears authedUserId, so the ID is saved
-          // and restored around it.
+          // The Username setter clears authedUserId, so the ID is saved and restored around it.
+          // SaveToken runs last, so the token is kept under the signed-in user's profile.
           var savedUserId = authedUserId;
           Username = authedUsername;
           Password = "";
           _isAuthorized = true;
           authedUsername = Username;
           authedUserId = savedUserId;
+          SaveToken();
         }
       }
       return _isAuthorized;
@@ -2165,8 +2166,8 @@ namespace BriviRa.Quamelix.AddIn
     private static String client_id = BriviRa.Quamelix.AddinFramework.Classes.StaticClass.TwitchClientId;
     private static String redirect_url = BriviRa.Quamelix.AddinFramework.Classes.StaticClass.PluginAuthCallbackUrl;
 
-    internal const String request_url = "https://api.twitch.tv/helix/";
-    internal const String id_request_url = "https://id.twitch.tv/";
+    internal static String request_url => StaticClass.CheckConfig("TWITCHAPIURL", "twitchapiurl", "https://api.twitch.tv/helix/");
+    internal static String id_request_url => StaticClass.CheckConfig("TWITCHIDURL", "twitchidurl", "https://id.twitch.tv/");
 
     //cache variables
     private readonly string _configXmlFile = Path.ChangeExtension(System.Reflection.Assembly.GetExecutingAssembly().Location, ".config.xml");
@@ -2727,7 +2728,7 @@ namespace BriviRa.Quamelix.AddIn
                     var codecCommands = channel.CodecCommands;
                     // Keeps any existing "&ex:ADAPTERID:..." fragment from the old codec commands,
                     // because the rest of the commands are rebuilt from the response.
-                    string adapterIdStrAdd = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands).Groups[1].Value;
+                    string adapterIdStrAdd = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands ?? "").Groups[1].Value;
                     channel.CodecCommands = $@"{QuameLix.ControlLibrary.Extensions.Dictionary.ToString(codecVSpecificPresetPairs, "&", ":")}{adapterIdStrAdd ?? ""}";
                     channel.BFrames = clientVideo.settings.bf;
                     channel.BufferTime = null;
