@@ -179,7 +179,7 @@ namespace Tests
 				var request = Twitch.ClientConfigurationRequests.Last();
 				Assert.Equal(1280, (int)request["preferences"]["canvases"][0]["width"]);
 				Assert.Equal(0x10DE, (int)request["capabilities"]["gpu"][0]["vendor_id"]);
-				var ch = channel.Channel;
+				var ch = live.Args.Channel;
 				Assert.Equal(Channel.NVENCExtEncoderKey, ch.VCodec);
 				Assert.Equal("1382k", ch.MaxBitrate);
 				Assert.Equal("2", ch.KeyInt);

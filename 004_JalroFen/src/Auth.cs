@@ -19,6 +19,7 @@ using System.Text;
 using System.Globalization;
 using QuameLix.ControlLibrary;
 using System.Runtime.InteropServices;
+using Utils = BriviRa.Quamelix.AddinFramework.Utils;
 
 namespace JalroFen
 {
@@ -36,8 +37,8 @@ namespace JalroFen
         private StartStreamArgs _streamArgs;
 
         private List<Ingest> ingests;
-        private const string find_ingest_api_url = "https://ingest.contribute.live-video.net/api/v2/ingests";
-        private const string get_client_config_api_url = "https://ingest.contribute.live-video.net/api/v3/GetClientConfiguration";
+        private static string find_ingest_api_url => BriviRa.Quamelix.AddinFramework.Classes.StaticClass.CheckConfig("JALROFENINGESTURL", "jalrofeningesturl", "https://ingest.contribute.live-video.net/api/v2/ingests");
+        private static string get_client_config_api_url => BriviRa.Quamelix.AddinFramework.Classes.StaticClass.CheckConfig("JALROFENCLIENTCONFIGURL", "jalrofenclientconfigurl", "https://ingest.contribute.live-video.net/api/v3/GetClientConfiguration");
 
 
 
@@ -113,7 +114,7 @@ namespace JalroFen
 
                 if (isRtmp)
                 {
-                    servName = useRtmp && !isMultitrackVideo ? $"Default ({(useRtmps ? "RTMPS" : "RTMP")})" : _parent.getServerName(ch);
+                    servName = useRtmp && !isMultitrackVideo ? $"{_parent.GetLocalizedText("lblAuto")} ({(useRtmps ? "RTMPS" : "RTMP")})" : _parent.getServerName(ch);
                     if (!string.IsNullOrEmpty(servName))
                     {
                         // Names starting with the localized "Auto" label keep the URL the host
@@ -354,7 +355,7 @@ namespace JalroFen
             {
                 ch.ABitRate = props.ABitRate;
             }
-            var v2 = Regex.Match(ch.AudioFormat2, "\\d+/([12])").Groups[1].Value;
+            var v2 = Regex.Match(ch.AudioFormat2 ?? "", "\\d+/([12])").Groups[1].Value;
 
             // Format "17" maps to stereo at 44100 Hz, and every other format maps to mono.
             ch.AudioFormat2 = "44100/"+((ch.AudioFormat == "17")
@@ -935,7 +936,7 @@ namespace JalroFen
                 preferences.composition_gpu_index = composition_gpu_index;
             }
 
-            if (Int32.TryParse(Utils.ReadRegistry<string>(Registry.LocalMachine, @"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "~MHz"), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out var cpuspeed))
+            if (Int32.TryParse(Utils.ReadRegistry<string>(Registry.LocalMachine, @"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "~MHz", null), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out var cpuspeed))
             {
                 getClientConfigurationRequest.capabilities.cpu.speed = cpuspeed;
             }
@@ -1041,7 +1042,7 @@ namespace JalroFen
                                         // Only the adapter id option is carried over from the
                                         // existing codec commands; every other option is replaced
                                         // by the ones built from the response.
-                                        var luid = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands);
+                                        var luid = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands ?? "");
                                         channel.CodecCommands = string.Format("{0}{1}", exOptions.ToString("&", ":"), luid.Groups[1].Value ?? "");
 
                                         if (bframes != null)

@@ -19,6 +19,9 @@ namespace BriviRa.Quamelix.AddinFramework
 
 		/// <summary>Shows a passing notice; kind is e.g. "warning".</summary>
 		void ShowGrowlNotification(string text, string title, string kind);
+
+		/// <summary>Whether a hardware encoder of that name (e.g. "NVENC H.264") is on this machine.</summary>
+		bool IsHwEncoderAvailable(string encoderName);
 	}
 
 	/// <summary>A stream's statistics source (the add-in's stream monitor) as the host reads it.</summary>

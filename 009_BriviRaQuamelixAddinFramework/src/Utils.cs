@@ -170,6 +170,16 @@ namespace BriviRa.Quamelix.AddinFramework
 			return WebRequestUtils.GenerateHttpWebRequestResponse(url, data, method, userAgent, accept, contentType, headers, true, false, ref responseHeaders, ref response, ref ex);
 		}
 
+		public static string GenerateHttpWebRequestResponse(string url, string data, string method, string userAgent, string accept, Dictionary<string, string> headers, ref Exception ex)
+		{
+			return GenerateHttpWebRequestResponse(url, data, method, userAgent, accept, null, headers, ref ex);
+		}
+
+		public static string GenerateHttpWebRequestResponse(string url, string data, string method, ref Exception ex)
+		{
+			return GenerateHttpWebRequestResponse(url, data, method, null, null, null, null, ref ex);
+		}
+
 		public static string GenerateHttpWebRequestResponse(string url, string data, string method, string userAgent, string accept, string contentType, Dictionary<string, string> headers, ref WebHeaderCollection responseHeaders, ref WebResponse response, ref Exception ex, bool ipv4Only)
 		{
 			return WebRequestUtils.GenerateHttpWebRequestResponse(url, data, method, userAgent, accept, contentType, headers, true, ipv4Only, ref responseHeaders, ref response, ref ex);

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using BriviRa.Quamelix.AddinFramework;
 using Newtonsoft.Json;
@@ -92,6 +93,8 @@ namespace Host
 					return Tuple.Create("Processor", Environment.ProcessorCount, Environment.ProcessorCount, 0m);
 				case "getgpulist":
 					return Gpus;
+				case "getluidfromcodec":
+					return "0";
 				case "getproperty":
 					return GetProperty(Convert.ToString(args[0]));
 				default:
@@ -118,6 +121,9 @@ namespace Host
 			WriteLog("licence asked: none held");
 			return false;
 		}
+
+		/// <summary>NVENC encoders are there when an NVIDIA adapter is.</summary>
+		public bool IsHwEncoderAvailable(string encoderName) => encoderName.StartsWith("NVENC") && Gpus.Any(g => g.VendorId == 0x10DE);
 
 		public void ShowGrowlNotification(string text, string title, string kind)
 		{

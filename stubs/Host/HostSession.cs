@@ -85,20 +85,22 @@ namespace Host
 
 		/// <summary>
 		/// Goes live: CheckRtmp, the ingest choice by ping when the add-in asks for it, GetRtmp; then connects to the
-		/// ingest and sends the stream key, and starts the add-in's monitor. Null when the start failed (the reason is
-		/// logged and shown).
+		/// ingest and sends the stream key, and starts the add-in's monitor. The start works on a copy of the channel,
+		/// which the host keeps when the add-in says it changed for good (SaveChannelChanges). Null when the start
+		/// failed (the reason is logged and shown).
 		/// </summary>
 		public LiveStream GoLive(HostChannel entry, bool suppressPrestreamDialog = false)
 		{
-			var props = CreateForm(entry.FormType, entry.Channel, false);
-			var args = new StartStreamArgs { Channel = entry.Channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
+			var channel = entry.Channel.Clone();
+			var props = CreateForm(entry.FormType, channel, false);
+			var args = new StartStreamArgs { Channel = channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
 			var auth = props.OAuth;
 			string failure = null;
 			if (!auth.CheckRtmp(args))
 				failure = "The channel has no stream address yet; edit it first.";
 			else
 			{
-				if (auth.IsAutoSelectLocation(args) || IsOnAutoServer(auth, entry.Channel))
+				if (auth.IsAutoSelectLocation(args) || IsOnAutoServer(auth, channel))
 					ChooseIngest(auth, args);
 				if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
 					failure = args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
@@ -107,43 +109,21 @@ namespace Host
 			{
 				Host.WriteLog("go live failed: " + failure);
 				if (args.Exception != null)
-					QuameLix.ControlLibrary.frmMessageBox.Show(Host.MainForm, failure, entry.Channel.DisplayName ?? entry.Channel.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+					QuameLix.ControlLibrary.frmMessageBox.Show(Host.MainForm, failure, channel.DisplayName ?? channel.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				props.Dispose();
 				return null;
 			}
+			if (args.SaveChannelChanges)
+				entry.Channel = channel;
 			var live = new LiveStream { Channel = entry, Args = args, Props = props };
-			live.Url = !string.IsNullOrEmpty(entry.Channel.PreferredRtmpUrl) ? entry.Channel.PreferredRtmpUrl : !string.IsNullOrEmpty(args.AutoIngestUrl) ? args.AutoIngestUrl : args.RtmpUrl;
+			// The channel's preferred address, else the automatic choice, else the add-in's address.
+			live.Url = new[] { channel.PreferredRtmpUrl, args.AutoIngestUrl }.FirstOrDefault(IsAddress) ?? args.RtmpUrl;
 			live.Ingest = ConnectIngest(live.Url, args.StreamName);
 			Host.IsStreaming = true;
 			Host.WriteLog($"live: url={live.Url} key={args.StreamName} link={args.ShareLink}");
-			live.Monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name);
+			live.Monitor = props.CreateStreamMonitor(channel.StreamChannel ?? channel.Username ?? channel.Name);
 			live.Monitor?.Start();
 			return live;
-		}
-
-		/// <summary>
-		/// Whether the channel is on the automatic server choice: its preferred address is the value of one of the
-		/// add-in's listed servers that is no address (an "Auto" entry), and some listed server is an address.
-		/// </summary>
-		static bool IsOnAutoServer(OAuth auth, Channel channel)
-		{
-			var targets = auth.GetRtmpTargets();
-			bool IsAddress(string url) => Uri.TryCreate(url, UriKind.Absolute, out _);
-			return targets.Values.Any(IsAddress) && targets.Values.Any(v => !IsAddress(v) && (v ?? "") == (channel.PreferredRtmpUrl ?? ""));
-		}
-
-		/// <summary>
-		/// Runs an ad break on the live stream, as the host's ad button does; the add-in answers whether it started and
-		/// tells the monitor the ad's status.
-		/// </summary>
-		public bool RunAds(LiveStream live, ushort length)
-		{
-			var started = live.Props.OAuth.ShowAds(live.Channel.Channel, length, live.Monitor);
-			object status = null;
-			if (live.Monitor is BriviRa.StreamingSdk.StreamMonitor monitor)
-				lock (monitor.Properties) monitor.Properties.TryGetValue("PropAdsStatus", out status);
-			Host.WriteLog($"ad break of {length} s: {(started ? "started" : "not started")} {status}");
-			return started;
 		}
 
 		/// <summary>Runs the add-in's ingest choice by ping and waits for its callback.</summary>
@@ -155,6 +135,32 @@ namespace Host
 			while (!done && watch.ElapsedMilliseconds < 60000)
 				Application.DoEvents();
 			Host.WriteLog($"ingest chosen: {args.AutoIngestName} {args.AutoIngestUrl}");
+		}
+
+		/// <summary>
+		/// Whether the channel is on the automatic server choice: its preferred address is the value of one of the
+		/// add-in's listed servers that is no address (an "Auto" entry), and some listed server is an address.
+		/// </summary>
+		static bool IsOnAutoServer(OAuth auth, Channel channel)
+		{
+			var targets = auth.GetRtmpTargets();
+			return targets.Values.Any(IsAddress) && targets.Values.Any(v => !IsAddress(v) && (v ?? "") == (channel.PreferredRtmpUrl ?? ""));
+		}
+
+		static bool IsAddress(string url) => Uri.TryCreate(url, UriKind.Absolute, out _);
+
+		/// <summary>
+		/// Runs an ad break on the live stream, as the host's ad button does; the add-in answers whether it started and
+		/// tells the monitor the ad's status.
+		/// </summary>
+		public bool RunAds(LiveStream live, ushort length)
+		{
+			var started = live.Props.OAuth.ShowAds(live.Args.Channel, length, live.Monitor);
+			object status = null;
+			if (live.Monitor is BriviRa.StreamingSdk.StreamMonitor monitor)
+				lock (monitor.Properties) monitor.Properties.TryGetValue("PropAdsStatus", out status);
+			Host.WriteLog($"ad break of {length} s: {(started ? "started" : "not started")} {status}");
+			return started;
 		}
 
 		/// <summary>The media engine's part: a TCP connection to the ingest's host and port that carries the stream key.</summary>

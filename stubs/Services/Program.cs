@@ -18,7 +18,7 @@ namespace Services
 			var ingestPort = args.Length > 1 && int.TryParse(args[1], out var p) ? p : 0;
 			using (var host = ServiceHost.Start(port, ingestPort))
 			{
-				Console.Error.WriteLine($"services on {host.BaseUrl}, ingest on port {host.Ingest.Port}");
+				Console.Error.WriteLine($"services on {host.BaseUrl}, ingest on port {host.Ingest.Port}, IVS stream key {host.Twitch.IvsStreamKey}");
 				foreach (var setting in host.Settings)
 					Console.WriteLine($"{setting.Key}={setting.Value}");
 				Console.Out.Flush();

@@ -87,6 +87,8 @@ namespace Services
 			{ "TWITCHINGESTURL", BaseUrl + "/twitch/ingest/" },
 			{ "TWITCHINGESTURL2", BaseUrl + "/twitch/ingest/" },
 			{ "TWITCHRTMPURL", $"rtmp://127.0.0.1:{Ingest.Port}/app" },
+			{ "JALROFENINGESTURL", BaseUrl + "/twitch/ingest/api/v2/ingests" },
+			{ "JALROFENCLIENTCONFIGURL", BaseUrl + "/twitch/ingest/api/v3/GetClientConfiguration" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>

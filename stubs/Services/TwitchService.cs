@@ -1,6 +1,7 @@
 // Stand-in for the Twitch service: its sign-in (OAuth 2) under /twitch/id, its Helix API under
-// /twitch/api/helix, its ingest list and client configuration (Enhanced Broadcasting) under
-// /twitch/ingest, with one seed account, a partner, that has one channel.
+// /twitch/api/helix, its ingest list, locations and client configuration (Enhanced Broadcasting,
+// multitrack video) under /twitch/ingest, with one seed account, a partner, that has one channel,
+// and one seed channel of the same ingest network that streams with its key only (IVS).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +20,9 @@ namespace Services
 		public const string Login = "twitchstreamer";
 		public const string DisplayName = "TwitchStreamer";
 		public readonly string StreamKey = "live_" + UserId + "_" + Guid.NewGuid().ToString("N").Substring(0, 20);
+
+		/// <summary>The stream key of the IVS channel (the IVS-ingest add-in's).</summary>
+		public readonly string IvsStreamKey = "sk_us-west-2_" + Guid.NewGuid().ToString("N").Substring(0, 24);
 
 		// the channel's information
 		public string Title = "";
@@ -63,7 +67,9 @@ namespace Services
 		readonly ServiceHost host;
 
 		/// <summary>Whether a stream with the account's key (with or without the query the encoder adds) is on the ingest.</summary>
-		public bool IsLive => host.Ingest.LiveKeys().Any(k => k.Split('?')[0] == StreamKey);
+		public bool IsLive => IsLiveWith(StreamKey);
+
+		public bool IsLiveWith(string key) => host.Ingest.LiveKeys().Any(k => k.Split('?')[0] == key);
 
 		public TwitchService(ServiceHost host)
 		{
@@ -115,6 +121,12 @@ namespace Services
 				}),
 			}));
 			host.Map("POST", ingest + "/v3/GetClientConfiguration", ClientConfiguration);
+			host.Map("GET", "/twitch/ingest/locations", call => new Reply
+			{
+				ContentType = "text/xml",
+				Body = new System.Xml.Linq.XElement("config", new System.Xml.Linq.XElement("locations", new System.Xml.Linq.XAttribute("url", call.BaseUrl + call.Path),
+					Ingests.Select(i => new System.Xml.Linq.XElement("location", new System.Xml.Linq.XAttribute("name", i.name), new System.Xml.Linq.XAttribute("url", $"rtmps://{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}/app/"))))).ToString(),
+			});
 		}
 
 		static List<string> Scopes(Token token) => (token.scope ?? "").Split(new[] { ' ', '+' }, StringSplitOptions.RemoveEmptyEntries).ToList();
@@ -178,7 +190,7 @@ namespace Services
 			var request = call.Json;
 			lock (ClientConfigurationRequests) ClientConfigurationRequests.Add(request);
 			var key = (string)request["authentication"];
-			if (key != StreamKey)
+			if (key != StreamKey && key != IvsStreamKey)
 				return Reply.Json(new { status = new { result = "error", html_en_us = "<p>The stream key is not valid.</p>" } });
 			var vendor = request["capabilities"]?["gpu"]?.Select(g => (int?)g["vendor_id"]).FirstOrDefault();
 			var type = vendor == 0x10DE ? "obs_nvenc_h264_tex" : vendor == 0x1002 ? "h264_texture_amf" : null;

@@ -4,6 +4,8 @@ namespace BriviRa.Quamelix.AddIn
   using System.Collections.Generic;
 
   // What the Twitch sign-in, Helix and ingest services send and take, as OAuthTwitch reads and writes it.
+  // The ingest list and the machine, client, endpoint and audio parts of the client configuration are
+  // also the IVS-ingest add-in's (004_JalroFen/src/SharedData.cs).
 
   public class OAuthTwitchToken
   {
