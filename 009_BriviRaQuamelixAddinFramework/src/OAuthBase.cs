@@ -54,6 +54,12 @@ namespace BriviRa.Quamelix.AddinFramework
 		/// </summary>
 		public static string GetServiceAPIAuthUri2(string service) => new Uri(new Uri(new Uri("http://localhost/"), BaseWebUrl), "api/auth/" + service).ToString();
 
+		/// <summary>The address of the host's web service proxy for the service.</summary>
+		public static string GenerateServiceAPIUri(string service, string jsonData)
+		{
+			return BaseWebUrl + "api/serviceapi/" + HttpUtility.UrlEncode(service);
+		}
+
 		/// <summary>
 		/// The linked social account of the given type (and account type and id, where given) with its token;
 		/// with scopeValidation, null unless the account granted every scope in the comma-separated list.

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using BriviRa.Quamelix.AddinFramework;
 using Newtonsoft.Json;
@@ -48,6 +49,19 @@ namespace Host
 
 		/// <summary>The output resolutions the user chose in the host's settings.</summary>
 		public ResolutionList SelectedResolutions { get; } = new ResolutionList { new Resolution { Width = 1280, Height = 720 }, new Resolution { Width = 1920, Height = 1080 } };
+
+		/// <summary>Free and total memory in bytes, "free,total".</summary>
+		public string MemoryStats { get; set; } = "8589934592,17179869184";
+
+		/// <summary>The graphics adapters of this machine; the first one composes the stage.</summary>
+		public List<QuameLix.CommonUtils.GPU.GraphicsAdapterEnumItem> Gpus { get; set; } = new List<QuameLix.CommonUtils.GPU.GraphicsAdapterEnumItem>
+		{
+			new QuameLix.CommonUtils.GPU.GraphicsAdapterEnumItem
+			{
+				Description = "Display adapter", DriverVersion = "1.0", DevicePath = @"\\?\PCI#VEN_10DE&DEV_2484", AdapterLuid = 0x12345,
+				VendorId = 0x10DE, DeviceId = 0x2484, DedicatedVideoMemory = 8589934592, SharedSystemMemory = 8589934592,
+			},
+		};
 
 		public bool MainMenuEnabled { get; private set; } = true;
 
@@ -112,6 +126,18 @@ namespace Host
 					return null;
 				case "testbandwidth":
 					return BandwidthTest?.Invoke((ChannelProps)args[0], args.Length > 1 ? args[1] as Channel : null);
+				case "getframerate":
+					return Framerate.ToString(System.Globalization.CultureInfo.InvariantCulture);
+				case "getmemstats":
+					return MemoryStats;
+				case "getcpuinfo":
+					return Tuple.Create("Processor", Environment.ProcessorCount, Environment.ProcessorCount, 0m);
+				case "getgpulist":
+					return Gpus;
+				case "getluidfromcodec":
+					return "0";
+				case "getproperty":
+					return GetProperty(Convert.ToString(args[0]));
 				default:
 					WriteLog("host function not available: " + name);
 					return null;
@@ -123,9 +149,6 @@ namespace Host
 		/// start sequence as a test (the session runs it): kbit/s, or null when it failed.
 		/// </summary>
 		public Func<ChannelProps, Channel, double?> BandwidthTest;
-
-		/// <summary>The host stand-in holds no licence.</summary>
-		public bool HasLicense() => false;
 
 		/// <summary>The bandwidth test runs on the service's ingest (the add-in's own test path).</summary>
 		public bool UseNewBWTest() => false;
@@ -139,6 +162,8 @@ namespace Host
 				case "resolution": return StageResolution;
 				case "isstreaming": return IsStreaming.ToString();
 				case "framerate": return Framerate.ToString(System.Globalization.CultureInfo.InvariantCulture);
+				case "broadcaster:mixeradapter": return Gpus.Count > 0 ? Gpus[0].AdapterLuid.ToString() : null;
+				case "broadcaster:viewoutputscount": return "1";
 				default:
 					// the stream's time so far, in 100 ns units
 					return name.StartsWith("broadcaster:streamtime:") && streamStart.HasValue ? (DateTime.UtcNow - streamStart.Value).Ticks.ToString() : null;
@@ -161,6 +186,21 @@ namespace Host
 			var result = PerformanceTests.Cpu(samples, onSample);
 			WriteLog($"cpu test: load {result.total:0.#}%, encoding {result.encoding:0.#}%");
 			return result;
+		}
+
+		/// <summary>No licence is held here: a licence check stays in force.</summary>
+		public bool HasLicense()
+		{
+			WriteLog("licence asked: none held");
+			return false;
+		}
+
+		/// <summary>NVENC encoders are there when an NVIDIA adapter is.</summary>
+		public bool IsHwEncoderAvailable(string encoderName) => encoderName.StartsWith("NVENC") && Gpus.Any(g => g.VendorId == 0x10DE);
+
+		public void ShowGrowlNotification(string text, string title, string kind)
+		{
+			WriteLog($"notice: {kind}: {title}: {text}");
 		}
 
 		public string LoadShareServiceData(string key)

@@ -97,7 +97,7 @@ namespace Host
 		void ShowLive()
 		{
 			liveInfo.Text = live == null ? "Not live." :
-				$"Live: {live.Channel}\nURL: {live.Args.RtmpUrl}   Key: {live.Args.StreamName}\nShare link: {live.Args.ShareLink}\n" +
+				$"Live: {live.Channel}\nURL: {live.Url}   Key: {live.Args.StreamName}\nShare link: {live.Args.ShareLink}\n" +
 				(live.Monitor == null ? "" : $"Viewers: {live.Monitor.Viewers} (max {live.Monitor.MaxViewers}, total {live.Monitor.TotalViewers})");
 		}
 

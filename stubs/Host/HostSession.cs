@@ -28,6 +28,8 @@ namespace Host
 		public StartStreamArgs Args;
 		public ChannelProps Props;
 		public IStreamStat Monitor;
+		/// <summary>The ingest address the stream went to.</summary>
+		public string Url;
 		internal TcpClient Ingest;
 	}
 
@@ -99,50 +101,61 @@ namespace Host
 
 		/// <summary>
 		/// Goes live: the start sequence (see Start); then connects to the ingest and sends the stream key, and starts
-		/// the add-in's monitor. Null when the start failed (the reason is logged and shown).
+		/// the add-in's monitor. The start works on a copy of the channel, which the host keeps when the add-in says it
+		/// changed for good (SaveChannelChanges). Null when the start failed (the reason is logged and shown).
 		/// </summary>
 		public LiveStream GoLive(HostChannel entry, bool suppressPrestreamDialog = false)
 		{
-			var props = CreateForm(entry.FormType, entry.Channel, false);
-			var args = new StartStreamArgs { Channel = entry.Channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
+			var channel = entry.Channel.Clone();
+			var props = CreateForm(entry.FormType, channel, false);
+			var args = new StartStreamArgs { Channel = channel, ParentProps = props, SuppressPrestreamDialog = suppressPrestreamDialog };
 			var auth = props.OAuth;
 			// the host's token report: the account the channel streams as (this also loads the add-in's saved sign-in)
 			if (auth.GetTokenDetails() is BriviRa.Quamelix.AddinFramework.Classes.SocialInfo account)
 				Host.WriteLog("account: " + account.id);
 			IStreamStat monitor = null;
-			var failure = Start(auth, ref args, () => monitor = props.CreateStreamMonitor(entry.Channel.StreamChannel ?? entry.Channel.Username ?? entry.Channel.Name));
+			var failure = Start(auth, ref args, () => monitor = props.CreateStreamMonitor(channel.StreamChannel ?? channel.Username ?? channel.Name));
 			if (failure != null)
 			{
 				Host.WriteLog("go live failed: " + failure);
 				if (args.Exception != null && !(args.Exception is HandledException))
-					QuameLix.ControlLibrary.frmMessageBox.Show(Host.MainForm, failure, entry.Channel.DisplayName ?? entry.Channel.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+					QuameLix.ControlLibrary.frmMessageBox.Show(Host.MainForm, failure, channel.DisplayName ?? channel.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				props.Dispose();
 				return null;
 			}
+			if (args.SaveChannelChanges)
+				entry.Channel = channel;
 			if (string.IsNullOrEmpty(args.ShareLink))
-				args.ShareLink = entry.Channel.Link;
+				args.ShareLink = channel.Link;
 			var live = new LiveStream { Channel = entry, Args = args, Props = props };
-			live.Ingest = ConnectIngest(args.RtmpUrl, args.StreamName);
+			live.Url = StreamAddress(args);
+			live.Ingest = ConnectIngest(live.Url, args.StreamName);
 			Host.IsStreaming = true;
-			Host.WriteLog($"live: url={args.RtmpUrl} key={args.StreamName} link={args.ShareLink}");
+			Host.WriteLog($"live: url={live.Url} key={args.StreamName} link={args.ShareLink}");
 			live.Monitor = monitor;
 			live.Monitor?.Start();
 			return live;
 		}
 
 		/// <summary>
-		/// The start sequence: CheckRtmp, GetRtmp, then (after <paramref name="beforeIngestChoice"/>, which makes the
-		/// add-in's monitor) the ingest choice when the add-in asks for it: the arguments the choice answers with replace
-		/// the start's, and the ingest chosen by ping is the address streamed to. The reason when it failed, else null.
+		/// The start sequence: CheckRtmp; the ingest choice by ping first when the channel is on the add-in's "Auto"
+		/// server entry and the add-in does not ask for the choice itself (its start then takes the chosen server);
+		/// GetRtmp; then (after
+		/// <paramref name="beforeIngestChoice"/>, which makes the add-in's monitor) the ingest choice when the add-in
+		/// asks for it: the arguments the choice answers with replace the start's, and the ingest chosen by ping is the
+		/// address streamed to. The reason when it failed, else null.
 		/// </summary>
 		string Start(OAuth auth, ref StartStreamArgs args, Action beforeIngestChoice = null)
 		{
 			if (!auth.CheckRtmp(args))
 				return "The channel has no stream address yet; edit it first.";
+			var onAutoServer = !auth.IsAutoSelectLocation(args) && IsOnAutoServer(auth, args.Channel);
+			if (onAutoServer && (args = ChooseIngest(auth, args) ?? new StartStreamArgs { Cancel = true }).Cancel)
+				return "No ingest server was chosen.";
 			if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
 				return args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
 			beforeIngestChoice?.Invoke();
-			if (auth.IsAutoSelectLocation(args))
+			if (!onAutoServer && auth.IsAutoSelectLocation(args))
 			{
 				args = ChooseIngest(auth, args) ?? new StartStreamArgs { Cancel = true };
 				if (args.Cancel || args.Exception != null)
@@ -150,8 +163,11 @@ namespace Host
 				if (!string.IsNullOrEmpty(args.AutoIngestUrl))
 					args.RtmpUrl = args.AutoIngestUrl;
 			}
-			return string.IsNullOrEmpty(args.RtmpUrl) ? "The add-in gave no stream address." : null;
+			return IsAddress(args.RtmpUrl) || IsAddress(args.AutoIngestUrl) || IsAddress(args.Channel?.PreferredRtmpUrl) ? null : "The add-in gave no stream address.";
 		}
+
+		/// <summary>The address streamed to: the channel's preferred one, else the ingest chosen by ping, else the add-in's.</summary>
+		static string StreamAddress(StartStreamArgs args) => new[] { args.Channel?.PreferredRtmpUrl, args.AutoIngestUrl, args.RtmpUrl }.FirstOrDefault(IsAddress);
 
 		/// <summary>
 		/// The bandwidth test of a properties form's channel (or of the given copy): the start sequence as a test, then
@@ -164,7 +180,7 @@ namespace Host
 			if (failure == null)
 			{
 				var tested = args.Channel.Clone();
-				tested.RtmpUrl = args.RtmpUrl;
+				tested.RtmpUrl = StreamAddress(args);
 				tested.StreamName = args.StreamName;
 				return Host.StartBWTest(tested, 200, 5000, 250, 1000, null, null).AvgSendKilobitsPerSecond;
 			}
@@ -203,6 +219,17 @@ namespace Host
 		}
 
 		/// <summary>
+		/// Whether the channel is on the automatic server choice: its preferred address is the value of one of the
+		/// add-in's listed servers that is no address (an "Auto" entry), and some listed server is an address.
+		/// </summary>
+		static bool IsOnAutoServer(OAuth auth, Channel channel)
+		{
+			var targets = auth.GetRtmpTargets();
+			return targets.Values.Any(IsAddress) && targets.Values.Any(v => !IsAddress(v) && (v ?? "") == (channel.PreferredRtmpUrl ?? ""));
+		}
+
+		static bool IsAddress(string url) => Uri.TryCreate(url, UriKind.Absolute, out _);
+
 		/// The media engine's part: a TCP connection to the ingest's host and port that carries the stream key (for an
 		/// SRT address without one, its streamid).
 		/// </summary>

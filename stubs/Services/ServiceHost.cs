@@ -78,6 +78,7 @@ namespace Services
 		public VimeoService Vimeo { get; private set; }
 		public YouTubeService YouTube { get; private set; }
 		public FacebookService Facebook { get; private set; }
+		public TwitchService Twitch { get; private set; }
 
 		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
 		public Dictionary<string, string> Settings => new Dictionary<string, string>
@@ -96,6 +97,13 @@ namespace Services
 			{ "FACEBOOKGRAPHURL", BaseUrl + "/facebook/graph" },
 			{ "FACEBOOKWWWURL", BaseUrl + "/facebook/www" },
 			{ "FACEBOOKRTMPSERVERURLDEFAULT", $"rtmps://127.0.0.1:{Ingest.Port}/rtmp/" },
+			{ "TWITCHAPIURL", BaseUrl + "/twitch/api/helix/" },
+			{ "TWITCHIDURL", BaseUrl + "/twitch/id/" },
+			{ "TWITCHINGESTURL", BaseUrl + "/twitch/ingest/" },
+			{ "TWITCHINGESTURL2", BaseUrl + "/twitch/ingest/" },
+			{ "TWITCHRTMPURL", $"rtmp://127.0.0.1:{Ingest.Port}/app" },
+			{ "JALROFENINGESTURL", BaseUrl + "/twitch/ingest/api/v2/ingests" },
+			{ "JALROFENCLIENTCONFIGURL", BaseUrl + "/twitch/ingest/api/v3/GetClientConfiguration" },
 		};
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
@@ -109,6 +117,7 @@ namespace Services
 			host.Vimeo = new VimeoService(host);
 			host.YouTube = new YouTubeService(host);
 			host.Facebook = new FacebookService(host);
+			host.Twitch = new TwitchService(host);
 			host.listener.Prefixes.Add(host.BaseUrl + "/");
 			host.listener.Start();
 			new Thread(host.Serve) { IsBackground = true, Name = "services" }.Start();
@@ -228,6 +237,12 @@ namespace Services
 		public DateTime? LiveSince(string key)
 		{
 			lock (live) return key != null && firstLive.TryGetValue(key, out var since) ? since : (DateTime?)null;
+		}
+
+		/// <summary>The keys of the streams on the ingest now.</summary>
+		public string[] LiveKeys()
+		{
+			lock (live) return live.Keys.ToArray();
 		}
 
 		void Accept()

@@ -1,11 +1,23 @@
 // Stand-in for the host SDK's auth base class (BriviRa.StreamingSdk.StreamAuth): the framework's
-// OAuth with the channel it works on (whose user name it takes when it has none) and URL encoding.
+// OAuth with the channel it works on (whose user name it takes when it has none), URL encoding and
+// plain web requests.
+using System;
 using System.Text;
 using System.Web;
 using BriviRa.Quamelix.AddinFramework;
 
 namespace BriviRa.StreamingSdk
 {
+	/// <summary>HTTP methods of StreamAuth.WebRequest.</summary>
+	public enum Method
+	{
+		GET,
+		POST,
+		PUT,
+		PATCH,
+		DELETE,
+	}
+
 	public class StreamAuth : OAuth
 	{
 		Channel channel;
@@ -24,5 +36,15 @@ namespace BriviRa.StreamingSdk
 		protected string UrlEncode(string s) => UrlEncode(s, Encoding.UTF8);
 
 		protected string UrlEncode(string s, Encoding encoding) => HttpUtility.UrlEncode(s ?? "", encoding);
+
+		/// <summary>The response body of a request without a body to the address; a failure is thrown.</summary>
+		protected string WebRequest(Method method, string url)
+		{
+			Exception ex = null;
+			var response = Utils.GenerateHttpWebRequestResponse(url, null, method.ToString(), null, null, null, null, ref ex);
+			if (ex != null)
+				throw ex;
+			return response;
+		}
 	}
 }
