@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -62,7 +63,11 @@ namespace Tests
 				page.BeginInvoke((Action)(() => page.SendPageCall(method, query)));
 			};
 			CefForm.PageLoaded += handler;
+			pending.Add(() => CefForm.PageLoaded -= handler);
 		}
+
+		/// <summary>Answers a test left waiting (its page or dialog never came): they end with the test.</summary>
+		static readonly List<Action> pending = new List<Action>();
 
 		/// <summary>Runs the action once on the first dialog of this type name that the add-in shows (on the UI thread).</summary>
 		public static void WhenShown(string formType, Action<Form> action)
@@ -76,6 +81,7 @@ namespace Tests
 				action(form);
 			};
 			timer.Start();
+			pending.Add(timer.Dispose);
 		}
 
 		/// <summary>GETs an address of the services stand-in.</summary>
@@ -88,6 +94,8 @@ namespace Tests
 
 		public void Dispose()
 		{
+			pending.ForEach(end => end());
+			pending.Clear();
 			Host.MainForm.Dispose();
 			File.Delete(profile);
 		}

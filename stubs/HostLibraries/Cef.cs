@@ -21,6 +21,51 @@ namespace CefCOMLib
 
 namespace QuameLix.ControlLibrary
 {
+	/// <summary>
+	/// What a page that renders nothing shows: the list of what the add-in sent to it, and a one-line box whose Send
+	/// delivers a page call ("method?query") into the add-in, as the page would.
+	/// </summary>
+	class PageSurface
+	{
+		readonly ListBox sent = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, Name = "lstCallbacks" };
+
+		/// <summary>What the add-in sent to its page: (name, payload).</summary>
+		public readonly List<KeyValuePair<string, string>> Callbacks = new List<KeyValuePair<string, string>>();
+
+		public PageSurface(Control page, Action<string, string> sendPageCall)
+		{
+			var call = new TextBox { Dock = DockStyle.Fill, Name = "txtPageCall" };
+			var send = new Button { Text = "Send", Dock = DockStyle.Right, Width = 60, Name = "btnSendPageCall" };
+			var bar = new Panel { Dock = DockStyle.Bottom, Height = 24 };
+			bar.Controls.Add(call);
+			bar.Controls.Add(send);
+			page.Controls.Add(sent);
+			page.Controls.Add(bar);
+			send.Click += (s, e) =>
+			{
+				var text = call.Text.Trim();
+				var q = text.IndexOf('?');
+				sendPageCall(q < 0 ? text : text.Substring(0, q), q < 0 ? "" : text.Substring(q + 1));
+			};
+		}
+
+		/// <summary>Lists what the add-in sent to the page.</summary>
+		public void Add(string name, string payload, bool writeToDebug)
+		{
+			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>(name, payload));
+			if (writeToDebug) Console.Error.WriteLine($"page callback: {name} {payload}");
+			sent.BeginInvokeIfRequired(() => sent.Items.Add(name + ": " + payload));
+		}
+
+		/// <summary>Delivers a page's call of its external function: "js_to_c" with (method, callback, parameters) goes to the handler.</summary>
+		public static object ExecuteExternal(string func, object[] args, Action<string, string, string> processJSCall)
+		{
+			if (func == "js_to_c" && args != null && args.Length > 0)
+				processJSCall(Convert.ToString(args[0]), args.Length > 1 ? Convert.ToString(args[1]) : "", args.Length > 2 ? Convert.ToString(args[2]) : "");
+			return null;
+		}
+	}
+
 	public class CefForm : Form
 	{
 		/// <summary>The page to show: its HTML, or the name of a page resource.</summary>
@@ -38,28 +83,16 @@ namespace QuameLix.ControlLibrary
 		public static event Action<CefForm> PageLoaded;
 
 		/// <summary>What the add-in sent to its page: (name, payload).</summary>
-		public readonly List<KeyValuePair<string, string>> Callbacks = new List<KeyValuePair<string, string>>();
+		public List<KeyValuePair<string, string>> Callbacks => surface.Callbacks;
 
 		/// <summary>The page shown, or the page resource's name.</summary>
 		public string Page { get; private set; }
 
-		readonly ListBox sent = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, Name = "lstCallbacks" };
-		readonly TextBox call = new TextBox { Dock = DockStyle.Fill, Name = "txtPageCall" };
-		readonly Button send = new Button { Text = "Send", Dock = DockStyle.Right, Width = 60, Name = "btnSendPageCall" };
+		readonly PageSurface surface;
 
 		public CefForm()
 		{
-			var bar = new Panel { Dock = DockStyle.Bottom, Height = 24 };
-			bar.Controls.Add(call);
-			bar.Controls.Add(send);
-			Controls.Add(sent);
-			Controls.Add(bar);
-			send.Click += (s, e) =>
-			{
-				var text = call.Text.Trim();
-				var q = text.IndexOf('?');
-				SendPageCall(q < 0 ? text : text.Substring(0, q), q < 0 ? "" : text.Substring(q + 1));
-			};
+			surface = new PageSurface(this, SendPageCall);
 		}
 
 		public virtual void SetInitSize(int clientWidth, int clientHeight)
@@ -122,12 +155,7 @@ namespace QuameLix.ControlLibrary
 		}
 
 		/// <summary>A call of one of the page's external functions; "js_to_c" (method, callback, parameters) goes to ProcessJSCall.</summary>
-		protected virtual object OnExecuteExternal2(string Func, object[] args)
-		{
-			if (Func == "js_to_c" && args != null && args.Length > 0)
-				ProcessJSCall(Convert.ToString(args[0]), args.Length > 1 ? Convert.ToString(args[1]) : "", args.Length > 2 ? Convert.ToString(args[2]) : "");
-			return null;
-		}
+		protected virtual object OnExecuteExternal2(string Func, object[] args) => PageSurface.ExecuteExternal(Func, args, ProcessJSCall);
 
 		protected virtual void ProcessJSCall(string methodName, string callback, string param)
 		{
@@ -140,21 +168,13 @@ namespace QuameLix.ControlLibrary
 		}
 
 		/// <summary>Sends a callback to the page; here it is listed.</summary>
-		protected virtual void ProcessJSCallback(string name, string payload, bool writeToDebug)
-		{
-			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>(name, payload));
-			if (writeToDebug || DevDebug) Console.Error.WriteLine($"page callback: {name} {payload}");
-			this.InvokeIfRequired(() => sent.Items.Add(name + ": " + payload));
-		}
+		protected virtual void ProcessJSCallback(string name, string payload, bool writeToDebug) => surface.Add(name, payload, writeToDebug || DevDebug);
 
 		/// <summary>The page's class name, for debug output.</summary>
 		public string ClassName => GetType().Name;
 
 		/// <summary>Runs a script in the page; here it is listed.</summary>
-		protected void ExecuteJs(string script)
-		{
-			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>("script", script));
-		}
+		protected void ExecuteJs(string script) => surface.Add("script", script, DevDebug);
 
 		protected void CefResize(int width, int height, bool left, bool top)
 		{
@@ -187,8 +207,9 @@ namespace QuameLix.ControlLibrary
 		public static event Action<CefControl> PageLoaded;
 
 		/// <summary>What the add-in sent to its page: (name, payload).</summary>
-		public readonly List<KeyValuePair<string, string>> Callbacks = new List<KeyValuePair<string, string>>();
+		public List<KeyValuePair<string, string>> Callbacks => surface.Callbacks;
 
+		readonly PageSurface surface;
 		string url;
 
 		/// <summary>The page: its HTML. Setting it loads the page.</summary>
@@ -219,23 +240,9 @@ namespace QuameLix.ControlLibrary
 		/// <summary>Asked before the page loads; false stops the load.</summary>
 		public Func<string, bool> BeforeNavigation;
 
-		readonly ListBox sent = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, Name = "lstCallbacks" };
-		readonly TextBox call = new TextBox { Dock = DockStyle.Fill, Name = "txtPageCall" };
-
 		public CefControl()
 		{
-			var send = new Button { Text = "Send", Dock = DockStyle.Right, Width = 60, Name = "btnSendPageCall" };
-			var bar = new Panel { Dock = DockStyle.Bottom, Height = 24 };
-			bar.Controls.Add(call);
-			bar.Controls.Add(send);
-			Controls.Add(sent);
-			Controls.Add(bar);
-			send.Click += (s, e) =>
-			{
-				var text = call.Text.Trim();
-				var q = text.IndexOf('?');
-				SendPageCall(q < 0 ? text : text.Substring(0, q), q < 0 ? "" : text.Substring(q + 1));
-			};
+			surface = new PageSurface(this, SendPageCall);
 		}
 
 		/// <summary>Whether the page has loaded.</summary>
@@ -268,15 +275,11 @@ namespace QuameLix.ControlLibrary
 		}
 
 		/// <summary>A call of one of the page's external functions; "js_to_c" goes to ProcessJSCall, then to OnProcessJSCall.</summary>
-		protected virtual object OnExecuteExternal2(string Func, object[] args)
+		protected virtual object OnExecuteExternal2(string Func, object[] args) => PageSurface.ExecuteExternal(Func, args, (method, callback, param) =>
 		{
-			if (Func != "js_to_c" || args == null || args.Length == 0)
-				return null;
-			string method = Convert.ToString(args[0]), callback = args.Length > 1 ? Convert.ToString(args[1]) : "", param = args.Length > 2 ? Convert.ToString(args[2]) : "";
 			ProcessJSCall(method, callback, param);
 			OnProcessJSCall?.Invoke(method, callback, param);
-			return null;
-		}
+		});
 
 		protected virtual void ProcessJSCall(string methodName, string callback, string param)
 		{
@@ -284,12 +287,7 @@ namespace QuameLix.ControlLibrary
 		}
 
 		/// <summary>Sends a callback to the page; here it is listed.</summary>
-		protected void ProcessJSCallback(string name, string payload, bool writeToDebug = false)
-		{
-			lock (Callbacks) Callbacks.Add(new KeyValuePair<string, string>(name, payload));
-			if (writeToDebug || DevDebug) Console.Error.WriteLine($"page callback: {name} {payload}");
-			this.BeginInvokeIfRequired(() => sent.Items.Add(name + ": " + payload));
-		}
+		protected void ProcessJSCallback(string name, string payload, bool writeToDebug = false) => surface.Add(name, payload, writeToDebug || DevDebug);
 
 		/// <summary>Raises a page event with a JSON payload; here it is listed like a callback.</summary>
 		public void cTrigger(string name, string json, bool devDebug) => ProcessJSCallback(name, json, devDebug);
