@@ -180,7 +180,14 @@ namespace QuameLix.ControlLibrary
 		/// <summary>Called when a timed connect attempt completes (answered by the peer): signals the waiting pinger.</summary>
 		public static void ConnectCallback(IAsyncResult ar)
 		{
-			(ar.AsyncState as ConnectionCallbackInfo)?.mre?.Set();
+			try
+			{
+				(ar.AsyncState as ConnectionCallbackInfo)?.mre?.Set();
+			}
+			catch (ObjectDisposedException)
+			{
+				// the pinger has finished meanwhile
+			}
 		}
 	}
 }
