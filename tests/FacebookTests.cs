@@ -324,7 +324,7 @@ namespace Tests
 		public void TheHostExchangesACodeReadsTheTokenAndExchangesStreamInfo()
 		{
 			var channel = AddSignedInChannel();
-			var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(HostFixture.Services.BaseUrl + "/facebook/www/v3.2/dialog/oauth?client_id=placeholder-FacebookAppKey_XSplit&redirect_uri=x&scope=publish_video");
+			var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(HostFixture.Services.BaseUrl + "/facebook/www/v3.2/dialog/oauth?client_id=placeholder-FacebookAppKey&redirect_uri=x&scope=publish_video");
 			request.AllowAutoRedirect = false;
 			string code;
 			using (var response = request.GetResponse())

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
 using BriviRa.Quamelix.AddinFramework;
@@ -16,7 +15,7 @@ namespace Kick
     {
         const string serviceName = "kick";
 
-        IntPtr mainHandle;
+        Form owner;
         CefForm cefExternalAuth;
         Auth oauthInst;
         bool authComplete;
@@ -40,12 +39,8 @@ namespace Kick
         {
             ExternalAuthHandler.StopPortListener();
 
-            if (mainHandle != IntPtr.Zero)
-            {
-                string mainhndl = ((Int64)mainHandle).ToString(NumberFormatInfo.InvariantInfo);
-                ScriptPluginDllHelper.Instance.CallXjsDllMethod("XSplit.Window.SetState", new System.Collections.Generic.List<string>() { mainhndl });
-                ScriptPluginDllHelper.Instance.CallXjsDllMethod("XSplit.Window.SetForegroundWindow", new System.Collections.Generic.List<string>() { mainhndl });
-            }
+            // The window that started sign-in comes back to the front.
+            owner?.Activate();
 
             authComplete = oauthInst.ProcessAuthResult(content);
 
@@ -64,10 +59,7 @@ namespace Kick
             authComplete = false;
             this.oauthInst = oauthInst;
 
-            if (mainHandle == IntPtr.Zero)
-            {
-                mainHandle = authWindowForm.Handle;
-            }
+            owner = authWindowForm;
 
             ExternalAuthHandler.StopPortListener(false);
             string port = ExternalAuthHandler.StartPortListener(serviceName, null, StaticClass.UseExternalBrowserForAuth2);

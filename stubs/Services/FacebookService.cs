@@ -26,7 +26,7 @@ namespace Services
 			public DateTime? LastAdBreak;
 		}
 
-		public readonly SignIn SignIn = new SignIn("placeholder-FacebookAppKey_XSplit", "placeholder-FacebookAppSecret_XSplit");
+		public readonly SignIn SignIn = new SignIn("placeholder-FacebookAppKey", "placeholder-FacebookAppSecret");
 		public const string UserId = "100001", UserName = "Seed User", PageId = "200001", PageName = "Seed Page",
 			GroupId = "300001", GroupName = "Seed Group", EventId = "400001", EventName = "Seed Event";
 		/// <summary>The scopes the user granted the app (sign-in adds those it asked for).</summary>

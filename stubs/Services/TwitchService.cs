@@ -14,8 +14,8 @@ namespace Services
 		public class Game { public string id; public string name; public string box_art_url = ""; }
 		public class Label { public string id; public string name; public string description; }
 
-		public const string ClientId = "placeholder-TwitchClientId_XSplitApplications";
-		public readonly SignIn SignIn = new SignIn(ClientId, "placeholder-TwitchClientSecret_XSplitApplications");
+		public const string ClientId = "placeholder-TwitchClientId";
+		public readonly SignIn SignIn = new SignIn(ClientId, "placeholder-TwitchClientSecret");
 		public const string UserId = "141981764";
 		public const string Login = "twitchstreamer";
 		public const string DisplayName = "TwitchStreamer";
