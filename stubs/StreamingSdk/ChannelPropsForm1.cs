@@ -420,7 +420,7 @@ namespace BriviRa.StreamingSdk
 		/// <summary>The output sizes offered by the video encoding dialog, by index; 0 x 0 follows the stage.</summary>
 		static readonly Size[] Resolutions = { Size.Empty, new Size(426, 240), new Size(640, 360), new Size(854, 480), new Size(1280, 720), new Size(1920, 1080) };
 
-		protected void GetResolutionValues(int index, ref int width, ref int height)
+		protected virtual void GetResolutionValues(int index, ref int width, ref int height)
 		{
 			if (index < 0 || index >= Resolutions.Length) return;
 			width = Resolutions[index].Width;

@@ -33,12 +33,6 @@ namespace BriviRa.StreamingSdk
 		/// <summary>The accounts signed in with this service.</summary>
 		protected ServicePropertiesList ServiceProfiles { get; } = new ServicePropertiesList();
 
-		/// <summary>The encoder buffer is this many times the bitrate.</summary>
-		protected decimal MaxBitrateToBufferSizeMultiplier => 1m;
-
-		/// <summary>Whether the user picks the user agent the stream is sent with (not here).</summary>
-		public bool SelectFlashUserAgent { get; set; }
-
 		/// <summary>The selected encoder's extra settings ("key:value&amp;..."), kept in the channel's codec commands.</summary>
 		protected string _preset = "";
 
@@ -60,12 +54,6 @@ namespace BriviRa.StreamingSdk
 		protected Dictionary<string, string> AudioCodecs = new Dictionary<string, string> { { "aac", "AAC" }, { "libspeexext", "Speex" } };
 
 		protected string vCodecKey => SelectedCodecKey ?? "";
-		protected string cboCodecValue
-		{
-			get => vCodecKey;
-			set => cboCodec.SelectedIndex = cboCodec.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key == value);
-		}
-		protected bool isHw => vCodecKey != "" && vCodecKey != Channel.X264EncoderKey;
 		protected bool isAV1 => vCodecKey == Channel.AV1NVencExtEncoderKey || vCodecKey == Channel.AV1QuickSync2ExtEncoderKey || vCodecKey == Channel.AV1AMDExtEncoderKey;
 		protected bool isQS => vCodecKey == Channel.QuickSyncExtEncoderKey;
 		protected bool isQS2 => vCodecKey == Channel.QuickSync2ExtEncoderKey;
@@ -136,10 +124,6 @@ namespace BriviRa.StreamingSdk
 		{
 		}
 
-		protected virtual void OnAudioBitrateChanged(object sender, CancelEventArgs e)
-		{
-		}
-
 		/// <summary>Fills the combo box with the audio encoders offered.</summary>
 		protected void FillAudioCodecList(ComboBox comboBox)
 		{
@@ -154,7 +138,7 @@ namespace BriviRa.StreamingSdk
 		protected virtual ResolutionList MergeSupportedResolutions(ResolutionList codecSupportedResolutions) => codecSupportedResolutions;
 
 		/// <summary>The size of the offered resolution at the index (0 x 0: the stage's).</summary>
-		protected void GetResolutionValues(int index, ref int width, ref int height)
+		protected override void GetResolutionValues(int index, ref int width, ref int height)
 		{
 			if (index < 0 || index >= offeredResolutions.Count)
 				return;
@@ -183,12 +167,8 @@ namespace BriviRa.StreamingSdk
 			PositionVesTable();
 		}
 
-		protected virtual void OnVideoEncodingConfigBeforeShowDialog(VideoEncodingConfig vec)
-		{
-		}
-
 		/// <summary>The dialog closed with OK: the resolution it gives is the channel's.</summary>
-		protected virtual void OnVideoEncodingConfigAfterShowDialog(VideoEncodingConfig vec)
+		protected override void OnVideoEncodingConfigAfterShowDialog(VideoEncodingConfig vec)
 		{
 			GetResolutionValues(vec.cboResolution.SelectedIndex, ref _videoWidth, ref _videoHeight);
 		}
