@@ -108,8 +108,9 @@ namespace Tests
 			{
 				Assert.Equal($"rtmps://127.0.0.1:{HostFixture.Services.Ingest.Port}/rtmp/", live.Args.RtmpUrl);
 				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive("FB-persistent-key-1234567"), 5000));
+				// The monitor's own timer may be polling at the same time: the reminder comes from one of the two.
 				((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll();
-				Assert.Contains("notice: msgGoLiveReminder", f.Host.Log);
+				Assert.True(SpinWait.SpinUntil(() => f.Host.Log.Contains("notice: msgGoLiveReminder"), 5000));
 			}
 			finally { f.Session.Stop(live); }
 		}

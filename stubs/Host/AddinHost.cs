@@ -68,11 +68,14 @@ namespace Host
 		/// <summary>What the host showed or was told: notices, log lines, function calls it does not know.</summary>
 		public event Action<string> Logged;
 
-		public readonly List<string> Log = new List<string>();
+		readonly List<string> log = new List<string>();
+
+		/// <summary>A copy of the lines written so far (monitor and timer threads write while others read).</summary>
+		public List<string> Log { get { lock (log) return new List<string>(log); } }
 
 		public void WriteLog(string line)
 		{
-			lock (Log) Log.Add(line);
+			lock (log) log.Add(line);
 			Console.WriteLine(line);
 			Logged?.Invoke(line);
 		}
