@@ -181,8 +181,8 @@ namespace Tests
 				var before = Kick.Viewers;
 				HostFixture.Get("/kick/watch/kickstreamer");
 				HostFixture.Get("/kick/watch/kickstreamer");
-				((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll();
-				Assert.Equal(before + 2, live.Monitor.Viewers);
+				// The monitor's own timer polls too: a poll of its that read the count earlier may write it last.
+				Assert.True(SpinWait.SpinUntil(() => { ((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll(); return live.Monitor.Viewers == before + 2; }, 5000));
 			}
 			finally { f.Session.Stop(live); }
 		}

@@ -253,8 +253,8 @@ namespace Tests
 				monitor.Poll();
 				HostFixture.Get("/youtube/watch?v=" + broadcast.Id);
 				HostFixture.Get("/youtube/watch?v=" + broadcast.Id);
-				monitor.Poll();
-				Assert.Equal(2, live.Monitor.Viewers);
+				// The monitor's own timer polls too: a poll of its that read the count earlier may write it last.
+				Assert.True(SpinWait.SpinUntil(() => { monitor.Poll(); return live.Monitor.Viewers == 2; }, 5000));
 			}
 			finally { f.Session.Stop(live); }
 		}
