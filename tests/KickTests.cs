@@ -218,6 +218,17 @@ namespace Tests
 			Assert.Contains("msgAuthExpiredOrInvalid", HostFixture.Messages());
 		}
 
+		[Fact]
+		public void ATokenTheServiceRefusesIsCheckedAndTheStreamStartsOnTheSavedKey()
+		{
+			var channel = AddSignedInChannel();
+			Kick.SignIn.Find(global::Kick.ApiBase.Kick.AccessTokenInstance.access_token).Revoked = true;
+			var live = GoLive(channel);
+			Assert.NotNull(live);
+			f.Session.Stop(live);
+			Assert.Contains("msgPatchChannels_APIError", HostFixture.Messages());
+		}
+
 		public void Dispose() => f.Dispose();
 	}
 }

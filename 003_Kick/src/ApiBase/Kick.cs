@@ -243,9 +243,9 @@ namespace Kick.ApiBase
 
         /// <summary>
         /// A call whose failure is reported in the reply (ErrorMessage, e.g. "Unauthorized") unless
-        /// throwOnError is set.
+        /// throwOnError is set. An Unauthorized reply carries empty data (for a token: not active).
         /// </summary>
-        private static TResponse getResponse<TResponse, TData>(string method, string url, string body, bool throwOnError) where TResponse : Response<TData>, new()
+        private static TResponse getResponse<TResponse, TData>(string method, string url, string body, bool throwOnError) where TResponse : Response<TData>, new() where TData : new()
         {
             try
             {
@@ -254,7 +254,7 @@ namespace Kick.ApiBase
             catch (ApiException ex) when (!throwOnError)
             {
                 ex.LogException(url);
-                return new TResponse { ErrorMessage = ex.StatusCode == 401 ? "Unauthorized" : ex.Message };
+                return ex.StatusCode == 401 ? new TResponse { ErrorMessage = "Unauthorized", data = new TData() } : new TResponse { ErrorMessage = ex.Message };
             }
         }
 
