@@ -36,7 +36,7 @@ namespace FacebookLive
             {
                 if (String.IsNullOrEmpty(_apiDomain))
                 {
-                    Uri uri = new Uri(StaticClass.CheckConfig("FACEBOOKGRAPHURL", "facebookgraphurl", "https://graph.facebook.com"));
+                    Uri uri = new Uri(FacebookLive.Api.GraphHostUrl);
                     _apiDomain = uri.Host;
                 }
 

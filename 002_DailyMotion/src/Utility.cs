@@ -24,8 +24,7 @@ namespace DailyMotion
 
         public static string GenerateStringFromStream(Stream stream)
         {
-            using (var reader = new StreamReader(stream))
-                return reader.ReadToEnd();
+            return BriviRa.Quamelix.AddinFramework.Classes.Utility.GenerateStringFromStream(stream);
         }
 
         public static string UrlEncode(string s)

@@ -1,5 +1,4 @@
 using DailyMotion.ApiBase;
-using DailyMotion.ApiBase.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;

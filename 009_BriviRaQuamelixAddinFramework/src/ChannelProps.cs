@@ -39,21 +39,15 @@ namespace BriviRa.Quamelix.AddinFramework
 		/// <summary>The host profile's key for this service's per-account data.</summary>
 		public virtual string ProfileId2 => ProfileId;
 
-		/// <summary>The broadcast status line the host shows while a stream starts, by its localization code.</summary>
-		public string BroadcastStatusCode { get; private set; }
-
+		/// <summary>Sets the broadcast status line the host shows while a stream starts, by its localization code; nothing by default.</summary>
 		public virtual void SetBroadcastStatusCode(string code)
 		{
-			BroadcastStatusCode = code;
 		}
 
-		/// <summary>The broadcast status line's text as the add-in words it, by its localization code.</summary>
-		public string BroadcastStatusText { get; private set; }
-
+		/// <summary>Sets the broadcast status line by its localization code, as SetBroadcastStatusCode; the add-in's own wording of it is not kept.</summary>
 		public void SetBroadcastStatusText(string code, string text)
 		{
 			SetBroadcastStatusCode(code);
-			BroadcastStatusText = text;
 		}
 		/// <summary>Whether the channel offers ad breaks while live (the host runs them through the auth object's ShowAds).</summary>
 		public virtual bool SupportsAds => false;

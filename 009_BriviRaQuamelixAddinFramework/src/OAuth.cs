@@ -577,6 +577,11 @@ namespace BriviRa.Quamelix.AddinFramework {
 			return list;
 		}
 
+		/// <summary>Whether the videoCodec node is the codec: either its name or its key attribute may match, and either may be missing.</summary>
+		private static bool MatchesCodec( XmlNode node, string codec ) {
+			return Xml.GetXmlValueDef( node, "name", "" ).Equals( codec ) || Xml.GetXmlValueDef( node, "key", "" ).Equals( codec );
+		}
+
 		public ResolutionList GetSupportedResolutions( string codec ) {
 			var xml = GetXmlConfig( "config/videoCodecs" );
 			bool defaulted = false;
@@ -587,9 +592,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 				if( xml != null ) {
 					XmlNodeList nodes = xml.SelectNodes( "videoCodecs/videoCodec" );
 					foreach( XmlNode node in nodes ) {
-						// Either the name or the key attribute may match the codec; either may be
-						// missing.
-						if( Xml.GetXmlValueDef( node, "name", "" ).Equals( codec ) || Xml.GetXmlValueDef( node, "key", "" ).Equals( codec ) ) {
+						if( MatchesCodec( node, codec ) ) {
 							XmlNode cons = node.SelectSingleNode( "resolutions" );
 							if( cons != null && !string.IsNullOrEmpty( cons.InnerXml ) ) {
 								list = new ResolutionList();
@@ -651,7 +654,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 				if( xml != null ) {
 					XmlNodeList nodes = xml.SelectNodes( "videoCodecs/videoCodec" );
 					foreach( XmlNode node in nodes ) {
-						if( Xml.GetXmlValueDef( node, "name", "" ).Equals( codecKey ) || Xml.GetXmlValueDef( node, "key", "" ).Equals( codecKey ) ) {
+						if( MatchesCodec( node, codecKey ) ) {
 							var fps = Xml.GetXmlValueDef( node, "framerates", "" );
 							warnOnly = StaticClass.PositiveValues.Contains( Xml.GetXmlValueDef( node, "fpsWarnOnly", "" ) );
 							if( !string.IsNullOrEmpty( fps ) ) {
@@ -701,7 +704,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 				if( xml != null ) {
 					XmlNodeList nodes = xml.SelectNodes( "videoCodecs/videoCodec" );
 					foreach( XmlNode node in nodes ) {
-						if( Xml.GetXmlValueDef( node, "name", "" ).Equals( codecKey ) || Xml.GetXmlValueDef( node, "key", "" ).Equals( codecKey ) ) {
+						if( MatchesCodec( node, codecKey ) ) {
 							var maxEncode0 = Xml.GetXmlValueDef( node, "maxEncode", "" );
 							if( !string.IsNullOrEmpty( maxEncode0 ) ) {
 								int i;

@@ -349,8 +349,10 @@ namespace BriviRa.Quamelix.AddinFramework {
                 // gbla.DataTable and args.PingTable are the same array.
                 gbla.DataTable = args.PingTable = PingTable.ToArray();
                 gbla.PingThreadList = PingThreadList;
-                // A best location left from an earlier search must not be taken for this one.
-                FindBestLocation(gbla.DataTable);
+                // A best location left from an earlier search must not be taken for this one (the new
+                // table has no readings yet, so none is best).
+                _bestLocationName = null;
+                _bestLocationUrl = null;
 
                 var watch = new Stopwatch();
                 watch.Start();

@@ -10,13 +10,13 @@ namespace BriviRa.Quamelix.AddinFramework
 		/// <summary>Runs the action on the control's thread, waiting for it.</summary>
 		public static void InvokeIfRequired(Control control, Action action)
 		{
-			if (control.InvokeRequired) control.Invoke(action); else action();
+			QuameLix.ControlLibrary.Extensions.ControlExtensions.InvokeIfRequired(control, action);
 		}
 
 		/// <summary>Runs the action on the control's thread later (at once when its window is not made yet).</summary>
 		public static void BeginInvokeIfRequired(Control control, Action action)
 		{
-			if (control.InvokeRequired || control.IsHandleCreated) control.BeginInvoke(action); else action();
+			QuameLix.ControlLibrary.frmEx.BeginInvokeIfRequired(control, action);
 		}
 
 		/// <summary>The messages of the exception and of its inner exceptions, one a line, each once.</summary>

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
 
@@ -149,7 +148,7 @@ namespace BriviRa.Quamelix.AddinFramework
 				Process.Start(browserPath, "\"" + url + "\"");
 		}
 
-		public static string SafeEscapeDataString(string s) => string.IsNullOrEmpty(s) ? s : Uri.EscapeDataString(s);
+		public static string SafeEscapeDataString(string s) => QuameLix.ControlLibrary.Utils.SafeEscapeDataString(s);
 
 		public static string SafeUnescapeDataString(string s)
 		{
@@ -227,33 +226,26 @@ namespace BriviRa.Quamelix.AddinFramework
 		/// </summary>
 		public static string GenerateHttpWebRequestResponse(string url, string data, string method, string userAgent, string accept, Dictionary<string, string> headers)
 		{
+			Exception ex = null;
+			WebHeaderCollection responseHeaders = null;
+			WebResponse response = null;
 			try
 			{
-				var request = (HttpWebRequest)WebRequest.Create(url);
-				request.Method = method;
-				if (!string.IsNullOrEmpty(userAgent)) request.UserAgent = userAgent;
-				if (!string.IsNullOrEmpty(accept)) request.Accept = accept;
-				if (headers != null)
-					foreach (var h in headers) request.Headers[h.Key] = h.Value;
-				if (!string.IsNullOrEmpty(data))
-				{
-					var bytes = Encoding.UTF8.GetBytes(data);
-					if (string.IsNullOrEmpty(request.ContentType)) request.ContentType = data.TrimStart().StartsWith("{") ? "application/json" : "application/x-www-form-urlencoded";
-					using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-				}
-				using (var response = request.GetResponse())
-				using (var reader = new StreamReader(response.GetResponseStream()))
-					return reader.ReadToEnd();
-			}
-			catch (WebException ex) when (ex.Response != null)
-			{
-				using (var reader = new StreamReader(ex.Response.GetResponseStream()))
-					return reader.ReadToEnd();
-			}
-			catch (Exception ex)
-			{
+				var result = WebRequestUtils.GenerateHttpWebRequestResponse(url, data, method, userAgent, accept, null, headers, true, false, ref responseHeaders, ref response, ref ex);
+				if (ex == null || (ex is WebException web && web.Response != null))
+					return result;
 				LogException(ex, "Request to " + url + " failed");
 				return null;
+			}
+			// A failure to read the error response's body goes to the caller unlogged.
+			catch (Exception e) when (!(ex is WebException errorWeb && errorWeb.Response != null))
+			{
+				LogException(e, "Request to " + url + " failed");
+				return null;
+			}
+			finally
+			{
+				response?.Dispose();
 			}
 		}
 	}

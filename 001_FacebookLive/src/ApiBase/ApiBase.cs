@@ -55,10 +55,7 @@ namespace FacebookLive.ApiBase
         /// </summary>
         public static void InvokeIfRequired(Control control, Action action)
         {
-            if (control.InvokeRequired)
-                control.Invoke(action);
-            else
-                action();
+            BriviRa.Quamelix.AddinFramework.Utility.InvokeIfRequired(control, action);
         }
 
         /// <summary>
@@ -66,10 +63,7 @@ namespace FacebookLive.ApiBase
         /// </summary>
         public static void BeginInvokeIfRequired(Control control, Action action)
         {
-            if (control.InvokeRequired || control.IsHandleCreated)
-                control.BeginInvoke(action);
-            else
-                action();
+            BriviRa.Quamelix.AddinFramework.Utility.BeginInvokeIfRequired(control, action);
         }
 
         /// <summary>

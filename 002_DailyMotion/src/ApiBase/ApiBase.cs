@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using BriviRa.Quamelix.AddinFramework.Classes;
@@ -69,12 +68,12 @@ namespace DailyMotion.ApiBase
                     if (requestType == HttpRequestType.GET)
                     {
                         if (fields != null)
-                            client.QueryString = ToNameValues(fields);
+                            client.QueryString = fields.ToNameValueCollection();
                         response = client.DownloadString(request);
                     }
                     else if (requestType == HttpRequestType.POST)
                     {
-                        response = client.Encoding.GetString(client.UploadValues(request, requestType.Value, ToNameValues(fields)));
+                        response = client.Encoding.GetString(client.UploadValues(request, requestType.Value, fields.ToNameValueCollection()));
                     }
                     else
                     {
@@ -94,15 +93,6 @@ namespace DailyMotion.ApiBase
                 if (ownClient)
                     client.Dispose();
             }
-        }
-
-        static NameValueCollection ToNameValues(IDictionary<string, string> fields)
-        {
-            var values = new NameValueCollection();
-            if (fields != null)
-                foreach (var kv in fields)
-                    values.Add(kv.Key, kv.Value);
-            return values;
         }
 
         /// <summary>A client for one request: the timeout, and BaseUrl ending with "/" so that requests resolve under its path.</summary>
@@ -178,9 +168,4 @@ namespace DailyMotion.ApiBase
             return headers.AllKeys.ToDictionary(k => k, k => headers[k]);
         }
     }
-}
-
-// Imported by oAuthDailyMotion.cs; nothing of it is used there.
-namespace DailyMotion.ApiBase.Json
-{
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -171,7 +170,7 @@ namespace Kick.ApiBase
 
         public static TokenInfo GetTokenInfo(bool throwOnError)
         {
-            return getResponse<TokenInfo, TokenData>("POST", ApiUrl + "/token/introspect", null, throwOnError);
+            return getResponse<TokenInfo, TokenData>("POST", ApiUrl + "/token/introspect", throwOnError);
         }
 
         private static bool requestToken(Dictionary<string, string> form)
@@ -200,13 +199,13 @@ namespace Kick.ApiBase
 
         public static User GetUser(bool throwOnError)
         {
-            var users = JsonConvert.DeserializeObject<Response<List<User>>>(send("GET", ApiUrl + "/users", null, null, true));
-            return users.data == null ? null : users.data.FirstOrDefault();
+            var users = getData<List<User>>(ApiUrl + "/users");
+            return users == null ? null : users.FirstOrDefault();
         }
 
         public static IEnumerable<Channel> GetChannels()
         {
-            return JsonConvert.DeserializeObject<Response<List<Channel>>>(send("GET", ApiUrl + "/channels", null, null, true)).data;
+            return getData<List<Channel>>(ApiUrl + "/channels");
         }
 
         public static bool PatchChannel(string title, string categoryId, IEnumerable<string> tags)
@@ -223,33 +222,39 @@ namespace Kick.ApiBase
 
         public static Category GetCategory(string id)
         {
-            return JsonConvert.DeserializeObject<Response<Category>>(send("GET", ApiUrl + "/categories/" + HttpUtility.UrlEncode(id), null, null, true)).data;
+            return getData<Category>(ApiUrl + "/categories/" + HttpUtility.UrlEncode(id));
         }
 
         public static IEnumerable<Category> GetCategories(string searchString, int? page)
         {
             var url = ApiUrl + "/categories?q=" + HttpUtility.UrlEncode(searchString ?? "") + (page.HasValue ? "&page=" + page.Value : "");
-            return JsonConvert.DeserializeObject<Response<List<Category>>>(send("GET", url, null, null, true)).data ?? new List<Category>();
+            return getData<List<Category>>(url) ?? new List<Category>();
         }
 
         public static Livestreams GetLivestreams(long broadcasterUserId)
         {
-            return getResponse<Livestreams, List<Livestream>>("GET", ApiUrl + "/livestreams?broadcaster_user_id=" + broadcasterUserId, null, false);
+            return getResponse<Livestreams, List<Livestream>>("GET", ApiUrl + "/livestreams?broadcaster_user_id=" + broadcasterUserId, false);
         }
 
         #endregion
 
         #region HTTP
 
+        /// <summary>The data of an authorized GET's reply.</summary>
+        private static T getData<T>(string url)
+        {
+            return JsonConvert.DeserializeObject<Response<T>>(send("GET", url, null, null, true)).data;
+        }
+
         /// <summary>
         /// A call whose failure is reported in the reply (ErrorMessage, e.g. "Unauthorized") unless
         /// throwOnError is set. An Unauthorized reply carries empty data (for a token: not active).
         /// </summary>
-        private static TResponse getResponse<TResponse, TData>(string method, string url, string body, bool throwOnError) where TResponse : Response<TData>, new() where TData : new()
+        private static TResponse getResponse<TResponse, TData>(string method, string url, bool throwOnError) where TResponse : Response<TData>, new() where TData : new()
         {
             try
             {
-                return JsonConvert.DeserializeObject<TResponse>(send(method, url, body, body == null ? null : "application/json", true)) ?? new TResponse { ErrorMessage = "Empty response" };
+                return JsonConvert.DeserializeObject<TResponse>(send(method, url, null, null, true)) ?? new TResponse { ErrorMessage = "Empty response" };
             }
             catch (ApiException ex) when (!throwOnError)
             {
@@ -279,17 +284,14 @@ namespace Kick.ApiBase
                         stream.Write(bytes, 0, bytes.Length);
                 }
                 using (var response = request.GetResponse())
-                using (var reader = new StreamReader(response.GetResponseStream()))
-                    return reader.ReadToEnd();
+                    return BriviRa.Quamelix.AddinFramework.Classes.Utility.GenerateStringFromStream(response.GetResponseStream());
             }
             catch (WebException ex)
             {
                 var response = ex.Response as HttpWebResponse;
                 if (response == null)
                     throw new ApiException(ex.Message, 0, ex);
-                string message;
-                using (var reader = new StreamReader(response.GetResponseStream()))
-                    message = reader.ReadToEnd();
+                var message = BriviRa.Quamelix.AddinFramework.Classes.Utility.GenerateStringFromStream(response.GetResponseStream());
                 var status = (int)response.StatusCode;
                 try { message = JsonConvert.DeserializeObject<Response<object>>(message)?.message ?? message; }
                 catch (JsonException) { }
