@@ -25,16 +25,7 @@ namespace Tests
 		static void ClickLink(Form props, string name) => HostFixture.Find<LinkLabelEx>(props, "lnkUsername").PerformLinkClick(name);
 
 		/// <summary>Adds a channel as the user would: the form opens, the account link signs in through the browser, OK saves.</summary>
-		HostChannel AddSignedInChannel(Action<Form> beforeOk = null)
-		{
-			f.Session.PropsShown = props =>
-			{
-				ClickLink(props, "authorize");
-				beforeOk?.Invoke(props);
-				if (!props.IsDisposed) HostFixture.Click(props, "btnOK");
-			};
-			return f.Session.AddChannel(PropsType);
-		}
+		HostChannel AddSignedInChannel(Action<Form> beforeOk = null) => f.AddChannel(PropsType, props => { ClickLink(props, "authorize"); beforeOk?.Invoke(props); });
 
 		[Fact]
 		public void SigningInReauthorizingForAScopeAndSigningOut()
@@ -108,9 +99,8 @@ namespace Tests
 			{
 				Assert.Equal($"rtmps://127.0.0.1:{HostFixture.Services.Ingest.Port}/rtmp/", live.Args.RtmpUrl);
 				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive("FB-persistent-key-1234567"), 5000));
-				// The monitor's own timer may be polling at the same time: the reminder comes from one of the two.
 				((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll();
-				Assert.True(SpinWait.SpinUntil(() => f.Host.Log.Contains("notice: msgGoLiveReminder"), 5000));
+				Assert.Contains("notice: msgGoLiveReminder", f.Host.Log);
 			}
 			finally { f.Session.Stop(live); }
 		}
@@ -180,19 +170,15 @@ namespace Tests
 			Assert.True(info.useStreamInfo);
 		}
 
-		/// <summary>Goes live, answering the pre-stream page with the start-broadcast parameters.</summary>
-		LiveStream GoLive(HostChannel channel, string page = "title=On%20air&description=&tags=&checkin=&videogame=&game_id=&privacy=EVERYONE&locations=&useStreamInfo=false")
-		{
-			HostFixture.AnswerNextPage("start-broadcast", page);
-			return f.Session.GoLive(channel);
-		}
+		/// <summary>The start-broadcast parameters the pre-stream page answers with when going live.</summary>
+		const string StartBroadcast = "title=On%20air&description=&tags=&checkin=&videogame=&game_id=&privacy=EVERYONE&locations=&useStreamInfo=false";
 
 		static Services.FacebookService.Video VideoOf(LiveStream live) => Facebook.Videos.Values.Single(v => v.StreamKey == live.Args.StreamName);
 
 		[Fact]
 		public void GoingLiveCreatesALiveVideoOnTheTargetAndShowsItsAddressKeyAndLink()
 		{
-			var live = GoLive(AddSignedInChannel());
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
 			try
 			{
 				var video = VideoOf(live);
@@ -231,7 +217,7 @@ namespace Tests
 		[Fact]
 		public void TheMonitorShowsViewersAndStopsTheStreamAtTheTimeLimit()
 		{
-			var live = GoLive(AddSignedInChannel());
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
 			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
 			try
 			{
@@ -260,7 +246,7 @@ namespace Tests
 		[Fact]
 		public void AdBreaksRunOnlyWhereSupportedAndOnceTheVideoHasViewers()
 		{
-			var live = GoLive(AddSignedInChannel());
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
 			var video = VideoOf(live);
 			try
 			{
@@ -290,7 +276,7 @@ namespace Tests
 		[Fact]
 		public void StoppingEndsTheLiveVideo()
 		{
-			var live = GoLive(AddSignedInChannel());
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
 			var video = VideoOf(live);
 			Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive(video.StreamKey), 5000));
 			f.Session.Stop(live);
@@ -325,11 +311,7 @@ namespace Tests
 		public void TheHostExchangesACodeReadsTheTokenAndExchangesStreamInfo()
 		{
 			var channel = AddSignedInChannel();
-			var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(HostFixture.Services.BaseUrl + "/facebook/www/v3.2/dialog/oauth?client_id=placeholder-FacebookAppKey&redirect_uri=x&scope=publish_video");
-			request.AllowAutoRedirect = false;
-			string code;
-			using (var response = request.GetResponse())
-				code = System.Web.HttpUtility.ParseQueryString(new Uri("http://h/" + response.Headers["Location"]).Query)["code"];
+			var code = HostFixture.AuthorizationCode("/facebook/www/v3.2/dialog/oauth?client_id=placeholder-FacebookAppKey&redirect_uri=x&scope=publish_video");
 
 			var exchanged = BriviRa.Quamelix.AddinFramework.Utils.FromJson<BriviRa.Quamelix.AddinFramework.Classes.XbcConfigTokenObject>(f.Session.CreateForm(PropsType, null, true).OAuth.ExchangeOAuthCodeToToken(code));
 			Assert.Equal("Seed User", exchanged.username);

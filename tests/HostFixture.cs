@@ -40,11 +40,32 @@ namespace Tests
 			lock (frmMessageBox.Shown) frmMessageBox.Shown.Clear();
 		}
 
+		/// <summary>The add-ins as the host stand-in loads them from the tests' folder.</summary>
+		public static BriviRa.Quamelix.AddinFramework.Classes.AddinLibraryList Addins() => global::Host.Program.LoadAddins(Path.GetDirectoryName(typeof(HostFixture).Assembly.Location));
+
 		/// <summary>The add-in's form type as the host stand-in loads it from its folder.</summary>
 		public static Type FormType(string menuName)
 		{
-			var lib = global::Host.Program.LoadAddins(Path.GetDirectoryName(typeof(HostFixture).Assembly.Location)).First(l => l.DescriptiveName == menuName);
+			var lib = Addins().First(l => l.DescriptiveName == menuName);
 			return global::Host.Program.FormTypeOf(lib);
+		}
+
+		/// <summary>Adds a channel of the form type as the user would: the form opens, the steps run, OK saves (unless the steps closed it).</summary>
+		public HostChannel AddChannel(Type formType, Action<Form> steps)
+		{
+			Session.PropsShown = props =>
+			{
+				steps(props);
+				if (!props.IsDisposed) Click(props, "btnOK");
+			};
+			return Session.AddChannel(formType);
+		}
+
+		/// <summary>Goes live, answering the pre-stream page with the given start-broadcast parameters.</summary>
+		public LiveStream GoLive(HostChannel channel, string page)
+		{
+			AnswerNextPage("start-broadcast", page);
+			return Session.GoLive(channel);
 		}
 
 		/// <summary>Clicks a button of a form by its name.</summary>
@@ -88,6 +109,15 @@ namespace Tests
 		public static string Get(string path)
 		{
 			using (var web = new WebClient()) return web.DownloadString(Services.BaseUrl + path);
+		}
+
+		/// <summary>The code an authorize address of the services stand-in redirects with (the redirect not followed), as the host's own sign-in gets it.</summary>
+		public static string AuthorizationCode(string path)
+		{
+			var request = (HttpWebRequest)WebRequest.Create(Services.BaseUrl + path);
+			request.AllowAutoRedirect = false;
+			using (var response = request.GetResponse())
+				return System.Web.HttpUtility.ParseQueryString(new Uri(new Uri(Services.BaseUrl), response.Headers["Location"]).Query)["code"];
 		}
 
 		public static string[] Messages() { lock (frmMessageBox.Shown) return frmMessageBox.Shown.ToArray(); }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Threading;
 using System;
 using System.Linq;
@@ -17,28 +16,15 @@ namespace Tests
 		static readonly Type PropsType = HostFixture.FormType("Kick");
 
 		/// <summary>Adds a Kick channel as the user would: the form opens, Authorize signs in through the browser, OK saves.</summary>
-		HostChannel AddSignedInChannel(Action<Form> beforeOk = null)
-		{
-			f.Session.PropsShown = props =>
-			{
-				HostFixture.Click(props, "btnAuthorize");
-				beforeOk?.Invoke(props);
-				if (!props.IsDisposed) HostFixture.Click(props, "btnOK");
-			};
-			return f.Session.AddChannel(PropsType);
-		}
+		HostChannel AddSignedInChannel(Action<Form> beforeOk = null) => f.AddChannel(PropsType, props => { HostFixture.Click(props, "btnAuthorize"); beforeOk?.Invoke(props); });
 
-		/// <summary>Goes live, answering the pre-stream page with the given start-broadcast parameters.</summary>
-		LiveStream GoLive(HostChannel channel, string page = "title=Live%20now&category=4&useStreamInfo=false&tags=%5B%22fun%22%5D")
-		{
-			HostFixture.AnswerNextPage("start-broadcast", page);
-			return f.Session.GoLive(channel);
-		}
+		/// <summary>The start-broadcast parameters the pre-stream page answers with when going live.</summary>
+		const string StartBroadcast = "title=Live%20now&category=4&useStreamInfo=false&tags=%5B%22fun%22%5D";
 
 		[Fact]
 		public void AddingAChannelListsKickAndShowsTheSignedInAccountsChannel()
 		{
-			var lib = Host.Program.LoadAddins(Path.GetDirectoryName(typeof(HostFixture).Assembly.Location)).Single(l => l.DescriptiveName == "Kick");
+			var lib = HostFixture.Addins().Single(l => l.DescriptiveName == "Kick");
 			Assert.Equal("Kick.dll", lib.Name);
 			Assert.NotNull(global::Kick.Props.ServiceIcon);
 			string listed = null;
@@ -118,7 +104,7 @@ namespace Tests
 		public void GoingLivePatchesThePagesInfoAndShowsAddressKeyAndLink()
 		{
 			var channel = AddSignedInChannel();
-			var live = GoLive(channel);
+			var live = f.GoLive(channel, StartBroadcast);
 			try
 			{
 				Assert.Equal(channel.Channel.RtmpUrl, live.Args.RtmpUrl);
@@ -174,15 +160,15 @@ namespace Tests
 		[Fact]
 		public void TheMonitorShowsTheLiveStreamsViewerCount()
 		{
-			var live = GoLive(AddSignedInChannel());
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
 			try
 			{
 				Assert.True(SpinWait.SpinUntil(() => Kick.IsLive, 5000));
 				var before = Kick.Viewers;
 				HostFixture.Get("/kick/watch/kickstreamer");
 				HostFixture.Get("/kick/watch/kickstreamer");
-				// The monitor's own timer polls too: a poll of its that read the count earlier may write it last.
-				Assert.True(SpinWait.SpinUntil(() => { ((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll(); return live.Monitor.Viewers == before + 2; }, 5000));
+				((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll();
+				Assert.Equal(before + 2, live.Monitor.Viewers);
 			}
 			finally { f.Session.Stop(live); }
 		}
@@ -190,7 +176,7 @@ namespace Tests
 		[Fact]
 		public void StoppingRunsTheStopHooksAndEnablesTheMainMenu()
 		{
-			var live = GoLive(AddSignedInChannel());
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
 			f.Host.CallFunction2("disable-mainmenu");
 			f.Session.Stop(live);
 			Assert.True(f.Host.MainMenuEnabled);
@@ -223,7 +209,7 @@ namespace Tests
 		{
 			var channel = AddSignedInChannel();
 			Kick.SignIn.Find(global::Kick.ApiBase.Kick.AccessTokenInstance.access_token).Revoked = true;
-			var live = GoLive(channel);
+			var live = f.GoLive(channel, StartBroadcast);
 			Assert.NotNull(live);
 			f.Session.Stop(live);
 			Assert.Contains("msgPatchChannels_APIError", HostFixture.Messages());

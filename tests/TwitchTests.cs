@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using BriviRa.Quamelix.AddinFramework;
@@ -25,16 +23,7 @@ namespace Tests
 		}
 
 		/// <summary>Adds a Twitch channel as the user would: the form opens, Authorize signs in through the browser, OK saves.</summary>
-		HostChannel AddSignedInChannel(Action<Form> beforeOk = null)
-		{
-			f.Session.PropsShown = props =>
-			{
-				HostFixture.Click(props, "btnAuthorize");
-				beforeOk?.Invoke(props);
-				if (!props.IsDisposed) HostFixture.Click(props, "btnOK");
-			};
-			return f.Session.AddChannel(PropsType);
-		}
+		HostChannel AddSignedInChannel(Action<Form> beforeOk = null) => f.AddChannel(PropsType, props => { HostFixture.Click(props, "btnAuthorize"); beforeOk?.Invoke(props); });
 
 		/// <summary>The form's server, RTMPS and Enhanced Broadcasting choices.</summary>
 		static Action<Form> Choose(string ingest = "US West: San Francisco, CA", bool rtmps = false, bool enhancedBroadcasting = false) => props =>
@@ -56,7 +45,7 @@ namespace Tests
 		[Fact]
 		public void AddingAChannelListsTwitchSignsInAndShowsTheAccountsChannelAndServers()
 		{
-			var lib = Host.Program.LoadAddins(Path.GetDirectoryName(typeof(HostFixture).Assembly.Location)).Single(l => l.DescriptiveName == "Twitch");
+			var lib = HostFixture.Addins().Single(l => l.DescriptiveName == "Twitch");
 			Assert.Equal("Twitch.dll", lib.Name);
 			Assert.Equal("frmTwitchProps", PropsType.Name);
 			Assert.NotNull(global::Twitch.frmTwitchProps.ServiceIcon);
@@ -251,8 +240,8 @@ namespace Tests
 				var before = Twitch.Viewers;
 				HostFixture.Get("/twitch/watch/twitchstreamer");
 				HostFixture.Get("/twitch/watch/twitchstreamer");
-				// The monitor's own timer polls too: a poll of its that read the count earlier may write it last.
-				Assert.True(SpinWait.SpinUntil(() => { ((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll(); return live.Monitor.Viewers == before + 2; }, 5000));
+				((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll();
+				Assert.Equal(before + 2, live.Monitor.Viewers);
 			}
 			finally { f.Session.Stop(live); }
 		}
@@ -304,13 +293,7 @@ namespace Tests
 		}
 
 		/// <summary>A code from the service's authorize page, as the host's own sign-in gets it.</summary>
-		static string NewCode()
-		{
-			var request = (HttpWebRequest)WebRequest.Create($"{HostFixture.Services.BaseUrl}/twitch/id/oauth2/authorize?response_type=code&client_id={Services.TwitchService.ClientId}&scope=user:read:email+channel:read:stream_key+channel:manage:broadcast+channel:edit:commercial&redirect_uri=http://127.0.0.1/cb");
-			request.AllowAutoRedirect = false;
-			using (var response = request.GetResponse())
-				return System.Web.HttpUtility.ParseQueryString(new Uri(response.Headers["Location"]).Query)["code"];
-		}
+		static string NewCode() => HostFixture.AuthorizationCode($"/twitch/id/oauth2/authorize?response_type=code&client_id={Services.TwitchService.ClientId}&scope=user:read:email+channel:read:stream_key+channel:manage:broadcast+channel:edit:commercial&redirect_uri=http://127.0.0.1/cb");
 
 		public void Dispose() => f.Dispose();
 	}

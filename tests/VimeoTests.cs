@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using Host;
@@ -45,12 +44,6 @@ namespace Tests
 			return f.Session.AddChannel(PropsType);
 		}
 
-		LiveStream GoLive(HostChannel channel, string page)
-		{
-			HostFixture.AnswerNextPage("start-broadcast", page);
-			return f.Session.GoLive(channel);
-		}
-
 		static Services.VimeoService.LiveEvent Event(string key) => Vimeo.Events.Single(e => e.Key == key);
 
 		string StoredToken(Form props) => (string)JObject.Parse(f.Host.LoadShareServiceData(((BriviRa.Quamelix.AddinFramework.ChannelProps)props).ProfileId2))["access_token"];
@@ -58,7 +51,7 @@ namespace Tests
 		[Fact]
 		public void AddingAChannelLoadsTheSignedInAccountAndListsItsTeam()
 		{
-			Assert.Contains(Host.Program.LoadAddins(System.IO.Path.GetDirectoryName(typeof(HostFixture).Assembly.Location)), l => l.DescriptiveName == "Vimeo" && l.Name == "Vimeo.dll");
+			Assert.Contains(HostFixture.Addins(), l => l.DescriptiveName == "Vimeo" && l.Name == "Vimeo.dll");
 			AddChannel();
 			string[] teams = null;
 			string account = null;
@@ -150,7 +143,7 @@ namespace Tests
 		public void GoingLiveCreatesTheEventThenUpdatesTheSavedOneWithItsIngest()
 		{
 			var channel = AddChannel();
-			var live = GoLive(channel, "id=new&title=Launch&streamTitle=Part%201&ingestionType=rtmps&srtEncryptionEnabled=false&useStreamInfo=false");
+			var live = f.GoLive(channel, "id=new&title=Launch&streamTitle=Part%201&ingestionType=rtmps&srtEncryptionEnabled=false&useStreamInfo=false");
 			var evt = Event(live.Args.StreamName);
 			try
 			{
@@ -161,7 +154,7 @@ namespace Tests
 			}
 			finally { f.Session.Stop(live); }
 
-			live = GoLive(channel, $"id={evt.Id}&title=Launch%202&streamTitle=Part%202&ingestionType=srt&srtEncryptionEnabled=true&useStreamInfo=false");
+			live = f.GoLive(channel, $"id={evt.Id}&title=Launch%202&streamTitle=Part%202&ingestionType=srt&srtEncryptionEnabled=true&useStreamInfo=false");
 			try
 			{
 				Assert.Equal($"srt://127.0.0.1:{HostFixture.Services.Ingest.Port}?streamid={evt.Key}&passphrase={evt.Passphrase}", live.Args.RtmpUrl);
@@ -191,7 +184,7 @@ namespace Tests
 		[Fact]
 		public void StoppingEndsTheLiveEvent()
 		{
-			var live = GoLive(AddChannel(), "id=new&title=Short&ingestionType=rtmp&useStreamInfo=false");
+			var live = f.GoLive(AddChannel(), "id=new&title=Short&ingestionType=rtmp&useStreamInfo=false");
 			var evt = Event(live.Args.StreamName);
 			Assert.True(SpinWait.SpinUntil(() => Vimeo.IsLive(evt), 5000));
 			f.Session.Stop(live);
@@ -203,7 +196,7 @@ namespace Tests
 		public void TheHostGetsAndSetsStreamInfoAndExchangesACode()
 		{
 			var channel = AddChannel();
-			var live = GoLive(channel, "id=new&title=Kept&streamTitle=Part%201&ingestionType=rtmps&useStreamInfo=false");
+			var live = f.GoLive(channel, "id=new&title=Kept&streamTitle=Part%201&ingestionType=rtmps&useStreamInfo=false");
 			var evt = Event(live.Args.StreamName);
 			f.Session.Stop(live);
 			var auth = f.Session.CreateForm(PropsType, channel.Channel, false).OAuth;
@@ -212,11 +205,7 @@ namespace Tests
 			Assert.Equal(("Part 1", "Kept", evt.Id.ToString(), "rtmps"), ((string)info["streamTitle"], (string)info["eventTitle"], (string)info["eventId"], (string)info["ingestType"]));
 			Assert.Equal("eventTitle,ingestType", (string)info["requiredFields"]);
 
-			var request = (HttpWebRequest)WebRequest.Create(HostFixture.Services.BaseUrl + "/vimeo/oauth/authorize?response_type=code&client_id=placeholder-VimeoClientId&redirect_uri=" + Uri.EscapeDataString(HostFixture.Services.Settings["PLUGINAUTHCALLBACKURL"]) + "&state=e30%3D");
-			request.AllowAutoRedirect = false;
-			string code;
-			using (var response = request.GetResponse())
-				code = System.Web.HttpUtility.ParseQueryString(new Uri(response.Headers["Location"]).Query)["code"];
+			var code = HostFixture.AuthorizationCode("/vimeo/oauth/authorize?response_type=code&client_id=placeholder-VimeoClientId&redirect_uri=" + Uri.EscapeDataString(HostFixture.Services.Settings["PLUGINAUTHCALLBACKURL"]) + "&state=e30%3D");
 			var token = JObject.Parse(auth.ExchangeOAuthCodeToToken(code));
 			Assert.Equal("Vimeo Streamer (2001)", (string)token["username"]);
 			Assert.Equal("2001", (string)JObject.Parse((string)token["storageId"])["userId"]);
@@ -228,7 +217,7 @@ namespace Tests
 		{
 			var channel = AddChannel();
 			Vimeo.HasLiveSubscription = false;
-			Assert.Null(GoLive(channel, "id=new&title=No&ingestionType=rtmp&useStreamInfo=false"));
+			Assert.Null(f.GoLive(channel, "id=new&title=No&ingestionType=rtmp&useStreamInfo=false"));
 			Assert.Contains("UserHasNoLiveSubscription", HostFixture.Messages());
 		}
 
@@ -240,7 +229,7 @@ namespace Tests
 			f.Session.PropsShown = props => { token = StoredToken(props); props.Close(); };
 			f.Session.EditChannel(channel);
 			Vimeo.SignIn.Revoke(token);
-			Assert.Null(GoLive(channel, "id=new&title=No&ingestionType=rtmp&useStreamInfo=false"));
+			Assert.Null(f.GoLive(channel, "id=new&title=No&ingestionType=rtmp&useStreamInfo=false"));
 			Assert.Contains("msgAuthExpiredOrInvalid", HostFixture.Messages());
 		}
 

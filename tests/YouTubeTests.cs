@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -25,23 +24,7 @@ namespace Tests
 		static void ClickLink(Form props, string link) => HostFixture.Find<LinkLabelEx>(props, "lnkUsername").PerformLinkClick(link);
 
 		/// <summary>Adds a channel as the user would: the form opens, Authorize signs in through the browser, OK saves.</summary>
-		HostChannel AddSignedInChannel(Action<Form> beforeOk = null)
-		{
-			f.Session.PropsShown = props =>
-			{
-				ClickLink(props, "authorize");
-				beforeOk?.Invoke(props);
-				if (!props.IsDisposed) HostFixture.Click(props, "btnOK");
-			};
-			return f.Session.AddChannel(PropsType);
-		}
-
-		/// <summary>Goes live, answering the pre-stream page with the start-broadcast parameters.</summary>
-		LiveStream GoLive(HostChannel channel, string page)
-		{
-			HostFixture.AnswerNextPage("start-broadcast", page);
-			return f.Session.GoLive(channel);
-		}
+		HostChannel AddSignedInChannel(Action<Form> beforeOk = null) => f.AddChannel(PropsType, props => { ClickLink(props, "authorize"); beforeOk?.Invoke(props); });
 
 		static YT.Broadcast Broadcast(LiveStream live) => YouTube.Broadcasts.Single(b => live.Args.ShareLink.EndsWith("=" + b.Id));
 
@@ -65,8 +48,9 @@ namespace Tests
 			string[] offered = null;
 			var channel = AddSignedInChannel(props =>
 			{
-				WhenShown<VideoEncodingConfig>(vec =>
+				HostFixture.WhenShown(nameof(VideoEncodingConfig), shown =>
 				{
+					var vec = (VideoEncodingConfig)shown;
 					offered = vec.cboResolution.Items.Cast<string>().ToArray();
 					vec.cboResolution.SelectedItem = "1280 x 720";
 					HostFixture.Click(vec, "btnOK");
@@ -84,21 +68,6 @@ namespace Tests
 			Assert.Equal(720, channel.VideoHeight);
 			Assert.Equal("1000k", channel.MaxBitrate);
 			Assert.Equal(2, HostFixture.Messages().Count(m => m.StartsWith("Min bitrate for this broadcast is 1000 kbps")));
-		}
-
-		/// <summary>Runs the action on a form of the type once one is shown.</summary>
-		static void WhenShown<T>(Action<T> action) where T : Form
-		{
-			var timer = new System.Windows.Forms.Timer { Interval = 50 };
-			timer.Tick += (s, e) =>
-			{
-				if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible) is T shown)
-				{
-					timer.Dispose();
-					action(shown);
-				}
-			};
-			timer.Start();
 		}
 
 		[Fact]
@@ -128,11 +97,7 @@ namespace Tests
 		[Fact]
 		public void TheHostsCodeExchangeSignsInAndTheTokenAndStreamInfoReachTheHost()
 		{
-			string location;
-			var request = (HttpWebRequest)WebRequest.Create(HostFixture.Services.BaseUrl + "/google/o/oauth2/auth?client_id=placeholder-YouTubeClientId_New&redirect_uri=http://host.invalid/&state=x");
-			request.AllowAutoRedirect = false;
-			using (var response = request.GetResponse()) location = response.Headers["Location"];
-			var code = System.Web.HttpUtility.ParseQueryString(new Uri(location).Query)["code"];
+			var code = HostFixture.AuthorizationCode("/google/o/oauth2/auth?client_id=placeholder-YouTubeClientId_New&redirect_uri=http://host.invalid/&state=x");
 
 			var props = f.Session.CreateForm(PropsType, null, true);
 			var token = Newtonsoft.Json.JsonConvert.DeserializeObject<BriviRa.Quamelix.AddinFramework.Classes.XbcConfigTokenObject>(props.OAuth.ExchangeOAuthCodeToToken(code));
@@ -188,7 +153,7 @@ namespace Tests
 		[Fact]
 		public void GoingLiveCreatesABroadcastAndAStreamAndBindsThem()
 		{
-			var live = GoLive(AddSignedInChannel(), "id=0&title=First%20live&category=20");
+			var live = f.GoLive(AddSignedInChannel(), "id=0&title=First%20live&category=20");
 			try
 			{
 				var broadcast = Broadcast(live);
@@ -243,7 +208,7 @@ namespace Tests
 		[Fact]
 		public void TheMonitorMovesTheBroadcastToLiveThenShowsItsViewers()
 		{
-			var live = GoLive(AddSignedInChannel(), "id=0&title=Monitored&category=20");
+			var live = f.GoLive(AddSignedInChannel(), "id=0&title=Monitored&category=20");
 			try
 			{
 				var broadcast = Broadcast(live);
@@ -253,8 +218,8 @@ namespace Tests
 				monitor.Poll();
 				HostFixture.Get("/youtube/watch?v=" + broadcast.Id);
 				HostFixture.Get("/youtube/watch?v=" + broadcast.Id);
-				// The monitor's own timer polls too: a poll of its that read the count earlier may write it last.
-				Assert.True(SpinWait.SpinUntil(() => { monitor.Poll(); return live.Monitor.Viewers == 2; }, 5000));
+				monitor.Poll();
+				Assert.Equal(2, live.Monitor.Viewers);
 			}
 			finally { f.Session.Stop(live); }
 		}
@@ -262,7 +227,7 @@ namespace Tests
 		[Fact]
 		public void StoppingCompletesTheBroadcastAndDeletesItsNewStream()
 		{
-			var live = GoLive(AddSignedInChannel(), "id=0&title=Short&category=20&endStreamEvent=true");
+			var live = f.GoLive(AddSignedInChannel(), "id=0&title=Short&category=20&endStreamEvent=true");
 			var broadcast = Broadcast(live);
 			var stream = YouTube.StreamOf(broadcast);
 			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
@@ -279,7 +244,7 @@ namespace Tests
 			var stream = new YT.Stream { Id = "owned-" + Guid.NewGuid().ToString("N"), Title = "My stream", Key = "owned-key-" + Guid.NewGuid().ToString("N") };
 			var owned = new YT.Broadcast { Id = "b" + Guid.NewGuid().ToString("N").Substring(0, 10), Title = "Planned", Privacy = "public", LifeCycle = "ready", BoundStreamId = stream.Id, MonitorStream = false };
 			lock (HostFixture.Services) { YouTube.Streams.Add(stream); YouTube.Broadcasts.Add(owned); }
-			var live = GoLive(AddSignedInChannel(), $"id={owned.Id}&title=Planned&category=20&endStreamEvent=true");
+			var live = f.GoLive(AddSignedInChannel(), $"id={owned.Id}&title=Planned&category=20&endStreamEvent=true");
 			Assert.Equal(stream.Key, live.Args.StreamName);
 			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
 			Assert.True(SpinWait.SpinUntil(() => { monitor.Poll(); return owned.LifeCycle == "live"; }, 10000));
@@ -334,7 +299,7 @@ namespace Tests
 		{
 			var channel = AddSignedInChannel();
 			f.Host.StoreShareServiceData("6caffe7a-3c74-4eab-960e-48e944bf5ca8" + YouTube.ChannelId, "");
-			Assert.Null(GoLive(channel, "id=0&title=Signed%20out"));
+			Assert.Null(f.GoLive(channel, "id=0&title=Signed%20out"));
 			Assert.Contains("msgAuthExpiredOrInvalid", HostFixture.Messages());
 		}
 

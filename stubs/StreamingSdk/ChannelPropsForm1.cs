@@ -143,10 +143,13 @@ namespace BriviRa.StreamingSdk
 			get => SelectedCodecKey;
 			set
 			{
-				var index = cboCodec.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key == value);
+				var index = CodecIndex(value);
 				if (index >= 0) cboCodec.SelectedIndex = index;
 			}
 		}
+
+		/// <summary>The place in cboCodec of the encoder with the key, or -1 when it is not offered.</summary>
+		int CodecIndex(string key) => cboCodec.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key == key);
 
 		/// <summary>Whether the selected encoder is a hardware one.</summary>
 		protected bool isHw => SelectedCodecKey != null && SelectedCodecKey != Channel.X264EncoderKey;
@@ -294,7 +297,7 @@ namespace BriviRa.StreamingSdk
 			ResumeLayout(false);
 		}
 
-		static T Add<T>(Control parent, T child) where T : Control
+		protected static T Add<T>(Control parent, T child) where T : Control
 		{
 			parent.Controls.Add(child);
 			return child;
@@ -321,13 +324,16 @@ namespace BriviRa.StreamingSdk
 			SetChannelToUi();
 		}
 
-		/// <summary>Adds the add-in's own resources (its Properties.Resources) for localized text.</summary>
+		/// <summary>Adds the add-in's own resources (its Properties.Resources) for localized text, unless the form added them already.</summary>
 		protected virtual void LoadResourceManagers()
 		{
 			var assembly = GetType().Assembly;
 			var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".Properties.Resources.resources"));
-			if (name != null)
-				ResMgrs.Add(new ResourceManager(name.Substring(0, name.Length - ".resources".Length), assembly));
+			if (name == null)
+				return;
+			var baseName = name.Substring(0, name.Length - ".resources".Length);
+			if (!ResMgrs.Any(rm => rm.BaseName == baseName))
+				ResMgrs.Add(new ResourceManager(baseName, assembly));
 		}
 
 		protected virtual void OnBeforeFixChannelSettings(bool isEditing)
@@ -354,7 +360,7 @@ namespace BriviRa.StreamingSdk
 			_videoHeight = channel.VideoHeight;
 			numMaxBitrate.Value = Math.Max(numMaxBitrate.Minimum, Math.Min(numMaxBitrate.Maximum, Kbit(channel.MaxBitrate, DefaultMaxBitrate)));
 			cboMode.SelectedIndex = Math.Min(cboMode.Items.Count - 1, ModeIndex(channel.CBR));
-			var codecIndex = cboCodec.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key == channel.VCodec);
+			var codecIndex = CodecIndex(channel.VCodec);
 			cboCodec.SelectedIndex = codecIndex >= 0 ? codecIndex : (cboCodec.Items.Count > 0 ? 0 : -1);
 			cboAudioCodec.SelectedIndex = 0;
 			var formatIndex = cboAudioFormat.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key.EndsWith("|" + channel.AudioFormat));
@@ -377,9 +383,7 @@ namespace BriviRa.StreamingSdk
 			cboStreamChannel.Items.Clear();
 			if (channels.Count == 0)
 				return;
-			cboStreamChannel.DisplayMember = "Key";
-			cboStreamChannel.ValueMember = "Value";
-			cboStreamChannel.DataSource = channels.ToList();
+			QuameLix.ControlLibrary.Extensions.ComboBoxExtensions.BindDictionaryToDataSource(cboStreamChannel, channels);
 			var selected = channels.Keys.ToList().IndexOf(Channel?.StreamChannel ?? "");
 			cboStreamChannel.SelectedIndex = Math.Max(0, selected);
 		}

@@ -82,12 +82,6 @@ namespace BriviRa.StreamingSdk
 			cboAudioBitrate.SelectedIndexChanged += (s, e) => OnAudioBitrateChanged(s, new CancelEventArgs());
 		}
 
-		static T Add<T>(Control parent, T child) where T : Control
-		{
-			parent.Controls.Add(child);
-			return child;
-		}
-
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
@@ -109,12 +103,15 @@ namespace BriviRa.StreamingSdk
 		/// <summary>Fills the summary of the encoding settings (resolution, frame rate, keyframes, buffer).</summary>
 		void PositionVesTable()
 		{
-			lblNVResolution.Text = _videoWidth == 0 && _videoHeight == 0 ? "Stage" : $"{_videoWidth} x {_videoHeight}";
+			lblNVResolution.Text = ResolutionText(_videoWidth, _videoHeight);
 			lblNVFPS.Text = string.IsNullOrEmpty(Channel.Framerate) ? "Stage" : Channel.Framerate;
 			lblNVKeyint.Text = Channel.KeyInt;
 			lblNVBuffer.Text = ((int)numMaxBitrate.Value * MaxBitrateToBufferSizeMultiplier).ToString(CultureInfo.InvariantCulture);
 			OnAfterPositionVesTable();
 		}
+
+		/// <summary>A resolution as the form shows it: "Stage" for 0 x 0 (the stage's own size), else "width x height".</summary>
+		static string ResolutionText(int width, int height) => width == 0 && height == 0 ? "Stage" : $"{width} x {height}";
 
 		protected virtual void OnAfterPositionVesTable()
 		{
@@ -156,7 +153,7 @@ namespace BriviRa.StreamingSdk
 			using (var vec = new VideoEncodingConfig())
 			{
 				foreach (var r in offeredResolutions)
-					vec.cboResolution.Items.Add(r.Width == 0 && r.Height == 0 ? "Stage" : $"{r.Width} x {r.Height}");
+					vec.cboResolution.Items.Add(ResolutionText(r.Width, r.Height));
 				vec.cboResolution.SelectedIndex = Math.Max(0, offeredResolutions.FindIndex(r => r.Width == _videoWidth && r.Height == _videoHeight));
 				vec.ReconfigClick += OnVideoEncodingReconfigClick;
 				OnVideoEncodingConfigBeforeShowDialog(vec);

@@ -16,6 +16,9 @@ namespace BriviRa.StreamingSdk
 
 		FetchChannelMetricsDelegate fetchHandler;
 		Timer timer;
+		// Poll runs on the timer's thread and on callers' threads (tests poll explicitly): one poll at
+		// a time, so a poll that read the figures earlier cannot write them after a later one.
+		readonly object pollLock = new object();
 
 		/// <summary>Polling period in milliseconds.</summary>
 		public int Interval { get; set; } = 15000;
@@ -44,7 +47,7 @@ namespace BriviRa.StreamingSdk
 
 		public void SetProperty<T>(string name, T value)
 		{
-			lock (Properties) Properties[name] = value;
+			Properties.Set(name, value);
 		}
 
 		public virtual void Start()
@@ -62,19 +65,22 @@ namespace BriviRa.StreamingSdk
 		/// <summary>One poll: the figures are fetched, then the add-in says whether the stream must stop.</summary>
 		public void Poll()
 		{
-			try
+			lock (pollLock)
 			{
-				fetchHandler?.Invoke();
-				CheckStreamStatus(out var stop);
-				if (stop)
+				try
 				{
-					StopRequested = true;
-					Stop();
+					fetchHandler?.Invoke();
+					CheckStreamStatus(out var stop);
+					if (stop)
+					{
+						StopRequested = true;
+						Stop();
+					}
 				}
-			}
-			catch (Exception ex)
-			{
-				Utils.LogException(ex, "Stream monitor poll failed");
+				catch (Exception ex)
+				{
+					Utils.LogException(ex, "Stream monitor poll failed");
+				}
 			}
 		}
 
@@ -95,7 +101,7 @@ namespace BriviRa.StreamingSdk
 
 		public void SetDateTimeProperty(string name, DateTime value) => Set(name, value);
 
-		void Set(string name, object value)
+		internal void Set(string name, object value)
 		{
 			lock (this) this[name] = value;
 		}
