@@ -163,7 +163,7 @@ namespace Host
 				if (!string.IsNullOrEmpty(args.AutoIngestUrl))
 					args.RtmpUrl = args.AutoIngestUrl;
 			}
-			return IsAddress(args.RtmpUrl) || IsAddress(args.AutoIngestUrl) || IsAddress(args.Channel?.PreferredRtmpUrl) ? null : "The add-in gave no stream address.";
+			return StreamAddress(args) != null ? null : "The add-in gave no stream address.";
 		}
 
 		/// <summary>The address streamed to: the channel's preferred one, else the ingest chosen by ping, else the add-in's.</summary>

@@ -58,6 +58,7 @@ namespace Services
 		{
 			this.host = host;
 			const string root = "/dailymotion";
+			host.AddSetting("DMAPIURL", host.BaseUrl + root);
 			host.Map("GET", root + "/oauth/authorize", call => SignIn.Authorize(call, SignInAs));
 			host.Map("POST", root + "/oauth/token", IssueToken);
 			host.Map("GET", root + "/logout", call => { SignIn.Revoke(call.Bearer); return Reply.Json(new { }); });
@@ -70,8 +71,7 @@ namespace Services
 		{
 			if (!SignIn.IsClient(call.Form["client_id"], call.Form["client_secret"]))
 				return Reply.Json(new { error = "invalid_client", error_description = "Unknown client." }, 401);
-			var grant = call.Form["grant_type"];
-			var token = grant == "refresh_token" ? SignIn.Refresh(call.Form["refresh_token"]) : grant == "authorization_code" ? SignIn.Exchange(call.Form["code"]) : null;
+			var token = SignIn.Grant(call.Form);
 			if (token == null)
 				return Reply.Json(new { error = "invalid_grant", error_description = "The code or refresh token is invalid." }, 400);
 			return Reply.Json(new { token.access_token, token.expires_in, token.refresh_token, token.scope, uid = Accounts.First(a => a.username == token.Account).id });
@@ -138,10 +138,10 @@ namespace Services
 			{
 				v.id, v.title, v.channel, v.mode, v.gamename, v.live_ad_break_end_time, onair = IsLive(v), @private = false,
 				url = $"{call.BaseUrl}/dailymotion/video/{v.id}",
-				live_publish_url = $"rtmp://{host}:{this.host.Ingest.Port}/publish-dm/{v.Key}",
+				live_publish_url = $"rtmp://{call.IngestAddress}/publish-dm/{v.Key}",
 				live_ingests = new Dictionary<string, string>
 				{
-					{ "Paris", $"rtmp://{host}:{this.host.Ingest.Port}/publish-dm" }, { "Singapore", $"rtmp://{host}:{Ingest2.Port}/publish-dm" },
+					{ "Paris", $"rtmp://{call.IngestAddress}/publish-dm" }, { "Singapore", $"rtmp://{host}:{Ingest2.Port}/publish-dm" },
 				},
 				partner = Accounts.First(a => a.username == v.owner).partner,
 			};

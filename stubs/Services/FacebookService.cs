@@ -65,8 +65,11 @@ namespace Services
 		public FacebookService(ServiceHost host)
 		{
 			this.host = host;
-			const string g = "/facebook/graph/v[0-9.]+";
-			host.Map("GET", "/facebook/www/v[0-9.]+/dialog/oauth", call => SignIn.Authorize(call, UserId));
+			const string graph = "/facebook/graph", www = "/facebook/www", g = graph + "/v[0-9.]+";
+			host.AddSetting("FACEBOOKGRAPHURL", host.BaseUrl + graph);
+			host.AddSetting("FACEBOOKWWWURL", host.BaseUrl + www);
+			host.AddSetting("FACEBOOKRTMPSERVERURLDEFAULT", $"rtmps://127.0.0.1:{host.Ingest.Port}/rtmp/");
+			host.Map("GET", www + "/v[0-9.]+/dialog/oauth", call => SignIn.Authorize(call, UserId));
 			host.Map("GET", g + "/oauth/access_token", IssueToken);
 			host.Map("GET", g + "/search", call => Authorized(call, () => Search(call)));
 			host.Map("GET", g + "/(?<id>[^/]+)/friends", call => Authorized(call, () => Reply.Json(new { data = new object[0], summary = new { total_count = Friends } })));
@@ -149,11 +152,11 @@ namespace Services
 		Reply UpdateVideo(Video v, Call call)
 		{
 			Apply(v, call);
-			if (P(call, "end_live_video") == "true") v.Ended = true;
-			if (P(call, "ad_break_intent") == "true") v.AdBreakIntent = true;
-			if (P(call, "ad_break_time_offset") != null)
+			if (call["end_live_video"] == "true") v.Ended = true;
+			if (call["ad_break_intent"] == "true") v.AdBreakIntent = true;
+			if (call["ad_break_time_offset"] != null)
 			{
-				v.AdBreaks.Add(P(call, "ad_break_time_offset"));
+				v.AdBreaks.Add(call["ad_break_time_offset"]);
 				v.LastAdBreak = DateTime.UtcNow;
 			}
 			return Reply.Json(new { v.id });
@@ -162,8 +165,8 @@ namespace Services
 		/// <summary>The live video's fields a create or update call sets (from its query or form).</summary>
 		void Apply(Video v, Call call)
 		{
-			string Set(string name, string current) => string.IsNullOrEmpty(P(call, name)) ? current : P(call, name);
-			string Match(string name, string pattern) => P(call, name) is string value && Regex.Match(value, pattern) is Match m && m.Success ? m.Groups[1].Value : null;
+			string Set(string name, string current) => string.IsNullOrEmpty(call[name]) ? current : call[name];
+			string Match(string name, string pattern) => call[name] is string value && Regex.Match(value, pattern) is Match m && m.Success ? m.Groups[1].Value : null;
 			v.Title = Set("title", v.Title);
 			v.Description = Set("description", v.Description);
 			v.PlaceId = Set("place", v.PlaceId);
@@ -172,25 +175,24 @@ namespace Services
 			v.Privacy = Match("privacy", "\"value\"\\s*:\\s*\"([^\"]*)\"") ?? v.Privacy;
 			v.Countries = Match("targeting", "\"countries\"\\s*:\\s*\\[([^\\]]*)\\]")?.Replace("\"", "") ?? v.Countries;
 			v.Cover = Match("event_params", "\"cover\"\\s*:\\s*\"([^\"]*)\"") ?? v.Cover;
-			var start = Match("event_params", "start_time\"?\\s*:\\s*\"?(\\d+)") ?? P(call, "planned_start_time");
+			var start = Match("event_params", "start_time\"?\\s*:\\s*\"?(\\d+)") ?? call["planned_start_time"];
 			if (long.TryParse(start, out var planned)) v.PlannedStart = planned;
-			if (P(call, "content_tags") != null)
-				v.Tags = P(call, "content_tags").Trim('[', ']').Split(',').Select(t => t.Trim('"', ' ')).Where(t => t.Length > 0).ToList();
-			var status = P(call, "status");
+			if (call["content_tags"] != null)
+				v.Tags = call["content_tags"].Trim('[', ']').Split(',').Select(t => t.Trim('"', ' ')).Where(t => t.Length > 0).ToList();
+			var status = call["status"];
 			if (status != null) v.Published = status == "LIVE_NOW";
-			if (P(call, "is_manual_mode") == "true") v.ManualMode = v.Published = true;
+			if (call["is_manual_mode"] == "true") v.ManualMode = v.Published = true;
 		}
-
-		static string P(Call call, string name) => call.Query[name] ?? call.Form[name];
 
 		object VideoJson(Video v, Call call)
 		{
 			var since = host.Ingest.LiveSince(v.StreamKey);
-			var live = Status(v) == "LIVE";
-			var ingest = $"{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}/rtmp/{v.StreamKey}";
+			var status = Status(v);
+			var live = status == "LIVE";
+			var ingest = $"{call.IngestAddress}/rtmp/{v.StreamKey}";
 			return new
 			{
-				v.id, title = v.Title, description = v.Description, status = Status(v), live_views = v.Views, is_manual_mode = v.ManualMode,
+				v.id, title = v.Title, description = v.Description, status, live_views = v.Views, is_manual_mode = v.ManualMode,
 				seconds_left = live ? Math.Max(0, TimeLimitSeconds - (int)(DateTime.UtcNow - since.Value).TotalSeconds) : TimeLimitSeconds,
 				permalink_url = $"/{v.Target}/videos/{v.id}/", stream_url = "rtmp://" + ingest, secure_stream_url = "rtmps://" + ingest,
 				creation_time = v.Created.ToString("yyyy-MM-ddTHH:mm:ss+00:00"),
@@ -200,7 +202,7 @@ namespace Services
 					v.id, content_tags = v.Tags, privacy = new { value = v.Privacy },
 					place = v.PlaceId == null ? null : new { id = v.PlaceId, name = Places.TryGetValue(v.PlaceId, out var place) ? place : null },
 				},
-				ad_break_failure_reason = AdBreakFailure(v, since),
+				ad_break_failure_reason = AdBreakFailure(v, status, since),
 				ad_break_config = new
 				{
 					is_enabled = AdsOnboarded, is_eligible_to_onboard = true, guide_url = host.BaseUrl + "/facebook/help/ad-breaks", onboarding_url = host.BaseUrl + "/facebook/help/onboarding",
@@ -211,10 +213,10 @@ namespace Services
 		}
 
 		/// <summary>Why an ad break cannot run now ("NONE" when it can).</summary>
-		string AdBreakFailure(Video v, DateTime? since)
+		string AdBreakFailure(Video v, string status, DateTime? since)
 		{
 			var now = DateTime.UtcNow;
-			return Status(v) != "LIVE" || !host.Ingest.IsLive(v.StreamKey) ? "NOT_LIVE"
+			return status != "LIVE" || !host.Ingest.IsLive(v.StreamKey) ? "NOT_LIVE"
 				: !AdsOnboarded ? "NOT_ONBOARDED"
 				: v.Views < AdViewerThreshold ? "HAS_NOT_REACHED_MIN_VIEWERS_FOR_AD_BREAK"
 				: (now - since.Value).TotalSeconds < AdFirstBreakSecs ? "NOT_ENOUGH_TIME_PAST_SINCE_BROADCAST_START"

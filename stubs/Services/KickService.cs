@@ -34,10 +34,12 @@ namespace Services
 		public KickService(ServiceHost host)
 		{
 			this.host = host;
-			const string id = "/kick/id/oauth", api = "/kick/api/public/v1";
-			host.Map("GET", id + "/authorize", call => SignIn.Authorize(call, UserName));
-			host.Map("POST", id + "/token", IssueToken);
-			host.Map("POST", id + "/revoke", call => SignIn.Revoke(call["token"]) ? new Reply() : Reply.Error(400, "unknown token"));
+			const string id = "/kick/id", api = "/kick/api/public/v1";
+			host.AddSetting("KICKAPIURL", host.BaseUrl + api);
+			host.AddSetting("KICKIDURL", host.BaseUrl + id);
+			host.Map("GET", id + "/oauth/authorize", call => SignIn.Authorize(call, UserName));
+			host.Map("POST", id + "/oauth/token", IssueToken);
+			host.Map("POST", id + "/oauth/revoke", call => SignIn.Revoke(call["token"]) ? new Reply() : Reply.Error(400, "unknown token"));
 			host.Map("POST", api + "/token/introspect", call =>
 			{
 				var token = SignIn.Find(call.Bearer);
@@ -74,14 +76,13 @@ namespace Services
 		{
 			broadcaster_user_id = UserId, slug = UserName, stream_title = Title,
 			category = Categories.FirstOrDefault(c => c.id == CategoryId),
-			stream = new { url = $"rtmps://{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}/kick", key = StreamKey, is_live = IsLive, viewer_count = IsLive ? Viewers : 0 },
+			stream = new { url = $"rtmps://{call.IngestAddress}/kick", key = StreamKey, is_live = IsLive, viewer_count = IsLive ? Viewers : 0 },
 		};
 
 		Reply IssueToken(Call call)
 		{
 			if (!SignIn.IsClient(call.Form["client_id"], call.Form["client_secret"])) return Reply.Error(401, "invalid_client");
-			var token = call.Form["grant_type"] == "refresh_token" ? SignIn.Refresh(call.Form["refresh_token"])
-				: call.Form["grant_type"] == "authorization_code" ? SignIn.Exchange(call.Form["code"], call.Form["code_verifier"]) : null;
+			var token = SignIn.Grant(call.Form, pkce: true);
 			if (token == null) return Reply.Error(400, "invalid_grant");
 			return Reply.Json(new { token.access_token, token.token_type, token.refresh_token, token.expires_in, token.scope });
 		}

@@ -18,7 +18,6 @@ namespace Services
 	/// <summary>One request as a route handler sees it.</summary>
 	public class Call
 	{
-		public string Method;
 		public string Path;
 		public Match Match;
 		public NameValueCollection Query;
@@ -28,6 +27,8 @@ namespace Services
 		public string Body;
 		/// <summary>The address the client used for this server, e.g. "http://127.0.0.1:5000".</summary>
 		public string BaseUrl;
+		/// <summary>The host and port of the services' ingest as the client reaches it, e.g. "127.0.0.1:1935".</summary>
+		public string IngestAddress;
 
 		public string this[string name] => Match.Groups[name].Success ? Match.Groups[name].Value : Query[name] ?? Form[name];
 
@@ -80,31 +81,14 @@ namespace Services
 		public FacebookService Facebook { get; private set; }
 		public TwitchService Twitch { get; private set; }
 
-		/// <summary>The settings (environment names) that point the add-ins' web addresses at this server.</summary>
-		public Dictionary<string, string> Settings => new Dictionary<string, string>
-		{
-			{ "PLUGINAUTHCALLBACKURL", BaseUrl + "/auth/callback" },
-			{ "KICKAPIURL", BaseUrl + "/kick/api/public/v1" },
-			{ "KICKIDURL", BaseUrl + "/kick/id" },
-			{ "DMAPIURL", BaseUrl + "/dailymotion" },
-			{ "VIMEOAPIURL", BaseUrl + "/vimeo" },
-			{ "GOOGLEAUTHURL", BaseUrl + "/google/o/oauth2/auth" },
-			{ "GOOGLETOKENURL", BaseUrl + "/google/o/oauth2/token" },
-			{ "GOOGLEREVOKEURL", BaseUrl + "/google/o/oauth2/revoke" },
-			{ "GOOGLEUSERINFOURL", BaseUrl + "/google/oauth2/v2/userinfo" },
-			{ "YOUTUBEAPIURL", BaseUrl + "/youtube/v3/" },
-			{ "YOUTUBEUPLOADURL", BaseUrl + "/youtube/upload/v3/" },
-			{ "FACEBOOKGRAPHURL", BaseUrl + "/facebook/graph" },
-			{ "FACEBOOKWWWURL", BaseUrl + "/facebook/www" },
-			{ "FACEBOOKRTMPSERVERURLDEFAULT", $"rtmps://127.0.0.1:{Ingest.Port}/rtmp/" },
-			{ "TWITCHAPIURL", BaseUrl + "/twitch/api/helix/" },
-			{ "TWITCHIDURL", BaseUrl + "/twitch/id/" },
-			{ "TWITCHINGESTURL", BaseUrl + "/twitch/ingest/" },
-			{ "TWITCHINGESTURL2", BaseUrl + "/twitch/ingest/" },
-			{ "TWITCHRTMPURL", $"rtmp://127.0.0.1:{Ingest.Port}/app" },
-			{ "JALROFENINGESTURL", BaseUrl + "/twitch/ingest/api/v2/ingests" },
-			{ "JALROFENCLIENTCONFIGURL", BaseUrl + "/twitch/ingest/api/v3/GetClientConfiguration" },
-		};
+		/// <summary>
+		/// The settings (environment names) that point the add-ins' web addresses at this server, in the order they were
+		/// added: the sign-in pages', then each service's (see <see cref="AddSetting"/>) in the order Start makes them.
+		/// </summary>
+		public Dictionary<string, string> Settings { get; } = new Dictionary<string, string>();
+
+		/// <summary>Adds a setting (its environment name) with its value, e.g. an address on this server.</summary>
+		public void AddSetting(string name, string value) => Settings.Add(name, value);
 
 		/// <summary>Starts the server on the port (0: a free one) and the ingest listener.</summary>
 		public static ServiceHost Start(int port = 0, int ingestPort = 0)
@@ -142,7 +126,9 @@ namespace Services
 		/// </summary>
 		void MapSignInPages()
 		{
-			Map("GET", "/auth/callback", call =>
+			const string callback = "/auth/callback";
+			AddSetting("PLUGINAUTHCALLBACKURL", BaseUrl + callback);
+			Map("GET", callback, call =>
 			{
 				var state = call.Query["state"];
 				int port;
@@ -172,16 +158,19 @@ namespace Services
 				string body;
 				using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
 				var path = request.Url.AbsolutePath;
-				var route = routes.FirstOrDefault(r => r.method == request.HttpMethod && r.path.IsMatch(path));
-				if (route.handler == null)
+				var (handler, match) = routes.Where(r => r.method == request.HttpMethod).Select(r => (r.handler, match: r.path.Match(path))).FirstOrDefault(r => r.match.Success);
+				if (handler == null)
 					reply = Reply.Error(404, "no such endpoint: " + request.HttpMethod + " " + path);
 				else
+				{
+					var baseUrl = $"http://{request.Url.Authority}";
 					lock (this)
-						reply = route.handler(new Call
+						reply = handler(new Call
 						{
-							Method = request.HttpMethod, Path = path, Match = route.path.Match(path), Query = request.QueryString, RawQuery = request.Url.Query.TrimStart('?'),
-							Headers = request.Headers, Body = body, BaseUrl = $"http://{request.Url.Authority}",
+							Path = path, Match = match, Query = request.QueryString, RawQuery = request.Url.Query.TrimStart('?'),
+							Headers = request.Headers, Body = body, BaseUrl = baseUrl, IngestAddress = $"{new Uri(baseUrl).Host}:{Ingest.Port}",
 						});
+				}
 			}
 			catch (Exception ex)
 			{

@@ -74,11 +74,18 @@ namespace Services
 		public TwitchService(ServiceHost host)
 		{
 			this.host = host;
-			const string id = "/twitch/id/oauth2", api = "/twitch/api/helix", ingest = "/twitch/ingest/api";
-			host.Map("GET", id + "/authorize", call => SignIn.Authorize(call, Login));
-			host.Map("POST", id + "/token", IssueToken);
-			host.Map("POST", id + "/revoke", call => SignIn.IsClient(call.Form["client_id"]) && SignIn.Revoke(call.Form["token"]) ? new Reply() : Error(400, "Bad Request", "Invalid token"));
-			host.Map("GET", id + "/validate", call =>
+			const string id = "/twitch/id", api = "/twitch/api/helix", ingest = "/twitch/ingest", ingestApi = ingest + "/api";
+			host.AddSetting("TWITCHAPIURL", host.BaseUrl + api + "/");
+			host.AddSetting("TWITCHIDURL", host.BaseUrl + id + "/");
+			host.AddSetting("TWITCHINGESTURL", host.BaseUrl + ingest + "/");
+			host.AddSetting("TWITCHINGESTURL2", host.BaseUrl + ingest + "/");
+			host.AddSetting("TWITCHRTMPURL", $"rtmp://127.0.0.1:{host.Ingest.Port}/app");
+			host.AddSetting("JALROFENINGESTURL", host.BaseUrl + ingestApi + "/v2/ingests");
+			host.AddSetting("JALROFENCLIENTCONFIGURL", host.BaseUrl + ingestApi + "/v3/GetClientConfiguration");
+			host.Map("GET", id + "/oauth2/authorize", call => SignIn.Authorize(call, Login));
+			host.Map("POST", id + "/oauth2/token", IssueToken);
+			host.Map("POST", id + "/oauth2/revoke", call => SignIn.IsClient(call.Form["client_id"]) && SignIn.Revoke(call.Form["token"]) ? new Reply() : Error(400, "Bad Request", "Invalid token"));
+			host.Map("GET", id + "/oauth2/validate", call =>
 			{
 				var token = SignIn.Find(call.Bearer);
 				if (token == null || !token.IsValid) return Error(401, "Unauthorized", "invalid access token");
@@ -111,21 +118,21 @@ namespace Services
 				Viewers++;
 				return Reply.Html($"<p>Watching {DisplayName}</p>");
 			});
-			host.Map("GET", ingest + "/v2/ingests", call => Reply.Json(new
+			host.Map("GET", ingestApi + "/v2/ingests", call => Reply.Json(new
 			{
 				ingests = Ingests.Select(i => new
 				{
 					_id = i.id, availability = 1.0, @default = false, name = i.name, priority = i.priority,
-					url_template = $"rtmp://{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}/app/{{stream_key}}",
-					url_template_secure = $"rtmps://{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}/app/{{stream_key}}",
+					url_template = $"rtmp://{call.IngestAddress}/app/{{stream_key}}",
+					url_template_secure = $"rtmps://{call.IngestAddress}/app/{{stream_key}}",
 				}),
 			}));
-			host.Map("POST", ingest + "/v3/GetClientConfiguration", ClientConfiguration);
-			host.Map("GET", "/twitch/ingest/locations", call => new Reply
+			host.Map("POST", ingestApi + "/v3/GetClientConfiguration", ClientConfiguration);
+			host.Map("GET", ingest + "/locations", call => new Reply
 			{
 				ContentType = "text/xml",
 				Body = new System.Xml.Linq.XElement("config", new System.Xml.Linq.XElement("locations", new System.Xml.Linq.XAttribute("url", call.BaseUrl + call.Path),
-					Ingests.Select(i => new System.Xml.Linq.XElement("location", new System.Xml.Linq.XAttribute("name", i.name), new System.Xml.Linq.XAttribute("url", $"rtmps://{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}/app/"))))).ToString(),
+					Ingests.Select(i => new System.Xml.Linq.XElement("location", new System.Xml.Linq.XAttribute("name", i.name), new System.Xml.Linq.XAttribute("url", $"rtmps://{call.IngestAddress}/app/"))))).ToString(),
 			});
 		}
 
@@ -168,8 +175,7 @@ namespace Services
 		Reply IssueToken(Call call)
 		{
 			if (!SignIn.IsClient(call.Form["client_id"], call.Form["client_secret"])) return Error(400, "Bad Request", "invalid client");
-			var token = call.Form["grant_type"] == "refresh_token" ? SignIn.Refresh(call.Form["refresh_token"])
-				: call.Form["grant_type"] == "authorization_code" ? SignIn.Exchange(call.Form["code"]) : null;
+			var token = SignIn.Grant(call.Form);
 			if (token == null) return Error(400, "Bad Request", "Invalid authorization code");
 			return Reply.Json(new { token.access_token, token.refresh_token, token.expires_in, scope = Scopes(token), token_type = "bearer" });
 		}
@@ -220,14 +226,13 @@ namespace Services
 			}
 			if (tracks.Count == 0)
 				return Reply.Json(new { status = new { result = "error", html_en_us = "<p>The bitrate asked for is too low.</p>" } });
-			var ingestHost = $"{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}";
 			return Reply.Json(new
 			{
 				meta = new { service = "IVS", schema_version = (string)request["schema_version"], config_id = Guid.NewGuid() },
 				ingest_endpoints = new[]
 				{
-					new { protocol = "RTMP", url_template = $"rtmp://{ingestHost}/app/{{stream_key}}", authentication = key },
-					new { protocol = "RTMPS", url_template = $"rtmps://{ingestHost}/app/{{stream_key}}", authentication = key },
+					new { protocol = "RTMP", url_template = $"rtmp://{call.IngestAddress}/app/{{stream_key}}", authentication = key },
+					new { protocol = "RTMPS", url_template = $"rtmps://{call.IngestAddress}/app/{{stream_key}}", authentication = key },
 				},
 				encoder_configurations = tracks,
 				audio_configurations = new { live = new[] { new { codec = "aac", track_id = 1, channels = 2, settings = new { bitrate = 160 } } } },

@@ -36,6 +36,7 @@ namespace Services
 		{
 			this.host = host;
 			const string root = "/vimeo", events = root + "/users/(?<owner>\\d+)/live_events";
+			host.AddSetting("VIMEOAPIURL", host.BaseUrl + root);
 			host.Map("GET", root + "/oauth/authorize", call => SignIn.Authorize(call, UserId.ToString()));
 			host.Map("POST", root + "/oauth/access_token", IssueToken);
 			host.Map("GET", root + "/oauth/verify", call => Authorized(call, () => Reply.Json(new { access_token = call.Bearer, user = User(call, UserId) })));
@@ -113,18 +114,14 @@ namespace Services
 
 		string Link(Call call, LiveEvent e) => $"{call.BaseUrl}/vimeo/event/{e.Id}";
 
-		object Json(Call call, LiveEvent e)
+		object Json(Call call, LiveEvent e) => new
 		{
-			var ingest = $"{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}";
-			return new
-			{
-				uri = $"/users/{e.Owner}/live_events/{e.Id}", link = Link(call, e), title = e.Title, stream_title = e.StreamTitle,
-				rtmps_link = $"rtmps://{ingest}/live", rtmp_link = $"rtmp://{ingest}/live", srt_link = $"srt://{ingest}",
-				stream_key = e.Key, srt_encryption_enabled = e.SrtEncrypted, srt_passphrase = e.Passphrase,
-				streamable_clip = new { link = $"{call.BaseUrl}/vimeo/video/{e.Id}" },
-				stream_privacy = new { view = e.Public ? "anybody" : "nobody" },
-			};
-		}
+			uri = $"/users/{e.Owner}/live_events/{e.Id}", link = Link(call, e), title = e.Title, stream_title = e.StreamTitle,
+			rtmps_link = $"rtmps://{call.IngestAddress}/live", rtmp_link = $"rtmp://{call.IngestAddress}/live", srt_link = $"srt://{call.IngestAddress}",
+			stream_key = e.Key, srt_encryption_enabled = e.SrtEncrypted, srt_passphrase = e.Passphrase,
+			streamable_clip = new { link = $"{call.BaseUrl}/vimeo/video/{e.Id}" },
+			stream_privacy = new { view = e.Public ? "anybody" : "nobody" },
+		};
 
 		Reply IssueToken(Call call)
 		{

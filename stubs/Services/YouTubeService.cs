@@ -60,25 +60,31 @@ namespace Services
 			Streams.Add(stream);
 			Broadcasts.Add(new Broadcast { Id = NewId(11), Title = DisplayName + " live", Description = "", Privacy = "public", IsDefault = true, LifeCycle = "ready", BoundStreamId = stream.Id });
 
-			const string api = "/youtube/v3";
-			host.Map("GET", "/google/o/oauth2/auth", call => SignIn.Authorize(call, Account));
-			host.Map("POST", "/google/o/oauth2/token", IssueToken);
-			host.Map("POST", "/google/o/oauth2/revoke", call => SignIn.Revoke(call["token"]) ? new Reply() : Reply.Json(new { error = "invalid_token" }, 400));
-			host.Map("GET", "/google/oauth2/v2/userinfo", call => Authorized(call, () => Reply.Json(new { id = "1" + ChannelId.Length, email = Account, name = DisplayName })));
+			const string oauth = "/google/o/oauth2", userInfo = "/google/oauth2/v2/userinfo", api = "/youtube/v3", upload = "/youtube/upload/v3";
+			host.AddSetting("GOOGLEAUTHURL", host.BaseUrl + oauth + "/auth");
+			host.AddSetting("GOOGLETOKENURL", host.BaseUrl + oauth + "/token");
+			host.AddSetting("GOOGLEREVOKEURL", host.BaseUrl + oauth + "/revoke");
+			host.AddSetting("GOOGLEUSERINFOURL", host.BaseUrl + userInfo);
+			host.AddSetting("YOUTUBEAPIURL", host.BaseUrl + api + "/");
+			host.AddSetting("YOUTUBEUPLOADURL", host.BaseUrl + upload + "/");
+			host.Map("GET", oauth + "/auth", call => SignIn.Authorize(call, Account));
+			host.Map("POST", oauth + "/token", IssueToken);
+			host.Map("POST", oauth + "/revoke", call => SignIn.Revoke(call["token"]) ? new Reply() : Reply.Json(new { error = "invalid_token" }, 400));
+			host.Map("GET", userInfo, call => Authorized(call, () => Reply.Json(new { id = "1" + ChannelId.Length, email = Account, name = DisplayName })));
 			host.Map("GET", api + "/channels", call => Authorized(call, () => List(call["mine"] == "true" ? new[] { new JObject { ["id"] = ChannelId, ["snippet"] = new JObject { ["title"] = DisplayName } } } : new JObject[0])));
-			host.Map("GET", api + "/liveBroadcasts", call => Authorized(call, () => List(FindBroadcasts(call).Select(b => ToJson(b, call)))));
+			host.Map("GET", api + "/liveBroadcasts", call => Authorized(call, () => List(FindBroadcasts(call).Select(b => ToJson(b)))));
 			host.Map("POST", api + "/liveBroadcasts", call => Authorized(call, () =>
 			{
 				var broadcast = new Broadcast { Id = NewId(11) };
 				var error = Update(broadcast, call.Json);
 				if (error != null) return error;
 				Broadcasts.Add(broadcast);
-				return Reply.Json(ToJson(broadcast, call));
+				return Reply.Json(ToJson(broadcast));
 			}));
 			host.Map("PUT", api + "/liveBroadcasts", call => Authorized(call, () =>
 			{
 				var broadcast = Broadcasts.FirstOrDefault(b => b.Id == (string)call.Json["id"]);
-				return broadcast == null ? Error(404, "liveBroadcastNotFound", "Broadcast not found") : Update(broadcast, call.Json) ?? Reply.Json(ToJson(broadcast, call));
+				return broadcast == null ? Error(404, "liveBroadcastNotFound", "Broadcast not found") : Update(broadcast, call.Json) ?? Reply.Json(ToJson(broadcast));
 			}));
 			host.Map("POST", api + "/liveBroadcasts/bind", call => Authorized(call, () =>
 			{
@@ -87,7 +93,7 @@ namespace Services
 				if (Streams.All(s => s.Id != call["streamId"])) return Error(404, "liveStreamNotFound", "Stream not found");
 				broadcast.BoundStreamId = call["streamId"];
 				if (broadcast.LifeCycle == "created") broadcast.LifeCycle = "ready";
-				return Reply.Json(ToJson(broadcast, call));
+				return Reply.Json(ToJson(broadcast));
 			}));
 			host.Map("POST", api + "/liveBroadcasts/transition", call => Authorized(call, () => Transition(call)));
 			host.Map("GET", api + "/liveStreams", call => Authorized(call, () =>
@@ -141,7 +147,7 @@ namespace Services
 				broadcast.Tags = snippet["tags"]?.ToObject<List<string>>() ?? new List<string>();
 				return Reply.Json(new { id = broadcast.Id });
 			}));
-			host.Map("POST", "/youtube/upload/v3/thumbnails/set", call => Authorized(call, () =>
+			host.Map("POST", upload + "/thumbnails/set", call => Authorized(call, () =>
 			{
 				var broadcast = Broadcasts.FirstOrDefault(b => b.Id == call["videoId"]);
 				if (broadcast == null) return Error(404, "videoNotFound", "Video not found");
@@ -172,9 +178,9 @@ namespace Services
 				return Broadcasts.Where(b => call["id"].Split(',').Contains(b.Id));
 			var type = call["broadcastType"] ?? "event";
 			var status = call["broadcastStatus"] ?? "all";
-			return Broadcasts.Where(b => type == "all" || (type == "persistent") == b.IsDefault).Where(b =>
-				status == "all" || (status == "upcoming" ? LifeCycle(b) == "created" || LifeCycle(b) == "ready"
-				: status == "active" ? LifeCycle(b) == "testing" || LifeCycle(b) == "live" : LifeCycle(b) == "complete"));
+			bool HasStatus(string state) => status == "upcoming" ? state == "created" || state == "ready"
+				: status == "active" ? state == "testing" || state == "live" : state == "complete";
+			return Broadcasts.Where(b => type == "all" || (type == "persistent") == b.IsDefault).Where(b => status == "all" || HasStatus(LifeCycle(b)));
 		}
 
 		/// <summary>Sets a broadcast from an insert or update body; an error reply when it is not acceptable.</summary>
@@ -221,10 +227,10 @@ namespace Services
 			if (to != "complete" && !IsActive(StreamOf(b))) return Error(403, "errorStreamInactive", "The stream is not active");
 			b.LifeCycle = to;
 			b.Transitions.Add(to);
-			return Reply.Json(ToJson(b, call));
+			return Reply.Json(ToJson(b));
 		}
 
-		JObject ToJson(Broadcast b, Call call)
+		JObject ToJson(Broadcast b)
 		{
 			var snippet = new JObject
 			{
@@ -247,7 +253,7 @@ namespace Services
 
 		JObject ToJson(Stream s, Call call)
 		{
-			var address = $"{new Uri(call.BaseUrl).Host}:{host.Ingest.Port}";
+			var address = call.IngestAddress;
 			var info = s.IngestionType == "srt"
 				? new JObject { ["streamName"] = s.Key, ["ingestionAddress"] = $"srt://{address}", ["backupIngestionAddress"] = $"srt://{address}", ["passphrase"] = s.Passphrase }
 				: new JObject
@@ -267,8 +273,7 @@ namespace Services
 		Reply IssueToken(Call call)
 		{
 			if (!SignIn.IsClient(call.Form["client_id"], call.Form["client_secret"])) return Reply.Json(new { error = "invalid_client" }, 401);
-			var token = call.Form["grant_type"] == "refresh_token" ? SignIn.Refresh(call.Form["refresh_token"])
-				: call.Form["grant_type"] == "authorization_code" ? SignIn.Exchange(call.Form["code"]) : null;
+			var token = SignIn.Grant(call.Form);
 			if (token == null) return Reply.Json(new { error = "invalid_grant" }, 400);
 			return Reply.Json(new { token.access_token, token.token_type, token.expires_in, token.refresh_token, token.scope });
 		}
