@@ -36,7 +36,6 @@ namespace Google.Apis.YouTube.v3.Data
 	{
 		public string Title { get; set; }
 		public string Description { get; set; }
-		public string ChannelId { get; set; }
 		public bool? IsDefaultBroadcast { get; set; }
 		[JsonProperty("publishedAt")] public string PublishedAtRaw { get; set; }
 		[JsonProperty("scheduledStartTime")] public string ScheduledStartTimeRaw { get; set; }
@@ -75,13 +74,11 @@ namespace Google.Apis.YouTube.v3.Data
 		public string Id { get; set; }
 		public LiveStreamSnippet Snippet { get; set; }
 		public CdnSettings Cdn { get; set; }
-		public LiveStreamStatus Status { get; set; }
 	}
 
 	public class LiveStreamSnippet
 	{
 		public string Title { get; set; }
-		public string Description { get; set; }
 		[JsonProperty("publishedAt")] public string PublishedAtRaw { get; set; }
 	}
 
@@ -89,7 +86,6 @@ namespace Google.Apis.YouTube.v3.Data
 	{
 		public string IngestionType { get; set; }
 		public string Resolution { get; set; }
-		public string FrameRate { get; set; }
 		public IngestionInfo IngestionInfo { get; set; }
 	}
 
@@ -104,22 +100,14 @@ namespace Google.Apis.YouTube.v3.Data
 		public string Passphrase { get; set; }
 	}
 
-	public class LiveStreamStatus
-	{
-		public string StreamStatus { get; set; }
-	}
-
 	public class Video
 	{
-		public string Id { get; set; }
 		public VideoSnippet Snippet { get; set; }
 		public VideoLiveStreamingDetails LiveStreamingDetails { get; set; }
 	}
 
 	public class VideoSnippet
 	{
-		public string Title { get; set; }
-		public string Description { get; set; }
 		public IList<string> Tags { get; set; }
 		public string CategoryId { get; set; }
 	}

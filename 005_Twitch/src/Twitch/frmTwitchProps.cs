@@ -56,7 +56,7 @@ namespace Twitch
 
     internal new Dictionary<int, List<int>> AudioBitrates => base.AudioBitrates;
 
-    string IngestProfileId => string.Format("{0}-{1}-{2}", ServiceId, "ingest", Channel.Username);
+    string IngestProfileId => OAuthTwitch.IngestProfileId(ServiceId, Channel.Username);
 
     #region ITwitchChannelProps
 

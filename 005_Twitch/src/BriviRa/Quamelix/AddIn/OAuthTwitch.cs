@@ -241,7 +241,7 @@ namespace BriviRa.Quamelix.AddIn
           if (!streamArgs.SuppressPrestreamDialog)
           {
             // The saved ingest choice is keyed as "{serviceId}-ingest-{username}".
-            string ingestFormat = string.Format("{0}-{1}-{2}", jtvform != null ? jtvform.ServiceId : autosetup != null ? autosetup.ServiceId : _parent.ServiceId, "ingest", channel.Username);
+            string ingestFormat = IngestProfileId(jtvform != null ? jtvform.ServiceId : autosetup != null ? autosetup.ServiceId : _parent.ServiceId, channel.Username);
             string ingestServer = LoadIngestServer(_parent.Host, ingestFormat);
             if (!string.IsNullOrEmpty(ingestServer))
             {
@@ -660,6 +660,9 @@ namespace BriviRa.Quamelix.AddIn
     {
       _parent.SetProfileData(_parent.ProfileId2, name, value);
     }
+
+    /// <summary>The profile key the saved ingest choice is stored under: "{serviceId}-ingest-{username}".</summary>
+    internal static string IngestProfileId(Guid serviceId, string username) => string.Format("{0}-{1}-{2}", serviceId, "ingest", username);
 
     internal void SaveIngestServer(IAddinHost host, string profileId, string ingestServerName)
     {
