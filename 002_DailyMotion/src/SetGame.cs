@@ -8,7 +8,6 @@ namespace DailyMotion
     /// <summary>The game picker shown before going live on a video of the videogames channel: the service's games found by a search (three letters or more).</summary>
     class SetGame : Form
     {
-        readonly frmDailyMotion parent;
         readonly TextBox txtSearch = new TextBox { Name = "txtSearch", Location = new Point(12, 12), Width = 296 };
         readonly ListBox lstGames = new ListBox { Name = "lstGames", Location = new Point(12, 40), Size = new Size(296, 150), DisplayMember = "Value" };
         readonly Button btnOK = new Button { Name = "btnOK", Text = "OK", Location = new Point(152, 200), DialogResult = DialogResult.OK, Enabled = false };
@@ -16,7 +15,6 @@ namespace DailyMotion
 
         public SetGame(frmDailyMotion parent)
         {
-            this.parent = parent;
             Text = parent.Text;
             ClientSize = new Size(320, 235);
             FormBorderStyle = FormBorderStyle.FixedDialog;

@@ -5,10 +5,7 @@ namespace BriviRa.Quamelix.AddinFramework
 	/// <summary>The machine's performance assessment; without scores every format counts as capable.</summary>
 	public class WinSPR
 	{
-		/// <summary>Assessed encoding capacity in pixels per second; 0 when the machine has no assessment.</summary>
-		public decimal PixelRate { get; set; }
-
-		public bool IsFpsCapable(decimal fps, int width, int height) => PixelRate <= 0 || width * height * fps <= PixelRate;
+		public bool IsFpsCapable(decimal fps, int width, int height) => true;
 	}
 
 	public class BWTestConnectionEventArgs

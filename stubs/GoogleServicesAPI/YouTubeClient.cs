@@ -1,7 +1,7 @@
 // Stand-in for the YouTube client library of the host's maker (GoogleServicesAPI.YouTube.YouTubeClient),
 // which no registry here serves: the members the YouTube Live add-in calls, each a real call of the
 // YouTube Data API v3 (and Google's sign-in) at the addresses the settings GOOGLEAUTHURL,
-// GOOGLETOKENURL, GOOGLEREVOKEURL (not called), GOOGLEUSERINFOURL, YOUTUBEAPIURL and YOUTUBEUPLOADURL give. Google's own library
+// GOOGLETOKENURL, GOOGLEUSERINFOURL, YOUTUBEAPIURL and YOUTUBEUPLOADURL give. Google's own library
 // (Google.Apis.Auth) does the sign-in: the authorization address, the code exchange and the token
 // refresh, and its HTTP client sends each call with the account's token. Calls that return
 // something answer null (or false) on failure and keep the error in LastException; the others (and
@@ -74,7 +74,6 @@ namespace GoogleServicesAPI.YouTube
 
 		static string AuthUrl => StaticClass.CheckConfig("GOOGLEAUTHURL", "googleauthurl", "https://accounts.google.com/o/oauth2/auth");
 		static string TokenUrl => StaticClass.CheckConfig("GOOGLETOKENURL", "googletokenurl", "https://accounts.google.com/o/oauth2/token");
-		static string RevokeUrl => StaticClass.CheckConfig("GOOGLEREVOKEURL", "googlerevokeurl", "https://oauth2.googleapis.com/revoke");
 		static string UserInfoUrl => StaticClass.CheckConfig("GOOGLEUSERINFOURL", "googleuserinfourl", "https://www.googleapis.com/oauth2/v2/userinfo");
 		static string ApiUrl => StaticClass.CheckConfig("YOUTUBEAPIURL", "youtubeapiurl", "https://www.googleapis.com/youtube/v3/");
 		static string UploadUrl => StaticClass.CheckConfig("YOUTUBEUPLOADURL", "youtubeuploadurl", "https://www.googleapis.com/upload/youtube/v3/");
@@ -118,7 +117,7 @@ namespace GoogleServicesAPI.YouTube
 		/// <summary>Google's sign-in at the addresses of the settings.</summary>
 		class FlowInitializer : GoogleAuthorizationCodeFlow.Initializer
 		{
-			public FlowInitializer() : base(AuthUrl, TokenUrl, RevokeUrl) { }
+			public FlowInitializer() : base(AuthUrl, TokenUrl, GoogleAuthConsts.RevokeTokenUrl) { }
 		}
 
 		void SetToken(TokenResponse token)

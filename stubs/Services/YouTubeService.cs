@@ -1,4 +1,4 @@
-// Stand-in for YouTube: Google's sign-in (/google/o/oauth2: authorize, token, revoke; /google/oauth2/v2/
+// Stand-in for YouTube: Google's sign-in (/google/o/oauth2: authorize, token; /google/oauth2/v2/
 // userinfo), the YouTube Data API v3 calls the YouTube Live add-in makes (/youtube/v3: channels,
 // liveBroadcasts with bind and transition, liveStreams, videos, videoCategories; the thumbnail upload
 // under /youtube/upload/v3) and a watch page (/youtube/watch?v=ID) that counts a viewer. One seed
@@ -49,8 +49,6 @@ namespace Services
 
 		readonly ServiceHost host;
 
-		public Broadcast DefaultBroadcast => Broadcasts.First(b => b.IsDefault);
-
 		public bool IsActive(Stream stream) => stream != null && host.Ingest.IsLive(stream.Key);
 
 		public YouTubeService(ServiceHost host)
@@ -63,13 +61,11 @@ namespace Services
 			const string oauth = "/google/o/oauth2", userInfo = "/google/oauth2/v2/userinfo", api = "/youtube/v3", upload = "/youtube/upload/v3";
 			host.AddSetting("GOOGLEAUTHURL", host.BaseUrl + oauth + "/auth");
 			host.AddSetting("GOOGLETOKENURL", host.BaseUrl + oauth + "/token");
-			host.AddSetting("GOOGLEREVOKEURL", host.BaseUrl + oauth + "/revoke");
 			host.AddSetting("GOOGLEUSERINFOURL", host.BaseUrl + userInfo);
 			host.AddSetting("YOUTUBEAPIURL", host.BaseUrl + api + "/");
 			host.AddSetting("YOUTUBEUPLOADURL", host.BaseUrl + upload + "/");
 			host.Map("GET", oauth + "/auth", call => SignIn.Authorize(call, Account));
 			host.Map("POST", oauth + "/token", IssueToken);
-			host.Map("POST", oauth + "/revoke", call => SignIn.Revoke(call["token"]) ? new Reply() : Reply.Json(new { error = "invalid_token" }, 400));
 			host.Map("GET", userInfo, call => Authorized(call, () => Reply.Json(new { id = "1" + ChannelId.Length, email = Account, name = DisplayName })));
 			host.Map("GET", api + "/channels", call => Authorized(call, () => List(call["mine"] == "true" ? new[] { new JObject { ["id"] = ChannelId, ["snippet"] = new JObject { ["title"] = DisplayName } } } : new JObject[0])));
 			host.Map("GET", api + "/liveBroadcasts", call => Authorized(call, () => List(FindBroadcasts(call).Select(b => ToJson(b)))));

@@ -12,10 +12,6 @@ namespace BriviRa.StreamingSdk
 	public enum Method
 	{
 		GET,
-		POST,
-		PUT,
-		PATCH,
-		DELETE,
 	}
 
 	public class StreamAuth : OAuth

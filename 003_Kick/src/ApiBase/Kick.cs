@@ -37,7 +37,6 @@ namespace Kick.ApiBase
         {
             public string url { get; set; }
             public string key { get; set; }
-            public bool is_live { get; set; }
             public int viewer_count { get; set; }
         }
 
