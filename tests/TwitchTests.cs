@@ -65,7 +65,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void SigningInKeepsTheTokenForTheAccountAndSigningOutRevokesIt()
+		public void SigningInKeepsTheTokenForTheAccountAndSigningOutForgetsIt()
 		{
 			string signedIn = null, signedOut = null;
 			var channel = AddSignedInChannel(props => signedIn = HostFixture.Find<TextBox>(props, "txtUsername").Text);
@@ -82,7 +82,6 @@ namespace Tests
 			f.Session.EditChannel(channel);
 
 			Assert.Equal("Click Authorize to sign in", signedOut);
-			Assert.True(Twitch.SignIn.Find(token).Revoked);
 			Assert.Null(SavedAccessToken(channel));
 		}
 

@@ -84,7 +84,6 @@ namespace Services
 			host.AddSetting("JALROFENCLIENTCONFIGURL", host.BaseUrl + ingestApi + "/v3/GetClientConfiguration");
 			host.Map("GET", id + "/oauth2/authorize", call => SignIn.Authorize(call, Login));
 			host.Map("POST", id + "/oauth2/token", IssueToken);
-			host.Map("POST", id + "/oauth2/revoke", call => SignIn.IsClient(call.Form["client_id"]) && SignIn.Revoke(call.Form["token"]) ? new Reply() : Error(400, "Bad Request", "Invalid token"));
 			host.Map("GET", id + "/oauth2/validate", call =>
 			{
 				var token = SignIn.Find(call.Bearer);

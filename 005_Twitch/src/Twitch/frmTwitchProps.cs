@@ -7,11 +7,9 @@ namespace Twitch
   using System.Windows.Forms;
   using BriviRa.Quamelix.AddIn;
   using BriviRa.Quamelix.AddinFramework;
-  using BriviRa.Quamelix.AddinFramework.Classes;
   using BriviRa.StreamingSdk;
   using QuameLix.ControlLibrary;
   using QuameLix.ControlLibrary.Extensions;
-  using Utils = BriviRa.Quamelix.AddinFramework.Utils;
 
   /// <summary>
   /// The Twitch channel's properties form: sign-in (or a pasted stream key), the channel, the ingest server,
@@ -120,9 +118,7 @@ namespace Twitch
     {
       if (auth.IsAuthorized)
       {
-        // Sign out: the service forgets the token, and so does the profile.
-        Exception ex;
-        Utils.GenerateHttpWebRequestResponse(OAuthTwitch.id_request_url + "oauth2/revoke", $"client_id={StaticClass.TwitchClientId}&token={auth.Token}", "POST", null, null, null, out ex, OAuthTwitch.UseIPv4Only);
+        // Sign out: the profile forgets the token.
         auth.tokenResult = null;
         auth.Token = null;
         auth.SaveToken();
