@@ -1042,7 +1042,7 @@ namespace JalroFen
                                         // Only the adapter id option is carried over from the
                                         // existing codec commands; every other option is replaced
                                         // by the ones built from the response.
-                                        var luid = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands ?? "");
+                                        var luid = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands);
                                         channel.CodecCommands = string.Format("{0}{1}", exOptions.ToString("&", ":"), luid.Groups[1].Value ?? "");
 
                                         if (bframes != null)

@@ -187,7 +187,7 @@ namespace YouTubeLive
         {
             // Only the token endpoint is reported as using the failover path, and its certificate
             // errors are not accepted.
-            bool is_backup_url = url.Equals(StaticClass.CheckConfig("GOOGLETOKENURL", "googletokenurl", "https://accounts.google.com/o/oauth2/token"));
+            bool is_backup_url = url.Equals("https://accounts.google.com/o/oauth2/token");
             usesFailoverAuth = is_backup_url;
             return !is_backup_url;
         }

@@ -16,7 +16,7 @@ namespace BriviRa.Quamelix.AddinFramework.Classes
 		/// <summary>Setting values that mean "on".</summary>
 		public static readonly List<string> PositiveValues = new List<string> { "1", "true", "True", "TRUE", "yes", "Yes", "on" };
 
-		public static string ProductNameShort { get; set; } = "Broadcaster";
+		public static string ProductNameShort { get; set; } = "Host";
 
 		// Encoder capabilities of the host's media engine.
 		public static bool VceHmqBoostEnable { get; set; }

@@ -2731,7 +2731,7 @@ namespace BriviRa.Quamelix.AddIn
                     var codecCommands = channel.CodecCommands;
                     // Keeps any existing "&ex:ADAPTERID:..." fragment from the old codec commands,
                     // because the rest of the commands are rebuilt from the response.
-                    string adapterIdStrAdd = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands ?? "").Groups[1].Value;
+                    string adapterIdStrAdd = new Regex("(&ex:ADAPTERID:[^&]+)", RegexOptions.IgnoreCase).Match(codecCommands).Groups[1].Value;
                     channel.CodecCommands = $@"{QuameLix.ControlLibrary.Extensions.Dictionary.ToString(codecVSpecificPresetPairs, "&", ":")}{adapterIdStrAdd ?? ""}";
                     channel.BFrames = clientVideo.settings.bf;
                     channel.BufferTime = null;
