@@ -44,14 +44,18 @@ namespace Tests
 			finally { if (live != null) f.Session.Stop(live); }
 		}
 
-		[Fact]
-		public void GoingLiveOnAutoTakesTheServerThePingTestChose()
+		[Theory]
+		[InlineData("Auto (RTMPS Recommended)", "auto-rtmps", "rtmps://")]
+		[InlineData("Auto (RTMP)", "auto-rtmp", "rtmp://")]
+		public void GoingLiveOnAutoTakesTheServerThePingTestChoseAmongThoseOfItsProtocol(string server, string preferred, string scheme)
 		{
-			var live = f.Session.GoLive(AddChannel("Auto (RTMPS Recommended)"));
+			var live = f.Session.GoLive(AddChannel(server));
 			try
 			{
 				Assert.StartsWith("ingest chosen: ", f.Host.Log.Single(l => l.StartsWith("ingest chosen")));
-				Assert.Equal("auto-rtmps", live.Args.Channel.PreferredRtmpUrl);
+				Assert.Equal(preferred, live.Args.Channel.PreferredRtmpUrl);
+				Assert.Equal(Ivs.Ingests.Count, live.Args.Ingests.Values.Count(url => url.StartsWith(scheme)));
+				Assert.Equal(2 + Ivs.Ingests.Count, live.Args.Ingests.Count);
 				Assert.Equal(live.Args.AutoIngestUrl, live.Url);
 				Assert.Equal(Ivs.IvsStreamKey, live.Args.StreamName);
 				Assert.True(SpinWait.SpinUntil(() => Ivs.IsLiveWith(Ivs.IvsStreamKey), 5000));
@@ -59,11 +63,15 @@ namespace Tests
 			finally { if (live != null) f.Session.Stop(live); }
 		}
 
-		[Fact]
-		public void MultitrackVideoTakesTheEncoderTracksEndpointAndKeyFromTheClientConfiguration()
+		/// <summary>A channel with no preferred address is on the form's default, Auto (RTMPS Recommended).</summary>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void MultitrackVideoTakesTheEncoderTracksEndpointAndKeyFromTheClientConfiguration(bool noPreferredAddress)
 		{
 			f.Host.StageResolution = "1280,720";
 			var channel = AddChannel("Auto (RTMPS Recommended)", multitrack: true);
+			if (noPreferredAddress) channel.Channel.PreferredRtmpUrl = null;
 			var live = f.Session.GoLive(channel);
 			try
 			{

@@ -101,9 +101,8 @@ namespace JalroFen
                 bool isMultitrackVideo = ch.GetRtmpConfig("multitrack_video") == "1";
 
                 bool isRtmp = string.IsNullOrEmpty(ch.ServiceType) || "rtmp".Equals(ch.ServiceType);
-                // With no preferred URL the value "RTMPS" matches neither auto key, so neither
-                // useRtmp nor useRtmps is set and the server name lookup is used.
-                var purl = isRtmp ? (string.IsNullOrEmpty(ch.PreferredRtmpUrl) ? "RTMPS" : ch.PreferredRtmpUrl) : null;
+                // With no preferred URL the form's default, Auto (RTMPS), is used.
+                var purl = isRtmp ? (string.IsNullOrEmpty(ch.PreferredRtmpUrl) ? AutoRtmpsKey : ch.PreferredRtmpUrl) : null;
                 bool useRtmps = isRtmp ? purl == AutoRtmpsKey : false;
                 // useRtmp is also true for auto RTMPS, and it means some automatic choice was
                 // made.
@@ -414,7 +413,7 @@ namespace JalroFen
         public override Dictionary<string, string> GetRtmpTargets()
         {
             var channel = _parent.Channel;
-            return GetRtmpTargets(false);
+            return GetRtmpTargets(false, useRtmpsUrl: channel.PreferredRtmpUrl == AutoRtmpsKey ? true : channel.PreferredRtmpUrl == AutoRtmpKey ? false : default(bool?));
         }
         public Dictionary<string, string> GetRtmpTargets(bool prune, bool showApiErrorDialog = true, 
                                     bool throwApiException = false, bool? useRtmpsUrl = default(bool?), bool sorted = false, bool listRtmpsFirst = true)

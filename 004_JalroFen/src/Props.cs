@@ -63,7 +63,7 @@ namespace JalroFen
             base.SetChannelToUi();
             chkMultitrack.Checked = Channel.GetRtmpConfig("multitrack_video") == "1";
             auth.LoadIngestLocation();
-            servers = auth.GetRtmpTargets();
+            servers = auth.GetRtmpTargets(false);
             cboIngest.Items.Clear();
             cboIngest.Items.AddRange(servers.Keys.ToArray());
             cboIngest.SelectedIndex = Math.Max(0, cboIngest.Items.IndexOf(getServerName(Channel) ?? ""));
