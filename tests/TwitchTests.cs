@@ -129,7 +129,10 @@ namespace Tests
 		[Fact]
 		public void GoingLiveOnAChosenServerStreamsTheServicesKeyToItsRtmpsAddress()
 		{
-			var channel = AddSignedInChannel(Choose("Europe: Frankfurt, DE", rtmps: true));
+			var channel = AddSignedInChannel(Choose("South America: Sao Paulo, BR", rtmps: true));
+			// The service now lists Sydney ahead of it: the chosen server is looked up among all servers, not the five listed.
+			var sydney = Twitch.Ingests[5];
+			Twitch.Ingests[5] = (sydney.id, sydney.name, 0);
 			var live = f.Session.GoLive(channel);
 			try
 			{
@@ -139,7 +142,7 @@ namespace Tests
 				Assert.Contains(f.Host.Log, l => l == $"live: url={live.Url} key={Twitch.StreamKey} link=http://www.twitch.tv/twitchstreamer");
 				Assert.True(SpinWait.SpinUntil(() => Twitch.IsLive, 5000));
 			}
-			finally { f.Session.Stop(live); }
+			finally { Twitch.Ingests[5] = sydney; f.Session.Stop(live); }
 		}
 
 		[Fact]
@@ -181,6 +184,21 @@ namespace Tests
 			finally { f.Session.Stop(live); }
 		}
 
+		/// <summary>Enhanced Broadcasting over RTMPS, with a client configuration service that returns one endpoint only.</summary>
+		[Theory]
+		[InlineData("RTMP", true)]
+		[InlineData("RTMPS", false)]
+		public void EnhancedBroadcastingWarnsWhenTheServiceReturnsNoRtmpsEndpoint(string protocol, bool warned)
+		{
+			HostFixture.Services.Map("POST", "/one-endpoint/(?<protocol>\\w+)/api/v3/GetClientConfiguration", call => Services.Reply.Json(new { ingest_endpoints = new[] {
+				new { protocol = call["protocol"], url_template = $"{call["protocol"].ToLowerInvariant()}://{call.IngestAddress}/app/{{stream_key}}", authentication = Twitch.StreamKey } } }));
+			var channel = AddSignedInChannel(Choose("Auto", rtmps: true, enhancedBroadcasting: true));
+			Environment.SetEnvironmentVariable("TWITCHINGESTURL", $"{HostFixture.Services.BaseUrl}/one-endpoint/{protocol}/");
+			try { Assert.Null(f.Session.GoLive(channel)); }
+			finally { Environment.SetEnvironmentVariable("TWITCHINGESTURL", HostFixture.Services.Settings["TWITCHINGESTURL"]); }
+			Assert.Equal(warned, f.Host.Log.Any(l => l.StartsWith("notice: warning: ") && l.EndsWith("msgNoRtmpsUrlAvailable")));
+		}
+
 		[Fact]
 		public void TheStreamInfoSetInThePageIsPatchedToTheChannelWhenGoingLive()
 		{
@@ -209,12 +227,16 @@ namespace Tests
 		[Fact]
 		public void ThePagesLookupsAreAnsweredAndACategorySearchWithNoMatchIsEmpty()
 		{
+			Twitch.Games.AddRange(new[] { new Services.TwitchService.Game { id = "1001", name = "Dungeons & Dragons" },
+				new Services.TwitchService.Game { id = "1002", name = "Dungeons of Dredmor" }, new Services.TwitchService.Game { id = "1003", name = "C++" } });
 			CefForm page = null;
 			Action<CefForm> lookups = p =>
 			{
 				page = p;
 				p.SendPageCall("category-lookup", "q=mine");
 				p.SendPageCall("category-lookup", "q=nomatch");
+				p.SendPageCall("category-lookup", "q=Dungeons%20%26%20Dragons");
+				p.SendPageCall("category-lookup", "q=C%2B%2B");
 				p.SendPageCall("stream-language-lookup", "q=deutsch");
 				p.SendPageCall("classification-lookup", "q=gam&requestId=3");
 				p.SendPageCall("close-dialog", "");
@@ -226,8 +248,10 @@ namespace Tests
 			var callbacks = page.Callbacks.Where(c => c.Key.EndsWith("-lookup-callback")).Select(c => c.Value).ToList();
 			Assert.Equal("{\"value\":{\"27471\":\"Minecraft\"}}", callbacks[0]);
 			Assert.Equal("{\"value\":{}}", callbacks[1]);
-			Assert.Equal("{\"value\":{\"de\":\"Deutsch\"}}", callbacks[2]);
-			Assert.Equal("{\"requestId\":\"3\",\"results\":[{\"Gambling\":\"Gambling\"}]}", callbacks[3]);
+			Assert.Equal("{\"value\":{\"1001\":\"Dungeons%20%26%20Dragons\"}}", callbacks[2]);
+			Assert.Equal("{\"value\":{\"1003\":\"C%2B%2B\"}}", callbacks[3]);
+			Assert.Equal("{\"value\":{\"de\":\"Deutsch\"}}", callbacks[4]);
+			Assert.Equal("{\"requestId\":\"3\",\"results\":[{\"Gambling\":\"Gambling\"}]}", callbacks[5]);
 		}
 
 		[Fact]

@@ -399,7 +399,7 @@ namespace BriviRa.Quamelix.AddIn
             {
               ingestEndpoint = twiIngestEndpoints[0];
 
-              if (limitBitrate && useRtmpsUrl && ingestEndpoint.protocol != INGEST_PROTOCOL_RTMP)
+              if (limitBitrate && useRtmpsUrl && ingestEndpoint.protocol != INGEST_PROTOCOL_RTMPS)
                 _parent.Host.ShowGrowlNotification(_parent.GetLocalizedText("msgNoRtmpsUrlAvailable"), channel.DisplayName, "warning");
             }
 
@@ -992,7 +992,7 @@ namespace BriviRa.Quamelix.AddIn
         return null;
 
       Exception ex;
-      String response = Utils.GenerateHttpWebRequestResponse(String.Format("{0}{1}", request_url, String.Format(url_categorysearch, System.Web.HttpUtility.UrlDecode(search))), "", "GET", null, null, customHeader, out ex, UseIPv4Only);
+      String response = Utils.GenerateHttpWebRequestResponse(String.Format("{0}{1}", request_url, String.Format(url_categorysearch, HttpUtility.UrlEncode(search))), "", "GET", null, null, customHeader, out ex, UseIPv4Only);
 
       if (!string.IsNullOrEmpty(response))
       {
@@ -1918,15 +1918,15 @@ namespace BriviRa.Quamelix.AddIn
         }
       }
 
-      // After a fetch, ingests and unpruned_ingests are the same list. It is copied before pruning
-      // so the full list survives the Clear in PruneIngestList.
+      // The pruned list is a copy of the full one, so the full list survives the Clear in
+      // PruneIngestList and an unpruned call gets it.
       if(prune)
       {
-        unpruned_ingests = new List<OAuthTwitchIngest>(ingests);
+        ingests = new List<OAuthTwitchIngest>(unpruned_ingests);
         PruneIngestList(ingests);
       }
 
-      return ingests;
+      return prune ? ingests : unpruned_ingests;
     }
 
     private void PruneIngestList(List<OAuthTwitchIngest> list)
