@@ -131,6 +131,11 @@ namespace Tests
 				Assert.Equal(15, Kick.CategoryId);
 			}
 			finally { if (live != null) f.Session.Stop(live); }
+
+			// With no stream info saved, the service's title is kept.
+			channel.Channel.StreamInfo = null;
+			f.Session.Stop(f.Session.GoLive(channel, suppressPrestreamDialog: true));
+			Assert.Equal("Saved", Kick.Title);
 		}
 
 		[Fact]
@@ -204,12 +209,18 @@ namespace Tests
 			Assert.Contains("msgAuthExpiredOrInvalid", HostFixture.Messages());
 		}
 
-		[Fact]
-		public void ATokenTheServiceRefusesIsCheckedAndTheStreamStartsOnTheSavedKey()
+		/// <summary>The token is refused, or cannot be checked as the service cannot be reached.</summary>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ATokenTheServiceRefusesIsCheckedAndTheStreamStartsOnTheSavedKey(bool serviceDown)
 		{
 			var channel = AddSignedInChannel();
-			Kick.SignIn.Find(global::Kick.ApiBase.Kick.AccessTokenInstance.access_token).Revoked = true;
-			var live = f.GoLive(channel, StartBroadcast);
+			if (serviceDown) Environment.SetEnvironmentVariable("KICKAPIURL", $"http://127.0.0.1:{Services.ServiceHost.FreePort()}/kick/api/public/v1");
+			else Kick.SignIn.Find(global::Kick.ApiBase.Kick.AccessTokenInstance.access_token).Revoked = true;
+			LiveStream live;
+			try { live = f.GoLive(channel, StartBroadcast); }
+			finally { Environment.SetEnvironmentVariable("KICKAPIURL", HostFixture.Services.Settings["KICKAPIURL"]); }
 			Assert.NotNull(live);
 			f.Session.Stop(live);
 			Assert.Contains("msgPatchChannels_APIError", HostFixture.Messages());

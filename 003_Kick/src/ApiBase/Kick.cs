@@ -211,7 +211,9 @@ namespace Kick.ApiBase
         public static bool PatchChannel(string title, string categoryId, IEnumerable<string> tags)
         {
             int catId;
-            var body = new Dictionary<string, object> { { "stream_title", title } };
+            var body = new Dictionary<string, object>();
+            if (title != null)
+                body["stream_title"] = title;
             if (int.TryParse(categoryId, out catId))
                 body["category_id"] = catId;
             if (tags != null)
@@ -248,7 +250,7 @@ namespace Kick.ApiBase
 
         /// <summary>
         /// A call whose failure is reported in the reply (ErrorMessage, e.g. "Unauthorized") unless
-        /// throwOnError is set. An Unauthorized reply carries empty data (for a token: not active).
+        /// throwOnError is set. A failed call's reply carries empty data (for a token: not active).
         /// </summary>
         private static TResponse getResponse<TResponse, TData>(string method, string url, bool throwOnError) where TResponse : Response<TData>, new() where TData : new()
         {
@@ -259,7 +261,7 @@ namespace Kick.ApiBase
             catch (ApiException ex) when (!throwOnError)
             {
                 ex.LogException(url);
-                return ex.StatusCode == 401 ? new TResponse { ErrorMessage = "Unauthorized", data = new TData() } : new TResponse { ErrorMessage = ex.Message };
+                return new TResponse { ErrorMessage = ex.Message, data = new TData() };
             }
         }
 
