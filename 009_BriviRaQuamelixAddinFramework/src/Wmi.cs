@@ -313,12 +313,10 @@ namespace BriviRa.Quamelix.AddinFramework
                 }
                 catch (Exception ex)
                 {
-                    // This is a plain Append, so the braces are written doubled, exactly as they
-                    // appear.
-                    json.Append(",{{");
-                    json.AppendFormat("{0}:{1}", Json.EncodeJsString(keyName), "Unable to get WMI info due to error");
-                    json.AppendFormat(",{0}:{1}", "Error", ex.Message);
-                    json.Append("}}");
+                    json.Append(",{");
+                    json.AppendFormat("{0}:{1}", Json.EncodeJsString(keyName), Json.EncodeJsString("Unable to get WMI info due to error"));
+                    json.AppendFormat(",{0}:{1}", Json.EncodeJsString("Error"), Json.EncodeJsString(ex.Message));
+                    json.Append("}");
                 }
             }
             catch (Exception ex)
