@@ -218,7 +218,7 @@ namespace Tests
 			var channel = AddChannel();
 			Vimeo.HasLiveSubscription = false;
 			Assert.Null(f.GoLive(channel, "id=new&title=No&ingestionType=rtmp&useStreamInfo=false"));
-			Assert.Contains("UserHasNoLiveSubscription", HostFixture.Messages());
+			Assert.Contains("This account has no live subscription.", HostFixture.Messages());
 		}
 
 		[Fact]
@@ -230,7 +230,7 @@ namespace Tests
 			f.Session.EditChannel(channel);
 			Vimeo.SignIn.Revoke(token);
 			Assert.Null(f.GoLive(channel, "id=new&title=No&ingestionType=rtmp&useStreamInfo=false"));
-			Assert.Contains("msgAuthExpiredOrInvalid", HostFixture.Messages());
+			Assert.Contains("Your Vimeo sign-in has expired or is not valid. Please sign in again.", HostFixture.Messages());
 		}
 
 		public void Dispose() => f.Dispose();

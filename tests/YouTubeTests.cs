@@ -300,7 +300,7 @@ namespace Tests
 			var channel = AddSignedInChannel();
 			f.Host.StoreShareServiceData("6caffe7a-3c74-4eab-960e-48e944bf5ca8" + YouTube.ChannelId, "");
 			Assert.Null(f.GoLive(channel, "id=0&title=Signed%20out"));
-			Assert.Contains("msgAuthExpiredOrInvalid", HostFixture.Messages());
+			Assert.Contains(HostFixture.Messages(), m => m.StartsWith("Your YouTube authentication is expired or invalid."));
 		}
 
 		public void Dispose() => f.Dispose();

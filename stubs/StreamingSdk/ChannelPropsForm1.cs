@@ -123,6 +123,7 @@ namespace BriviRa.StreamingSdk
 			{
 				base.Channel = value;
 				if (StreamAuth != null) StreamAuth.Channel = value;
+				AddResourceManagers();
 			}
 		}
 
@@ -307,7 +308,7 @@ namespace BriviRa.StreamingSdk
 
 		protected override void OnLoad(EventArgs e)
 		{
-			LoadResourceManagers();
+			AddResourceManagers();
 			OnBeforeFixChannelSettings(!isAdding);
 			if (Channel == null)
 				Channel = ChannelDefaults2;
@@ -322,6 +323,20 @@ namespace BriviRa.StreamingSdk
 			numMaxBitrate.Maximum = Math.Min(numMaxBitrate.Maximum, DefaultHighestBitrate);
 			base.OnLoad(e);
 			SetChannelToUi();
+		}
+
+		bool resourcesAdded;
+
+		/// <summary>
+		/// The add-in's texts, once the form has the host: when the host hands it the channel (a form the host makes to go
+		/// live or to exchange stream info is never shown), else when it loads.
+		/// </summary>
+		void AddResourceManagers()
+		{
+			if (Host == null || resourcesAdded)
+				return;
+			resourcesAdded = true;
+			LoadResourceManagers();
 		}
 
 		/// <summary>Adds the add-in's own resources (its Properties.Resources) for localized text, unless the form added them already.</summary>
