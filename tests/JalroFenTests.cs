@@ -74,6 +74,7 @@ namespace Tests
 				Assert.Equal("1382k", ch.MaxBitrate);
 				Assert.Equal("p5", ch.Preset);
 				Assert.Equal(new[] { 480, 360 }, ch.Videos.Select(v => v.VideoHeight));
+				Assert.Equal(("17", "44100/2", "160000"), (ch.AudioFormat, ch.AudioFormat2, ch.ABitRate));
 				Assert.Equal($"rtmps://127.0.0.1:{HostFixture.Services.Ingest.Port}/app", live.Url);
 				Assert.StartsWith(Ivs.IvsStreamKey + "?clientConfigId=", live.Args.StreamName);
 				Assert.True(SpinWait.SpinUntil(() => Ivs.IsLiveWith(Ivs.IvsStreamKey), 5000));

@@ -174,6 +174,7 @@ namespace Tests
 				Assert.Equal("2", ch.KeyInt);
 				Assert.Equal("p5", ch.Preset);
 				Assert.Equal(new[] { 480, 360 }, ch.Videos.Select(v => v.VideoHeight));
+				Assert.Equal(("17", "44100/2", "160000"), (ch.AudioFormat, ch.AudioFormat2, ch.ABitRate));
 				Assert.Equal($"rtmp://127.0.0.1:{HostFixture.Services.Ingest.Port}/app", live.Url);
 				Assert.StartsWith(Twitch.StreamKey + "?obsConfigId=", live.Args.StreamName);
 				Assert.True(SpinWait.SpinUntil(() => Twitch.IsLive, 5000));

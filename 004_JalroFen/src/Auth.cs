@@ -355,7 +355,7 @@ namespace JalroFen
             {
                 ch.ABitRate = props.ABitRate;
             }
-            var v2 = Regex.Match(ch.AudioFormat2 ?? "", "\\d+/([12])").Groups[1].Value;
+            var v2 = Regex.Match(ch.AudioFormat2, "\\d+/([12])").Groups[1].Value;
 
             // Format "17" maps to stereo at 44100 Hz, and every other format maps to mono.
             ch.AudioFormat2 = "44100/"+((ch.AudioFormat == "17")

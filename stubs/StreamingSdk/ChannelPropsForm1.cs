@@ -62,17 +62,19 @@ namespace BriviRa.StreamingSdk
 		protected bool fetchChannels = true;
 		/// <summary>Output size; 0 x 0 follows the stage.</summary>
 		protected int _videoWidth, _videoHeight;
-		/// <summary>Audio formats, "index|sample rate/channels" to their text.</summary>
+		/// <summary>
+		/// Audio formats, "code|codec|sample rate/channels" to their text. A channel keeps the code as its AudioFormat (17:
+		/// 44100 Hz stereo, 18: 44100 Hz mono, 0 and 1 the low rates) and the rate/channels as its AudioFormat2.
+		/// </summary>
 		protected Dictionary<string, string> AudioFormatsEx = new Dictionary<string, string>
 		{
-			{ "0|22050/1", "22050 Hz mono" }, { "1|22050/2", "22050 Hz stereo" }, { "2|44100/1", "44100 Hz mono" },
-			{ "3|44100/2", "44100 Hz stereo" }, { "4|48000/1", "48000 Hz mono" }, { "5|48000/2", "48000 Hz stereo" },
+			{ "0|aac|22050/1", "22050 Hz mono" }, { "1|aac|22050/2", "22050 Hz stereo" }, { "18|aac|44100/1", "44100 Hz mono" }, { "17|aac|44100/2", "44100 Hz stereo" },
 		};
-		/// <summary>Allowed audio bitrates (kbit/s) of each audio format index.</summary>
+		/// <summary>Allowed audio bitrates (kbit/s) of each audio format code.</summary>
 		protected Dictionary<int, List<int>> AudioBitrates = new Dictionary<int, List<int>>
 		{
-			{ 0, new List<int> { 32, 48, 64 } }, { 1, new List<int> { 48, 64, 96 } }, { 2, new List<int> { 64, 96, 128 } },
-			{ 3, new List<int> { 96, 128, 160, 192 } }, { 4, new List<int> { 64, 96, 128 } }, { 5, new List<int> { 96, 128, 160, 192, 256, 320 } },
+			{ 0, new List<int> { 32, 48, 64 } }, { 1, new List<int> { 48, 64, 96 } }, { 18, new List<int> { 64, 96, 128 } },
+			{ 17, new List<int> { 96, 128, 160, 192, 256, 320 } },
 		};
 		/// <summary>The video encoders the host offers, key to name.</summary>
 		protected IDictionary<string, string> VideoCodecs = new Dictionary<string, string>
@@ -172,7 +174,7 @@ namespace BriviRa.StreamingSdk
 			{
 				ServiceName = _serviceName, Name = _serviceName, VCodec = Channel.X264EncoderKey, Preset = "veryfast", CodecCommands = "", CBR = "1",
 				MaxBitrate = DefaultMaxBitrate + "k", BufferSize = DefaultMaxBitrate + "k", KeyInt = "2", ACodec = "aac",
-				AudioFormat = "48000/2", ABitRate = UseKbitAudioRate ? "160" : "160000",
+				AudioFormat = "17", AudioFormat2 = "44100/2", ABitRate = UseKbitAudioRate ? "160" : "160000",
 			})).Clone();
 			set => channelDefaults = value;
 		}
@@ -378,7 +380,7 @@ namespace BriviRa.StreamingSdk
 			var codecIndex = CodecIndex(channel.VCodec);
 			cboCodec.SelectedIndex = codecIndex >= 0 ? codecIndex : (cboCodec.Items.Count > 0 ? 0 : -1);
 			cboAudioCodec.SelectedIndex = 0;
-			var formatIndex = cboAudioFormat.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key.EndsWith("|" + channel.AudioFormat));
+			var formatIndex = cboAudioFormat.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(kv => kv.Key.StartsWith(channel.AudioFormat + "|"));
 			cboAudioFormat.SelectedIndex = formatIndex >= 0 ? formatIndex : cboAudioFormat.Items.Count - 1;
 			cboAudioBitrate.Text = UseKbitAudioRate ? channel.ABitRate : (Kbit(channel.ABitRate, 160000) / 1000).ToString(CultureInfo.InvariantCulture);
 		}
@@ -560,7 +562,10 @@ namespace BriviRa.StreamingSdk
 			if (SelectedCodecKey != null)
 				channel.VCodec = SelectedCodecKey;
 			if (cboAudioFormat.SelectedItem is KeyValuePair<string, string> format)
-				channel.AudioFormat = format.Key.Split('|')[1];
+			{
+				channel.AudioFormat = format.Key.Split('|')[0];
+				channel.AudioFormat2 = format.Key.Split('|')[2];
+			}
 			if (int.TryParse(cboAudioBitrate.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var audioKbit))
 				channel.ABitRate = UseKbitAudioRate ? audioKbit.ToString(CultureInfo.InvariantCulture) : (audioKbit * 1000).ToString(CultureInfo.InvariantCulture);
 		}
