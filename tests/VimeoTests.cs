@@ -49,18 +49,21 @@ namespace Tests
 		string StoredToken(Form props) => (string)JObject.Parse(f.Host.LoadShareServiceData(((BriviRa.Quamelix.AddinFramework.ChannelProps)props).ProfileId2))["access_token"];
 
 		[Fact]
-		public void AddingAChannelLoadsTheSignedInAccountAndListsItsTeam()
+		public void AddingAChannelStartsSignedOutAndListsTheTeamOfTheAccountSignedIn()
 		{
 			Assert.Contains(HostFixture.Addins(), l => l.DescriptiveName == "Vimeo" && l.Name == "Vimeo.dll");
 			AddChannel();
 			string[] teams = null;
-			string account = null;
+			string account = null, link = null;
 			var channel = AddChannel(signIn: false, beforeOk: props =>
 			{
+				link = Link(props).Text;
+				Link(props).PerformLinkClick("authorize");
 				teams = Teams(props);
 				account = HostFixture.Find<TextBox>(props, "txtUsername").Text;
 			});
 
+			Assert.Equal("Sign in to Vimeo", link);
 			Assert.Equal(new[] { "Vimeo Streamer (Owner)" }, teams);
 			Assert.Equal("Vimeo Streamer (2001)", account);
 			Assert.Equal("Vimeo Streamer (Owner)", channel.Channel.StreamChannel);

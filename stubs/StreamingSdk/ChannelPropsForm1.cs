@@ -311,6 +311,8 @@ namespace BriviRa.StreamingSdk
 		protected override void OnLoad(EventArgs e)
 		{
 			AddResourceManagers();
+			// a form the host opens without a channel adds one (a form made with arguments is told so by them)
+			isAdding |= Channel == null;
 			OnBeforeFixChannelSettings(!isAdding);
 			if (Channel == null)
 				Channel = ChannelDefaults2;
