@@ -215,7 +215,9 @@ namespace Tests
 					list.SetSelected(keys.IndexOf("Older stream"), true);
 					HostFixture.Click(dialog, "btnDeleteSelected");
 					var done = DateTime.Now.AddSeconds(10);
-					while (DateTime.Now < done && (Dm.Videos.Any(v => v.id.EndsWith("old")) || !HostFixture.Find<Button>(dialog, "btnDeleteSelected").Visible))
+					// the services stand-in deletes on its own threads, under its lock
+					bool OldLeft() { lock (HostFixture.Services) return Dm.Videos.Any(v => v.id.EndsWith("old")); }
+					while (DateTime.Now < done && (OldLeft() || !HostFixture.Find<Button>(dialog, "btnDeleteSelected").Visible))
 						Application.DoEvents();
 					dialog.Close();
 				});
