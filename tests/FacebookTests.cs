@@ -221,6 +221,7 @@ namespace Tests
 			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
 			try
 			{
+				Assert.Equal(8 * 3600, ((global::FacebookLive.FacebookLiveStreamMonitor)monitor).FacebookLiveTimeLimit);
 				var video = VideoOf(live);
 				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive(video.StreamKey), 5000));
 				HostFixture.Get($"/facebook/watch/{video.id}");

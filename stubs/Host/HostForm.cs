@@ -51,7 +51,13 @@ namespace Host
 			Controls.Add(buttons);
 			Controls.Add(addinList);
 			session.Host.Logged += line => this.BeginInvoke((Action)(() => log.Items.Add(line)));
-			figures.Tick += (s, e) => ShowLive();
+			figures.Tick += (s, e) =>
+			{
+				// the host stops a stream its monitor asks to stop (e.g. at the service's time limit)
+				if ((live?.Monitor as BriviRa.StreamingSdk.StreamMonitor)?.StopRequested == true)
+					Stop();
+				ShowLive();
+			};
 			figures.Start();
 		}
 

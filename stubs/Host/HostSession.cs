@@ -138,23 +138,23 @@ namespace Host
 		}
 
 		/// <summary>
-		/// The start sequence: CheckRtmp; the ingest choice by ping first when the channel is on the add-in's "Auto"
-		/// server entry and the add-in does not ask for the choice itself (its start then takes the chosen server);
-		/// GetRtmp; then (after
-		/// <paramref name="beforeIngestChoice"/>, which makes the add-in's monitor) the ingest choice when the add-in
-		/// asks for it: the arguments the choice answers with replace the start's, and the ingest chosen by ping is the
-		/// address streamed to. The reason when it failed, else null.
+		/// The start sequence: CheckRtmp; <paramref name="afterCheck"/>, which makes the add-in's monitor (GetRtmp hands
+		/// it what it learns, and the ingest choice may use it); the ingest choice by ping first when the channel is on the
+		/// add-in's "Auto" server entry and the add-in does not ask for the choice itself (its start then takes the chosen
+		/// server); GetRtmp; then the ingest choice when the add-in asks for it: the arguments the choice answers with
+		/// replace the start's, and the ingest chosen by ping is the address streamed to. The reason when it failed, else
+		/// null.
 		/// </summary>
-		string Start(OAuth auth, ref StartStreamArgs args, Action beforeIngestChoice = null)
+		string Start(OAuth auth, ref StartStreamArgs args, Action afterCheck = null)
 		{
 			if (!auth.CheckRtmp(args))
 				return "The channel has no stream address yet; edit it first.";
+			afterCheck?.Invoke();
 			var onAutoServer = !auth.IsAutoSelectLocation(args) && IsOnAutoServer(auth, args.Channel);
 			if (onAutoServer && (args = ChooseIngest(auth, args) ?? new StartStreamArgs { Cancel = true }).Cancel)
 				return "No ingest server was chosen.";
 			if (!auth.GetRtmp(args) || args.Cancel || args.Exception != null)
 				return args.Exception?.Message ?? (args.Cancel ? "Cancelled." : "The add-in gave no stream address.");
-			beforeIngestChoice?.Invoke();
 			if (!onAutoServer && auth.IsAutoSelectLocation(args))
 			{
 				args = ChooseIngest(auth, args) ?? new StartStreamArgs { Cancel = true };
