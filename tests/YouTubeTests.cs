@@ -182,7 +182,7 @@ namespace Tests
 				page = p;
 				p.SendPageCall("browse-button-clicked", "");
 				p.SendPageCall("start-broadcast", "id=0&title=Quiz%20night&description=Questions&privacy=unlisted&category=10&tags=quiz%2Cfun&latencyPreference=low" +
-					"&enableDvr=false&enable360Video=true&enableClosedCaption=true&ingestionType=rtmps&thumbnailFilePath=" + Uri.EscapeDataString(thumbnail));
+					"&enableDvr=false&enable360Video=true&enableClosedCaption=true&ingestionType=srt&thumbnailFilePath=" + Uri.EscapeDataString(thumbnail));
 			};
 			CefForm.PageLoaded += answer;
 			LiveStream live;
@@ -199,7 +199,8 @@ namespace Tests
 				Assert.Equal(new[] { "quiz", "fun" }, b.Tags);
 				Assert.Equal((false, "360", "closedCaptionsEmbedded"), (b.EnableDvr, b.Projection, b.ClosedCaptionsType));
 				Assert.Equal(("thumbnail image", "image/png"), (b.Thumbnail, b.ThumbnailType));
-				Assert.StartsWith("rtmps://", live.Args.RtmpUrl);
+				Assert.StartsWith("srt://", live.Args.RtmpUrl);
+				Assert.True(SpinWait.SpinUntil(() => YouTube.IsActive(YouTube.StreamOf(b)), 5000));
 				Assert.Contains("\"title\":\"Quiz night\"", channel.Channel.StreamInfo);
 			}
 			finally { f.Session.Stop(live); }

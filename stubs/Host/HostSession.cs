@@ -231,13 +231,13 @@ namespace Host
 		static bool IsAddress(string url) => Uri.TryCreate(url, UriKind.Absolute, out _);
 
 		/// The media engine's part: a TCP connection to the ingest's host and port that carries the stream key (for an
-		/// SRT address without one, its streamid).
+		/// SRT address without one, its streamid: the key itself, or "#!::u=KEY" as YouTube writes it, after '#').
 		/// </summary>
 		static TcpClient ConnectIngest(string rtmpUrl, string streamKey)
 		{
 			var uri = new Uri(rtmpUrl);
 			if (string.IsNullOrEmpty(streamKey))
-				streamKey = System.Web.HttpUtility.ParseQueryString(uri.Query)["streamid"];
+				streamKey = System.Text.RegularExpressions.Regex.Match(rtmpUrl, "[?&]streamid=(?:#!::u=)?([^&]*)").Groups[1].Value;
 			var client = new TcpClient(uri.Host, uri.Port > 0 ? uri.Port : 1935);
 			var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
 			writer.WriteLine(streamKey);
