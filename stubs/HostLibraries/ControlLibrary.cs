@@ -6,6 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Web;
 using System.Windows.Forms;
@@ -177,12 +178,21 @@ namespace QuameLix.ControlLibrary
 			public bool pvDebug;
 		}
 
-		/// <summary>Called when a timed connect attempt completes (answered by the peer): signals the waiting pinger.</summary>
+		/// <summary>
+		/// Called when a timed connect attempt completes: signals the waiting pinger when it connected (a refused connect
+		/// is no reading; the pinger's wait then times out).
+		/// </summary>
 		public static void ConnectCallback(IAsyncResult ar)
 		{
 			try
 			{
+				// the connect's socket, which the runtime's connect result holds
+				((Socket)ar.GetType().GetField("socket").GetValue(ar)).EndConnect(ar);
 				(ar.AsyncState as ConnectionCallbackInfo)?.mre?.Set();
+			}
+			catch (SocketException)
+			{
+				// refused or unreachable
 			}
 			catch (ObjectDisposedException)
 			{
