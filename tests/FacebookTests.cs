@@ -93,6 +93,9 @@ namespace Tests
 			};
 			var channel = f.Session.AddChannel(PropsType);
 			Assert.Equal("FB-persistent-key-1234567", channel.Channel.StreamName);
+			f.Session.PropsShown = props => HostFixture.Click(props, "btnOK");
+			f.Session.EditChannel(channel);
+			Assert.Equal("Facebook Live - 1234567", channel.Channel.Name);
 
 			var live = f.Session.GoLive(channel);
 			try

@@ -139,6 +139,7 @@ namespace Tests
 
 			Assert.Equal(new[] { "StreamNameIsEmpty", "RtmpUrlIsInvalid", "StreamKeysAreSame" }, HostFixture.Messages());
 			Assert.Equal("my-vertical-key", channel.Channel.GetRtmpConfig("verticalStreamKey"));
+			Assert.Equal("YouTubeLive - Mine", channel.Channel.Name);
 			var live = f.Session.GoLive(channel);
 			try
 			{

@@ -366,7 +366,9 @@ namespace BriviRa.StreamingSdk
 		protected virtual void SetChannelToUi()
 		{
 			var channel = Channel;
-			txtName.Text = channel.Name;
+			// where the add-in names the channel itself, the name box holds what the add-in puts there
+			if (ChannelNameOverride == null)
+				txtName.Text = channel.Name;
 			txtDescription.Text = channel.Description;
 			txtUsername.Text = channel.Username;
 			txtPassword.Text = channel.Password;
@@ -542,9 +544,9 @@ namespace BriviRa.StreamingSdk
 			channel.ServiceName = _serviceName ?? channel.ServiceName;
 			channel.Name = ChannelNameOverride ?? (string.IsNullOrWhiteSpace(txtName.Text) ? channel.Name ?? _serviceName : txtName.Text.Trim());
 			channel.Description = txtDescription.Text;
+			channel.Username = txtUsername.Text;
 			if (!RequiresLogin)
 			{
-				channel.Username = txtUsername.Text;
 				channel.Password = txtPassword.Text;
 				channel.RtmpUrl = txtRtmpUrl.Text;
 				channel.StreamName = txtStreamName.Text;
