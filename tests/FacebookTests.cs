@@ -93,6 +93,9 @@ namespace Tests
 			};
 			var channel = f.Session.AddChannel(PropsType);
 			Assert.Equal("FB-persistent-key-1234567", channel.Channel.StreamName);
+			f.Session.PropsShown = props => HostFixture.Click(props, "btnOK");
+			f.Session.EditChannel(channel);
+			Assert.Equal("Facebook Live - 1234567", channel.Channel.Name);
 
 			var live = f.Session.GoLive(channel);
 			try
@@ -221,6 +224,7 @@ namespace Tests
 			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
 			try
 			{
+				Assert.Equal(8 * 3600, ((global::FacebookLive.FacebookLiveStreamMonitor)monitor).FacebookLiveTimeLimit);
 				var video = VideoOf(live);
 				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive(video.StreamKey), 5000));
 				HostFixture.Get($"/facebook/watch/{video.id}");

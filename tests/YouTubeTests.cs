@@ -139,6 +139,7 @@ namespace Tests
 
 			Assert.Equal(new[] { "StreamNameIsEmpty", "RtmpUrlIsInvalid", "StreamKeysAreSame" }, HostFixture.Messages());
 			Assert.Equal("my-vertical-key", channel.Channel.GetRtmpConfig("verticalStreamKey"));
+			Assert.Equal("YouTubeLive - Mine", channel.Channel.Name);
 			var live = f.Session.GoLive(channel);
 			try
 			{
@@ -182,7 +183,7 @@ namespace Tests
 				page = p;
 				p.SendPageCall("browse-button-clicked", "");
 				p.SendPageCall("start-broadcast", "id=0&title=Quiz%20night&description=Questions&privacy=unlisted&category=10&tags=quiz%2Cfun&latencyPreference=low" +
-					"&enableDvr=false&enable360Video=true&enableClosedCaption=true&ingestionType=rtmps&thumbnailFilePath=" + Uri.EscapeDataString(thumbnail));
+					"&enableDvr=false&enable360Video=true&enableClosedCaption=true&ingestionType=srt&thumbnailFilePath=" + Uri.EscapeDataString(thumbnail));
 			};
 			CefForm.PageLoaded += answer;
 			LiveStream live;
@@ -199,7 +200,8 @@ namespace Tests
 				Assert.Equal(new[] { "quiz", "fun" }, b.Tags);
 				Assert.Equal((false, "360", "closedCaptionsEmbedded"), (b.EnableDvr, b.Projection, b.ClosedCaptionsType));
 				Assert.Equal(("thumbnail image", "image/png"), (b.Thumbnail, b.ThumbnailType));
-				Assert.StartsWith("rtmps://", live.Args.RtmpUrl);
+				Assert.StartsWith("srt://", live.Args.RtmpUrl);
+				Assert.True(SpinWait.SpinUntil(() => YouTube.IsActive(YouTube.StreamOf(b)), 5000));
 				Assert.Contains("\"title\":\"Quiz night\"", channel.Channel.StreamInfo);
 			}
 			finally { f.Session.Stop(live); }
@@ -300,7 +302,7 @@ namespace Tests
 			var channel = AddSignedInChannel();
 			f.Host.StoreShareServiceData("6caffe7a-3c74-4eab-960e-48e944bf5ca8" + YouTube.ChannelId, "");
 			Assert.Null(f.GoLive(channel, "id=0&title=Signed%20out"));
-			Assert.Contains("msgAuthExpiredOrInvalid", HostFixture.Messages());
+			Assert.Contains(HostFixture.Messages(), m => m.StartsWith("Your YouTube authentication is expired or invalid."));
 		}
 
 		public void Dispose() => f.Dispose();
