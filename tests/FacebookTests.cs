@@ -322,6 +322,7 @@ namespace Tests
 
 			Assert.Contains("\"postOn\":0,\"postAs\":\"100001|100001\",\"userId\":\"100001\",\"targetId\":\"100001\"", props.OAuth.GetPrestreamParams());
 			Assert.True(props.OAuth.SetPrestreamParams("{\"title\":\"From the host\",\"videogame\":\"Chess\"}"));
+			Assert.Contains("\"title\":\"From the host\"", props.OAuth.GetPrestreamParams());
 			var info = BriviRa.Quamelix.AddinFramework.Utils.FromJson<global::FacebookLive.PreBroadcastParams>(channel.Channel.StreamInfo);
 			Assert.Equal(("From the host", "120000002"), (info.title, info.game_id));
 		}

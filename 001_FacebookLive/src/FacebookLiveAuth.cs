@@ -2719,8 +2719,8 @@ namespace FacebookLive
         }
 
         /// <summary>
-        /// Reports the resolved post-as target as JSON. Only the target fields are filled; the
-        /// dialog values computed by getPrestreamParams are not copied into the output.
+        /// Reports the stream info getPrestreamParams gives, with the resolved post-as target, as
+        /// JSON.
         /// </summary>
         public override string GetPrestreamParams()
         {
@@ -2746,7 +2746,7 @@ namespace FacebookLive
             String userId = UserId;
             String targetId = null;
             PreBroadcastParams pbparams = this.getPrestreamParams(ref postOn, out allTags, out tagList, ref postAs, ref userId, ref targetId, this.Channel, ref liveVideoList);
-            GetPrestreamParamsOutput output = new GetPrestreamParamsOutput();
+            GetPrestreamParamsOutput output = Utils.FromJson<GetPrestreamParamsOutput>(Utils.ToJson(pbparams));
             output.targetId = targetId;
             output.postAs = postAs;
             output.postOn = postOn;
