@@ -146,6 +146,7 @@ namespace Tests
 				p.SendPageCall("content-lookup", "q=mus&values=");
 				p.SendPageCall("content-lookup", "q=nothing-like-this&values=");
 				p.SendPageCall("place-lookup", "q=park");
+				p.SendPageCall("place-lookup", "q=nowhere-xyz");
 				p.SendPageCall("game-lookup", "q=che");
 				p.SendPageCall("country-lookup", "q=ca&values=US");
 				p.SendPageCall("start-broadcast", "title=My%20show&description=Live%20cooking&tags=6003107902433&checkin=110000001&videogame=Chess&game_id=&privacy=ALL_FRIENDS&locations=CA&useStreamInfo=true");
@@ -161,6 +162,7 @@ namespace Tests
 				"content-lookup-callback {\"value\":{\"6003107902433\":\"Music\"},\"err\":null}",
 				"content-lookup-callback {\"value\":{},\"err\":null}",
 				"place-lookup-callback {\"value\":{\"110000001\":\"Central Park\"},\"err\":null}",
+				"place-lookup-callback {\"value\":{},\"err\":null}",
 				"game-lookup-callback {\"value\":{\"120000002\":\"Chess\"},\"err\":null}",
 				"country-lookup-callback {\"value\":{\"CA\":\"Canada\"},\"err\":null}",
 			}, callbacks);

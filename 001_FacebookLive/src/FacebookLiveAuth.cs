@@ -1720,18 +1720,17 @@ namespace FacebookLive
                 try
                 {
                     // From versions above 2.11, place search returns place objects, and their
-                    // pages are turned into search results. An empty result is not cached, and it
-                    // leaves results null for the next step.
+                    // pages are turned into search results. An empty result is not cached.
                     if (this.Api.FacebookVersionNumber > new Version(2, 11))
                     {
                         List<FacebookPlaceSearchResult> placeResults = this.Api.GetPlaceSearchResults(this.AccessTokenJson.access_token, HttpUtility.UrlEncode(q)).data;
+                        results = new FacebookSearchResults();
+                        results.data = new List<FacebookSearchResult>();
 
                         if (placeResults != null && placeResults.Count > 0)
                         {
                             IEnumerable<FacebookSearchResult> pages = from p in placeResults select p.page;
 
-                            results = new FacebookSearchResults();
-                            results.data = new List<FacebookSearchResult>();
                             results.data.AddRange(pages);
 
                             this.cachedSearchPlaces[q] = results;
@@ -1743,8 +1742,6 @@ namespace FacebookLive
                         this.cachedSearchPlaces[q] = results = this.Api.GetSearchResults(this.AccessTokenJson.access_token, "place", HttpUtility.UrlEncode(q));
                     }
 
-                    // results may be null here after an empty place search. The exception this
-                    // raises is caught below and returns null.
                     List<FacebookSearchResult> resultsData = results.data;
                     if (resultsData != null && resultsData.Count > 0)
                     {
