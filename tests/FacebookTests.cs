@@ -93,12 +93,19 @@ namespace Tests
 			};
 			var channel = f.Session.AddChannel(PropsType);
 			Assert.Equal("FB-persistent-key-1234567", channel.Channel.StreamName);
+			f.Session.PropsShown = props =>
+			{
+				HostFixture.Find<TextBox>(props, "txtStreamName").Text = "FB-persistent-key-7654321";
+				HostFixture.Click(props, "btnOK");
+			};
+			f.Session.EditChannel(channel);
+			Assert.Equal("Facebook Live - 7654321", channel.Channel.Name);
 
 			var live = f.Session.GoLive(channel);
 			try
 			{
 				Assert.Equal($"rtmps://127.0.0.1:{HostFixture.Services.Ingest.Port}/rtmp/", live.Args.RtmpUrl);
-				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive("FB-persistent-key-1234567"), 5000));
+				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive("FB-persistent-key-7654321"), 5000));
 				((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll();
 				Assert.Contains("notice: msgGoLiveReminder", f.Host.Log);
 			}

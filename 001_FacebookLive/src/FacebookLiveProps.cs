@@ -865,6 +865,7 @@ namespace FacebookLive
                 return false;
             }
 
+            var oldNamePart = GetUnmaskedStreamNamePart(Channel.StreamName);
             Channel.StreamName = txtStreamName.Text;
 
             var streamNameUnmasked2 = GetUnmaskedStreamNamePart(txtStreamName.Text);
@@ -884,9 +885,6 @@ namespace FacebookLive
             }
             else
             {
-                // Channel.StreamName was assigned the new key just above, so this compares against
-                // the new key, not the saved one.
-                var oldNamePart = GetUnmaskedStreamNamePart(Channel.StreamName);
                 if (txtName.Text.Equals(oldNamePart) && !streamNameUnmasked2.Equals(oldNamePart))
                 {
                     txtName.Text = streamNameUnmasked2;
