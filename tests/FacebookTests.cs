@@ -59,6 +59,16 @@ namespace Tests
 		}
 
 		[Fact]
+		public void GoingLiveAfterSigningOutAsksToSignInAgain()
+		{
+			var channel = AddSignedInChannel();
+			f.Session.PropsShown = props => { ClickLink(props, "deauthorize"); props.Close(); };
+			f.Session.EditChannel(channel);
+			Assert.Null(f.GoLive(channel, StartBroadcast));
+			Assert.Contains("go live failed: The channel has no stream address yet; edit it first.", f.Host.Log);
+		}
+
+		[Fact]
 		public void ThePropertiesFormPostsAsThePageShowsTheEncodingBalloonAndSaves()
 		{
 			string postAs = null;

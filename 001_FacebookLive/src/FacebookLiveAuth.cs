@@ -761,8 +761,9 @@ namespace FacebookLive
 
         internal void DeauthorizeAndSave()
         {
-            this.Deauthorize();
+            this.Username = null;
             this.SaveUserData();
+            this.Deauthorize();
         }
         internal void Deauthorize()
         {

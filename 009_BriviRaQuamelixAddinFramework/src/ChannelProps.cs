@@ -86,7 +86,7 @@ namespace BriviRa.Quamelix.AddinFramework
 		public T GetProfileData<T>(string profileId, string name)
 		{
 			var data = LoadProfileData(profileId);
-			return data.TryGetValue(name, out var value) && value != null ? value.ToObject<T>() : default(T);
+			return data.TryGetValue(name, out var value) && value != null && value.Type != Newtonsoft.Json.Linq.JTokenType.Null ? value.ToObject<T>() : default(T);
 		}
 
 		public void SetProfileData(string profileId, string name, object value)
