@@ -293,6 +293,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void CallingOffAnAdBreakCountsDownInSeconds()
+		{
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
+			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
+			Environment.SetEnvironmentVariable("FACEBOOKSUPPORTADS", "1");
+			Facebook.AdPreparingMs = 60000;
+			try
+			{
+				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive(VideoOf(live).StreamKey), 5000));
+				HostFixture.Get($"/facebook/watch/{VideoOf(live).id}");
+				f.Session.ShowAds(live);
+				f.Session.ShowAds(live);
+				lock (monitor.Properties) Assert.Equal(monitor.Interval / 1000, Convert.ToInt32(monitor.Properties["PropAdsStatusCountdown"]));
+			}
+			finally
+			{
+				Facebook.AdPreparingMs = 1000;
+				Environment.SetEnvironmentVariable("FACEBOOKSUPPORTADS", null);
+				f.Session.Stop(live);
+			}
+		}
+
+		[Fact]
 		public void StoppingEndsTheLiveVideo()
 		{
 			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);

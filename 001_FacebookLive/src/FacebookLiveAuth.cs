@@ -2331,9 +2331,7 @@ namespace FacebookLive
                                 this.abortAdProcess = true;
                                 this.AdStatus = AdBreakStatus.READY;
 
-                                // This uses monitor.Interval directly, while other places divide
-                                // it by 1000 to get seconds.
-                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)monitor.Interval);
+                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)(monitor.Interval / 1000));
                                 monitor.Properties.SetDateTimeProperty("PropAdsStatusStartTime", DateTime.UtcNow);
                                 monitor.SetProperty<String>("PropAdsStatus", String.Format(Parent.GetLocalizedText("msgAdBreakReady"), this.AdBreakHotkeyString));
 
@@ -2455,7 +2453,7 @@ namespace FacebookLive
                                 this.abortAdProcess = true;
                                 this.AdStatus = AdBreakStatus.PREPARED;
 
-                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)monitor.Interval);
+                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)(monitor.Interval / 1000));
                                 monitor.Properties.SetDateTimeProperty("PropAdsStatusStartTime", DateTime.UtcNow);
                                 monitor.SetProperty<String>("PropAdsStatus", String.IsNullOrEmpty(this.AdBreakHotkeyString) ? Parent.GetLocalizedText("msgAdBreakPreparedNoHotkey") : String.Format(Parent.GetLocalizedText("msgAdBreakPrepared"), this.AdBreakHotkeyString));
 
