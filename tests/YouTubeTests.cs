@@ -241,11 +241,12 @@ namespace Tests
 		[Fact]
 		public void StoppingAReusedBroadcastKeepsTheStreamTheUserHad()
 		{
-			var stream = new YT.Stream { Id = "owned-" + Guid.NewGuid().ToString("N"), Title = "My stream", Key = "owned-key-" + Guid.NewGuid().ToString("N") };
+			var stream = new YT.Stream { Id = "owned-" + Guid.NewGuid().ToString("N"), Title = "My stream", Key = "owned-key-" + Guid.NewGuid().ToString("N"), Resolution = "720p" };
 			var owned = new YT.Broadcast { Id = "b" + Guid.NewGuid().ToString("N").Substring(0, 10), Title = "Planned", Privacy = "public", LifeCycle = "ready", BoundStreamId = stream.Id, MonitorStream = false };
 			lock (HostFixture.Services) { YouTube.Streams.Add(stream); YouTube.Broadcasts.Add(owned); }
 			var live = f.GoLive(AddSignedInChannel(), $"id={owned.Id}&title=Planned&category=20&endStreamEvent=true");
 			Assert.Equal(stream.Key, live.Args.StreamName);
+			Assert.Equal("1280,720", f.Host.StageResolution);
 			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
 			Assert.True(SpinWait.SpinUntil(() => { monitor.Poll(); return owned.LifeCycle == "live"; }, 10000));
 			f.Session.Stop(live);

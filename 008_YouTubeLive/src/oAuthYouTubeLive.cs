@@ -1008,22 +1008,22 @@ namespace YouTubeLive
                                         // leaves createNewBroadcastAndLiveStream true.
                                         switch (liveStream.Cdn.Resolution)
                                         {
-                                            case "240":
+                                            case "240p":
                                                 mixerResWidth = 426;
                                                 mixerResHeight = mixerResHeightAdjusted = 240;
                                                 cdnResolution = YouTubeClient.LiveStreamCdnResolution.LiveStreamCdnResolution240p;
                                                 break;
-                                            case "360":
+                                            case "360p":
                                                 mixerResWidth = 640;
                                                 mixerResHeight = mixerResHeightAdjusted = 360;
                                                 cdnResolution = YouTubeClient.LiveStreamCdnResolution.LiveStreamCdnResolution360p;
                                                 break;
-                                            case "480":
+                                            case "480p":
                                                 mixerResWidth = 854;
                                                 mixerResHeight = mixerResHeightAdjusted = 480;
                                                 cdnResolution = YouTubeClient.LiveStreamCdnResolution.LiveStreamCdnResolution480p;
                                                 break;
-                                            case "720":
+                                            case "720p":
                                                 mixerResWidth = 1280;
                                                 mixerResHeight = mixerResHeightAdjusted = 720;
                                                 cdnResolution = YouTubeClient.LiveStreamCdnResolution.LiveStreamCdnResolution720p;
