@@ -67,7 +67,7 @@ namespace Tests
 			Assert.Equal(1280, channel.VideoWidth);
 			Assert.Equal(720, channel.VideoHeight);
 			Assert.Equal("1000k", channel.MaxBitrate);
-			Assert.Equal(2, HostFixture.Messages().Count(m => m.StartsWith("Min bitrate for this broadcast is 1000 kbps")));
+			Assert.Equal(2, HostFixture.Messages().Count(m => m.StartsWith("Min bitrate for this broadcast is 1340 kbps")));
 		}
 
 		[Fact]

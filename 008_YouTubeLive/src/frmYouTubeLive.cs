@@ -1133,7 +1133,7 @@ namespace YouTubeLive
 
                 if (numMaxBitrate3.Value < minimumBitrate)
                 {
-                    valid = frmMessageBox.Show(this, string.Format(GetLocalizedText("msgBelowMinBitrate", Properties.Resources.msgBelowMinBitrate), numMaxBitrate3.Value, minimumBitrate, string.Format("{0}p @ {1}", geometry[2], ResListByFps[geometry[0]])), this.Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.OK;
+                    valid = frmMessageBox.Show(this, string.Format(GetLocalizedText("msgBelowMinBitrate", Properties.Resources.msgBelowMinBitrate), minimumBitrate, numMaxBitrate3.Value, string.Format("{0}p @ {1}", geometry[2], ResListByFps[geometry[0]])), this.Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.OK;
                     if (!valid)
                         numMaxBitrate3.Focus();
                 }
