@@ -256,6 +256,21 @@ namespace Tests
 		}
 
 		[Fact]
+		public void GoingLiveWithoutThePageOnAStageTheTableLacksTakesTheTablesSize()
+		{
+			var channel = AddSignedInChannel(props => ((ChannelProps)props).OAuth.SetPrestreamParams("{\"title\":\"Saved title\"}"));
+			f.Host.StageResolution = "1600,900";
+			var live = f.Session.GoLive(channel, true);
+			try
+			{
+				Assert.Equal("1280,720", f.Host.StageResolution);
+				Assert.Equal((1280, 720), (live.Args.Channel.VideoWidth, live.Args.Channel.VideoHeight));
+				Assert.Contains(" 720p ", YouTube.StreamOf(Broadcast(live)).Title);
+			}
+			finally { f.Session.Stop(live); }
+		}
+
+		[Fact]
 		public void TheEncodingBalloonShowsTheServicesResolutionsForTheStage()
 		{
 			CefControl page = null;

@@ -647,13 +647,11 @@ namespace YouTubeLive
             decimal newMaxBitrate = maxBitrate;
 
             int[] res;
-            // This first pass only gives the table resolution (res[1] width, res[2] height) to
-            // compare with the mixer. The bitrate is worked out again further down, once the final
-            // resolution is known.
+            // This first pass gives the table resolution (res[1] width, res[2] height), which
+            // the stream takes where the mixer's size is not in the table. The bitrate is worked
+            // out again further down, once the final resolution is known.
             newMaxBitrate = GetNewMaxBitrate(mixerResWidth, mixerResHeight, maxBitrate, abitrateRounded, false, false, closestFPS, out res);
 
-            int previousMixerResWidth = 0;
-            int previousMixerResHeight = 0;
             if (Channel.DontUseDefaultMixerResolution)
             {
                 mixerResWidth = Channel.VideoWidth;
@@ -662,9 +660,9 @@ namespace YouTubeLive
             }
             else if (mixerResWidth != res[1] || mixerResHeight != res[2])
             {
-                previousMixerResWidth = res[1];
-                previousMixerResHeight = res[2];
-                newMixerResolution = previousMixerResWidth + "," + previousMixerResHeight;
+                mixerResWidth = res[1];
+                mixerResHeight = res[2];
+                newMixerResolution = mixerResWidth + "," + mixerResHeight;
             }
 
             var padYNeededValue = Channel.GetRtmpConfig("padYNeeded");
