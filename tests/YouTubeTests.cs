@@ -271,6 +271,26 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SettingStreamInfoWithTheSavedInfoAlwaysUsedShowsItOnTheFirstBroadcast()
+		{
+			CefForm page = null;
+			Action<CefForm> close = p => { page = p; p.SendPageCall("close-dialog", ""); };
+			CefForm.PageLoaded += close;
+			try
+			{
+				AddSignedInChannel(props =>
+				{
+					((ChannelProps)props).OAuth.SetPrestreamParams("{\"title\":\"Saved title\",\"description\":\"Saved text\",\"tags\":\"one,two\",\"alwaysUseThisInfo\":true}");
+					HostFixture.Click(props, "btnSetStreamInfo");
+				});
+			}
+			finally { CefForm.PageLoaded -= close; }
+
+			var shown = Newtonsoft.Json.Linq.JObject.Parse(page.Callbacks.Single(c => c.Key == "show-prestream-dialog").Value)["liveEvents"][1];
+			Assert.Equal(("Saved%20title", "Saved%20text", "one%2Ctwo"), ((string)shown["title"], (string)shown["description"], (string)shown["tags"]));
+		}
+
+		[Fact]
 		public void TheEncodingBalloonShowsTheServicesResolutionsForTheStage()
 		{
 			CefControl page = null;

@@ -149,9 +149,9 @@ namespace YouTubeLive
                 if (events.Count > 1 && AlwaysUseThisInfo)
                 {
                     liveEvent = events[1];
-                    liveEvent.title = (string.IsNullOrEmpty(liveEvent.title) ? "" : Utils.SafeEscapeDataString(liveEvent.title.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
-                    liveEvent.description = (string.IsNullOrEmpty(liveEvent.description) ? "" : Utils.SafeEscapeDataString(liveEvent.description.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
-                    liveEvent.tags = (string.IsNullOrEmpty(liveEvent.tags) ? "" : Utils.SafeEscapeDataString(liveEvent.tags.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
+                    liveEvent.title = (string.IsNullOrEmpty(Title) ? "" : Utils.SafeEscapeDataString(Title.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
+                    liveEvent.description = (string.IsNullOrEmpty(Description) ? "" : Utils.SafeEscapeDataString(Description.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
+                    liveEvent.tags = (string.IsNullOrEmpty(Tags) ? "" : Utils.SafeEscapeDataString(Tags.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
                     liveEvent.category = Category;
                     liveEvent.enable360video = Enable360Video;
                     liveEvent.enableDvr = EnableDvr;
