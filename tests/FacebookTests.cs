@@ -59,6 +59,16 @@ namespace Tests
 		}
 
 		[Fact]
+		public void GoingLiveAfterSigningOutAsksToSignInAgain()
+		{
+			var channel = AddSignedInChannel();
+			f.Session.PropsShown = props => { ClickLink(props, "deauthorize"); props.Close(); };
+			f.Session.EditChannel(channel);
+			Assert.Null(f.GoLive(channel, StartBroadcast));
+			Assert.Contains("go live failed: The channel has no stream address yet; edit it first.", f.Host.Log);
+		}
+
+		[Fact]
 		public void ThePropertiesFormPostsAsThePageShowsTheEncodingBalloonAndSaves()
 		{
 			string postAs = null;
@@ -93,15 +103,19 @@ namespace Tests
 			};
 			var channel = f.Session.AddChannel(PropsType);
 			Assert.Equal("FB-persistent-key-1234567", channel.Channel.StreamName);
-			f.Session.PropsShown = props => HostFixture.Click(props, "btnOK");
+			f.Session.PropsShown = props =>
+			{
+				HostFixture.Find<TextBox>(props, "txtStreamName").Text = "FB-persistent-key-7654321";
+				HostFixture.Click(props, "btnOK");
+			};
 			f.Session.EditChannel(channel);
-			Assert.Equal("Facebook Live - 1234567", channel.Channel.Name);
+			Assert.Equal("Facebook Live - 7654321", channel.Channel.Name);
 
 			var live = f.Session.GoLive(channel);
 			try
 			{
 				Assert.Equal($"rtmps://127.0.0.1:{HostFixture.Services.Ingest.Port}/rtmp/", live.Args.RtmpUrl);
-				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive("FB-persistent-key-1234567"), 5000));
+				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive("FB-persistent-key-7654321"), 5000));
 				((BriviRa.StreamingSdk.StreamMonitor)live.Monitor).Poll();
 				Assert.Contains("notice: msgGoLiveReminder", f.Host.Log);
 			}
@@ -149,6 +163,7 @@ namespace Tests
 				p.SendPageCall("content-lookup", "q=mus&values=");
 				p.SendPageCall("content-lookup", "q=nothing-like-this&values=");
 				p.SendPageCall("place-lookup", "q=park");
+				p.SendPageCall("place-lookup", "q=nowhere-xyz");
 				p.SendPageCall("game-lookup", "q=che");
 				p.SendPageCall("country-lookup", "q=ca&values=US");
 				p.SendPageCall("start-broadcast", "title=My%20show&description=Live%20cooking&tags=6003107902433&checkin=110000001&videogame=Chess&game_id=&privacy=ALL_FRIENDS&locations=CA&useStreamInfo=true");
@@ -164,6 +179,7 @@ namespace Tests
 				"content-lookup-callback {\"value\":{\"6003107902433\":\"Music\"},\"err\":null}",
 				"content-lookup-callback {\"value\":{},\"err\":null}",
 				"place-lookup-callback {\"value\":{\"110000001\":\"Central Park\"},\"err\":null}",
+				"place-lookup-callback {\"value\":{},\"err\":null}",
 				"game-lookup-callback {\"value\":{\"120000002\":\"Chess\"},\"err\":null}",
 				"country-lookup-callback {\"value\":{\"CA\":\"Canada\"},\"err\":null}",
 			}, callbacks);
@@ -278,6 +294,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void CallingOffAnAdBreakCountsDownInSeconds()
+		{
+			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
+			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
+			Environment.SetEnvironmentVariable("FACEBOOKSUPPORTADS", "1");
+			Facebook.AdPreparingMs = 60000;
+			try
+			{
+				Assert.True(SpinWait.SpinUntil(() => HostFixture.Services.Ingest.IsLive(VideoOf(live).StreamKey), 5000));
+				HostFixture.Get($"/facebook/watch/{VideoOf(live).id}");
+				f.Session.ShowAds(live);
+				f.Session.ShowAds(live);
+				lock (monitor.Properties) Assert.Equal(monitor.Interval / 1000, Convert.ToInt32(monitor.Properties["PropAdsStatusCountdown"]));
+			}
+			finally
+			{
+				Facebook.AdPreparingMs = 1000;
+				Environment.SetEnvironmentVariable("FACEBOOKSUPPORTADS", null);
+				f.Session.Stop(live);
+			}
+		}
+
+		[Fact]
 		public void StoppingEndsTheLiveVideo()
 		{
 			var live = f.GoLive(AddSignedInChannel(), StartBroadcast);
@@ -326,6 +365,7 @@ namespace Tests
 
 			Assert.Contains("\"postOn\":0,\"postAs\":\"100001|100001\",\"userId\":\"100001\",\"targetId\":\"100001\"", props.OAuth.GetPrestreamParams());
 			Assert.True(props.OAuth.SetPrestreamParams("{\"title\":\"From the host\",\"videogame\":\"Chess\"}"));
+			Assert.Contains("\"title\":\"From the host\"", props.OAuth.GetPrestreamParams());
 			var info = BriviRa.Quamelix.AddinFramework.Utils.FromJson<global::FacebookLive.PreBroadcastParams>(channel.Channel.StreamInfo);
 			Assert.Equal(("From the host", "120000002"), (info.title, info.game_id));
 		}

@@ -67,7 +67,7 @@ namespace Tests
 			Assert.Equal(1280, channel.VideoWidth);
 			Assert.Equal(720, channel.VideoHeight);
 			Assert.Equal("1000k", channel.MaxBitrate);
-			Assert.Equal(2, HostFixture.Messages().Count(m => m.StartsWith("Min bitrate for this broadcast is 1000 kbps")));
+			Assert.Equal(2, HostFixture.Messages().Count(m => m.StartsWith("Min bitrate for this broadcast is 1340 kbps")));
 		}
 
 		[Fact]
@@ -243,17 +243,53 @@ namespace Tests
 		[Fact]
 		public void StoppingAReusedBroadcastKeepsTheStreamTheUserHad()
 		{
-			var stream = new YT.Stream { Id = "owned-" + Guid.NewGuid().ToString("N"), Title = "My stream", Key = "owned-key-" + Guid.NewGuid().ToString("N") };
+			var stream = new YT.Stream { Id = "owned-" + Guid.NewGuid().ToString("N"), Title = "My stream", Key = "owned-key-" + Guid.NewGuid().ToString("N"), Resolution = "720p" };
 			var owned = new YT.Broadcast { Id = "b" + Guid.NewGuid().ToString("N").Substring(0, 10), Title = "Planned", Privacy = "public", LifeCycle = "ready", BoundStreamId = stream.Id, MonitorStream = false };
 			lock (HostFixture.Services) { YouTube.Streams.Add(stream); YouTube.Broadcasts.Add(owned); }
 			var live = f.GoLive(AddSignedInChannel(), $"id={owned.Id}&title=Planned&category=20&endStreamEvent=true");
 			Assert.Equal(stream.Key, live.Args.StreamName);
+			Assert.Equal("1280,720", f.Host.StageResolution);
 			var monitor = (BriviRa.StreamingSdk.StreamMonitor)live.Monitor;
 			Assert.True(SpinWait.SpinUntil(() => { monitor.Poll(); return owned.LifeCycle == "live"; }, 10000));
 			f.Session.Stop(live);
 
 			Assert.Equal("complete", owned.LifeCycle);
 			Assert.Contains(stream, YouTube.Streams);
+		}
+
+		[Fact]
+		public void GoingLiveWithoutThePageOnAStageTheTableLacksTakesTheTablesSize()
+		{
+			var channel = AddSignedInChannel(props => ((ChannelProps)props).OAuth.SetPrestreamParams("{\"title\":\"Saved title\"}"));
+			f.Host.StageResolution = "1600,900";
+			var live = f.Session.GoLive(channel, true);
+			try
+			{
+				Assert.Equal("1280,720", f.Host.StageResolution);
+				Assert.Equal((1280, 720), (live.Args.Channel.VideoWidth, live.Args.Channel.VideoHeight));
+				Assert.Contains(" 720p ", YouTube.StreamOf(Broadcast(live)).Title);
+			}
+			finally { f.Session.Stop(live); }
+		}
+
+		[Fact]
+		public void SettingStreamInfoWithTheSavedInfoAlwaysUsedShowsItOnTheFirstBroadcast()
+		{
+			CefForm page = null;
+			Action<CefForm> close = p => { page = p; p.SendPageCall("close-dialog", ""); };
+			CefForm.PageLoaded += close;
+			try
+			{
+				AddSignedInChannel(props =>
+				{
+					((ChannelProps)props).OAuth.SetPrestreamParams("{\"title\":\"Saved title\",\"description\":\"Saved text\",\"tags\":\"one,two\",\"alwaysUseThisInfo\":true}");
+					HostFixture.Click(props, "btnSetStreamInfo");
+				});
+			}
+			finally { CefForm.PageLoaded -= close; }
+
+			var shown = Newtonsoft.Json.Linq.JObject.Parse(page.Callbacks.Single(c => c.Key == "show-prestream-dialog").Value)["liveEvents"][1];
+			Assert.Equal(("Saved%20title", "Saved%20text", "one%2Ctwo"), ((string)shown["title"], (string)shown["description"], (string)shown["tags"]));
 		}
 
 		[Fact]

@@ -761,8 +761,9 @@ namespace FacebookLive
 
         internal void DeauthorizeAndSave()
         {
-            this.Deauthorize();
+            this.Username = null;
             this.SaveUserData();
+            this.Deauthorize();
         }
         internal void Deauthorize()
         {
@@ -1720,18 +1721,17 @@ namespace FacebookLive
                 try
                 {
                     // From versions above 2.11, place search returns place objects, and their
-                    // pages are turned into search results. An empty result is not cached, and it
-                    // leaves results null for the next step.
+                    // pages are turned into search results. An empty result is not cached.
                     if (this.Api.FacebookVersionNumber > new Version(2, 11))
                     {
                         List<FacebookPlaceSearchResult> placeResults = this.Api.GetPlaceSearchResults(this.AccessTokenJson.access_token, HttpUtility.UrlEncode(q)).data;
+                        results = new FacebookSearchResults();
+                        results.data = new List<FacebookSearchResult>();
 
                         if (placeResults != null && placeResults.Count > 0)
                         {
                             IEnumerable<FacebookSearchResult> pages = from p in placeResults select p.page;
 
-                            results = new FacebookSearchResults();
-                            results.data = new List<FacebookSearchResult>();
                             results.data.AddRange(pages);
 
                             this.cachedSearchPlaces[q] = results;
@@ -1743,8 +1743,6 @@ namespace FacebookLive
                         this.cachedSearchPlaces[q] = results = this.Api.GetSearchResults(this.AccessTokenJson.access_token, "place", HttpUtility.UrlEncode(q));
                     }
 
-                    // results may be null here after an empty place search. The exception this
-                    // raises is caught below and returns null.
                     List<FacebookSearchResult> resultsData = results.data;
                     if (resultsData != null && resultsData.Count > 0)
                     {
@@ -2333,9 +2331,7 @@ namespace FacebookLive
                                 this.abortAdProcess = true;
                                 this.AdStatus = AdBreakStatus.READY;
 
-                                // This uses monitor.Interval directly, while other places divide
-                                // it by 1000 to get seconds.
-                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)monitor.Interval);
+                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)(monitor.Interval / 1000));
                                 monitor.Properties.SetDateTimeProperty("PropAdsStatusStartTime", DateTime.UtcNow);
                                 monitor.SetProperty<String>("PropAdsStatus", String.Format(Parent.GetLocalizedText("msgAdBreakReady"), this.AdBreakHotkeyString));
 
@@ -2457,7 +2453,7 @@ namespace FacebookLive
                                 this.abortAdProcess = true;
                                 this.AdStatus = AdBreakStatus.PREPARED;
 
-                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)monitor.Interval);
+                                monitor.Properties.SetIntegerProperty("PropAdsStatusCountdown", length = (UInt16)(monitor.Interval / 1000));
                                 monitor.Properties.SetDateTimeProperty("PropAdsStatusStartTime", DateTime.UtcNow);
                                 monitor.SetProperty<String>("PropAdsStatus", String.IsNullOrEmpty(this.AdBreakHotkeyString) ? Parent.GetLocalizedText("msgAdBreakPreparedNoHotkey") : String.Format(Parent.GetLocalizedText("msgAdBreakPrepared"), this.AdBreakHotkeyString));
 
@@ -2719,8 +2715,8 @@ namespace FacebookLive
         }
 
         /// <summary>
-        /// Reports the resolved post-as target as JSON. Only the target fields are filled; the
-        /// dialog values computed by getPrestreamParams are not copied into the output.
+        /// Reports the stream info getPrestreamParams gives, with the resolved post-as target, as
+        /// JSON.
         /// </summary>
         public override string GetPrestreamParams()
         {
@@ -2746,7 +2742,7 @@ namespace FacebookLive
             String userId = UserId;
             String targetId = null;
             PreBroadcastParams pbparams = this.getPrestreamParams(ref postOn, out allTags, out tagList, ref postAs, ref userId, ref targetId, this.Channel, ref liveVideoList);
-            GetPrestreamParamsOutput output = new GetPrestreamParamsOutput();
+            GetPrestreamParamsOutput output = Utils.FromJson<GetPrestreamParamsOutput>(Utils.ToJson(pbparams));
             output.targetId = targetId;
             output.postAs = postAs;
             output.postOn = postOn;
