@@ -227,8 +227,9 @@ namespace Tests
 		[Fact]
 		public void ThePagesLookupsAreAnsweredAndACategorySearchWithNoMatchIsEmpty()
 		{
-			Twitch.Games.AddRange(new[] { new Services.TwitchService.Game { id = "1001", name = "Dungeons & Dragons" },
-				new Services.TwitchService.Game { id = "1002", name = "Dungeons of Dredmor" }, new Services.TwitchService.Game { id = "1003", name = "C++" } });
+			var games = new[] { new Services.TwitchService.Game { id = "1001", name = "Dungeons & Dragons" },
+				new Services.TwitchService.Game { id = "1002", name = "Dungeons of Dredmor" }, new Services.TwitchService.Game { id = "1003", name = "C++" } };
+			lock (HostFixture.Services) Twitch.Games.AddRange(games);
 			CefForm page = null;
 			Action<CefForm> lookups = p =>
 			{
@@ -243,7 +244,11 @@ namespace Tests
 			};
 			CefForm.PageLoaded += lookups;
 			try { AddSignedInChannel(props => HostFixture.Click(props, "btnSetStreamInfo")); }
-			finally { CefForm.PageLoaded -= lookups; }
+			finally
+			{
+				CefForm.PageLoaded -= lookups;
+				lock (HostFixture.Services) Twitch.Games.RemoveAll(games.Contains);
+			}
 
 			var callbacks = page.Callbacks.Where(c => c.Key.EndsWith("-lookup-callback")).Select(c => c.Value).ToList();
 			Assert.Equal("{\"value\":{\"27471\":\"Minecraft\"}}", callbacks[0]);

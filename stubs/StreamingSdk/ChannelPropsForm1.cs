@@ -567,8 +567,9 @@ namespace BriviRa.StreamingSdk
 				channel.VCodec = SelectedCodecKey;
 			if (cboAudioFormat.SelectedItem is KeyValuePair<string, string> format)
 			{
-				channel.AudioFormat = format.Key.Split('|')[0];
-				channel.AudioFormat2 = format.Key.Split('|')[2];
+				var parts = format.Key.Split('|');
+				channel.AudioFormat = parts[0];
+				channel.AudioFormat2 = parts[2];
 			}
 			if (int.TryParse(cboAudioBitrate.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var audioKbit))
 				channel.ABitRate = UseKbitAudioRate ? audioKbit.ToString(CultureInfo.InvariantCulture) : (audioKbit * 1000).ToString(CultureInfo.InvariantCulture);
