@@ -184,7 +184,7 @@ namespace Tests
 				"country-lookup-callback {\"value\":{\"CA\":\"Canada\"},\"err\":null}",
 			}, callbacks);
 			var info = BriviRa.Quamelix.AddinFramework.Utils.FromJson<global::FacebookLive.PreBroadcastParams>(channel.Channel.StreamInfo);
-			Assert.Equal(new[] { "My show", "Live cooking", "6003107902433", "110000001", "Chess", "120000002", "ALL_FRIENDS", "CA" },
+			Assert.Equal(new[] { "My show", "Live cooking", "6003107902433,6014257998345", "110000001", "Chess", "120000002", "ALL_FRIENDS", "CA" },
 				new[] { info.title, info.description, info.tags, info.checkin, info.videogame, info.game_id, info.privacy, info.locations });
 			Assert.True(info.useStreamInfo);
 		}

@@ -344,6 +344,7 @@ namespace FacebookLive
                     {
                         tagList.Add(FacebookLiveAuth.XSPLIT_BROADCASTER_CONTENT_TAG);
                     }
+                    pbparams.tags = String.Join(",", tagList.ToArray());
 
                     newValue = @params["videogame"] ?? String.Empty;
                     if ((videogame ?? String.Empty) != newValue) { saveChannelChanges = true; }
@@ -1338,7 +1339,7 @@ namespace FacebookLive
                     if (videos == null)
                     {
                         this.cachedLiveVideos[postAs2] = videos = new LiveVideos() { data = new List<LiveVideo>() { liveVideo } };
-                        this.cachedLiveVideoList[postAs2 + pbparams.mode] = videos.data;
+                        this.cachedLiveVideoList[postAs2 + pbparams.mode] = new List<LiveVideo>(videos.data);
                     }
                     else
                     {
@@ -2082,9 +2083,9 @@ namespace FacebookLive
                                 postOn = PostOnEnum.GROUP_WALL;
                             }
 
-                            // This reads me.accounts without a null check, so the user's page list
-                            // is expected to be loaded whenever groups did not match.
-                            if (postOn == PostOnEnum.UNKNONWN && me.accounts.data.Find(a => a.events != null && a.events.data.Find(e => e.id == target) != null) != null)
+                            // Events of the user's pages are searched only when the page list is
+                            // loaded and groups did not match.
+                            if (postOn == PostOnEnum.UNKNONWN && me.accounts != null && me.accounts.data != null && me.accounts.data.Find(a => a.events != null && a.events.data.Find(e => e.id == target) != null) != null)
                             {
                                 postOn = PostOnEnum.EVENT;
                             }
