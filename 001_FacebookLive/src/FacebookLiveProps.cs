@@ -2641,7 +2641,7 @@ namespace FacebookLive
                             if (state == "loading")
                             {
                                 setWizardTestProgress(0);
-                                ThreadPool.QueueUserWorkItem(s => doTestsInWizard(false, true, setRecommendedValuesFromTest));
+                                BeginInvoke(new Action(() => doTestsInWizard(false, true, setRecommendedValuesFromTest)));
                             }
                         }
                         else
@@ -2929,7 +2929,7 @@ namespace FacebookLive
         {
             int l = 0;
             var ret = getRecommendedBitrate(bwtVideoBitrate, out l);
-            LastTestResult.resfpsindex = l;
+            LastTestResult.resfpsindex = Math.Min(LastTestResult.resfpsindex, l);
             return ret;
         }
 
