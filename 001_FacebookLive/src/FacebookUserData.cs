@@ -174,7 +174,7 @@ namespace FacebookLive
                 // Appends into the cached list and advances the stored next link, so a repeat call
                 // moves on to the following batch.
                 this.accounts.data.AddRange(accounts.data);
-                this.accounts.paging.next = accounts.paging.next;
+                this.accounts.paging.next = accounts.paging?.next;
             }
 
             return accounts;
@@ -197,7 +197,7 @@ namespace FacebookLive
             if (groups != null)
             {
                 this.groups.data.AddRange(groups.data);
-                this.groups.paging.next = groups.paging.next;
+                this.groups.paging.next = groups.paging?.next;
             }
 
             return groups;
@@ -216,7 +216,7 @@ namespace FacebookLive
             if (events != null)
             {
                 this.events.data.AddRange(events.data);
-                this.events.paging.next = events.paging.next;
+                this.events.paging.next = events.paging?.next;
             }
 
             return events;
@@ -249,7 +249,7 @@ namespace FacebookLive
             if (events != null)
             {
                 account.events.data.AddRange(events.data);
-                account.events.paging.next = events.paging.next;
+                account.events.paging.next = events.paging?.next;
             }
 
             return events;
