@@ -29,8 +29,8 @@ namespace FacebookLive
 
         public virtual string ErrorMessage
         {
-            // Assumes error is non-null whenever IsSuccessful is false, as in this base class.
-            get { return this.IsSuccessful ? null : this.error.Message; }
+            // A derived type may report failure with no error object, so error may be null here.
+            get { return this.IsSuccessful ? null : this.error?.Message; }
         }
     }
 
