@@ -189,6 +189,24 @@ namespace Tests
 			Assert.True(info.useStreamInfo);
 		}
 
+		[Fact]
+		public void AStoredGameNamedInSeveralWordsIsFoundForThePrestreamPage()
+		{
+			lock (HostFixture.Services) Facebook.Games["120000009"] = "Grand Theft Auto";
+			var channel = AddSignedInChannel();
+			channel.Channel.StreamInfo = "{\"title\":\"t\",\"videogame\":\"Grand Theft Auto\"}";
+			CefForm page = null;
+			Action<CefForm> seen = p => page = p;
+			CefForm.PageLoaded += seen;
+			try { f.Session.Stop(f.GoLive(channel, StartBroadcast)); }
+			finally
+			{
+				CefForm.PageLoaded -= seen;
+				lock (HostFixture.Services) Facebook.Games.Remove("120000009");
+			}
+			Assert.Contains("\"game_id\":\"120000009\"", page.Callbacks.First(c => c.Key == "show-prestream-dialog").Value);
+		}
+
 		/// <summary>The start-broadcast parameters the pre-stream page answers with when going live.</summary>
 		const string StartBroadcast = "title=On%20air&description=&tags=&checkin=&videogame=&game_id=&privacy=EVERYONE&locations=&useStreamInfo=false";
 

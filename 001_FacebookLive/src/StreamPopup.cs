@@ -141,6 +141,7 @@ namespace FacebookLive
                 _pbparams.title = Utils.SafeEscapeDataString(HttpUtility.JavaScriptStringEncode(_pbparams.title.Replace("%", "%25")));
             if (!String.IsNullOrEmpty(_pbparams.description))
                 _pbparams.description = Utils.SafeEscapeDataString(HttpUtility.JavaScriptStringEncode(_pbparams.description.Replace("%", "%25")));
+            var rawVideogame = _pbparams.videogame;
             if (!String.IsNullOrEmpty(_pbparams.videogame))
                 _pbparams.videogame = Utils.SafeEscapeDataString(HttpUtility.JavaScriptStringEncode(_pbparams.videogame.Replace("%", "%25")));
 
@@ -167,13 +168,13 @@ namespace FacebookLive
 
             // add the game tags data
             _pbparams.videogameObj.Clear();
-            if (!String.IsNullOrEmpty(_pbparams.videogame))
+            if (!String.IsNullOrEmpty(rawVideogame))
             {
-                _auth.GameTagLookup(_pbparams.videogame, delegate(IDictionary<string, string> dic) { 
+                _auth.GameTagLookup(rawVideogame, delegate(IDictionary<string, string> dic) { 
                     _pbparams.videogameObj = (Dictionary<string, string>)dic;
                     // If no game's name equals the stored videogame value, FirstOrDefault returns
                     // a default pair and game_id becomes null.
-                    _pbparams.game_id = dic.FirstOrDefault(kvp => kvp.Value.Equals(_pbparams.videogame)).Key;
+                    _pbparams.game_id = dic.FirstOrDefault(kvp => kvp.Value.Equals(rawVideogame)).Key;
                 });
             }
 
@@ -410,13 +411,12 @@ namespace FacebookLive
 
                         try
                         {
-                            // Because isNew is the same test as this one, the API object here
-                            // always receives an empty id and a null liveVideo. This is what makes
-                            // the post create a video instead of updating one.
-                            if (String.IsNullOrEmpty(_pbparams.id))
+                            // A new video gives the API object an empty id and a null liveVideo,
+                            // which makes the post create a video instead of updating one.
+                            _auth.LiveVideoId = _pbparams.id;
+                            _auth.liveVideo = isNew ? null : selectedLive;
+                            if (isNew)
                             {
-                                _auth.LiveVideoId = _pbparams.id;
-                                _auth.liveVideo = isNew ? null : selectedLive;
                                 selectedLive = null;
                             }
 
@@ -622,7 +622,7 @@ namespace FacebookLive
                         // looked-up video's values stay in _pbparams after this call.
                         PreBroadcastParams pb2 = _pbparams;
                         pb2.title = Utils.SafeEscapeDataString(HttpUtility.JavaScriptStringEncode(lv.title.Replace("%", "%25")));
-                        pb2.description = Utils.SafeEscapeDataString(HttpUtility.JavaScriptStringEncode(lv.description.Replace("%", "%25")));
+                        pb2.description = Utils.SafeEscapeDataString(HttpUtility.JavaScriptStringEncode((lv.description ?? String.Empty).Replace("%", "%25")));
 
                         pb2.checkinObj.Clear();
                         if (lv.video.place != null)
