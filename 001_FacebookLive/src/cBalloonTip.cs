@@ -140,12 +140,12 @@ namespace FacebookLive {
                     int height;
                     // A missing, unparsable or unchanged height keeps the current height.
                     if (!query.ContainsKey("height") || !int.TryParse(query["height"], NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out height) || ClientSize.Height == height) {
-                        height = ClientSize.Height;
+                        height = (int)Math.Round(ClientSize.Height / Utils.DpiScaleY);
                     }
 
                     int width;
                     if (!query.ContainsKey("width") || !int.TryParse(query["width"], NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out width) || ClientSize.Width == width) {
-                        width = ClientSize.Width;
+                        width = (int)Math.Round(ClientSize.Width / Utils.DpiScaleX);
                     }
 
                     // The page reports unscaled sizes, which are scaled by the DPI factors. At
