@@ -273,8 +273,11 @@ namespace DailyMotion
             {
                 try
                 {
-                    // The accessToken argument is not sent; the logout request relies on whatever
-                    // AccessToken the instance currently holds for its header.
+                    // The accessToken argument is stored on the instance, so the logout request
+                    // carries it in its header.
+                    if (this.AccessToken != accessToken) {
+                        this.AccessToken = accessToken;
+                    }
                     return base.SendGetRequest<Response>("logout", new Dictionary<string, string>());
                 }
                 catch (ArgumentException argEx)
