@@ -406,6 +406,8 @@ namespace DailyMotion
 
         private void AskToSetGameName()
         {
+            drSetGame = DialogResult.None;
+            gameId = null;
             Context.Post(a =>
                              {
                                  using (var setGame = new SetGame(Parent))
@@ -576,7 +578,7 @@ namespace DailyMotion
 
         public override string ExchangeOAuthCodeToToken(string code)
         {
-            AccessTokenJson = null;
+            AccessTokenJson = new AuthToken();
             if (!string.IsNullOrEmpty(code) && getAccessToken(code))
             {
                 doPostAuthProc();
