@@ -101,6 +101,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SetStreamInfoShowsThePageAlsoWhenTheDefaultCategoryIsNotFound()
+		{
+			var justChatting = Kick.Categories.Single(c => c.name == "Just Chatting");
+			lock (HostFixture.Services) Kick.Categories.Remove(justChatting);
+			string[] sent = null;
+			HostFixture.WhenShown("StreamPopup", popup => { sent = ((CefForm)popup).Callbacks.Select(c => c.Key).ToArray(); popup.Close(); });
+			try { AddSignedInChannel(props => HostFixture.Click(props, "btnSetStreamInfo")); }
+			finally { lock (HostFixture.Services) Kick.Categories.Insert(0, justChatting); }
+			Assert.Contains("show-prestream-dialog", sent);
+		}
+
+		[Fact]
 		public void GoingLivePatchesThePagesInfoAndShowsAddressKeyAndLink()
 		{
 			var channel = AddSignedInChannel();

@@ -185,7 +185,7 @@ namespace Kick
                 if (categories != null)
                 {
                     var category = categories.ElementAtOrDefault(0);
-                    if (!string.IsNullOrEmpty(category.name))
+                    if (category != null && !string.IsNullOrEmpty(category.name))
                     {
                         name = category.name;
                         CategoryId = category.id.ToString();
