@@ -211,11 +211,14 @@ namespace JalroFen
                         // or warning.
                         if (chex == null || (!isMultitrackVideo && ies.Count >= 1))
                         {
-                            if (isRtmp)
+                            var rtmpendpoint = isRtmp ? ies.Find(e => e.protocol == (useRtmps ? "RTMPS" : "RTMP")) : null;
+                            if (isRtmp && rtmpendpoint == null)
                             {
-                                // Find returns null when no endpoint matches the protocol, and the
-                                // next lines dereference it.
-                                var rtmpendpoint = ies.Find(e => e.protocol == (useRtmps ? "RTMPS" : "RTMP"));
+                                // No endpoint matches the protocol, so the stream cannot start.
+                                chex = new ShowMessageException(_parent.GetLocalizedText("msgMultitrackVideoApiError"));
+                            }
+                            else if (isRtmp)
+                            {
                                 if (useRtmp)
                                 {
                                     streamArgs.AutoIngestUrl = rtmpendpoint.url_template.Replace("/{stream_key}", "");
