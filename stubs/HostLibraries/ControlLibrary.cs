@@ -92,7 +92,7 @@ namespace QuameLix.ControlLibrary
 	{
 		public static void BeginInvokeIfRequired(Control control, Action action)
 		{
-			if (control.InvokeRequired || control.IsHandleCreated) control.BeginInvoke(action); else action();
+			if (control.IsHandleCreated) control.BeginInvoke(action); else action();
 		}
 	}
 

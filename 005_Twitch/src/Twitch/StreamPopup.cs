@@ -95,7 +95,7 @@ namespace Twitch
 			this.firstLoadEnd = false;
 			this.firstLoadDelayTimer.Dispose();
 			this.firstLoadDelayTimer = null;
-			this.CenterToArea(this._mainFormRect);
+			this.BeginInvokeIfRequired(new Action(() => this.CenterToArea(this._mainFormRect)));
 		}
 
 		protected override void OnLoadEnd(QuameLix.ControlLibrary.Overlay o, string url)
