@@ -219,7 +219,7 @@ namespace Vimeo
 			
 			// Without a token no capability check runs, so the result of the base validation
 			// stands.
-			if (auth.HasAccessToken == true)
+			if (isValid && auth.HasAccessToken == true)
 			{
 				// The selected team is saved before the capability query so it is kept even when
 				// validation then fails.
