@@ -846,6 +846,8 @@ namespace YouTubeLive
 
         protected override bool OnBeforeTestBandwidth2()
         {
+            origWidth = Channel.VideoWidth;
+            origHeight = Channel.VideoHeight;
             if (rbAuthStreamKey.Checked) return true;
 
             Google.Apis.YouTube.v3.Data.LiveStream lstream = new Google.Apis.YouTube.v3.Data.LiveStream();
