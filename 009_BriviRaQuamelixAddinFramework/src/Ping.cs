@@ -261,7 +261,7 @@ namespace BriviRa.Quamelix.AddinFramework {
 
             Stopwatch watch = new Stopwatch();
 
-            // One event is reused across rounds and reset before each wait.
+            // A fresh event is created for each round so a late signal cannot reach a later wait.
             ManualResetEvent handle = new ManualResetEvent(false);
             bool waithandleResult;
 
@@ -277,6 +277,7 @@ namespace BriviRa.Quamelix.AddinFramework {
                     if(_pvDebug) Utils.WriteToDebugView(string.Format("{3}: ping {0} - {2} : {1}", host, port, ipAddress, mdr[0]), "pvdebug");
 
                     watch.Reset();
+                    handle = new ManualResetEvent(false);
                     var result = connect.BeginConnect(ipAddress, (int)port, new AsyncCallback(QuameLix.ControlLibrary.PingThread.ConnectCallback),
                                     new QuameLix.ControlLibrary.PingThread.ConnectionCallbackInfo {
                                         addr = host,
@@ -290,7 +291,6 @@ namespace BriviRa.Quamelix.AddinFramework {
                     // Timing starts after BeginConnect returns and stops when the callback signals
                     // or the timeout ends.
                     watch.Start();
-                    handle.Reset();
                     // Returns false after _pingTimeout ms with no signal; that round counts as a
                     // timeout.
                     waithandleResult = handle.WaitOne((int)_pingTimeout);
