@@ -33,11 +33,10 @@ namespace BriviRa.Quamelix.AddinFramework
         public static string XmlEncode(string input)
         {
             var xDoc = new XmlDocument();
-            // Must create a root element, and set it's InnerText to make HttpUtility.HtmlAttributeEncode work
+            // Must create a root element, and set it's InnerText to have the text escaped
             xDoc.LoadXml("<foo/>");
-            // Setting InnerText and reading InnerXml escapes the already attribute-encoded text
-            // again, so "&" ends up as "&amp;amp;".
-            xDoc.DocumentElement.InnerText = HttpUtility.HtmlAttributeEncode(input);
+            // Setting InnerText and reading InnerXml escapes the text once, so "&" ends up as "&amp;".
+            xDoc.DocumentElement.InnerText = input;
             return xDoc.DocumentElement.InnerXml;
         }
 
