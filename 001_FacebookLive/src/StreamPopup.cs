@@ -206,7 +206,7 @@ namespace FacebookLive
             firstLoadDelayTimer = null;
             if (_mode == MODE_PRESTREAM)
             {
-                CenterToArea(_parentRect);
+                this.BeginInvokeIfRequired(() => CenterToArea(_parentRect));
             }
         }
 

@@ -226,7 +226,7 @@ namespace Kick
             // again.
             firstLoadDelayTimer.Dispose();
             firstLoadDelayTimer = null;
-            CenterToArea(_parentRect);
+            frmEx.BeginInvokeIfRequired(this, () => CenterToArea(_parentRect));
         }
 
         protected override void ProcessJSCall(string methodName, string callback, string param)

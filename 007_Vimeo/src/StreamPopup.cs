@@ -152,7 +152,7 @@ namespace Vimeo
         }
         private void firstLoadDelayTimerCallback(object state)
         {
-            CenterToArea(_parentRect);
+            Utility.BeginInvokeIfRequired(this, () => CenterToArea(_parentRect));
             firstLoadDelayTimer.Dispose();
             firstLoadDelayTimer = null;
         }

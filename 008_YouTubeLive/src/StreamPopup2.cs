@@ -183,7 +183,7 @@ namespace YouTubeLive
         /// </summary>
         private void firstLoadDelayTimerCallback(object state)
         {
-            CenterToArea(_parentRect);
+            this.BeginInvokeIfRequired(() => CenterToArea(_parentRect));
             firstLoadEnd = false;
             firstLoadDelayTimer.Dispose();
             firstLoadDelayTimer = null;
