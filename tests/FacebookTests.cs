@@ -184,9 +184,27 @@ namespace Tests
 				"country-lookup-callback {\"value\":{\"CA\":\"Canada\"},\"err\":null}",
 			}, callbacks);
 			var info = BriviRa.Quamelix.AddinFramework.Utils.FromJson<global::FacebookLive.PreBroadcastParams>(channel.Channel.StreamInfo);
-			Assert.Equal(new[] { "My show", "Live cooking", "6003107902433", "110000001", "Chess", "120000002", "ALL_FRIENDS", "CA" },
+			Assert.Equal(new[] { "My show", "Live cooking", "6003107902433,6014257998345", "110000001", "Chess", "120000002", "ALL_FRIENDS", "CA" },
 				new[] { info.title, info.description, info.tags, info.checkin, info.videogame, info.game_id, info.privacy, info.locations });
 			Assert.True(info.useStreamInfo);
+		}
+
+		[Fact]
+		public void AStoredGameNamedInSeveralWordsIsFoundForThePrestreamPage()
+		{
+			lock (HostFixture.Services) Facebook.Games["120000009"] = "Grand Theft Auto";
+			var channel = AddSignedInChannel();
+			channel.Channel.StreamInfo = "{\"title\":\"t\",\"videogame\":\"Grand Theft Auto\"}";
+			CefForm page = null;
+			Action<CefForm> seen = p => page = p;
+			CefForm.PageLoaded += seen;
+			try { f.Session.Stop(f.GoLive(channel, StartBroadcast)); }
+			finally
+			{
+				CefForm.PageLoaded -= seen;
+				lock (HostFixture.Services) Facebook.Games.Remove("120000009");
+			}
+			Assert.Contains("\"game_id\":\"120000009\"", page.Callbacks.First(c => c.Key == "show-prestream-dialog").Value);
 		}
 
 		/// <summary>The start-broadcast parameters the pre-stream page answers with when going live.</summary>
