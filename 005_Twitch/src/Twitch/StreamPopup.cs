@@ -35,7 +35,7 @@ namespace Twitch
 			this._url = CefControl.GetResourceFileContent(Assembly.GetAssembly(base.GetType()), "prestream_dialog_outputs_twitch.html", true);
 			this._parent = parent;
 			this._props = (frmTwitchProps)parent;
-			this._auth = (OAuthTwitch)((ChannelProps)this._props).OAuth;
+			this._auth = (OAuthTwitch)this._props.OAuth;
 			CefForm.DevDebug = parent.devDebug;
 			// The main window rectangle is read once here and reused for every re-centring.
 			this._mainFormRect = (Rectangle)this._parent.Host.CallFunction2("getmainformrect", new object[0]);
@@ -49,8 +49,7 @@ namespace Twitch
 		/// </summary>
 		public void CenterToArea(Rectangle area)
 		{
-			bool visible = ((Control)this._props).Visible;
-			if (visible)
+			if (this._props.Visible)
 			{
 				base.StartPosition = FormStartPosition.CenterParent;
 			}
@@ -103,14 +102,14 @@ namespace Twitch
 			base.OnLoadEnd(o, url);
 			if (this.firstLoadEnd)
 			{
-				string text = "prestream_dialog_vimeo_chrome";
+				string localeName = "prestream_dialog_vimeo_chrome";
 				string cultureJS = Localizer.CultureJS;
-				string value = (string)this._parent.Host.CallFunction2("getlanguage", new object[]
+				string languageData = (string)this._parent.Host.CallFunction2("getlanguage", new object[]
 				{
-					text,
+					localeName,
 					cultureJS
 				});
-				this.ProcessJSCallback("set-language-file", string.Format("value={0}&name={1}&code={2}", Utils.SafeEscapeDataString(value), Utils.SafeEscapeDataString(text), Utils.SafeEscapeDataString(cultureJS)), CefForm.DevDebug);
+				this.ProcessJSCallback("set-language-file", string.Format("value={0}&name={1}&code={2}", Utils.SafeEscapeDataString(languageData), Utils.SafeEscapeDataString(localeName), Utils.SafeEscapeDataString(cultureJS)), CefForm.DevDebug);
 				this.pbp = new StreamPopup.PrestreamParams
 				{
 					title = ((string.IsNullOrEmpty(this.StreamTitle) ? "" : Utils.SafeEscapeDataString(this.StreamTitle.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")))),
@@ -122,36 +121,32 @@ namespace Twitch
 				KeyValuePair<string, string> streamCategory = this.StreamCategory;
 				// Category and language are only sent when a key exists; the display value alone
 				// is never sent without its key.
-				bool flag = !string.IsNullOrEmpty(streamCategory.Key);
-				if (flag)
+				if (!string.IsNullOrEmpty(streamCategory.Key))
 				{
 					this.pbp.category = new KeyValuePair<string, string>(streamCategory.Key, Utils.SafeEscapeDataString(streamCategory.Value.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
 				}
-				streamCategory = this.StreamLanguage;
-				bool flag2 = !string.IsNullOrEmpty(streamCategory.Key);
-				if (flag2)
+				KeyValuePair<string, string> streamLanguage = this.StreamLanguage;
+				if (!string.IsNullOrEmpty(streamLanguage.Key))
 				{
-					this.pbp.stream_language = new KeyValuePair<string, string>(streamCategory.Key, Utils.SafeEscapeDataString(streamCategory.Value.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
+					this.pbp.stream_language = new KeyValuePair<string, string>(streamLanguage.Key, Utils.SafeEscapeDataString(streamLanguage.Value.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
 				}
-				bool flag3 = this.StreamTags != null && this.StreamTags.Count<string>() > 0;
-				if (flag3)
+				if (this.StreamTags != null && this.StreamTags.Count<string>() > 0)
 				{
 					this.pbp.tags = (from e in this.StreamTags
 									 select Utils.SafeEscapeDataString(e.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"))).ToList<string>();
 				}
-				bool flag4 = this.StreamContentClassificationLabels != null && this.StreamContentClassificationLabels.Count<string>() > 0;
-				if (flag4)
+				if (this.StreamContentClassificationLabels != null && this.StreamContentClassificationLabels.Count<string>() > 0)
 				{
-					Dictionary<string, string> dictionary = new Dictionary<string, string>();
+					Dictionary<string, string> labels = new Dictionary<string, string>();
 					// Only labels known to the auth object are sent, matched to the stored ids
 					// without regard to case; stored ids with no matching label are dropped.
 					foreach (ContentClassificationLabel contentClassificationLabel in from e in this._auth.CCLs
 																					 where this.StreamContentClassificationLabels.Contains(e.id, StringComparer.InvariantCultureIgnoreCase)
 																					 select e)
 					{
-						dictionary[contentClassificationLabel.id] = Utils.SafeEscapeDataString(contentClassificationLabel.name.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
+						labels[contentClassificationLabel.id] = Utils.SafeEscapeDataString(contentClassificationLabel.name.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
 					}
-					this.pbp.content_classification_labels = dictionary;
+					this.pbp.content_classification_labels = labels;
 				}
 				// Serialized with the same settings used to read the reply, so dictionaries and
 				// key/value pairs travel as arrays rather than JSON objects and the page sees one
@@ -169,75 +164,64 @@ namespace Twitch
 		protected override void ProcessJSCall(string methodName, string callback, string param)
 		{
 			base.ProcessJSCall(methodName, callback, param);
-			string text = methodName;
-			string text2 = text;
-			if (text2 == "dialog-resized")
+			if (methodName == "dialog-resized")
 			{
 				NameValueCollection qs = HttpUtility.ParseQueryString(param);
-				string s = qs["height"];
-				string s2 = qs["width"];
-				string text3 = qs["reposition"];
 				// The page reports its size in unscaled pixels; it is multiplied by the overlay
 				// scale and rounded. For example, 605 x 461 at a scale of 1.5 becomes 908 x 692
 				// (907.5 rounds to even, 908). A missing or non-numeric width or height makes
 				// int.Parse throw.
-				int num = (int)Math.Round((double)(int.Parse(s2) * QuameLix.ControlLibrary.Overlay.ScaleX), 0);
-				int num2 = (int)Math.Round((double)(int.Parse(s) * QuameLix.ControlLibrary.Overlay.ScaleY), 0);
+				int width = (int)Math.Round(int.Parse(qs["width"]) * QuameLix.ControlLibrary.Overlay.ScaleX, 0);
+				int height = (int)Math.Round(int.Parse(qs["height"]) * QuameLix.ControlLibrary.Overlay.ScaleY, 0);
 				// A resize only happens when the size changes, so a repeated report causes no
 				// extra CefResize or re-centring.
-				bool flag = num == base.Width && num2 == base.Height;
-				if (!flag)
+				if (width != base.Width || height != base.Height)
 				{
-					base.Width = num;
-					base.Height = num2;
+					base.Width = width;
+					base.Height = height;
 					base.CefResize(base.Width, base.Height, false, false);
 					this.CenterToArea(this._mainFormRect);
 				}
 			}
-			else if (text2 == "category-lookup")
+			else if (methodName == "category-lookup")
 			{
-				NameValueCollection nameValueCollection = HttpUtility.ParseQueryString(param);
-				string q = nameValueCollection["q"];
+				string q = HttpUtility.ParseQueryString(param)["q"];
 				IDictionary<string, string> categories = this._auth.GetCategories(q);
-				Dictionary<string, string> d = new Dictionary<string, string>();
-				bool flag2 = categories != null;
-				if (flag2)
+				Dictionary<string, string> results = new Dictionary<string, string>();
+				if (categories != null)
 				{
-					d = categories.ToDictionary((KeyValuePair<string, string> x) => x.Key.ToString(), (KeyValuePair<string, string> x) => Utils.SafeEscapeDataString(x.Value.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
+					results = categories.ToDictionary((KeyValuePair<string, string> x) => x.Key.ToString(), (KeyValuePair<string, string> x) => Utils.SafeEscapeDataString(x.Value.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")));
 				}
-				this.doLookupCallback(methodName, d);
+				this.doLookupCallback(methodName, results);
 			}
-			else if (text2 == "stream-language-lookup")
+			else if (methodName == "stream-language-lookup")
 			{
-				NameValueCollection nameValueCollection2 = HttpUtility.ParseQueryString(param);
-				string q = nameValueCollection2["q"];
-				IEnumerable<CultureInfo> source = from e in this._auth.AllCultures
+				string q = HttpUtility.ParseQueryString(param)["q"];
+				IEnumerable<CultureInfo> cultures = from e in this._auth.AllCultures
 												  where e.TwoLetterISOLanguageName.IndexOf(q, StringComparison.InvariantCultureIgnoreCase) >= 0 || e.EnglishName.IndexOf(q, StringComparison.InvariantCultureIgnoreCase) >= 0 || e.DisplayName.IndexOf(q, StringComparison.InvariantCultureIgnoreCase) >= 0 || e.NativeName.IndexOf(q, StringComparison.InvariantCultureIgnoreCase) >= 0
 												  select e;
-				Dictionary<string, string> dictionary = new Dictionary<string, string>();
+				Dictionary<string, string> languages = new Dictionary<string, string>();
 				// Several cultures share one two-letter code; the first one found wins and
 				// supplies the native name.
-				foreach (CultureInfo cultureInfo in source)
+				foreach (CultureInfo cultureInfo in cultures)
 				{
-					bool flag3 = !dictionary.ContainsKey(cultureInfo.TwoLetterISOLanguageName);
-					if (flag3)
+					if (!languages.ContainsKey(cultureInfo.TwoLetterISOLanguageName))
 					{
-						dictionary[cultureInfo.TwoLetterISOLanguageName] = cultureInfo.NativeName;
+						languages[cultureInfo.TwoLetterISOLanguageName] = cultureInfo.NativeName;
 					}
 				}
-				this.doLookupCallback(methodName, dictionary);
+				this.doLookupCallback(methodName, languages);
 			}
-			else if (text2 == "tags-lookup")
+			else if (methodName == "tags-lookup")
 			{
-				NameValueCollection nameValueCollection3 = HttpUtility.ParseQueryString(param);
-				string q = nameValueCollection3["q"];
-				string requestId = nameValueCollection3["requestId"];
+				NameValueCollection query = HttpUtility.ParseQueryString(param);
+				string q = query["q"];
+				string requestId = query["requestId"];
 				// Tag suggestions come only from the tags loaded at open, with a case-sensitive
 				// prefix match. When there were none, no callback is sent at all, so the page gets
 				// no reply for that request.
 				IEnumerable<string> tags = this.pbp.tags;
-				bool flag4 = tags != null && tags.Count<string>() > 0;
-				if (flag4)
+				if (tags != null && tags.Count<string>() > 0)
 				{
 					IEnumerable<string> results = from e in tags
 												  where e.StartsWith(q)
@@ -245,15 +229,14 @@ namespace Twitch
 					this.doLookupCallback(methodName, requestId, results);
 				}
 			}
-			else if (text2 == "classification-lookup")
+			else if (methodName == "classification-lookup")
 			{
-				NameValueCollection nameValueCollection4 = HttpUtility.ParseQueryString(param);
-				string q = nameValueCollection4["q"];
-				string requestId = nameValueCollection4["requestId"];
+				NameValueCollection query = HttpUtility.ParseQueryString(param);
+				string q = query["q"];
+				string requestId = query["requestId"];
 				IEnumerable<ContentClassificationLabel> ccLs = this._auth.CCLs;
 				Dictionary<string, string> results = new Dictionary<string, string>();
-				bool flag5 = ccLs != null;
-				if (flag5)
+				if (ccLs != null)
 				{
 					results = (from e in ccLs
 							   where e.name.IndexOf(q, StringComparison.InvariantCultureIgnoreCase) >= 0 || e.id.IndexOf(q, StringComparison.InvariantCultureIgnoreCase) >= 0
@@ -261,31 +244,31 @@ namespace Twitch
 				}
 				this.doLookupCallback(methodName, requestId, results);
 			}
-			else if (text2 == "close-dialog")
+			else if (methodName == "close-dialog")
 			{
 				base.DialogResult = DialogResult.Cancel;
 				this.BeginInvokeIfRequired(new Action(base.Close));
 			}
-			else if (text2 == "start-broadcast")
+			else if (methodName == "start-broadcast")
 			{
-				NameValueCollection nameValueCollection5 = HttpUtility.ParseQueryString(param);
-				this.StreamTitle = nameValueCollection5["title"];
+				NameValueCollection query = HttpUtility.ParseQueryString(param);
+				this.StreamTitle = query["title"];
 				// Only keys come back from the page; the display names are left empty, so readers
 				// of StreamCategory or StreamLanguage after OK must not rely on Value.
-				this.StreamCategory = new KeyValuePair<string, string>(nameValueCollection5["category"], "");
-				this.StreamLanguage = new KeyValuePair<string, string>(nameValueCollection5["stream_language"], "");
+				this.StreamCategory = new KeyValuePair<string, string>(query["category"], "");
+				this.StreamLanguage = new KeyValuePair<string, string>(query["stream_language"], "");
 				// Tags and labels arrive as JSON dictionaries and only their keys are kept. A
 				// missing field yields null and the following Keys access throws.
-				Dictionary<string, string> dictionary2 = JsonConvert.DeserializeObject<Dictionary<string, string>>(nameValueCollection5["tags"], this.jsonSerializerSettings);
-				this.StreamTags = dictionary2.Keys;
-				dictionary2 = JsonConvert.DeserializeObject<Dictionary<string, string>>(nameValueCollection5["content_classification_labels"], this.jsonSerializerSettings);
-				this.StreamContentClassificationLabels = (from x in dictionary2
+				Dictionary<string, string> entries = JsonConvert.DeserializeObject<Dictionary<string, string>>(query["tags"], this.jsonSerializerSettings);
+				this.StreamTags = entries.Keys;
+				entries = JsonConvert.DeserializeObject<Dictionary<string, string>>(query["content_classification_labels"], this.jsonSerializerSettings);
+				this.StreamContentClassificationLabels = (from x in entries
 														  select x.Key).ToList<string>();
 				// Flags are true only for the exact string "true"; anything else, including a
 				// missing field, is false.
-				this.StreamRerun = (nameValueCollection5["rerun"] == "true");
-				this.StreamIsBrandedContent = (nameValueCollection5["is_branded_content"] == "true");
-				this.AlwaysUseThisStreamInfo = (nameValueCollection5["useStreamInfo"] == "true");
+				this.StreamRerun = (query["rerun"] == "true");
+				this.StreamIsBrandedContent = (query["is_branded_content"] == "true");
+				this.AlwaysUseThisStreamInfo = (query["useStreamInfo"] == "true");
 				// DialogResult is set before the close is queued, so the host reads OK or Cancel.
 				base.DialogResult = DialogResult.OK;
 				this.BeginInvokeIfRequired(new Action(base.Close));
@@ -305,8 +288,7 @@ namespace Twitch
 			// Set first, so callbacks raised while closing are skipped by ProcessJSCallback.
 			this.isClosingCefForm = true;
 			base.OnFormClosing(e);
-			bool cancel = e.Cancel;
-			if (cancel)
+			if (e.Cancel)
 			{
 				base.DialogResult = DialogResult.Cancel;
 			}
@@ -315,8 +297,7 @@ namespace Twitch
 		protected override void ProcessJSCallback(string callback, string result, bool writeToDebug)
 		{
 			// Calls into the page are dropped once the form is closing, disposed or has no handle.
-			bool flag = this.IsClosing || base.IsDisposed || !base.IsHandleCreated;
-			if (!flag)
+			if (!this.IsClosing && !base.IsDisposed && base.IsHandleCreated)
 			{
 				try
 				{
@@ -326,8 +307,7 @@ namespace Twitch
 				{
 					// The fallback runs JavaScript directly only when the handle is gone;
 					// otherwise the exception is swallowed.
-					bool flag2 = !base.IsHandleCreated;
-					if (flag2)
+					if (!base.IsHandleCreated)
 					{
 						if (writeToDebug)
 						{
@@ -370,8 +350,7 @@ namespace Twitch
 		{
 			get
 			{
-				bool flag = this._jsonSerializerSettings == null;
-				if (flag)
+				if (this._jsonSerializerSettings == null)
 				{
 					this._jsonSerializerSettings = new JsonSerializerSettings();
 					this._jsonSerializerSettings.Converters.Add(new DictionaryAsArrayConverter());
@@ -383,8 +362,7 @@ namespace Twitch
 
 		protected override void Dispose(bool disposing)
 		{
-			bool flag = disposing && this.components != null;
-			if (flag)
+			if (disposing && this.components != null)
 			{
 				this.components.Dispose();
 			}
