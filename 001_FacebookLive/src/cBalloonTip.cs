@@ -48,10 +48,10 @@ namespace FacebookLive {
             StringBuilder sb = new StringBuilder();
 
             foreach (List<int> res in _resList) {
-                // Each entry is indexed by fps, height, width, bitrate, max bitrate and min
-                // bitrate. Heights of 1081 and above are flagged "skull". For example
-                // {30,1080,1920,4000,6000,1000} is keyed "1080p@" plus the ResListByFps text for
-                // 30.
+                // Each entry holds the ResListByFps key, width, height, bitrate, max bitrate and
+                // min bitrate (see FacebookLiveProps.ResList). Keys of 1081 and above (1080p at 60
+                // fps) are flagged "skull". For example {1080,1920,1080,4500,6000,3000} is keyed
+                // "1080p@" plus the ResListByFps text for 1080, 30.
                 sb.AppendFormat(",\"{0}p@{7}\" : {{ \"size\" : \"{1} x {2}\", \"bitrate\" : \"{3}\", \"maxbitrate\" : \"{4}\", \"minbitrate\" : \"{5}\", \"skull\" : {6} }}", res[2], res[1], res[2], res[3], res[4], res[5], res[0] >= 1081 ? "true" : "false", FacebookLiveProps.ResListByFps[res[0]]);
             }
 
