@@ -153,11 +153,11 @@ namespace Twitch
 				// shape in both directions.
 				string param = JsonConvert.SerializeObject(this.pbp, this.jsonSerializerSettings);
 				this.ProcessJSCallback("show-prestream-dialog", param);
-				// One-shot timer, 200 ms and no period (-1). Until it fires, firstLoadEnd stays
+				// One-shot timer, 200 ms and no period (Timeout.Infinite). Until it fires, firstLoadEnd stays
 				// true, so only the first load in that window pushes language and values to the
 				// page; the callback then re-centres once the page has had time to report its
 				// size.
-				this.firstLoadDelayTimer = new System.Threading.Timer(new TimerCallback(this.firstLoadDelayTimerCallback), null, 200, -1);
+				this.firstLoadDelayTimer = new System.Threading.Timer(new TimerCallback(this.firstLoadDelayTimerCallback), null, 200, Timeout.Infinite);
 			}
 		}
 
