@@ -896,8 +896,6 @@ namespace YouTubeLive
                 }
             }
 
-            origWidth = Channel.VideoWidth;
-            origHeight = Channel.VideoHeight;
             Channel.VideoWidth = 640;
             Channel.VideoHeight = 360;
             Channel.DontUseDefaultMixerResolution = true;
