@@ -2672,7 +2672,7 @@ namespace FacebookLive
             if (isLoggedIn && null == LastTestResult)
             {
                 setWizardTestProgress(0);
-                ThreadPool.QueueUserWorkItem(s => doTestsInWizard(false, true, setRecommendedValuesFromTest));
+                BeginInvoke(new Action(() => doTestsInWizard(false, true, setRecommendedValuesFromTest)));
             }
             else
             {
