@@ -215,8 +215,8 @@ namespace Kick
 
             firstLoadEnd = false;
 
-            // One-shot timer: a period of Timeout.Infinite means it fires once, 200 ms after the first load, and
-            // re-centres the dialog once the page has had time to settle its size.
+            // One-shot timer: a period of Timeout.Infinite means it fires once, 200 ms after the
+            // first load, and re-centres the dialog once the page has had time to settle its size.
             firstLoadDelayTimer = new System.Threading.Timer(firstLoadDelayTimerCallback, null, 200, System.Threading.Timeout.Infinite);
         }
         
