@@ -121,6 +121,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AVbrVideoNodeReadBackKeepsItsQualityAndWritesAgainWithoutPresets()
+		{
+			var doc = new XmlDocument();
+			doc.LoadXml("<video codec=\"libx264ext&amp;b:4000000&amp;ex:maxBitRate:6000000\" quality=\"23\" />");
+			var video = Channel.Video.FromXmlNode(doc.DocumentElement);
+			Assert.Equal(("0", "23"), (video.CBR, video.Quality));
+
+			var c = New("libx264ext", "0");
+			c.Videos = new System.Collections.Generic.List<Channel.Video> { video };
+			Assert.Equal(2, c.ToXmlDocument().SelectNodes("channel/configuration/video").Count);
+		}
+
+		[Fact]
 		public void CloneAndCopyFrom2KeepEverySetting()
 		{
 			var c = New("libx264ext", "0");

@@ -2036,7 +2036,7 @@ namespace BriviRa.Quamelix.AddinFramework
 			public static Video FromXmlNode(XmlNode xnV)
 			{
 				var video = new Video ();
-				video.NVENCPresets = new string[]{ Xml.GetXmlValueDef (xnV, "nvencPresets", null) };
+				video.NVENCPresets = Xml.GetXmlValueDef (xnV, "nvencPresets", null) is string presets ? new string[]{ presets } : null;
 				var vCodec = Xml.GetXmlValueDef (xnV, "codec", null);
 				var workingDict = Utils.ParseEncoderParams (vCodec, out var vCodecname);
 				video.VCodec = vCodecname;
@@ -2057,7 +2057,7 @@ namespace BriviRa.Quamelix.AddinFramework
 					else {
 						video.CBR = "0";
 						val = Xml.GetXmlValueDef (xnV, "quality", "");
-						if (string.IsNullOrEmpty (val) && workingDict.TryGetValue ("ex:crf", out val)) {
+						if (!string.IsNullOrEmpty (val) || workingDict.TryGetValue ("ex:crf", out val)) {
 							video.Quality = val;
 						}
 					}
