@@ -134,6 +134,14 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SetAttributeOnAnElementCreatesAMissingAttribute()
+		{
+			var el = new System.Xml.Linq.XElement("video");
+			Xml.SetAttribute(el, "quality", "23");
+			Assert.Equal("23", (string)el.Attribute("quality"));
+		}
+
+		[Fact]
 		public void CloneAndCopyFrom2KeepEverySetting()
 		{
 			var c = New("libx264ext", "0");

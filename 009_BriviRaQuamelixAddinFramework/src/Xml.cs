@@ -61,9 +61,9 @@ namespace BriviRa.Quamelix.AddinFramework
         /// </summary>
         public static void SetAttribute(XElement el, string attr, string val)
         {
-            // Only updates an existing attribute; a missing attribute is not created.
+            // Updates an existing attribute; a missing attribute is created.
             var a = el.Attribute(attr);
-            if (a != null) a.SetValue(val);
+            if (a != null) a.SetValue(val); else el.Add(new XAttribute(attr, val));
         }
 
         /// <summary>
