@@ -291,15 +291,14 @@ namespace BriviRa.Quamelix.AddinFramework
                                         StringBuilder numbers = new StringBuilder();
                                         foreach (object number in (Array)property.Value) numbers.Append(number + " ");
                                         text = numbers.ToString();
-                                        // Number arrays are written without quotes, so the value
-                                        // is a bare space-separated list such as 1 2 .
-                                        entry.AppendFormat(",{0}:{1}", Json.EncodeJsString(property.Name), text);
+                                        // Number arrays are written as a quoted space-separated
+                                        // list such as "1 2 ", as string arrays are.
+                                        entry.AppendFormat(",{0}:{1}", Json.EncodeJsString(property.Name), Json.EncodeJsString(text));
                                         break;
                                     default:
-                                        double parsed;
-                                        // Text that parses as a double is written as a bare
+                                        // Text that is a JSON number is written as a bare
                                         // number, e.g. "42" gives 42; everything else is quoted.
-                                        entry.AppendFormat(",{0}:{1}", Json.EncodeJsString(property.Name), double.TryParse(text, out parsed) ? text : Json.EncodeJsString(text));
+                                        entry.AppendFormat(",{0}:{1}", Json.EncodeJsString(property.Name), Regex.IsMatch(text, @"^-?(0|[1-9][0-9]*)(\.[0-9]+)?([eE][+-]?[0-9]+)?\z") ? text : Json.EncodeJsString(text));
                                         break;
                                 }
                             }
