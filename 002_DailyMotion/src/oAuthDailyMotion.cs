@@ -59,7 +59,7 @@ namespace DailyMotion
         private bool VerifyCertError(string url, HttpWebRequest request, out bool usesFailoverAuth)
         {
             usesFailoverAuth = false;
-            return true;
+            return false; // a certificate that failed validation is never accepted
         }
 
         ~oAuthDailyMotion()

@@ -185,11 +185,11 @@ namespace YouTubeLive
 
         private bool VerifyCertError(string url, HttpWebRequest request, out bool usesFailoverAuth)
         {
-            // Only the token endpoint is reported as using the failover path, and its certificate
-            // errors are not accepted.
+            // Only the token endpoint is reported as using the failover path. A certificate that
+            // failed validation is never accepted, for any host.
             bool is_backup_url = url.Equals("https://accounts.google.com/o/oauth2/token");
             usesFailoverAuth = is_backup_url;
-            return !is_backup_url;
+            return false;
         }
 
         public string AccessToken
