@@ -210,7 +210,7 @@ namespace YouTubeLive
             // The scheduled end is read as UTC when it has no zone. An unparsable or missing value
             // gives null, not an error.
             var dateEnd = DateTime.TryParse(snippet.ScheduledEndTimeRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out var dtEnd) ? dtEnd.ToString("yyyy/MM/dd HH:mm:ss") : null;
-            _ = contentDetails.RecordFromStart.Value;
+            _ = contentDetails.RecordFromStart ?? true;
             // True only when the monitor stream is enabled and the broadcast is not yet "live".
             // That means the broadcast still needs a manual switch to live.
             bool manualTransition = false;
