@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -65,15 +66,18 @@ namespace DailyMotion
 
         void DeleteSelected()
         {
+            // The selection is read on the form's thread, before the deletes start.
+            object[] selected = null;
             this.InvokeIfRequired(new Action(() => {
                 btnDeleteSelected.Hide();
                 btnStopDeleting.Show();
                 videos.Enabled = false;
+                selected = videos.SelectedItems.Cast<object>().ToArray();
             }));
 
             // Cleared at the start of each run so an earlier stop does not end this run at once.
             bStopDeleting = false;
-            var count   = videos.SelectedItems.Count;
+            var count   = selected.Length;
 
             for (int i = 0; i < count; i++)
             {
@@ -86,7 +90,7 @@ namespace DailyMotion
 
                 try
                 {
-                    obj = (KeyValuePair<string, string>)videos.SelectedItems[i];
+                    obj = (KeyValuePair<string, string>)selected[i];
                 }
                 catch
                 {
